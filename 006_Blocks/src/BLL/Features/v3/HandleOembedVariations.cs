@@ -1,0 +1,70 @@
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Newtonsoft.Json.Serialization;
+using Noticeboard.BLL.Models;
+using Noticeboard.BLL.V3.Models;
+using OEmbedAuto;
+using OEmbedAuto.Models;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using Briretro.BLL.Managers;
+
+namespace Noticeboard.BLL.V3.Features
+{
+	public class HandleOembedVariations
+	{
+		readonly IAppSettingsManager appSettingsManager;
+
+		public HandleOembedVariations(IAppSettingsManager appSettingsManager)
+		{
+			this.appSettingsManager = appSettingsManager;
+		}
+
+		public async Task ExecuteAsync(Item item)
+		{
+			if (item.ExtendedProperties != null && item.ExtendedProperties["link"] != null)
+			{
+				string url = item.ExtendedProperties.Value<string>("link");
+				OEmbedRequester oRequester = new OEmbedRequester();
+				var endpoint = await oRequester.GetEndpointUrl(url, true);
+				var Embed = new Dictionary<String, OEmbedResponse>();
+				foreach (var width in appSettingsManager.AllowedOembedSizes.OrderBy(size => size))
+				{
+					var d = await oRequester.GetEmbed(url, true, width, null, endpoint);
+					if (d != null)
+					{
+						if (d.Width == null)
+						{
+							Embed.Add(width.ToString(), d);
+							break;
+						}
+						Embed.Add(d.Width.Value.ToString(), d);
+						if (d.Width < width)
+							break;
+
+					}
+				}
+				JsonSerializer jsonSerializer = new JsonSerializer
+				{
+					ContractResolver = new CamelCasePropertyNamesContractResolver()
+				};
+				item.ExtendedProperties["oembed"] = JObject.FromObject(Embed, jsonSerializer);
+
+				if ((item.ExtendedProperties["videoImage"] == null
+					|| item.ExtendedProperties.Value<string>("videoImage") == null)
+					&& Embed.Any(e => e.Value.Thumbnail_url != null))
+				{
+					item.ExtendedProperties["videoImage"] = JToken.FromObject(Embed.Last().Value.Thumbnail_url);
+					Embed.Add("original", Embed.Last().Value);
+
+					var videoImageV3 = JObject.FromObject(Embed.ToDictionary(k => k.Key, v => v.Value.Thumbnail_url));
+					item.ExtendedProperties["videoImageV3"] = videoImageV3;
+
+				}
+			}
+		}
+	}
+
+}

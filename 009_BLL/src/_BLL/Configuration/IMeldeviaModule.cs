@@ -1,0 +1,10 @@
+using System.Timers;
+
+namespace Briretro.BLL.Configuration
+{
+    public interface IMeldeviaModule
+    {
+        void ApplicationStart();
+        void ApplicationReady();
+    }
+}
