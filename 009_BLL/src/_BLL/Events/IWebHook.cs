@@ -1,0 +1,6 @@
+namespace Briretro.BLL.Events
+{
+    public interface IWebHook
+    {
+    }
+}

@@ -1,0 +1,12 @@
+using System;
+
+namespace Briretro.BLL.Managers
+{
+    public interface ICacheManager
+    {
+        T ExecuteCached<T>(Func<T> function, CacheDuration duration, params object[] keyParts);
+        T ExecuteCached<T>(Func<T> function, CacheDuration absoluteDuration, CacheDuration slidingDuration, params object[] keyParts);
+        void Remove(string key);
+        void RemoveAll(string pattern);
+    }
+}

@@ -1,0 +1,96 @@
+using System;
+using System.Collections.Generic;
+using System.Configuration;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Xml.Linq;
+using System.IO;
+using System.Net.Http;
+using System.Text;
+using System.Web;
+using System.Web.Hosting;
+using System.Web.Http;
+using Meldevia.Web;
+
+namespace Meldevia.Tests
+{
+    // The started program in memory: the same registration Global.asax runs, called as a user named in the header.
+    public static class TestProgram
+    {
+        // The program's Web.config with these settings changed, for requests (Web.config) and for calls outside one.
+        private static readonly Dictionary<string, string> Settings = new Dictionary<string, string>
+        {
+            ["ActiveFeatureToggles"] = "DoNotRunTimerjobsAsync,Flag1",
+            ["MeldeviaRole:Admin_Timerjob_Admin"] = "timer@contoso.com"
+        };
+
+        static TestProgram()
+        {
+            var bin = AppDomain.CurrentDomain.BaseDirectory;
+            var config = XDocument.Load(Path.Combine(bin, "Program.Web.config"));
+            foreach (var setting in Settings)
+            {
+                var element = config.Root.Element("appSettings").Elements("add").FirstOrDefault(e => (string)e.Attribute("key") == setting.Key);
+                if (element == null)
+                {
+                    config.Root.Element("appSettings").Add(element = new XElement("add", new XAttribute("key", setting.Key)));
+                }
+
+                element.SetAttributeValue("value", setting.Value);
+            }
+
+            config.Save(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile);
+            ConfigurationManager.RefreshSection("appSettings");
+            ConfigurationManager.RefreshSection("connectionStrings");
+
+            // Mono's HttpRuntime swaps in the web configuration system, which outside a real host reads nothing once a
+            // request's HttpContext exists: keep the application configuration (the Web.config written above) instead.
+            var configSystem = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.Static | BindingFlags.NonPublic);
+            var clientConfigSystem = configSystem.GetValue(null);
+            RuntimeHelpers.RunClassConstructor(typeof(HttpRuntime).TypeHandle);
+            configSystem.SetValue(null, clientConfigSystem);
+        }
+
+        private static readonly Lazy<HttpServer> Server = new Lazy<HttpServer>(() =>
+        {
+            var config = new HttpConfiguration();
+            WebApiConfig.Register(config);
+            config.IncludeErrorDetailPolicy = IncludeErrorDetailPolicy.Always;
+            config.EnsureInitialized();
+            return new HttpServer(config);
+        });
+
+        public static HttpResponseMessage Send(HttpMethod method, string path, string user = null, string json = null)
+        {
+            var url = "http://localhost/" + path;
+            var server = Server.Value;
+            var query = path.Contains("?") ? path.Substring(path.IndexOf('?') + 1) : "";
+            HttpContext.Current = new HttpContext(new SimpleWorkerRequest("/", AppDomain.CurrentDomain.BaseDirectory, path.Split('?')[0], query, TextWriter.Null));
+            var request = new HttpRequestMessage(method, url);
+            if (user != null)
+            {
+                request.Headers.Add("X-MS-CLIENT-PRINCIPAL-NAME", user);
+            }
+
+            if (json != null)
+            {
+                request.Content = new StringContent(json, Encoding.UTF8, "application/json");
+            }
+
+            try
+            {
+                return new HttpClient(server).SendAsync(request).Result;
+            }
+            finally
+            {
+                HttpContext.Current = null;
+            }
+        }
+
+        public static string Read(this HttpResponseMessage response)
+        {
+            return response.Content?.ReadAsStringAsync().Result;
+        }
+    }
+}
