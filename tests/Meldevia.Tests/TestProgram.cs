@@ -22,13 +22,20 @@ namespace Meldevia.Tests
         private static readonly Dictionary<string, string> Settings = new Dictionary<string, string>
         {
             ["ActiveFeatureToggles"] = "DoNotRunTimerjobsAsync,Flag1",
-            ["MeldeviaRole:Admin_Timerjob_Admin"] = "timer@contoso.com"
+            ["MeldeviaRole:Admin_Timerjob_Admin"] = "timer@contoso.com",
+            ["MeldeviaRole:Admin_Languages_Admin"] = "lang@contoso.com",
+            ["SqlServerStandInSchema"] = "MeldeviaSchema.sql"
         };
+
+        public static readonly string DataFolder = Path.Combine(Path.GetTempPath(), "meldevia-tests-" + Guid.NewGuid().ToString("N"));
 
         static TestProgram()
         {
             var bin = AppDomain.CurrentDomain.BaseDirectory;
+            Directory.CreateDirectory(DataFolder);
             var config = XDocument.Load(Path.Combine(bin, "Program.Web.config"));
+            config.Root.Element("connectionStrings").Elements("add").Single(e => (string)e.Attribute("name") == "MeldeviaContainer")
+                .SetAttributeValue("connectionString", "Data Source=" + Path.Combine(DataFolder, "meldevia.sqlite"));
             foreach (var setting in Settings)
             {
                 var element = config.Root.Element("appSettings").Elements("add").FirstOrDefault(e => (string)e.Attribute("key") == setting.Key);
@@ -60,6 +67,12 @@ namespace Meldevia.Tests
             config.EnsureInitialized();
             return new HttpServer(config);
         });
+
+        // Starts the program in memory: the container behind Ioc, as Global.asax builds it.
+        public static void Start()
+        {
+            GC.KeepAlive(Server.Value);
+        }
 
         public static HttpResponseMessage Send(HttpMethod method, string path, string user = null, string json = null)
         {

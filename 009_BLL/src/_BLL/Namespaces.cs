@@ -1,4 +1,3 @@
 // Namespaces that first-commit files import without using a type from them.
 namespace Briretro.BLL.Constants { }
 namespace Briretro.BLL.Extensions { }
-namespace Briretro.DAL.EF.DAL { }

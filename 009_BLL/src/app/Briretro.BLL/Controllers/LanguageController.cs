@@ -1,5 +1,4 @@
 using System.Web.Http;
-using Microsoft.IdentityModel.S2S.Tokens;
 using Briretro.BLL.Attributes;
 using Briretro.BLL.Managers;
 using Briretro.BLL.Objects;

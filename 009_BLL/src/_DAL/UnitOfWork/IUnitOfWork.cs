@@ -1,0 +1,13 @@
+using System.Collections.Generic;
+using Briretro.DAL.Repository;
+
+namespace Briretro.DAL.UnitOfWork
+{
+    public interface IUnitOfWork
+    {
+        IRepository<T> GetRepository<T>() where T : class;
+        IEnumerable<T> SqlQuery<T>(string sql, params object[] parameters);
+        int SqlCommand(string sql, params object[] parameters);
+        int SaveChanges();
+    }
+}
