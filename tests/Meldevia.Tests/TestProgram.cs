@@ -24,7 +24,18 @@ namespace Meldevia.Tests
             ["ActiveFeatureToggles"] = "DoNotRunTimerjobsAsync,Flag1",
             ["MeldeviaRole:Admin_Timerjob_Admin"] = "timer@contoso.com",
             ["MeldeviaRole:Admin_Languages_Admin"] = "lang@contoso.com",
-            ["SqlServerStandInSchema"] = "MeldeviaSchema.sql"
+            ["SqlServerStandInSchema"] = "MeldeviaSchema.sql",
+            // issue 4
+            // issue 5
+            // issue 6
+            // issue 7
+            // issue 8
+            // issue 9 and 10
+            // issue 11
+            // issue 12
+            // issue 13
+            // issue 14
+            // issue 15
         };
 
         public static readonly string DataFolder = Path.Combine(Path.GetTempPath(), "meldevia-tests-" + Guid.NewGuid().ToString("N"));

@@ -1,9 +1,11 @@
 using System.Data.Entity;
+using System.Data.Entity.ModelConfiguration.Conventions;
 
 namespace Briretro.DAL.EF.DAL
 {
     // The Meldevia database (connection string "MeldeviaContainer"); its tables are created by MeldeviaSchema.sql.
-    public class MeldeviaContainer : DbContext
+    // Each part's entities are added in a partial file of its own; tables are named as the entity classes.
+    public partial class MeldeviaContainer : DbContext
     {
         static MeldeviaContainer()
         {
@@ -20,10 +22,9 @@ namespace Briretro.DAL.EF.DAL
 
         protected override void OnModelCreating(DbModelBuilder modelBuilder)
         {
-            modelBuilder.Entity<Principal>().ToTable("Principal");
+            modelBuilder.Conventions.Remove<PluralizingTableNameConvention>();
             modelBuilder.Entity<Principal>().HasMany(p => p.Members).WithMany(p => p.Groups)
                 .Map(m => m.ToTable("PrincipalGrouping").MapLeftKey("Groups_PrincipalID").MapRightKey("Members_PrincipalID"));
-            modelBuilder.Entity<Language>().ToTable("Language");
         }
     }
 }

@@ -32,3 +32,14 @@ INSERT INTO [Language] ([LanguageTag], [DisplayName], [Active]) VALUES (N'de-de'
 INSERT INTO [Language] ([LanguageTag], [DisplayName], [Active]) VALUES (N'sv-se', N'Svenska', 0);
 INSERT INTO [Language] ([LanguageTag], [DisplayName], [Active]) VALUES (N'nb-no', N'Norsk', 0);
 GO
+-- issue 4
+-- issue 5
+-- issue 6
+-- issue 7
+-- issue 8
+-- issue 9 and 10
+-- issue 11
+-- issue 12
+-- issue 13
+-- issue 14
+-- issue 15
