@@ -27,6 +27,8 @@ namespace Meldevia.Tests
             ["SqlServerStandInSchema"] = "MeldeviaSchema.sql",
             // issue 4
             // issue 5
+            ["GraphBaseUrl"] = "http://127.0.0.1:18050",
+            ["AzureAdBaseUrl"] = "http://127.0.0.1:18050",
             // issue 6
             // issue 7
             // issue 8

@@ -1,7 +1,6 @@
 namespace Briretro.BLL.Managers
 {
     using System;
-    using Microsoft.Azure.NotificationHubs.Messaging;
     using MoreLinq;
     using Briretro.BLL.Objects;
     using Briretro.BLL.Utilities;
@@ -94,7 +93,7 @@ namespace Briretro.BLL.Managers
                                 grouping,
                                 user = dbUsers.FirstOrDefault(u => u.LoginName.Equals(grouping.User, StringComparison.InvariantCultureIgnoreCase))
                             })
-                            .Select(a => a.user.PrincipalId);
+                            .Select(a => a.grouping.UserPrincipalId);
 
                         if (deletedMemberships.Any())
                         {

@@ -18,7 +18,7 @@ namespace Briretro.BLL.Managers
     {
         private const string csRemoved = "(removed)";
         private const string UserPrincipalSql = @"
-            DECLARE @changes TABLE(PrincipalId INT, [Type] INT, DisplayName NVARCHAR(MAX), LoginName NVARCHAR(MAX), Email NVARCHAR(MAX), [Status] NVARCHAR(MAX), LanguageTag NVARCHAR(12));  
+            DECLARE @changes TABLE(PrincipalId INT, [Type] INT, DisplayName NVARCHAR(MAX), LoginName NVARCHAR(MAX), Email NVARCHAR(MAX), LanguageTag NVARCHAR(12), [Status] NVARCHAR(MAX));  
 
             MERGE Principal WITH (HOLDLOCK) T
             USING (SELECT @LoginName AS [LoginName], @DisplayName AS [DisplayName], @Type AS [Type], @Email AS [Email], @LanguageTag AS [LanguageTag], @ADId AS [ADId]) S

@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Configuration;
+using System.Data;
 using System.Linq;
 using System.Net;
 using System.Text.RegularExpressions;
@@ -27,6 +29,15 @@ namespace Briretro.BLL.Utilities
             }
 
             return typeof(T) == typeof(Guid) ? (T)(object)Guid.Parse(value.ToString()) : (T)Convert.ChangeType(value, typeof(T));
+        }
+
+        // The rows of a data reader (read until its end), each projected.
+        public static IEnumerable<T> Select<T>(this IDataReader reader, Func<IDataRecord, T> projection)
+        {
+            while (reader.Read())
+            {
+                yield return projection(reader);
+            }
         }
 
         // Guests (#ext# logins) are external; so is a login outside the domains in the setting "InternalDomains", when set.

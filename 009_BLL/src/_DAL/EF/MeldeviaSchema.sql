@@ -34,6 +34,12 @@ INSERT INTO [Language] ([LanguageTag], [DisplayName], [Active]) VALUES (N'nb-no'
 GO
 -- issue 4
 -- issue 5
+CREATE TABLE [dbo].[SqlSetting] (
+    [Key] nvarchar(450) NOT NULL PRIMARY KEY,
+    [Value] nvarchar(max) NULL,
+    [Date] datetime NOT NULL
+);
+GO
 -- issue 6
 -- issue 7
 -- issue 8

@@ -214,12 +214,12 @@ namespace Briretro.BLL.ADSync
             sql.AppendLine(
                             @"
                     UPDATE [Principal]
-                    SET [DisplayName] = @DisplayName                          
+                    SET [DisplayName] = ISNULL(@DisplayName, [DisplayName])
                         ,[LastSync] = GETDATE()                      
                         ,[ADId] = @ADId
                     WHERE [GroupId] = @ADId");
 
-            sqlParameters.Add(new SqlParameter("DisplayName", group.DisplayName));
+            sqlParameters.Add(new SqlParameter("DisplayName", (object)group.DisplayName ?? DBNull.Value));
             sqlParameters.Add(new SqlParameter("ADId", group.Id));
 
             if (sqlParameters.Any())

@@ -93,14 +93,14 @@ namespace Briretro.BLL.ADSync
                 var user = usersChanged[i];
                 sql.AppendLine(
                     $@"UPDATE [Principal]
-                SET [DisplayName] = @DisplayName{i}                          
+                SET [DisplayName] = ISNULL(@DisplayName{i}, [DisplayName])
                     ,[LastSync] = GETDATE()
                     ,[Email] = @Email{i}
                     ,[ADId] = @ADId{i}
                 WHERE [LoginName] = @LoginName{i}");
 
                 sqlParameters.Add(new SqlParameter($"@LoginName{i}", user.UserPrincipalName));
-                sqlParameters.Add(new SqlParameter($"@DisplayName{i}", user.DisplayName));
+                sqlParameters.Add(new SqlParameter($"@DisplayName{i}", (object)user.DisplayName ?? DBNull.Value));
                 sqlParameters.Add(new SqlParameter($"@ADId{i}", user.Id));
                 sqlParameters.Add(new SqlParameter($"@Email{i}", user.Mail ?? user.OtherMails?.FirstOrDefault() ?? (object)DBNull.Value));
 

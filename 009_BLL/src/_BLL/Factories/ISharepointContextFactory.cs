@@ -1,0 +1,7 @@
+namespace Briretro.BLL.Factories
+{
+    public interface ISharepointContextFactory
+    {
+        string GetCurrentUserToken(string resource);
+    }
+}
