@@ -9,6 +9,8 @@ stop
 [ "$1" = stop ] && exit 0
 mkdir -p "$run"/{body,proxy,fastcgi,uwsgi,scgi}
 dotnet build "$root/Meldevia.sln" -nologo -v q
+mono "$root/stubs/Cloud/bin/Debug/net48/Meldevia.CloudStandIn.exe" 8100 "$web/App_Data/cloud.json" > "$run/cloud.log" 2>&1 &
+echo $! > "$run/cloud.pid"
 fastcgi-mono-server4 /applications=/:"$web"/ /socket=tcp:127.0.0.1:9101 > "$run/fastcgi.log" 2>&1 &
 echo $! > "$run/fastcgi.pid"
 sed -e "s|RUN/|$run/|g" -e "s|WEBDIR|$web|" "$root/stubs/Host/nginx.conf" > "$run/nginx.conf"
