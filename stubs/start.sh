@@ -9,6 +9,10 @@ stop
 [ "$1" = stop ] && exit 0
 mkdir -p "$run"/{body,proxy,fastcgi,uwsgi,scgi}
 dotnet build "$root/Meldevia.sln" -nologo -v q
+[ -d "$root/stubs/Azurite/node_modules" ] || (cd "$root/stubs/Azurite" && npm ci --no-audit --no-fund --loglevel=error)
+mkdir -p "$run/azurite"
+node "$root/stubs/Azurite/node_modules/azurite/dist/src/blob/main.js" --blobHost 127.0.0.1 --blobPort 10000 --location "$run/azurite" --silent --disableTelemetry > "$run/azurite.log" 2>&1 &
+echo $! > "$run/azurite.pid"
 fastcgi-mono-server4 /applications=/:"$web"/ /socket=tcp:127.0.0.1:9101 > "$run/fastcgi.log" 2>&1 &
 echo $! > "$run/fastcgi.pid"
 sed -e "s|RUN/|$run/|g" -e "s|WEBDIR|$web|" "$root/stubs/Host/nginx.conf" > "$run/nginx.conf"

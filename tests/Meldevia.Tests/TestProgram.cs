@@ -44,6 +44,7 @@ namespace Meldevia.Tests
         {
             var bin = AppDomain.CurrentDomain.BaseDirectory;
             Directory.CreateDirectory(DataFolder);
+            Azurite.EnsureStarted(DataFolder); // issue 6: blob storage
             var config = XDocument.Load(Path.Combine(bin, "Program.Web.config"));
             config.Root.Element("connectionStrings").Elements("add").Single(e => (string)e.Attribute("name") == "MeldeviaContainer")
                 .SetAttributeValue("connectionString", "Data Source=" + Path.Combine(DataFolder, "meldevia.sqlite"));

@@ -22,7 +22,7 @@ namespace Briretro.BLL.EnvironmentValidation
 
         public EnvironmentValidationResult Run(bool isAnonymousContext)
         {
-            var lastRun = _meldeviaTimerJobRepository.GetInformations().Max(t => t.Started);
+            var lastRun = _meldeviaTimerJobRepository.GetInformations().Select(t => t.Started).DefaultIfEmpty(DateTimeOffset.MinValue).Max();
 
             if (lastRun == DateTimeOffset.MinValue)
             {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using DirectoryServices = System.DirectoryServices;
-using Ninject;
 using System.DirectoryServices;
 using System.DirectoryServices.ActiveDirectory;
 using System.Web.Security;
@@ -12,7 +11,6 @@ using Briretro.DAL.EF.DAL;
 using Briretro.DAL.EF.Translations;
 using AutoMapper;
 using Briretro.DAL.EF.Entities;
-using Microsoft.IdentityModel.Extensions;
 using AutoMapper.QueryableExtensions;
 using System.Security.Claims;
 using Briretro.BLL.Objects;

@@ -5,7 +5,6 @@ using Briretro.DAL.EF.DAL;
 using System.Web;
 using System.Data.Common;
 using System.Data.SqlClient;
-using Landpy.ActiveDirectory;
 using Briretro.BLL.Managers;
 using Briretro.BLL.Objects;
 
@@ -276,7 +275,7 @@ and Editors_PrincipalID not in (
 	from CM_CanteenEditor as existingData
 	join #DupletFixMap as duplets ON existingData.Editors_PrincipalID = duplets.destPrincipalId
 	where 
-		CM_CanteenEditor.Editors_PrincipalID = existingData.Editors_PrincipalID
+		CM_CanteenEditor.CM_Canteen_Id = existingData.CM_Canteen_Id
 )
 delete from CM_CanteenEditor Where Editors_PrincipalID in (select SrcPrincipalId from #DupletFixMap)
 
@@ -288,7 +287,7 @@ and PrincipalID not in (
 	from SP_Read as existingData
 	join #DupletFixMap as duplets ON existingData.PrincipalID = duplets.destPrincipalId
 	where 
-		SP_Read.PrincipalID = existingData.PrincipalID
+		SP_Read.TargetID = existingData.TargetID
 )
 delete from SP_Read Where PrincipalID in (select SrcPrincipalId from #DupletFixMap)
 
@@ -300,7 +299,7 @@ and Administrators_PrincipalId not in (
 	from BA_InstancePrincipal as existingData
 	join #DupletFixMap as duplets ON existingData.Administrators_PrincipalId = duplets.destPrincipalId
 	where 
-		BA_InstancePrincipal.Administrators_PrincipalId = existingData.Administrators_PrincipalId
+		BA_InstancePrincipal.BA_Instance_Id = existingData.BA_Instance_Id
 )
 
 update BA_PrincipalBA_Site set FavouriteBy_PrincipalId = (select DestPrincipalId from #DupletFixMap where srcPrincipalId = FavouriteBy_PrincipalId)
@@ -310,7 +309,7 @@ and FavouriteBy_PrincipalId not in (
 	from BA_PrincipalBA_Site as existingData
 	join #DupletFixMap as duplets ON existingData.FavouriteBy_PrincipalId = duplets.destPrincipalId
 	where 
-		BA_PrincipalBA_Site.FavouriteBy_PrincipalId = existingData.FavouriteBy_PrincipalId
+		BA_PrincipalBA_Site.BA_Site_Id = existingData.BA_Site_Id
 )
 
 update BA_InstanceBA_Principal set SiteCreators_PrincipalId = (select DestPrincipalId from #DupletFixMap where srcPrincipalId = SiteCreators_PrincipalId)
@@ -320,7 +319,7 @@ and SiteCreators_PrincipalId not in (
 	from BA_InstanceBA_Principal as existingData
 	join #DupletFixMap as duplets ON existingData.SiteCreators_PrincipalId = duplets.destPrincipalId
 	where 
-		BA_InstanceBA_Principal.SiteCreators_PrincipalId = existingData.SiteCreators_PrincipalId
+		BA_InstanceBA_Principal.BA_Instance_Id = existingData.BA_Instance_Id
 )
 
 update BA_RoleDefaultPrincipals set DefaultPrincipals_PrincipalId = (select DestPrincipalId from #DupletFixMap where srcPrincipalId = DefaultPrincipals_PrincipalId)
@@ -330,7 +329,7 @@ and DefaultPrincipals_PrincipalId not in (
 	from BA_RoleDefaultPrincipals as existingData
 	join #DupletFixMap as duplets ON existingData.DefaultPrincipals_PrincipalId = duplets.destPrincipalId
 	where 
-		BA_RoleDefaultPrincipals.DefaultPrincipals_PrincipalId = existingData.DefaultPrincipals_PrincipalId
+		BA_RoleDefaultPrincipals.BA_Role_RepositoryConfigRoleId = existingData.BA_Role_RepositoryConfigRoleId
 )
 
 update BA_SiteRolePrincipals set BA_PrincipalPrincipalId = (select DestPrincipalId from #DupletFixMap where srcPrincipalId = BA_PrincipalPrincipalId)
@@ -340,7 +339,7 @@ and BA_PrincipalPrincipalId not in (
 	from BA_SiteRolePrincipals as existingData
 	join #DupletFixMap as duplets ON existingData.BA_PrincipalPrincipalId = duplets.destPrincipalId
 	where 
-		BA_SiteRolePrincipals.BA_PrincipalPrincipalId = existingData.BA_PrincipalPrincipalId
+		BA_SiteRolePrincipals.BA_SiteRoleId = existingData.BA_SiteRoleId
 )
 update BA_SiteRolePrincipals set CreatedBy_PrincipalId = (select DestPrincipalId from #DupletFixMap where srcPrincipalId = CreatedBy_PrincipalId)
 where CreatedBy_PrincipalId in (select srcPrincipalId From #DupletFixMap)
