@@ -7,6 +7,7 @@ using Briretro.BLL.Configuration;
 using Briretro.BLL.IoC;
 using Briretro.BLL.Timerjobs;
 using Briretro.BLL.WebApiFilters;
+using Newtonsoft.Json.Serialization;
 using Unity;
 using Unity.Lifetime;
 
@@ -24,7 +25,7 @@ namespace Meldevia.Web
             {
                 var implementations = classes.Where(c => contract.IsGenericTypeDefinition
                     ? c.IsGenericTypeDefinition && c.GetInterfaces().Any(i => i.IsGenericType && i.GetGenericTypeDefinition() == contract)
-                    : contract.IsAssignableFrom(c)).ToList();
+                    : contract.IsAssignableFrom(c) && Buildable(c, contract)).ToList();
                 implementations.ForEach(c => container.RegisterType(contract, c, c.FullName));
                 if (implementations.Count == 1)
                 {
@@ -40,11 +41,20 @@ namespace Meldevia.Web
             config.MessageHandlers.Add(new CurrentRequestHandler());
             config.Filters.Add(new ValidateTokenAttribute());
             config.Formatters.Remove(config.Formatters.XmlFormatter);
+            // [Serializable] models (kept in caches) are written by their properties, not by their backing fields.
+            config.Formatters.JsonFormatter.SerializerSettings.ContractResolver = new DefaultContractResolver();
 
             var modules = classes.Where(typeof(IMeldeviaModule).IsAssignableFrom)
                 .Select(m => (IMeldeviaModule)container.Resolve(m)).ToList();
             modules.ForEach(m => m.ApplicationStart());
             modules.ForEach(m => m.ApplicationReady());
+        }
+
+        // The container can build the class as the contract: a constructor takes neither values (strings, numbers) nor
+        // the contract's array (a composite of the contract, e.g. AllSmartWords, is not one of its parts).
+        private static bool Buildable(Type c, Type contract)
+        {
+            return c.GetConstructors().Any(k => k.GetParameters().All(p => !p.ParameterType.IsValueType && p.ParameterType != typeof(string) && p.ParameterType != contract.MakeArrayType()));
         }
     }
 }

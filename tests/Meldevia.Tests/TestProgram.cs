@@ -26,6 +26,8 @@ namespace Meldevia.Tests
             ["MeldeviaRole:Admin_Languages_Admin"] = "lang@contoso.com",
             ["SqlServerStandInSchema"] = "MeldeviaSchema.sql",
             // issue 4
+            ["SharePointStandInTenantFile"] = "Data/tenant.json",
+            ["SharePointStandInOutbox"] = "outbox",
             // issue 5
             // issue 6
             // issue 7

@@ -6,6 +6,9 @@ namespace Microsoft.SharePoint.Client.Utilities
     public class EmailProperties
     {
         public Dictionary<string, string> AdditionalHeaders { get; set; }
+
+        /// <summary>Not in SharePoint's EmailProperties: the stand-in keeps the attachments Meldevia's mails carry.</summary>
+        public IEnumerable<System.Net.Mail.Attachment> Attachments { get; set; }
         public IEnumerable<string> BCC { get; set; }
         public string Body { get; set; }
         public IEnumerable<string> CC { get; set; }

@@ -34,12 +34,21 @@ namespace Microsoft.SharePoint.Client.Utilities
             {
                 properties.From, To = to, CC = cc, BCC = bcc, properties.Subject, properties.Body,
                 AdditionalHeaders = properties.AdditionalHeaders ?? new Dictionary<string, string>(),
+                Attachments = (properties.Attachments ?? new System.Net.Mail.Attachment[0]).Select(a => new { a.Name, ContentType = a.ContentType.MediaType, Content = Read(a.ContentStream) }).ToList(),
                 SiteUrl = context.Url, SentUtc = DateTime.UtcNow
             };
             var dir = SharePointStandIn.Resolve(folder);
             Directory.CreateDirectory(dir);
             var name = string.Format("{0:yyyyMMdd-HHmmss-fffffff}-{1}-{2:D5}.json", mail.SentUtc, System.Diagnostics.Process.GetCurrentProcess().Id, Interlocked.Increment(ref counter));
             System.IO.File.WriteAllText(Path.Combine(dir, name), JsonConvert.SerializeObject(mail, Formatting.Indented));
+        }
+
+        private static byte[] Read(Stream stream)
+        {
+            var copy = new MemoryStream();
+            if (stream.CanSeek) stream.Position = 0;
+            stream.CopyTo(copy);
+            return copy.ToArray();
         }
     }
 }

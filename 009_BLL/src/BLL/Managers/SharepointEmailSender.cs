@@ -43,6 +43,7 @@ namespace Briretro.BLL.Managers
                     EmailProperties properties = new EmailProperties
                     {
                         AdditionalHeaders = settings.AdditionalHeaders,
+                        Attachments = settings.Attachments,
                         BCC = settings.BCC,
                         Body = settings.Body,
                         CC = settings.CC,
@@ -57,7 +58,7 @@ namespace Briretro.BLL.Managers
             }
             catch (Exception ex)
             {
-                _logger.Error($"Error sending email to {settings.To?.ToString()}. {ex.Message}", source: GetType().FullName);
+                _logger.Error($"Error sending email to {string.Join(", ", settings.To ?? settings.BCC ?? new string[0])}. {ex.Message}", source: GetType().FullName);
             }
         }
 

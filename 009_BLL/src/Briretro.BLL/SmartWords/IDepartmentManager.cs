@@ -1,0 +1,7 @@
+namespace Briretro.BLL.SmartWords
+{
+    public interface IDepartmentManager
+    {
+        Department GetDepartment(string name);
+    }
+}

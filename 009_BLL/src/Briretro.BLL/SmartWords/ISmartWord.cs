@@ -1,0 +1,7 @@
+namespace Briretro.BLL.SmartWords
+{
+    public interface ISmartWord
+    {
+        string ReplaceWithSmartWord(string input);
+    }
+}

@@ -1,0 +1,7 @@
+namespace Briretro.BLL.SmartWords
+{
+    // All smart words of the platform at once.
+    public interface ISmartWords : ISmartWord
+    {
+    }
+}
