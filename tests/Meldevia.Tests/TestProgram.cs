@@ -26,6 +26,8 @@ namespace Meldevia.Tests
             ["MeldeviaRole:Admin_Languages_Admin"] = "lang@contoso.com",
             ["SqlServerStandInSchema"] = "MeldeviaSchema.sql",
             // issue 4
+            ["SharePointStandInTenantFile"] = "Data/tenant.json",
+            ["SharePointStandInOutbox"] = "outbox",
             // issue 5
             ["GraphBaseUrl"] = "http://127.0.0.1:18050",
             ["AzureAdBaseUrl"] = "http://127.0.0.1:18050",
