@@ -5,6 +5,9 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Xml.Linq;
+using Xunit;
+using Xunit.Abstractions;
+using Xunit.Sdk;
 using System.IO;
 using System.Net.Http;
 using System.Text;
@@ -12,6 +15,8 @@ using System.Web;
 using System.Web.Hosting;
 using System.Web.Http;
 using Meldevia.Web;
+
+[assembly: TestFramework("Meldevia.Tests.ProgramTestFramework", "Meldevia.Tests")]
 
 namespace Meldevia.Tests
 {
@@ -120,6 +125,16 @@ namespace Meldevia.Tests
         public static string Read(this HttpResponseMessage response)
         {
             return response.Content?.ReadAsStringAsync().Result;
+        }
+    }
+
+    // Writes the test configuration before any test runs, so that nothing reads the configuration earlier.
+    public class ProgramTestFramework : XunitTestFramework
+    {
+        public ProgramTestFramework(IMessageSink messageSink)
+            : base(messageSink)
+        {
+            RuntimeHelpers.RunClassConstructor(typeof(TestProgram).TypeHandle);
         }
     }
 }
