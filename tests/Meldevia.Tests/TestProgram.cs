@@ -37,6 +37,8 @@ namespace Meldevia.Tests
             // issue 12
             // issue 13
             // issue 14
+            ["ApplicationInsightsAzureAdBaseUrl"] = "http://127.0.0.1:18140",
+            ["AzureManagementBaseUrl"] = "http://127.0.0.1:18140",
             // issue 15
         };
 

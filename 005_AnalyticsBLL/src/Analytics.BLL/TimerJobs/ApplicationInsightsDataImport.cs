@@ -137,7 +137,7 @@ namespace Analytics.BLL.TimerJobs
         {
             _logger.Info("Importing AI data from query: " + sQuery + " to table: " + sTableName);
 
-            string sURL = "https://management.azure.com/subscriptions/" + sSubscriptionID + 
+            string sURL = (_appSettingsManager.GetAppSetting("AzureManagementBaseUrl") ?? "https://management.azure.com").TrimEnd('/') + "/subscriptions/" + sSubscriptionID + 
                           "/resourcegroups/" + sResourceGroup +
                           "/providers/microsoft.insights/components/" + sAIInstanceName +
                           "/api/query?api-version=2014-12-01-preview&query=" + HttpUtility.UrlEncode(sQuery);
@@ -330,7 +330,8 @@ namespace Analytics.BLL.TimerJobs
 
             using (HttpClient client = new HttpClient())
             {
-                string address = string.Format("https://login.microsoftonline.com/{0}/oauth2/token?api-version=1.0", tenant);
+                string aadBaseUrl = _appSettingsManager.GetAppSetting("ApplicationInsightsAzureAdBaseUrl") ?? _appSettingsManager.GetAppSetting("AzureAdBaseUrl") ?? "https://login.microsoftonline.com";
+                string address = string.Format("{1}/{0}/oauth2/token?api-version=1.0", tenant, aadBaseUrl.TrimEnd('/'));
                 client.BaseAddress = new Uri(address);
 
                 client.DefaultRequestHeaders.Accept.Clear();
