@@ -15,7 +15,8 @@ namespace Meldevia.SqlServerStandIn
     /// database is the file named by appSetting "SqlServerStandInSchema" (relative to the AppDomain base directory), or else
     /// "MeldeviaSchema.sql" beside the database file; it is applied when a connection opens a database that has no tables.
     /// ALTER TABLE ... ADD [CONSTRAINT] (PRIMARY KEY, FOREIGN KEY, UNIQUE, DEFAULT ... FOR, columns) is merged into the table's
-    /// CREATE TABLE; DROP, "IF OBJECT_ID(...) IS NOT NULL &lt;statement&gt;" and IF SCHEMA_ID(...) are skipped (the database is new).
+    /// CREATE TABLE; DROP, "IF OBJECT_ID(...) IS NOT NULL &lt;statement&gt;" and IF SCHEMA_ID(...) are skipped (the database is new),
+    /// and so is a CREATE PROCEDURE batch (its commands fail as CommandType.StoredProcedure does).
     /// </summary>
     public static class StandInSchema
     {
@@ -47,6 +48,7 @@ namespace Meldevia.SqlServerStandIn
                         continue;
                     }
                     if (st[f].Is("BEGIN") || st[f].Is("COMMIT") || st[f].Is("ROLLBACK")) continue;   // the script runs in one transaction
+                    if (st[f].Is("CREATE") && n > 0 && (st[n].Is("PROCEDURE") || st[n].Is("PROC"))) break;   // the batch is the procedure: SQLite has none
                     if (st[f].Is("ALTER") && n > 0 && st[n].Is("TABLE")) { Alter(st, n, tables); continue; }
                     if (st[f].Is("CREATE") && n > 0 && st[n].Is("TABLE")) { tables.Add(Tsql.ParseCreate(st)); continue; }
                     others.Add(st);

@@ -33,6 +33,7 @@ namespace Meldevia.Tests
             // issue 7
             // issue 8
             // issue 9 and 10
+            ["MeldeviaRole:Modules_Global_Admin"] = "nbadmin@contoso.com",
             // issue 11
             // issue 12
             // issue 13

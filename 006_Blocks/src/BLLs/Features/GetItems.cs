@@ -11,6 +11,7 @@ using System.Xml.Linq;
 using Briretro.BLL.Managers;
 using Briretro.DAL.EF.DAL;
 using Task = System.Threading.Tasks.Task;
+using Comment = Noticeboard.BLL.V3.Models.Comment; using Like = Noticeboard.BLL.V3.Models.Like;
 
 namespace Noticeboard.BLL.V3.Features
 {

@@ -28,7 +28,7 @@ namespace Noticeboard.BLL.V3.Controllers
                 throw new ArgumentNullException("url");
             }
             var result = await new OEmbedRequester().GetEmbed(url, true, maxWidth, maxHeight);
-            if (result.Type != "video")
+            if (result == null || result.Type != "video")
             {
                 return null;
             }

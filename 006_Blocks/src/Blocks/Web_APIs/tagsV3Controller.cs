@@ -27,7 +27,7 @@ namespace Noticeboard.BLL.V3.Controllers
 
         [HttpGet]
         [Route("{termSetId}")]
-        [EnableSelectExpand(ResponseType = typeof(Item))]
+        [EnableSelectExpand(ResponseType = typeof(Tag))]
         public List<Tag> GetFlattenedTermsWithLabelsByTermSetId(string termSetId)
         {
             return GetAllTags.GetByTermSetId(_sharepointContextFactory.GetClientContext(), termSetId);

@@ -44,6 +44,219 @@ GO
 -- issue 7
 -- issue 8
 -- issue 9 and 10
+-- Noticeboard: content types, the channel tree (channel 1 is the root) with rights, items (dates in UTC) in channels,
+-- their tags, translations and readers; the item feed is the stored procedure NBGetItems.
+CREATE TABLE [dbo].[NB_ContentType] (
+    [ContentTypeID] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [Name] nvarchar(100) NOT NULL,
+    [ExtendedProperties] nvarchar(max) NOT NULL DEFAULT N'{}',
+    [Active] bit NOT NULL
+);
+GO
+CREATE TABLE [dbo].[NB_Channel] (
+    [ChannelID] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [Name] nvarchar(255) NOT NULL,
+    [ParentChannelID] int NULL REFERENCES [NB_Channel]([ChannelID]),
+    [BreakRightsInherit] bit NOT NULL DEFAULT 0,
+    [CanContainItems] bit NOT NULL DEFAULT 1
+);
+GO
+CREATE TABLE [dbo].[NB_ChannelRights] (
+    [ChannelID] int NOT NULL REFERENCES [NB_Channel]([ChannelID]),
+    [PrincipalID] int NOT NULL REFERENCES [Principal]([PrincipalID]),
+    [RightsLevel] int NOT NULL,
+    [CanOnlyEditItsOwn] bit NOT NULL DEFAULT 0,
+    PRIMARY KEY ([ChannelID], [PrincipalID])
+);
+GO
+CREATE TABLE [dbo].[NB_Item] (
+    [ItemID] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [Heading] nvarchar(max) NOT NULL,
+    [Summary] nvarchar(max) NULL,
+    [Content] nvarchar(max) NOT NULL,
+    [Startdate] datetime2 NOT NULL,
+    [Enddate] datetime2 NOT NULL,
+    [Created] datetime2 NOT NULL,
+    [Modified] datetime2 NOT NULL,
+    [ExtendedProperties] nvarchar(max) NULL,
+    [ExternalId] nvarchar(255) NULL,
+    [AuthorID] int NOT NULL REFERENCES [Principal]([PrincipalID]),
+    [AlternateAuthorID] int NULL REFERENCES [Principal]([PrincipalID]),
+    [ContentTypeID] int NOT NULL REFERENCES [NB_ContentType]([ContentTypeID])
+);
+GO
+CREATE TABLE [dbo].[NB_Channel_Item] (
+    [NB_Channel_ChannelID] int NOT NULL REFERENCES [NB_Channel]([ChannelID]),
+    [NB_Item_ItemID] int NOT NULL REFERENCES [NB_Item]([ItemID]),
+    PRIMARY KEY ([NB_Channel_ChannelID], [NB_Item_ItemID])
+);
+GO
+CREATE TABLE [dbo].[NB_Read] (
+    [ItemID] int NOT NULL REFERENCES [NB_Item]([ItemID]),
+    [PrincipalID] int NOT NULL REFERENCES [Principal]([PrincipalID]),
+    PRIMARY KEY ([ItemID], [PrincipalID])
+);
+GO
+CREATE TABLE [dbo].[NB_ItemTag] (
+    [ItemID] int NOT NULL REFERENCES [NB_Item]([ItemID]),
+    [TermId] uniqueidentifier NOT NULL,
+    [TermSetId] uniqueidentifier NOT NULL,
+    [Labels] nvarchar(max) NOT NULL,
+    PRIMARY KEY ([ItemID], [TermId])
+);
+GO
+CREATE TABLE [dbo].[NB_ItemTranslation] (
+    [ItemID] int NOT NULL REFERENCES [NB_Item]([ItemID]),
+    [LanguageCode] nvarchar(20) NOT NULL,
+    [TranslatedValues] nvarchar(max) NOT NULL,
+    PRIMARY KEY ([ItemID], [LanguageCode])
+);
+GO
+INSERT INTO [NB_Channel] ([Name], [ParentChannelID], [BreakRightsInherit], [CanContainItems]) VALUES (N'Noticeboard', NULL, 0, 0);
+INSERT INTO [NB_ContentType] ([Name], [ExtendedProperties], [Active]) VALUES (N'News', N'{}', 1);
+INSERT INTO [NB_ContentType] ([Name], [ExtendedProperties], [Active]) VALUES (N'Video', N'{}', 1);
+INSERT INTO [NB_ContentType] ([Name], [ExtendedProperties], [Active]) VALUES (N'RSS', N'{}', 1);
+INSERT INTO [NB_ContentType] ([Name], [ExtendedProperties], [Active]) VALUES (N'Office365Video', N'{}', 0);
+INSERT INTO [NB_ContentType] ([Name], [ExtendedProperties], [Active]) VALUES (N'CorporateNews', N'{}', 1);
+GO
+-- The item feed (GetItems): the items the principal may read, filtered, newest first; result sets: TotalCount (after @skip,
+-- at most @maxTotalCount), the page of items, then, when asked for, their comments (replies after their parents) and the
+-- likes of the items, of the top comments and of the replies. Author, channels and tags come as <x><row>..</row></x>.
+CREATE PROCEDURE [dbo].[NBGetItems]
+    @principalId int, @isNoticeboardAdmin bit, @take int, @skip int, @likesToGet int, @commentsToGet int, @maxTotalCount int,
+    @channelSetId int = NULL, @viewId uniqueidentifier = NULL, @itemId int = NULL,
+    @mine bit = 0, @unread bit = 0, @news bit = 0, @video bit = 0, @rss bit = 0, @office365video bit = 0, @corporatenews bit = 0,
+    @minStartDate datetimeoffset = NULL, @maxStartDate datetimeoffset = NULL, @minEndDate datetimeoffset = NULL, @maxEndDate datetimeoffset = NULL,
+    @channelIds nvarchar(max) = NULL, @authorIds nvarchar(max) = NULL, @tagIds nvarchar(max) = NULL, @searchTerm nvarchar(400) = NULL
+AS
+BEGIN
+    SET NOCOUNT ON;
+    IF @channelSetId IS NOT NULL OR @viewId IS NOT NULL
+        THROW 50000, N'NBGetItems: channel sets and views are not in this schema yet.', 1;
+
+    DECLARE @rights TABLE ([ChannelID] int PRIMARY KEY, [RightsLevel] int, [CanOnlyEditItsOwn] int);
+    WITH [Principals] AS (
+        SELECT @principalId AS [PrincipalID] UNION SELECT 1
+        UNION SELECT [Groups_PrincipalID] FROM [PrincipalGrouping] WHERE [Members_PrincipalID] = @principalId
+    ), [OwnRights] AS (
+        SELECT [ChannelID], [RightsLevel], [CanOnlyEditItsOwn] FROM (
+            SELECT r.[ChannelID], r.[RightsLevel], CAST(r.[CanOnlyEditItsOwn] AS int) AS [CanOnlyEditItsOwn],
+                ROW_NUMBER() OVER (PARTITION BY r.[ChannelID] ORDER BY r.[RightsLevel] DESC, r.[CanOnlyEditItsOwn]) AS [n]
+            FROM [NB_ChannelRights] r INNER JOIN [Principals] p ON p.[PrincipalID] = r.[PrincipalID]) b
+        WHERE b.[n] = 1
+    ), [ChannelOwn] AS (
+        SELECT c.[ChannelID], c.[ParentChannelID], CAST(c.[BreakRightsInherit] AS int) AS [BreakRightsInherit],
+            CASE WHEN c.[ChannelID] = 1 AND ISNULL(o.[RightsLevel], 0) = 0 THEN 1 ELSE ISNULL(o.[RightsLevel], 0) END AS [RightsLevel],
+            ISNULL(o.[CanOnlyEditItsOwn], 0) AS [CanOnlyEditItsOwn]
+        FROM [NB_Channel] c LEFT OUTER JOIN [OwnRights] o ON o.[ChannelID] = c.[ChannelID]
+    ), [ChannelRights] AS (
+        SELECT [ChannelID], [RightsLevel], [CanOnlyEditItsOwn] FROM [ChannelOwn] WHERE [ParentChannelID] IS NULL
+        UNION ALL
+        SELECT c.[ChannelID],
+            CASE WHEN c.[BreakRightsInherit] = 0 AND p.[RightsLevel] > c.[RightsLevel] THEN p.[RightsLevel] ELSE c.[RightsLevel] END,
+            CASE WHEN c.[BreakRightsInherit] = 0 AND p.[RightsLevel] > c.[RightsLevel] THEN p.[CanOnlyEditItsOwn] ELSE c.[CanOnlyEditItsOwn] END
+        FROM [ChannelOwn] c INNER JOIN [ChannelRights] p ON c.[ParentChannelID] = p.[ChannelID]
+    )
+    INSERT INTO @rights ([ChannelID], [RightsLevel], [CanOnlyEditItsOwn])
+    SELECT [ChannelID], CASE WHEN @isNoticeboardAdmin = 1 THEN 2 ELSE [RightsLevel] END, CASE WHEN @isNoticeboardAdmin = 1 THEN 0 ELSE [CanOnlyEditItsOwn] END
+    FROM [ChannelRights] WHERE [RightsLevel] > 0 OR @isNoticeboardAdmin = 1;
+
+    DECLARE @found TABLE ([ItemID] int PRIMARY KEY, [RowNo] int);
+    INSERT INTO @found ([ItemID], [RowNo])
+    SELECT TOP (@skip + @maxTotalCount) i.[ItemID], ROW_NUMBER() OVER (ORDER BY i.[Startdate] DESC, i.[ItemID] DESC)
+    FROM [NB_Item] i INNER JOIN [NB_ContentType] ct ON ct.[ContentTypeID] = i.[ContentTypeID]
+    WHERE (@itemId IS NULL OR i.[ItemID] = @itemId)
+        AND EXISTS (SELECT 1 FROM [NB_Channel_Item] ci INNER JOIN @rights r ON r.[ChannelID] = ci.[NB_Channel_ChannelID]
+            WHERE ci.[NB_Item_ItemID] = i.[ItemID]
+                AND (@channelIds IS NULL OR ci.[NB_Channel_ChannelID] IN (SELECT CAST([value] AS int) FROM STRING_SPLIT(@channelIds, N','))))
+        AND (@mine = 0 OR i.[AuthorID] = @principalId OR i.[AlternateAuthorID] = @principalId)
+        AND (@unread = 0 OR NOT EXISTS (SELECT 1 FROM [NB_Read] rd WHERE rd.[ItemID] = i.[ItemID] AND rd.[PrincipalID] = @principalId))
+        AND ((@news | @video | @rss | @office365video | @corporatenews) = 0
+            OR (@news = 1 AND ct.[Name] = N'News') OR (@video = 1 AND ct.[Name] = N'Video') OR (@rss = 1 AND ct.[Name] = N'RSS')
+            OR (@office365video = 1 AND ct.[Name] = N'Office365Video') OR (@corporatenews = 1 AND ct.[Name] = N'CorporateNews'))
+        AND (@minStartDate IS NULL OR i.[Startdate] >= @minStartDate) AND (@maxStartDate IS NULL OR i.[Startdate] <= @maxStartDate)
+        AND (@minEndDate IS NULL OR i.[Enddate] >= @minEndDate) AND (@maxEndDate IS NULL OR i.[Enddate] <= @maxEndDate)
+        AND (@authorIds IS NULL OR i.[AuthorID] IN (SELECT CAST([value] AS int) FROM STRING_SPLIT(@authorIds, N',')))
+        AND (@tagIds IS NULL OR EXISTS (SELECT 1 FROM [NB_ItemTag] t WHERE t.[ItemID] = i.[ItemID]
+            AND t.[TermId] IN (SELECT CAST([value] AS uniqueidentifier) FROM STRING_SPLIT(@tagIds, N','))))
+        AND (ISNULL(@searchTerm, N'') = N'' OR i.[Heading] LIKE N'%' + @searchTerm + N'%' OR i.[Summary] LIKE N'%' + @searchTerm + N'%'
+            OR i.[Content] LIKE N'%' + @searchTerm + N'%')
+    ORDER BY i.[Startdate] DESC, i.[ItemID] DESC;
+
+    SELECT CASE WHEN COUNT(*) > @skip THEN COUNT(*) - @skip ELSE 0 END AS [TotalCount] FROM @found;
+
+    DECLARE @page TABLE ([ItemID] int PRIMARY KEY, [RowNo] int);
+    INSERT INTO @page ([ItemID], [RowNo]) SELECT [ItemID], [RowNo] FROM @found WHERE [RowNo] > @skip AND [RowNo] <= @skip + @take;
+
+    SELECT i.[ItemID] AS [ItemId], i.[Heading], i.[Summary], i.[Content],
+        TODATETIMEOFFSET(i.[Startdate], 0) AS [Startdate], TODATETIMEOFFSET(i.[Enddate], 0) AS [Enddate],
+        TODATETIMEOFFSET(i.[Created], 0) AS [Created], TODATETIMEOFFSET(i.[Modified], 0) AS [Modified],
+        i.[ExtendedProperties], i.[ExternalId],
+        CASE WHEN EXISTS (SELECT 1 FROM [NB_Read] rd WHERE rd.[ItemID] = i.[ItemID] AND rd.[PrincipalID] = @principalId) THEN 1 ELSE 0 END AS [ReadByUser],
+        (SELECT a.[PrincipalID] AS [id], ISNULL(a.[DisplayName], N'') AS [DisplayName], ISNULL(a.[LoginName], N'') AS [LoginName]
+            FROM [Principal] a WHERE a.[PrincipalID] = i.[AuthorID] FOR XML PATH('row'), ROOT('x')) AS [Author],
+        (SELECT a.[PrincipalID] AS [id], ISNULL(a.[DisplayName], N'') AS [DisplayName], ISNULL(a.[LoginName], N'') AS [LoginName]
+            FROM [Principal] a WHERE a.[PrincipalID] = i.[AlternateAuthorID] FOR XML PATH('row'), ROOT('x')) AS [AlternateAuthor],
+        (SELECT COUNT(*) FROM [Comment] cm WHERE cm.[TargetType] = 1 AND cm.[TargetID] = CAST(i.[ItemID] AS nvarchar(20))) AS [CommentTopLevelCount],
+        (SELECT COUNT(*) FROM [Comment] cm INNER JOIN [Comment] top1 ON cm.[TargetID] = CAST(top1.[CommentID] AS nvarchar(20))
+            WHERE cm.[TargetType] = 2 AND top1.[TargetType] = 1 AND top1.[TargetID] = CAST(i.[ItemID] AS nvarchar(20))) AS [CommentNestedCount],
+        (SELECT c.[ChannelID] AS [id], c.[Name] AS [name], r.[RightsLevel], r.[CanOnlyEditItsOwn]
+            FROM [NB_Channel_Item] ci INNER JOIN [NB_Channel] c ON c.[ChannelID] = ci.[NB_Channel_ChannelID]
+            INNER JOIN @rights r ON r.[ChannelID] = c.[ChannelID]
+            WHERE ci.[NB_Item_ItemID] = i.[ItemID] ORDER BY c.[Name] FOR XML PATH('row'), ROOT('x')) AS [Channels],
+        (SELECT t.[TermId], t.[TermSetId], t.[Labels] FROM [NB_ItemTag] t WHERE t.[ItemID] = i.[ItemID] FOR XML PATH('row'), ROOT('x')) AS [Tags],
+        ct.[ContentTypeID], ct.[Name] AS [ContentTypeName], ct.[ExtendedProperties] AS [ContentTypeMetaData], ct.[Active] AS [ContentTypeIsActive],
+        (SELECT COUNT(*) FROM [Like] l WHERE l.[TargetType] = 1 AND l.[TargetID] = CAST(i.[ItemID] AS nvarchar(20)) AND l.[PrincipalID] = @principalId) AS [LikedByCurrentUser],
+        (SELECT COUNT(*) FROM [Like] l WHERE l.[TargetType] = 1 AND l.[TargetID] = CAST(i.[ItemID] AS nvarchar(20))) AS [LikeCount],
+        (SELECT N'[' + STRING_AGG(N'{"LanguageCode":' + QUOTENAME(tr.[LanguageCode], '"') + N',"TranslatedValues":' + tr.[TranslatedValues] + N'}', N',') + N']'
+            FROM [NB_ItemTranslation] tr WHERE tr.[ItemID] = i.[ItemID]) AS [TranslatedValues]
+    FROM @page pg INNER JOIN [NB_Item] i ON i.[ItemID] = pg.[ItemID] INNER JOIN [NB_ContentType] ct ON ct.[ContentTypeID] = i.[ContentTypeID]
+    ORDER BY pg.[RowNo];
+
+    DECLARE @comments TABLE ([CommentID] int PRIMARY KEY, [TargetType] int);
+    IF @commentsToGet > 0
+    BEGIN
+        INSERT INTO @comments ([CommentID], [TargetType])
+        SELECT [CommentID], 1 FROM (SELECT cm.[CommentID], ROW_NUMBER() OVER (PARTITION BY cm.[TargetID] ORDER BY cm.[DatePosted] DESC) AS [n]
+            FROM [Comment] cm INNER JOIN @page pg ON cm.[TargetID] = CAST(pg.[ItemID] AS nvarchar(20)) WHERE cm.[TargetType] = 1) s
+        WHERE s.[n] <= @commentsToGet;
+        INSERT INTO @comments ([CommentID], [TargetType])
+        SELECT [CommentID], 2 FROM (SELECT cm.[CommentID], ROW_NUMBER() OVER (PARTITION BY cm.[TargetID] ORDER BY cm.[DatePosted] DESC) AS [n]
+            FROM [Comment] cm INNER JOIN @comments p ON cm.[TargetID] = CAST(p.[CommentID] AS nvarchar(20)) WHERE cm.[TargetType] = 2) s
+        WHERE s.[n] <= @commentsToGet;
+
+        SELECT cm.[CommentID], cm.[Content], cm.[DatePosted], cm.[DateModified], cm.[Picture], cm.[ExtendedProperties], cm.[Status],
+            (SELECT COUNT(*) FROM [Like] l WHERE l.[TargetType] = 2 AND l.[TargetID] = CAST(cm.[CommentID] AS nvarchar(20)) AND l.[PrincipalID] = @principalId) AS [LikedByCurrentUser],
+            a.[PrincipalID], ISNULL(a.[DisplayName], N'') AS [DisplayName], ISNULL(a.[LoginName], N'') AS [LoginName],
+            (SELECT COUNT(*) FROM [Like] l WHERE l.[TargetType] = 2 AND l.[TargetID] = CAST(cm.[CommentID] AS nvarchar(20))) AS [LikeCount],
+            cm.[TargetID], cm.[TargetType]
+        FROM @comments s INNER JOIN [Comment] cm ON cm.[CommentID] = s.[CommentID] INNER JOIN [Principal] a ON a.[PrincipalID] = cm.[AuthorID]
+        ORDER BY s.[TargetType], cm.[DatePosted];
+    END
+
+    IF @likesToGet > 0
+    BEGIN
+        SELECT [NbItemId], [LikeID], [PrincipalID], [DisplayName], [LoginName] FROM (
+            SELECT pg.[ItemID] AS [NbItemId], l.[LikeID], a.[PrincipalID], ISNULL(a.[DisplayName], N'') AS [DisplayName], ISNULL(a.[LoginName], N'') AS [LoginName],
+                ROW_NUMBER() OVER (PARTITION BY pg.[ItemID] ORDER BY l.[LikeID] DESC) AS [n]
+            FROM @page pg INNER JOIN [Like] l ON l.[TargetType] = 1 AND l.[TargetID] = CAST(pg.[ItemID] AS nvarchar(20))
+            INNER JOIN [Principal] a ON a.[PrincipalID] = l.[PrincipalID]) s
+        WHERE s.[n] <= @likesToGet ORDER BY [NbItemId];
+        SELECT [TopComment], [LikeID], [PrincipalID], [DisplayName], [LoginName] FROM (
+            SELECT c.[CommentID] AS [TopComment], l.[LikeID], a.[PrincipalID], ISNULL(a.[DisplayName], N'') AS [DisplayName], ISNULL(a.[LoginName], N'') AS [LoginName],
+                ROW_NUMBER() OVER (PARTITION BY c.[CommentID] ORDER BY l.[LikeID] DESC) AS [n]
+            FROM @comments c INNER JOIN [Like] l ON l.[TargetType] = 2 AND l.[TargetID] = CAST(c.[CommentID] AS nvarchar(20))
+            INNER JOIN [Principal] a ON a.[PrincipalID] = l.[PrincipalID] WHERE c.[TargetType] = 1) s
+        WHERE s.[n] <= @likesToGet ORDER BY [TopComment];
+        SELECT [ReplyComment], [LikeID], [PrincipalID], [DisplayName], [LoginName] FROM (
+            SELECT c.[CommentID] AS [ReplyComment], l.[LikeID], a.[PrincipalID], ISNULL(a.[DisplayName], N'') AS [DisplayName], ISNULL(a.[LoginName], N'') AS [LoginName],
+                ROW_NUMBER() OVER (PARTITION BY c.[CommentID] ORDER BY l.[LikeID] DESC) AS [n]
+            FROM @comments c INNER JOIN [Like] l ON l.[TargetType] = 2 AND l.[TargetID] = CAST(c.[CommentID] AS nvarchar(20))
+            INNER JOIN [Principal] a ON a.[PrincipalID] = l.[PrincipalID] WHERE c.[TargetType] = 2) s
+        WHERE s.[n] <= @likesToGet ORDER BY [ReplyComment];
+    END
+END
+GO
 -- issue 11
 -- issue 12
 -- issue 13

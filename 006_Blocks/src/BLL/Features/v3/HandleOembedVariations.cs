@@ -40,7 +40,7 @@ namespace Noticeboard.BLL.V3.Features
 							Embed.Add(width.ToString(), d);
 							break;
 						}
-						Embed.Add(d.Width.Value.ToString(), d);
+						Embed[d.Width.Value.ToString()] = d;
 						if (d.Width < width)
 							break;
 

@@ -165,7 +165,7 @@ namespace Noticeboard.BLL.V3.Features
                             for (int i = 0; i < imageSizes.Count; i++)
                             {
                                 inStream.Position = 0;
-                                outStream.Position = 0;
+                                outStream.SetLength(0);
                                 if (imageSizes[i] < currentContentWidth)
                                 {
                                     Size imgSize = new Size(imageSizes[i], 0);

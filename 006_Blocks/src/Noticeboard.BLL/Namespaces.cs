@@ -1,0 +1,7 @@
+// Namespaces that first-commit files of 006 import without using a type from them.
+namespace Noticeboard.BLL.Extensions { }
+namespace Noticeboard.BLL.Models { }
+namespace Noticeboard.BLL.Managers { }
+namespace Noticeboard.BLL.V3.Features.Factories { }
+namespace Noticeboard.BLL.V3.Features.Helpers { }
+namespace Noticeboard.BLL.V3.Features.Permissions { }

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace Noticeboard.BLL.V3.Models
+{
+    public class ImageLinks
+    {
+        public List<string> Links { get; set; }
+    }
+}
