@@ -73,6 +73,9 @@ namespace Meldevia.Tests
             public string ClientId => GetAppSetting("ClientId");
             public string GetAppSetting(string key) => TryGetValue(key, out var value) ? value : null;
             public string GetConnectionString(string name) => null;
+            public IList<int> AllowedFileSizes => null;
+            public IEnumerable<int> AllowedOembedSizes => null;
+            public IEnumerable<string> AllowedImageTypes => null;
         }
     }
 }
