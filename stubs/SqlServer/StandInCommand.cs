@@ -54,7 +54,7 @@ namespace Meldevia.SqlServerStandIn
         {
             Sync();
             var r = inner.ExecuteReader(behavior);
-            return rewrite ? new StandInDataReader(r) : (DbDataReader)r;
+            return rewrite ? new StandInDataReader(r) : new StandInDataReader(r, true);
         }
 
         public override object ExecuteScalar()

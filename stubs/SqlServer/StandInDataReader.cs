@@ -17,13 +17,16 @@ namespace Meldevia.SqlServerStandIn
     public sealed class StandInDataReader : DbDataReader
     {
         readonly SQLiteDataReader r;
-        public StandInDataReader(SQLiteDataReader inner) { r = inner; }
+        readonly bool ef;   // EF's own queries: SQLite's values but for datetimeoffset columns
+        public StandInDataReader(SQLiteDataReader inner, bool ef = false) { r = inner; this.ef = ef; }
 
         static readonly Regex Date = new Regex(@"^\d{4}-\d\d-\d\d[ T]\d\d:\d\d(:\d\d(\.\d{1,7})?)?Z?$", RegexOptions.Compiled);
         bool IntegerColumn(int i) { string d = r.GetDataTypeName(i); return d.Length == 0 || string.Equals(d, "INTEGER", StringComparison.OrdinalIgnoreCase); }
         public override object GetValue(int i)
         {
             object v = r.GetValue(i);
+            if (v != DBNull.Value && string.Equals(r.GetDataTypeName(i), "datetimeoffset", StringComparison.OrdinalIgnoreCase)) return new DateTimeOffset(r.GetDateTime(i));
+            if (ef) return v;
             if (v is long l && l >= int.MinValue && l <= int.MaxValue && IntegerColumn(i)) return (int)l;
             if (v is string s && s.Length <= 28 && r.GetDataTypeName(i).Length == 0 && Date.IsMatch(s)) return r.GetDateTime(i);   // MAX(date), DATEADD(...)
             return v;
@@ -31,7 +34,7 @@ namespace Meldevia.SqlServerStandIn
         public override Type GetFieldType(int i)
         {
             var t = r.GetFieldType(i);
-            return t == typeof(long) && IntegerColumn(i) ? typeof(int) : t;
+            return t == typeof(long) && IntegerColumn(i) && !ef ? typeof(int) : t;
         }
         public override T GetFieldValue<T>(int i)
         {

@@ -23,6 +23,7 @@ namespace Meldevia.SqlServerStandIn
             if (d is SQLiteParameter sp)
             {
                 if (sp.Value is DateTime u && u.Kind == DateTimeKind.Utc) sp.Value = DateTime.SpecifyKind(u, DateTimeKind.Unspecified);
+                if (sp.Value is DateTimeOffset eo) { sp.DbType = DbType.DateTime; sp.Value = eo.LocalDateTime; }   // EF's DateTimeOffset values
                 return sp;
             }
             if (d is SqlParameter sql && sql.SqlDbType == SqlDbType.Structured) throw Tsql.Unsupported("table-valued parameter (SqlDbType.Structured)");

@@ -19,9 +19,9 @@ namespace Meldevia.SqlServerStandIn
             .GetField("Instance", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static).GetValue(null);
 
         protected override DbCommandDefinition CreateDbCommandDefinition(DbProviderManifest manifest, DbCommandTree tree)
-            => CreateCommandDefinition(new StandInCommand((SQLiteCommand)Sqlite.CreateCommandDefinition(manifest, tree).CreateCommand(), null, false));
+            => CreateCommandDefinition(new StandInCommand((SQLiteCommand)Sqlite.CreateCommandDefinition((manifest as StandInProviderManifest)?.Sqlite ?? manifest, StandInProviderManifest.WithoutOffsets(tree)).CreateCommand(), null, false));
         protected override string GetDbProviderManifestToken(DbConnection connection) => Sqlite.GetProviderManifestToken(((StandInConnection)connection).Inner);
-        protected override DbProviderManifest GetDbProviderManifest(string token) => Sqlite.GetProviderManifest(token);
+        protected override DbProviderManifest GetDbProviderManifest(string token) => new StandInProviderManifest(Sqlite.GetProviderManifest(token));
         protected override void SetDbParameterValue(DbParameter parameter, TypeUsage type, object value) => Sqlite.SetParameterValue(parameter, type, value);
 
         /// <summary>Opening creates the file and applies the schema script, so the database always "exists" (EF never creates it).</summary>

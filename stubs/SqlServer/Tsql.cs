@@ -512,7 +512,8 @@ namespace Meldevia.SqlServerStandIn
             string sqlType = type + args;
             switch (type)
             {
-                case "datetime2": case "datetimeoffset": case "smalldatetime": sqlType = "datetime"; break;
+                case "datetime2": case "smalldatetime": sqlType = "datetime"; break;
+                case "datetimeoffset": sqlType = "datetimeoffset"; break;   // read back as DateTimeOffset (StandInDataReader)
                 case "nvarchar": case "varchar": case "nchar": case "char": case "ntext": case "text": case "sysname": case "uniqueidentifier":
                     int col = rest.FindIndex(x => x.Is("COLLATE")), cn = col < 0 ? -1 : NextSig(rest, col);
                     if (cn < 0) sqlType += " COLLATE NOCASE";   // SQL Server's default collations compare case-insensitively

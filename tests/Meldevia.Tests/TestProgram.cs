@@ -31,6 +31,9 @@ namespace Meldevia.Tests
             ["AzureAdBaseUrl"] = "http://127.0.0.1:18050",
             // issue 6
             // issue 7
+            ["LinkPreviewBaseUrl"] = "http://127.0.0.1:18070",
+            ["WebHookUrls"] = "http://127.0.0.1:18071/hooks/comments",
+            ["MeldeviaRole:Modules_Global_Admin"] = "nils.dahl@contoso.com",
             // issue 8
             // issue 9 and 10
             // issue 11

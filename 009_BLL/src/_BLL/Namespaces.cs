@@ -3,3 +3,4 @@ namespace Briretro.BLL.Constants { }
 namespace Briretro.BLL.Extensions { }
 namespace Briretro.BLL.Enums { }
 namespace Briretro.ExternalLib.Graph.Interfaces { }
+namespace Briretro.BLL.Objects.Admin.Server { }

@@ -42,6 +42,53 @@ CREATE TABLE [dbo].[SqlSetting] (
 GO
 -- issue 6
 -- issue 7
+CREATE TABLE [dbo].[Comment] (
+    [CommentID] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [AuthorID] int NOT NULL REFERENCES [Principal]([PrincipalID]),
+    [TargetID] nvarchar(450) NOT NULL,
+    [TargetType] int NOT NULL,
+    [Content] nvarchar(max) NOT NULL,
+    [Picture] nvarchar(max) NULL,
+    [ExtendedProperties] nvarchar(max) NULL,
+    [Preview] bit NULL,
+    [PreviewMetadata] nvarchar(max) NULL,
+    [Status] int NOT NULL,
+    [DatePosted] datetimeoffset NOT NULL,
+    [DateModified] datetimeoffset NULL
+);
+GO
+CREATE INDEX [IX_Comment_Target] ON [dbo].[Comment] ([TargetID], [TargetType]);
+GO
+CREATE TABLE [dbo].[Like] (
+    [LikeID] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [PrincipalID] int NOT NULL REFERENCES [Principal]([PrincipalID]),
+    [TargetID] nvarchar(450) NOT NULL,
+    [TargetType] int NOT NULL,
+    [Timestamp] datetime NOT NULL
+);
+GO
+CREATE TABLE [dbo].[Mentio] (
+    [MentioID] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [SenderID] int NOT NULL REFERENCES [Principal]([PrincipalID]),
+    [ReceiverID] int NOT NULL REFERENCES [Principal]([PrincipalID]),
+    [TargetID] nvarchar(450) NOT NULL,
+    [TargetType] int NOT NULL,
+    [Timestamp] datetime NOT NULL
+);
+GO
+CREATE TABLE [dbo].[NB_Read] (
+    [ItemID] int NOT NULL,
+    [PrincipalID] int NOT NULL REFERENCES [Principal]([PrincipalID]),
+    PRIMARY KEY ([ItemID], [PrincipalID])
+);
+GO
+CREATE TABLE [dbo].[SP_Read] (
+    [TargetID] nvarchar(450) NOT NULL,
+    [PrincipalID] int NOT NULL REFERENCES [Principal]([PrincipalID]),
+    [Timestamp] datetime NOT NULL,
+    PRIMARY KEY ([TargetID], [PrincipalID])
+);
+GO
 -- issue 8
 -- issue 9 and 10
 -- issue 11

@@ -390,7 +390,7 @@ namespace Briretro.BLL.Managers
                     cmd.Connection.Close();
                 }
 
-                ClearCommentsTreeCache(postId);
+                ClearCommentsTreeCache(postId, postType);
 
                 LikeDto like = GetLike(postId, postType, iPrincipalID);
                 if (like != null)
@@ -468,7 +468,7 @@ namespace Briretro.BLL.Managers
                     cmd.Connection.Close();
                 }
 
-                ClearCommentsTreeCache(postId);
+                ClearCommentsTreeCache(postId, postType);
 
                 LikeDto like = GetLike(postId, postType, iPrincipalID);
                 if (like != null)
@@ -700,7 +700,7 @@ namespace Briretro.BLL.Managers
                 }
 
                 string sData;
-                string urlEmbedly = string.Format("http://api.embed.ly/1/oembed?url={0}&maxwidth=500&key={1}", Uri.EscapeDataString(link.Trim()), sKey);
+                string urlEmbedly = string.Format("{2}/1/oembed?url={0}&maxwidth=500&key={1}", Uri.EscapeDataString(link.Trim()), sKey, (Ioc.Resolve<IAppSettingsManager>().GetAppSetting("LinkPreviewBaseUrl") ?? "http://api.embed.ly").TrimEnd('/'));
 
                 using (var client = new WebClient())
                 {
@@ -953,13 +953,13 @@ namespace Briretro.BLL.Managers
             }
         }
 
-        private void ClearCommentsTreeCache(string commentId)
+        private void ClearCommentsTreeCache(string commentId, PostType postType = PostType.Comment)
         {
             int userId = _principalManager.GetCurrentPrincipal().PrincipalID;
             Utilities.Utilities.QueueBackgroundWorkItem(ct =>
             {
-                var targetType = PostType.CorporateNews;
-                var rootId = GetRootItemId(commentId, out targetType);
+                var targetType = postType;
+                var rootId = postType == PostType.Comment ? GetRootItemId(commentId, out targetType) : commentId;
                 _cacheManager.RemoveAll($"CommentsTreeResult_{rootId}_{targetType.ToString().ToLower()}");
                 if (targetType == PostType.NBItem)
                 {
