@@ -7,7 +7,6 @@ namespace Briretro.DAL.EF.DAL
         public virtual DbSet<Comment> Comment { get; set; }
         public virtual DbSet<Like> Like { get; set; }
         public virtual DbSet<Mentio> Mentio { get; set; }
-        public virtual DbSet<NB_Read> NB_Read { get; set; }
         public virtual DbSet<SP_Read> SP_Read { get; set; }
     }
 }

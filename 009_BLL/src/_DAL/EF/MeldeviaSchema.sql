@@ -76,12 +76,6 @@ CREATE TABLE [dbo].[Mentio] (
     [Timestamp] datetime NOT NULL
 );
 GO
-CREATE TABLE [dbo].[NB_Read] (
-    [ItemID] int NOT NULL,
-    [PrincipalID] int NOT NULL REFERENCES [Principal]([PrincipalID]),
-    PRIMARY KEY ([ItemID], [PrincipalID])
-);
-GO
 CREATE TABLE [dbo].[SP_Read] (
     [TargetID] nvarchar(450) NOT NULL,
     [PrincipalID] int NOT NULL REFERENCES [Principal]([PrincipalID]),
