@@ -1,4 +1,5 @@
 using System;
+using System.Data.SqlClient;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
@@ -493,6 +494,9 @@ namespace Meldevia.Tests
         {
             using (var db = new MeldeviaContainer())
             {
+                db.Database.ExecuteSqlCommand("INSERT INTO NB_Item (ItemID, Heading, Content, Startdate, Enddate, Created, Modified, AuthorID, ContentTypeID) "
+                    + "SELECT @id, 'Item', '', GETUTCDATE(), GETUTCDATE(), GETUTCDATE(), GETUTCDATE(), @author, 1 WHERE NOT EXISTS (SELECT 1 FROM NB_Item WHERE ItemID = @id)",
+                    new SqlParameter("@id", item), new SqlParameter("@author", principal));
                 db.NB_Read.Add(new NB_Read { ItemID = item, PrincipalID = principal });
                 db.SaveChanges();
             }

@@ -23,63 +23,16 @@ namespace Meldevia.Tests
     // The started program in memory: the same registration Global.asax runs, called as a user named in the header.
     public static class TestProgram
     {
-        // The program's Web.config with these settings changed, for requests (Web.config) and for calls outside one.
-        private static readonly Dictionary<string, string> Settings = new Dictionary<string, string>
-        {
-            ["ActiveFeatureToggles"] = "DoNotRunTimerjobsAsync,Flag1",
-            ["MeldeviaRole:Admin_Timerjob_Admin"] = "timer@contoso.com",
-            ["MeldeviaRole:Admin_Languages_Admin"] = "lang@contoso.com",
-            ["SqlServerStandInSchema"] = "MeldeviaSchema.sql",
-            // issue 4
-            ["SharePointStandInTenantFile"] = "Data/tenant.json",
-            ["SharePointStandInOutbox"] = "outbox",
-            // issue 5
-            ["GraphBaseUrl"] = "http://127.0.0.1:18050",
-            ["AzureAdBaseUrl"] = "http://127.0.0.1:18050",
-            // issue 6
-            // issue 7
-            ["LinkPreviewBaseUrl"] = "http://127.0.0.1:18070",
-            ["WebHookUrls"] = "http://127.0.0.1:18071/hooks/comments",
-            ["MeldeviaRole:Modules_Global_Admin"] = "nils.dahl@contoso.com",
-            // issue 8
-            // issue 9 and 10
-            ["MeldeviaRole:Modules_Global_Admin"] = "nbadmin@contoso.com",
-            // issue 11
-            // issue 12
-            // issue 13
-            // issue 14
-            ["ApplicationInsightsAzureAdBaseUrl"] = "http://127.0.0.1:18140",
-            ["AzureManagementBaseUrl"] = "http://127.0.0.1:18140",
-            // issue 15
-        };
-
         public static readonly string DataFolder = Path.Combine(Path.GetTempPath(), "meldevia-tests-" + Guid.NewGuid().ToString("N"));
 
         static TestProgram()
         {
-            var bin = AppDomain.CurrentDomain.BaseDirectory;
             Directory.CreateDirectory(DataFolder);
+            AppDomain.CurrentDomain.SetData("DataDirectory", DataFolder);
             Azurite.EnsureStarted(DataFolder); // issue 6: blob storage
-            var config = XDocument.Load(Path.Combine(bin, "Program.Web.config"));
-            config.Root.Element("connectionStrings").Elements("add").Single(e => (string)e.Attribute("name") == "MeldeviaContainer")
-                .SetAttributeValue("connectionString", "Data Source=" + Path.Combine(DataFolder, "meldevia.sqlite"));
-            foreach (var setting in Settings)
-            {
-                var element = config.Root.Element("appSettings").Elements("add").FirstOrDefault(e => (string)e.Attribute("key") == setting.Key);
-                if (element == null)
-                {
-                    config.Root.Element("appSettings").Add(element = new XElement("add", new XAttribute("key", setting.Key)));
-                }
-
-                element.SetAttributeValue("value", setting.Value);
-            }
-
-            config.Save(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile);
-            ConfigurationManager.RefreshSection("appSettings");
-            ConfigurationManager.RefreshSection("connectionStrings");
 
             // Mono's HttpRuntime swaps in the web configuration system, which outside a real host reads nothing once a
-            // request's HttpContext exists: keep the application configuration (the Web.config written above) instead.
+            // request's HttpContext exists: keep the application configuration (Web.config with the tests' Local.config) instead.
             var configSystem = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.Static | BindingFlags.NonPublic);
             var clientConfigSystem = configSystem.GetValue(null);
             RuntimeHelpers.RunClassConstructor(typeof(HttpRuntime).TypeHandle);
