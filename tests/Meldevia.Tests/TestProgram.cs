@@ -38,6 +38,7 @@ namespace Meldevia.Tests
             // issue 11
             // issue 12
             // issue 13
+            ["MeldeviaRole:Developer"] = "dev@contoso.com",
             // issue 14
             // issue 15
         };

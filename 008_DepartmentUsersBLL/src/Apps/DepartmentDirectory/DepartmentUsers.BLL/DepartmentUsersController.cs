@@ -99,7 +99,7 @@ namespace DepartmentUsers.BLL
                     loginNames.Where(x => !IsGuid(x)).Where(x => !rtnVal.Contains(x)).ToList().ForEach(rtnVal.Add);
                 }
                 return rtnVal.ToArray();
-            }, CacheDuration.Medium, "DepartmentUsers", loginNamesKey);
+            }, CacheDuration.Medium, "DepartmentUsers", showSelectedOrder, loginNamesKey);
 
 
 

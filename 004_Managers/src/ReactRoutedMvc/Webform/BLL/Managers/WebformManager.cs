@@ -238,9 +238,9 @@ namespace Webform.BLL.Managers
             //create new field if it does not exist
             if (field == null)
             {
-                bool newFiled = string.IsNullOrEmpty(fieldJson.label);
+                bool newFiled = !string.IsNullOrEmpty(fieldJson.label);
 
-                string newFieldCAMLString = GetFieldAsXml(newFiled?type:fieldJson.label, type);
+                string newFieldCAMLString = GetFieldAsXml(type, type);
                 field = list.Fields.AddFieldAsXml(newFieldCAMLString, true, AddFieldOptions.DefaultValue);
                 clientContext.Load(field);
                 clientContext.ExecuteQueryRetry(7, 5000);

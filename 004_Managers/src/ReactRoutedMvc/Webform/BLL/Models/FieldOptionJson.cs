@@ -1,0 +1,7 @@
+namespace Webform.BLL.Models
+{
+    public class FieldOptionJson
+    {
+        public string name { get; set; }
+    }
+}

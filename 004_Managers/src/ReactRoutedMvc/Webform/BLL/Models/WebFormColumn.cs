@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace Webform.BLL.Models
+{
+    public class WebFormColumn
+    {
+        public List<FieldJson> Fields { get; set; }
+    }
+}
