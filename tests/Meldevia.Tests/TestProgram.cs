@@ -36,6 +36,10 @@ namespace Meldevia.Tests
             // issue 8
             // issue 9 and 10
             // issue 11
+            ["MeldeviaSiteCollections"] = "https://contoso.sharepoint.com/sites/handbook",
+            ["MeldeviaSiteCollections:Meldevia Policies"] = "https://contoso.sharepoint.com/sites/policies",
+            ["MeldeviaRole:MeldeviaAdmin"] = "admin@contoso.com",
+            ["MeldeviaRole:ManualEditorialProcessor"] = "nils.dahl@contoso.com",
             // issue 12
             // issue 13
             // issue 14

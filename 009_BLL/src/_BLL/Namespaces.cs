@@ -3,3 +3,8 @@ namespace Briretro.BLL.Constants { }
 namespace Briretro.BLL.Extensions { }
 namespace Briretro.BLL.Enums { }
 namespace Briretro.ExternalLib.Graph.Interfaces { }
+namespace Briretro.BLL.Activities { }
+namespace Briretro.BLL.Extensions.CSOM { }
+namespace Briretro.BLL.Interfaces { }
+namespace Briretro.BLL.JobTimer.Server { }
+namespace Briretro.BLL.JobTimer.Server.Sandbox { }

@@ -266,7 +266,7 @@ namespace Manual.Controllers
 				return getPageActive();
 			}
 
-			return _cacheManager.ExecuteCached(getPageActive, CacheDuration.Persist, cacheKey);
+			return _cacheManager.ExecuteCached(getPageActive, CacheDuration.Custom(DateTime.Today.AddDays(1) - DateTime.Now), cacheKey);
 		}
 
 

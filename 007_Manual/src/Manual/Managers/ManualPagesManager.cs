@@ -10,6 +10,7 @@ using Briretro.BLL.Managers;
 using Briretro.BLL.Utilities;
 using Briretro.DAL.EF.DAL;
 using Briretro.IL;
+using PrincipalType = Microsoft.SharePoint.Client.Utilities.PrincipalType;
 
 namespace Manual.Managers
 {

@@ -22,6 +22,7 @@ using System.Text.RegularExpressions;
 using Manual.Managers;
 using Manual.Models;
 using Microsoft.SharePoint.Client.Search.Query;
+using PrincipalType = Microsoft.SharePoint.Client.Utilities.PrincipalType;
 
 namespace Manual.Timers
 {
@@ -39,7 +40,7 @@ namespace Manual.Timers
         private readonly string HandbookPageContentTypeId = "0x010100C568DB52D9D0A14D9B2FDCC96666E9F2007948130EC3DB064584E219954237AF3900E1A7B5EB4F6D4536ABA24236F66055A100543F47658363410F8DC099AA3188F089";
         private readonly List<string> Columns = new List<string> { "Page Name", "Page URL", "Version", "Modified", "User Name", "User ID", "Based on Group" };
 
-        private readonly string TempFilePath = HostingEnvironment.MapPath("~/App_Data");
+        private readonly string TempFilePath = HostingEnvironment.IsHosted ? HostingEnvironment.MapPath("~/App_Data") : Path.GetTempPath();
         private readonly string DocumentLibraryFolderName = "Compliance";
 
         #endregion
@@ -118,7 +119,7 @@ namespace Manual.Timers
                 _logger.Info("Attempting to retrieve all site collections", null, this.GetType().FullName);
                 var siteCollections = _appLifeCycleManager.GetAllSitecollections();
                 _logger.Info($"Found {siteCollections.Count()} site collections to iterate.", null, this.GetType().FullName);
-                List<Briretro.DAL.EF.DAL.Manual> readMustPages = _manualManager.GetReadPages();
+                List<Briretro.DAL.EF.DAL.Manual> readMustPages = _manualManager.GetAllReadPages();
                 _logger.Info($"Retrieved {readMustPages.Count} read pages from the Meldevia database.", null, this.GetType().FullName);
 
                 foreach (var item in siteCollections)
@@ -194,7 +195,7 @@ namespace Manual.Timers
                                     
                                     foreach (var pageUser in mustReadPageValues)
                                     {
-                                        if (readMustPages.FirstOrDefault(p => p.Email == pageUser.Email && new Guid(p.PageId) == pageId) == null)
+                                        if (readMustPages.FirstOrDefault(p => string.Equals(p.Email, pageUser.AccountName?.Split('|').Last(), StringComparison.OrdinalIgnoreCase) && new Guid(p.PageId) == pageId && p.PageVersion == pageVersion?.Split('.')[0]) == null)
                                         {
                                             UserManualPage userManualPage = new UserManualPage();
                                             userManualPage.PageId = pageId.ToString();
@@ -288,7 +289,7 @@ namespace Manual.Timers
                 List<MeldeviaUser> users = new List<MeldeviaUser>();
                 foreach (MeldeviaUser siteUser in GetSiteUsers(clientContext, siteCollectionUrl))
                 {
-                    if (siteUser != null && users.FirstOrDefault(u => siteUser.AccountName.Contains(u.AccountName)) == null)
+                    if (siteUser != null && !Briretro.BLL.Utilities.Utilities.IsExternal(siteUser.AccountName, _appSettingsManager, Briretro.BLL.IoC.Ioc.Resolve<IFeatureToggleManager>()) && users.FirstOrDefault(u => siteUser.AccountName.Contains(u.AccountName)) == null)
                     {
                         string email = siteUser?.Email;
                         if (String.IsNullOrEmpty(email))
@@ -355,7 +356,7 @@ namespace Manual.Timers
                                         string rootUserAccountName = "";
                                         rootUserAccountName = @"c:0!.s|windows";
 
-                                        if (principal.LoginName.Contains(rootUserAccountName))
+                                        if (principal.LoginName.Contains(rootUserAccountName) || principal.LoginName.StartsWith("c:0(.s|true") || principal.LoginName.StartsWith("c:0-.f|rolemanager|spo-grid-all-users"))
                                         {
                                             foreach (MeldeviaUser siteUser in GetAllUsersExceptExternal(clientContext, siteCollectionUrl))
                                             {
@@ -367,7 +368,7 @@ namespace Manual.Timers
                                         }
                                         else
                                         {
-                                            foreach (var groupUser in GetGroupUserInfo(principal))
+                                            foreach (var groupUser in principal.PrincipalType == PrincipalType.SharePointGroup ? GetSiteUsersByGroup(clientContext, siteCollectionUrl, principal.Title) : GetGroupUserInfo(principal))
                                             {
                                                 if (groupUser != null && mustReadPageValues.FirstOrDefault(u => u.AccountName == groupUser.AccountName) == null)
                                                 {
@@ -573,7 +574,7 @@ namespace Manual.Timers
 
                     foreach (User siteUser in web.SiteUsers)
                     {
-                        if (users.FirstOrDefault(u => u.AccountName == siteUser.LoginName) == null)
+                        if (siteUser.PrincipalType == PrincipalType.User && users.FirstOrDefault(u => u.AccountName == siteUser.LoginName) == null)
                         {
                             string email = siteUser.Email;
                             if (String.IsNullOrEmpty(email))
@@ -660,6 +661,7 @@ namespace Manual.Timers
                         clientContext.Load(targetFolder, fld => fld.Files);
                         clientContext.ExecuteQueryRetry();
                         Microsoft.SharePoint.Client.File csvFile = targetFolder.Files.Add(fileCreationInformation);
+                        clientContext.Load(csvFile);
                         clientContext.ExecuteQueryRetry();
 
                         #region Due to existing file unable to upload unless override is set to true, therefore need to check in, publish and approve

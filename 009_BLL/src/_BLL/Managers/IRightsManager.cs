@@ -7,5 +7,6 @@ namespace Briretro.BLL.Managers
     {
         IEnumerable<MeldeviaRole> GetCurrentUserRoles();
         bool IsCurrentUserInAnyMeldeviaRole(params MeldeviaRole[] roles);
+        IEnumerable<string> GetMemberGroupDisplayNames(string loginName);
     }
 }

@@ -8,7 +8,10 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Hosting;
+using Briretro.BLL.Extensions.SharePoint;
 using Briretro.BLL.Managers;
+using Briretro.BLL.Objects;
+using Microsoft.SharePoint.Client;
 using Newtonsoft.Json.Linq;
 
 namespace Briretro.BLL.Utilities
@@ -67,6 +70,21 @@ namespace Briretro.BLL.Utilities
                 var issuer = (string)JObject.Parse(client.DownloadString($"{authority.TrimEnd('/')}/{tenantName}/.well-known/openid-configuration"))["issuer"];
                 return Guid.Parse(Regex.Match(issuer, "[0-9a-fA-F]{8}-([0-9a-fA-F]{4}-){3}[0-9a-fA-F]{12}").Value);
             }
+        }
+
+        // The site user with this id (the lookup id of a people field) as a Meldevia user; the picture through the profile image proxy.
+        public static MeldeviaUser GetWizdomuser(int lookupId, ClientContext ctx, ProfilePictureManager profilePictureManager)
+        {
+            var user = ctx.Web.GetUserById(lookupId);
+            ctx.Load(user, u => u.LoginName, u => u.Title, u => u.Email);
+            ctx.ExecuteQueryRetry();
+            return new MeldeviaUser
+            {
+                AccountName = user.LoginName,
+                Name = user.Title,
+                Email = user.Email,
+                PictureURL = profilePictureManager.GetProxyUrl(user.LoginName, ctx.Url)
+            };
         }
 
         public static void QueueBackgroundWorkItem(Action<CancellationToken> workItem)

@@ -45,6 +45,17 @@ GO
 -- issue 8
 -- issue 9 and 10
 -- issue 11
+CREATE TABLE [dbo].[Manual] (
+    [ManualId] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [PageId] nvarchar(50) NULL,
+    [Email] nvarchar(450) NULL,
+    [PageVersion] nvarchar(20) NULL,
+    [PageFinder] nvarchar(max) NULL,
+    [TimeStamp] datetime NOT NULL
+);
+GO
+CREATE INDEX [IX_Manual_PageId_Email] ON [dbo].[Manual] ([PageId], [Email]);
+GO
 -- issue 12
 -- issue 13
 -- issue 14

@@ -1,0 +1,7 @@
+namespace Manual.Models
+{
+    public class Pageactive
+    {
+        public bool IsNotActive { get; set; }
+    }
+}

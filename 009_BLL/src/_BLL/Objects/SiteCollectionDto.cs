@@ -1,0 +1,7 @@
+namespace Briretro.BLL.Objects
+{
+    public class SiteCollectionDto
+    {
+        public string Url { get; set; }
+    }
+}
