@@ -18,8 +18,8 @@ namespace Briretro.BLL.Managers.Contracts
         // The text in the language; when there is none, the text itself (or an empty string unless textWhenMissing).
         public string Translate(string text, string languageTag, bool textWhenMissing)
         {
-            var translation = _configurationManager.GetMeldeviaConfiguration(true).Root?.Element("Translations")?.Elements("Text")
-                .Where(t => string.Equals((string)t.Attribute("Key"), text, StringComparison.Ordinal))
+            var texts = _configurationManager.GetMeldeviaConfiguration(true).Root?.Element("Translations")?.Elements("Text") ?? Enumerable.Empty<XElement>();
+            var translation = texts.Where(t => string.Equals((string)t.Attribute("Key"), text, StringComparison.Ordinal))
                 .SelectMany(t => t.Elements())
                 .FirstOrDefault(l => string.Equals(l.Name.LocalName, languageTag, StringComparison.OrdinalIgnoreCase));
             return translation != null ? translation.Value : textWhenMissing ? text : string.Empty;
