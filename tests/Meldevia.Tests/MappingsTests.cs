@@ -45,18 +45,18 @@ namespace Meldevia.Tests
                 Assert.Equal(HttpStatusCode.Forbidden, TestProgram.Send(HttpMethod.Get, Route, Reader).StatusCode);
                 Assert.Equal(HttpStatusCode.Forbidden, TestProgram.Send(HttpMethod.Post, Route, Reader, "{\"Mappings\":[]}").StatusCode);
 
-                settings.AddOrUpdateSettings(AppLifeCycleManager.ApplicationSetting, Ioc.Resolve<IAppSettingsManager>().ClientId);
+                settings.AddOrUpdateSettings(AppLifeCycleManager.OwnerSettingKey, Ioc.Resolve<IAppSettingsManager>().ClientId);
                 Assert.Equal(HttpStatusCode.Forbidden, TestProgram.Send(HttpMethod.Get, Route, Reader).StatusCode);
                 Mappings(Developer);
 
                 // A database merged in from another application: everyone may set the mappings.
-                settings.AddOrUpdateSettings(AppLifeCycleManager.ApplicationSetting, "0f0f0f0f-0000-0000-0000-000000000002");
+                settings.AddOrUpdateSettings(AppLifeCycleManager.OwnerSettingKey, "0f0f0f0f-0000-0000-0000-000000000002");
                 Assert.Equal(HttpStatusCode.OK, TestProgram.Send(HttpMethod.Post, Route, Reader, "{\"Mappings\":[{\"Source\":\"x\",\"Target\":\"y\"}]}").StatusCode);
                 Assert.Equal("x", (string)Mappings(Reader).Single()["Source"]);
             }
             finally
             {
-                settings.AddOrUpdateSettings(AppLifeCycleManager.ApplicationSetting, null);
+                settings.AddOrUpdateSettings(AppLifeCycleManager.OwnerSettingKey, null);
             }
         }
     }

@@ -1,8 +1,12 @@
+using System.Collections.Generic;
+using Briretro.BLL.Objects;
+
 namespace Briretro.BLL.Managers
 {
-    // Which Meldevia application the database belongs to (a database may be merged in from another application).
     public interface IAppLifeCycleManager
     {
+        IEnumerable<SiteCollectionDto> GetAllSitecollections();
+        IEnumerable<SiteCollectionDto> GetModernSitecollections(string siteType);
         bool DatabaseBelongsToCurrentMeldeviaApplication();
     }
 }
