@@ -34,6 +34,7 @@ namespace Meldevia.Web
 
             container.RegisterType<IMeldeviaTimerJobRepository, MeldeviaTimerJobRepository>(new ContainerControlledLifetimeManager());
             Ioc.Container = container;
+            AutoMapper.Mapper.Initialize(cfg => cfg.AddProfiles(typeof(Ioc).Assembly));
 
             config.DependencyResolver = new UnityResolver(container);
             config.MapHttpAttributeRoutes();

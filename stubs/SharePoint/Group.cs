@@ -15,7 +15,9 @@ namespace Microsoft.SharePoint.Client
             {
                 var g = D<GroupData>();
                 var tenant = Context.Tenant;
-                return Child<UserCollection>(() => (Func<IEnumerable<object>>)(() => g.Members.Select(tenant.FindUser).Where(u => u != null)), null);
+                var users = Child<UserCollection>(() => (Func<IEnumerable<object>>)(() => g.Members.Select(tenant.FindUser).Where(u => u != null)), null);
+                users.Group = g;
+                return users;
             }
         }
     }

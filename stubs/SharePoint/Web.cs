@@ -22,6 +22,7 @@ namespace Microsoft.SharePoint.Client
         public WebInformation ParentWeb => Child<WebInformation>(() => W.Parent, null);
         public RegionalSettings RegionalSettings => Child<RegionalSettings>(() => W, null);
         public User GetUserById(int userId) => Child<User>(() => W.Site.Tenant.PrincipalById(W.Site, userId), "User cannot be found.");
+        public User EnsureUser(string logonName) => Child<User>(() => W.Site.Tenant.FindUser(logonName), "The specified user " + logonName + " could not be found.");
         public void Update() { }
     }
 }

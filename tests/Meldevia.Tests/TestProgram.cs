@@ -30,6 +30,8 @@ namespace Meldevia.Tests
             // issue 6
             // issue 7
             // issue 8
+            ["MeldeviaRole:Sponsor"] = "sponsor@contoso.com",
+            ["SharePointAdminUrl"] = "https://contoso-admin.sharepoint.com",
             // issue 9 and 10
             // issue 11
             // issue 12

@@ -1,3 +1,5 @@
+using System.Net.Http;
+using System.Web.Http.Controllers;
 using Unity;
 
 namespace Briretro.BLL.IoC
@@ -9,6 +11,12 @@ namespace Briretro.BLL.IoC
         public static T Resolve<T>()
         {
             return Container.Resolve<T>();
+        }
+
+        // Resolves from the dependency scope of the action's request.
+        public static T ResolveWithContext<T>(HttpActionContext actionContext)
+        {
+            return (T)actionContext.Request.GetDependencyScope().GetService(typeof(T));
         }
     }
 }

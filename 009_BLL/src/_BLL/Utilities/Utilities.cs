@@ -2,6 +2,7 @@ using System;
 using System.Configuration;
 using System.Linq;
 using System.Net;
+using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
@@ -56,6 +57,13 @@ namespace Briretro.BLL.Utilities
                 var issuer = (string)JObject.Parse(client.DownloadString($"{authority.TrimEnd('/')}/{tenantName}/.well-known/openid-configuration"))["issuer"];
                 return Guid.Parse(Regex.Match(issuer, "[0-9a-fA-F]{8}-([0-9a-fA-F]{4}-){3}[0-9a-fA-F]{12}").Value);
             }
+        }
+
+        // A name as a part of a SharePoint URL or mail nickname: letters without accents, digits, - and _ ("Ærø Team-1" -> "AeroeTeam-1").
+        public static string MakeValidSharePointUrlPart(string name)
+        {
+            var text = (name ?? string.Empty).Replace("Æ", "Ae").Replace("æ", "ae").Replace("Ø", "Oe").Replace("ø", "oe").Replace("ß", "ss").Normalize(NormalizationForm.FormD);
+            return new string(text.Where(c => (c < 128 && char.IsLetterOrDigit(c)) || c == '-' || c == '_').ToArray());
         }
 
         public static void QueueBackgroundWorkItem(Action<CancellationToken> workItem)

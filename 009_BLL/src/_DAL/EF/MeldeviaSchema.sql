@@ -37,6 +37,117 @@ GO
 -- issue 6
 -- issue 7
 -- issue 8
+CREATE TABLE [dbo].[BA_App] (
+    [Id] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [Name] nvarchar(450) NOT NULL
+);
+GO
+CREATE TABLE [dbo].[BA_Instance] (
+    [Id] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [AppId] int NOT NULL REFERENCES [BA_App]([Id]),
+    [Title] nvarchar(max) NULL,
+    [Url] nvarchar(max) NULL,
+    [SharePointWebId] uniqueidentifier NULL,
+    [IsArchived] bit NOT NULL DEFAULT 0
+);
+GO
+CREATE TABLE [dbo].[BA_Principal] (
+    [PrincipalId] int NOT NULL PRIMARY KEY
+);
+GO
+CREATE TABLE [dbo].[BA_InstancePrincipal] (
+    [BA_Instance_Id] int NOT NULL REFERENCES [BA_Instance]([Id]),
+    [Administrators_PrincipalId] int NOT NULL,
+    PRIMARY KEY ([BA_Instance_Id], [Administrators_PrincipalId])
+);
+GO
+CREATE TABLE [dbo].[BA_InstanceBA_Principal] (
+    [BA_Instance_Id] int NOT NULL REFERENCES [BA_Instance]([Id]),
+    [SiteCreators_PrincipalId] int NOT NULL,
+    PRIMARY KEY ([BA_Instance_Id], [SiteCreators_PrincipalId])
+);
+GO
+CREATE TABLE [dbo].[BA_SiteType] (
+    [Id] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [InstanceId] int NOT NULL REFERENCES [BA_Instance]([Id]),
+    [Name] nvarchar(max) NOT NULL,
+    [Description] nvarchar(max) NULL,
+    [ApprovalEnabled] bit NOT NULL DEFAULT 0,
+    [RepositoryUrl] nvarchar(max) NULL,
+    [Template] nvarchar(100) NULL,
+    [Lcid] int NOT NULL DEFAULT 1033,
+    [Prefix] nvarchar(100) NULL,
+    [CreateO365Group] bit NOT NULL DEFAULT 0,
+    [CreateTeam] bit NOT NULL DEFAULT 0,
+    [IsPrivate] bit NOT NULL DEFAULT 0
+);
+GO
+CREATE TABLE [dbo].[BA_Role] (
+    [RepositoryConfigRoleId] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [SiteType_Id] int NOT NULL REFERENCES [BA_SiteType]([Id]),
+    [Name] nvarchar(450) NOT NULL,
+    [InternalName] nvarchar(450) NULL,
+    [Description] nvarchar(max) NULL,
+    [SortOrder] int NOT NULL DEFAULT 0,
+    [SharePointGroup] nvarchar(50) NULL,
+    [IsModernSiteOwners] bit NOT NULL DEFAULT 0,
+    [IsModernSiteMembers] bit NOT NULL DEFAULT 0,
+    [CanEditMetadata] bit NOT NULL DEFAULT 0,
+    [CanEditRoles] bit NOT NULL DEFAULT 0
+);
+GO
+CREATE TABLE [dbo].[BA_RoleDefaultPrincipals] (
+    [BA_Role_RepositoryConfigRoleId] int NOT NULL REFERENCES [BA_Role]([RepositoryConfigRoleId]),
+    [DefaultPrincipals_PrincipalId] int NOT NULL,
+    PRIMARY KEY ([BA_Role_RepositoryConfigRoleId], [DefaultPrincipals_PrincipalId])
+);
+GO
+CREATE TABLE [dbo].[BA_Site] (
+    [Id] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [SiteType_Id] int NOT NULL REFERENCES [BA_SiteType]([Id]),
+    [Name] nvarchar(max) NOT NULL,
+    [Url] nvarchar(450) NULL,
+    [SharePointWebId] uniqueidentifier NULL,
+    [Status] int NOT NULL,
+    [O365GroupId] uniqueidentifier NULL,
+    [Created] datetime NOT NULL,
+    [CreatedBy_PrincipalId] int NULL
+);
+GO
+CREATE TABLE [dbo].[BA_SiteRole] (
+    [Id] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [Site_Id] int NOT NULL REFERENCES [BA_Site]([Id]),
+    [Role_RepositoryConfigRoleId] int NOT NULL REFERENCES [BA_Role]([RepositoryConfigRoleId])
+);
+GO
+CREATE TABLE [dbo].[BA_SiteRolePrincipals] (
+    [BA_SiteRoleId] int NOT NULL REFERENCES [BA_SiteRole]([Id]),
+    [BA_PrincipalPrincipalId] int NOT NULL,
+    [Created] datetime NOT NULL,
+    [CreatedBy_PrincipalId] int NOT NULL,
+    PRIMARY KEY ([BA_SiteRoleId], [BA_PrincipalPrincipalId])
+);
+GO
+CREATE TABLE [dbo].[BA_MetadataDefinition] (
+    [Id] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [Instance_Id] int NULL,
+    [SiteType_Id] int NULL,
+    [InstanceDefinition_Id] int NULL,
+    [Name] nvarchar(450) NOT NULL,
+    [Title] nvarchar(max) NULL,
+    [Type] nvarchar(50) NOT NULL,
+    [Required] bit NOT NULL DEFAULT 0,
+    [SortOrder] int NOT NULL DEFAULT 0,
+    [Options] nvarchar(max) NULL
+);
+GO
+CREATE TABLE [dbo].[BA_SiteMetadata] (
+    [Id] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [Site_Id] int NOT NULL,
+    [MetadataDefinition_Id] int NOT NULL,
+    [Value] nvarchar(max) NULL
+);
+GO
 -- issue 9 and 10
 -- issue 11
 -- issue 12

@@ -75,7 +75,7 @@ namespace BusinessApp.AppService.Controllers
         [HttpGet]
         public IEnumerable<InstanceDto> GetInstancesById(int instanceId)
         {
-            return Mapper.Map<IEnumerable<InstanceDto>>(_instanceManager.GetInstanceById(instanceId, true));
+            return new[] { Mapper.Map<InstanceDto>(_instanceManager.GetInstanceById(instanceId, true)) };
         }
 
         #region Instance Administration, Metadata, and Roles

@@ -26,7 +26,9 @@ namespace BusinessApp.AppService.Controllers
         private readonly IRoleManager _roleManager;
         private readonly IPrincipalManager _principalManager;
         private readonly ICacheManager _cacheManager;
+#if NOTICEBOARD
         private readonly ChannelManager _channelManager;
+#endif
 
         #endregion
 
@@ -34,14 +36,19 @@ namespace BusinessApp.AppService.Controllers
             ISiteTypeManager siteTypeManager, 
             IRoleManager roleManager, 
             ICacheManager cacheManager, 
-            IPrincipalManager principalManager,
-            ChannelManager channelManager)
+            IPrincipalManager principalManager
+#if NOTICEBOARD
+            , ChannelManager channelManager
+#endif
+            )
         {
             _siteTypeManager = siteTypeManager;
             _roleManager = roleManager;
             _cacheManager = cacheManager;
             _principalManager = principalManager;
+#if NOTICEBOARD
             _channelManager = channelManager;
+#endif
         }
 
         #region API Methods
@@ -235,6 +242,7 @@ namespace BusinessApp.AppService.Controllers
             return _siteTypeManager.IsPrefixValidForSitetype(siteTypeId, prefix);
         }
 
+#if NOTICEBOARD
         [HttpGet]
         [Route("{siteTypeId}/availableNoticeboardChannels")]
         public IHttpActionResult GetAvailableNoticeboardChannels(int siteTypeId)
@@ -247,6 +255,7 @@ namespace BusinessApp.AppService.Controllers
             };
             return Ok(responseModel);
         }
+#endif
 
         [Route("{instanceId}/{siteTypeId}/RepositorySetting")]
         [HttpPost]

@@ -1,0 +1,6 @@
+namespace BusinessApp.BLL.Managers
+{
+    public class SiteSearchManager : ISiteSearchManager
+    {
+    }
+}

@@ -1,0 +1,10 @@
+using System.Collections.Generic;
+
+namespace BusinessApp.BLL.Objects
+{
+    public class NewSiteFormDto
+    {
+        public bool HasAvailableRepositories { get; set; }
+        public IEnumerable<NewSiteFormSiteTypeDto> SiteTypes { get; set; }
+    }
+}
