@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
@@ -8,6 +9,7 @@ using Briretro.BLL.Managers;
 using Briretro.BLL.Objects;
 using Briretro.DAL.EF.DAL;
 using BusinessApp.Model;
+using Meldevia.CloudStandIn;
 using Newtonsoft.Json.Linq;
 using Unity;
 
@@ -16,7 +18,9 @@ namespace Meldevia.Tests
     // BusinessApp test data: principals, an app and an instance written straight into the database, the SharePoint tenant file.
     public static class BusinessAppData
     {
-        public static void Start()
+        // Starts the program, and the cloud stand-in (Graph, Azure AD) with Data/BusinessAppCloud.json on the port of the
+        // setting GraphBaseUrl; the caller stops it.
+        public static CloudStandInServer Start()
         {
             TestProgram.Start();
             Microsoft.SharePoint.Client.SharePointStandIn.TenantFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "BusinessAppTenant.json");
@@ -26,6 +30,15 @@ namespace Meldevia.Tests
             {
                 Ioc.Container.RegisterType<IPrincipalManager, TablePrincipals>();
             }
+
+            if (!Ioc.Container.IsRegistered<IADManager>())
+            {
+                Ioc.Container.RegisterType<IADManager, TableGroups>();
+            }
+
+            var cloud = new CloudStandInServer();
+            cloud.Start(new Uri(ConfigurationManager.AppSettings["GraphBaseUrl"]).Port, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "BusinessAppCloud.json"));
+            return cloud;
         }
 
         public static int PrincipalId(string loginName, PrincipalType type = PrincipalType.User, Guid? groupId = null, params int[] members)
@@ -80,6 +93,22 @@ namespace Meldevia.Tests
             }
 
             return string.IsNullOrEmpty(text) ? null : JToken.Parse(text);
+        }
+
+        // Azure AD groups as the principal table maps them (group principal with GroupId, its members).
+        private class TableGroups : IADManager
+        {
+            public IEnumerable<AzureGroup> GetGroupUsers(IEnumerable<Guid> groupIds)
+            {
+                var ids = groupIds.Select(id => (Guid?)id).ToList();
+                using (var db = new MeldeviaContainer())
+                {
+                    return db.Principal.Where(p => ids.Contains(p.GroupId)).ToList().Select(p => new AzureGroup
+                    {
+                        Id = p.GroupId.Value, Users = p.Members.Select(m => new AzureUser { PrincipalName = m.LoginName, Enabled = true }).ToList()
+                    }).ToList();
+                }
+            }
         }
 
         // The Principal table as the principal manager would give it (only what BusinessApp calls).

@@ -16,13 +16,11 @@ namespace Meldevia.Tests
     {
         private const string Admin = "anna@contoso.com", Requester = "bob@contoso.com", Carl = "carl@contoso.com", Dora = "dora@contoso.com";
 
-        public BusinessAppTests()
-        {
-            BusinessAppData.Start();
-        }
+        private readonly Meldevia.CloudStandIn.CloudStandInServer _cloud = BusinessAppData.Start();
 
         public void Dispose()
         {
+            _cloud.Stop();
             SharePointStandIn.TenantFile = null;
         }
 

@@ -32,6 +32,12 @@ namespace Meldevia.Tests
             // issue 8
             ["MeldeviaRole:Sponsor"] = "sponsor@contoso.com",
             ["SharePointAdminUrl"] = "https://contoso-admin.sharepoint.com",
+            ["GraphBaseUrl"] = "http://127.0.0.1:18080",
+            ["AzureAdBaseUrl"] = "http://127.0.0.1:18080",
+            ["AzureTenantname"] = "contoso.onmicrosoft.com",
+            ["ClientSecret"] = "cloud-stand-in-secret",
+            ["GraphUser"] = "graph@contoso.com",
+            ["GraphUserPassword"] = "cloud-stand-in-password",
             // issue 9 and 10
             // issue 11
             // issue 12

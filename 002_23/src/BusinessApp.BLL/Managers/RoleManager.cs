@@ -4,6 +4,7 @@ using System.Data.Entity;
 using System.Linq;
 using Briretro.BLL.Managers;
 using Briretro.BLL.Objects;
+using BusinessApp.AppService.V2.DomainLogic.Office365Groups.Features;
 using BusinessApp.AppService.V2.DomainLogic.Principal;
 using BusinessApp.BLL.Objects;
 using BusinessApp.DAL.UnitOfWork;
@@ -18,13 +19,16 @@ namespace BusinessApp.BLL.Managers
         private readonly IPrincipalManager _principalManager;
         private readonly IBusinessAppPrincipalManager _businessAppPrincipalManager;
         private readonly IRightsManager _rightsManager;
+        private readonly SyncRoleUpdatesToOffice365Group _syncRoleUpdates;
 
-        public RoleManager(IBusinessAppUnitOfWork uow, IPrincipalManager principalManager, IBusinessAppPrincipalManager businessAppPrincipalManager, IRightsManager rightsManager)
+        public RoleManager(IBusinessAppUnitOfWork uow, IPrincipalManager principalManager, IBusinessAppPrincipalManager businessAppPrincipalManager, IRightsManager rightsManager,
+            SyncRoleUpdatesToOffice365Group syncRoleUpdates)
         {
             _uow = uow;
             _principalManager = principalManager;
             _businessAppPrincipalManager = businessAppPrincipalManager;
             _rightsManager = rightsManager;
+            _syncRoleUpdates = syncRoleUpdates;
         }
 
         // The current user's principal, the groups it is in and the default principal (everybody); none without a user.
@@ -146,6 +150,13 @@ namespace BusinessApp.BLL.Managers
             }
 
             _uow.SaveChanges();
+            if (modernFlagsChanged)
+            {
+                // The Office 365 groups of the type's sites follow the role's new owner/member flags.
+                var sites = _uow.GetRepository<BA_Site>().Query().Where(s => s.SiteTypeId == siteTypeId && s.O365GroupId != null).ToList();
+                SiteManager.Run(() => _syncRoleUpdates.SyncAsync(role, sites));
+            }
+
             return role;
         }
 

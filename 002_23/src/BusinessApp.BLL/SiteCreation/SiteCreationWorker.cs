@@ -8,7 +8,8 @@ using BusinessApp.Model;
 
 namespace BusinessApp.BLL.SiteCreation
 {
-    // Records a requested site: its roles with their default principals (the requester in the owner roles) and its metadata.
+    // Records a requested site: its roles with their default principals and its metadata. The requester joins the roles
+    // that fill the site's SharePoint Owners group, or else those of Office 365 group owners.
     public class SiteCreationWorker : ISiteCreationWorker
     {
         private readonly IBusinessAppUnitOfWork _uow;
@@ -30,10 +31,12 @@ namespace BusinessApp.BLL.SiteCreation
             };
             var createdBy = requester?.PrincipalID ?? _principalManager.DefaultPrincipalId;
             var roles = _uow.GetRepository<BA_Role>().Query(r => r.DefaultPrincipals).Where(r => r.SiteTypeId == request.SiteTypeId).ToList();
+            var ownerRoles = roles.Where(r => string.Equals(r.SharePointGroup, "Owners", StringComparison.OrdinalIgnoreCase)).ToList();
+            ownerRoles = ownerRoles.Any() ? ownerRoles : roles.Where(r => r.IsModernSiteOwners).ToList();
             foreach (var role in roles)
             {
                 var principalIds = role.DefaultPrincipals.Select(p => p.PrincipalId).ToList();
-                if (requester != null && (role.IsModernSiteOwners || string.Equals(role.SharePointGroup, "Owners", StringComparison.OrdinalIgnoreCase)))
+                if (requester != null && ownerRoles.Contains(role))
                 {
                     principalIds.Add(requester.PrincipalID);
                 }

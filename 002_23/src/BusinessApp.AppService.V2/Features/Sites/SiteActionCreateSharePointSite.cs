@@ -3,6 +3,9 @@ using System.Linq;
 using System.Threading.Tasks;
 using Briretro.BLL.Managers;
 using Briretro.BLL.Utilities;
+using BusinessApp.AppService.V2.DomainLogic.Office365.MicrosoftGraph.Features;
+using BusinessApp.AppService.V2.DomainLogic.Office365Groups.Features;
+using BusinessApp.AppService.V2.DomainLogic.Office365Groups.Services;
 using BusinessApp.BLL.Managers;
 using BusinessApp.DAL.UnitOfWork;
 using BusinessApp.Model;
@@ -10,20 +13,30 @@ using BusinessApp.Model;
 namespace BusinessApp.AppService.V2.Features.Sites
 {
     // Creates the SharePoint site of a requested site under its type's repository URL ({prefix}{name}), puts the
-    // principals of its roles in the site's groups and marks it created (failed, when SharePoint refuses).
+    // principals of its roles in the site's groups and marks it created (failed, when SharePoint or Graph refuses);
+    // when its type says so, creates its Office 365 group (owners and members from the roles) and the group's Team.
     public class SiteActionCreateSharePointSite
     {
         private readonly IBusinessAppUnitOfWork _uow;
         private readonly ISharePointSiteManager _sharePointSiteManager;
         private readonly IPrincipalManager _principalManager;
         private readonly ILogger _logger;
+        private readonly GraphService _graphService;
+        private readonly CreateGroup _createGroup;
+        private readonly CreateTeam _createTeam;
+        private readonly AddUsersToGroup _addUsersToGroup;
 
-        public SiteActionCreateSharePointSite(IBusinessAppUnitOfWork uow, ISharePointSiteManager sharePointSiteManager, IPrincipalManager principalManager, ILogger logger)
+        public SiteActionCreateSharePointSite(IBusinessAppUnitOfWork uow, ISharePointSiteManager sharePointSiteManager, IPrincipalManager principalManager, ILogger logger,
+            GraphService graphService, CreateGroup createGroup, CreateTeam createTeam, AddUsersToGroup addUsersToGroup)
         {
             _uow = uow;
             _sharePointSiteManager = sharePointSiteManager;
             _principalManager = principalManager;
             _logger = logger;
+            _graphService = graphService;
+            _createGroup = createGroup;
+            _createTeam = createTeam;
+            _addUsersToGroup = addUsersToGroup;
         }
 
         public async Task CreateAsync(int siteId, Command command)
@@ -56,6 +69,21 @@ namespace BusinessApp.AppService.V2.Features.Sites
                     {
                         AddToGroup(url, siteRole.Role.SharePointGroup, row.BA_PrincipalPrincipalId);
                     }
+                }
+
+                if (siteType.CreateO365Group)
+                {
+                    var group = await _createGroup.CreateGroupAsync(site.Name, url.Substring(url.LastIndexOf('/') + 1), siteType.IsPrivate);
+                    site.O365GroupId = Guid.Parse(group.Id);
+                    _uow.SaveChanges();
+                    await _graphService.EnsureGraphUserHasOwnerPermissions(group.Id);
+                    await _addUsersToGroup.AddAsync(group.Id, site.Id);
+                    if (siteType.CreateTeam)
+                    {
+                        await _createTeam.CreateTeamAsync(group.Id, site.Name);
+                    }
+
+                    await _graphService.RemoveGraphUser(group.Id);
                 }
             }
             catch (Exception ex)

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using Briretro.BLL.Managers;
+using BusinessApp.AppService.V2.DomainLogic.Office365Groups.Features;
 using BusinessApp.BLL.Managers;
 using BusinessApp.DAL.UnitOfWork;
 using BusinessApp.Model;
@@ -15,12 +16,15 @@ namespace BusinessApp.AppService.V2.Features.Sites
         private readonly IBusinessAppUnitOfWork _uow;
         private readonly IPrincipalManager _principalManager;
         private readonly ISharePointSiteManager _sharePointSiteManager;
+        private readonly SyncRolesPrincipalDeleteToOffice365Group _syncToOffice365Group;
 
-        public SiteRolesPrincipalsDelete(IBusinessAppUnitOfWork uow, IPrincipalManager principalManager, ISharePointSiteManager sharePointSiteManager)
+        public SiteRolesPrincipalsDelete(IBusinessAppUnitOfWork uow, IPrincipalManager principalManager, ISharePointSiteManager sharePointSiteManager,
+            SyncRolesPrincipalDeleteToOffice365Group syncToOffice365Group)
         {
             _uow = uow;
             _principalManager = principalManager;
             _sharePointSiteManager = sharePointSiteManager;
+            _syncToOffice365Group = syncToOffice365Group;
         }
 
         public Task DeleteAsync(int siteId, int roleId, int principalId)
@@ -49,6 +53,11 @@ namespace BusinessApp.AppService.V2.Features.Sites
                     && sr.SiteRolePrincipals.Any(p => p.BA_PrincipalPrincipalId == principalId)))
             {
                 _sharePointSiteManager.RemoveFromGroup(site.Url, group, principal.LoginName);
+            }
+
+            if (site.O365GroupId != null && principal != null && (siteRole.Role.IsModernSiteOwners || siteRole.Role.IsModernSiteMembers))
+            {
+                await _syncToOffice365Group.SyncAsync(siteRole, principal);
             }
         }
     }

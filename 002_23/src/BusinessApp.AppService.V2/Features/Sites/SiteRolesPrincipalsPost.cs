@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using Briretro.BLL.Managers;
 using Briretro.BLL.Objects;
 using Briretro.DAL.EF.DAL;
+using BusinessApp.AppService.V2.DomainLogic.Office365Groups.Features;
 using BusinessApp.AppService.V2.DomainLogic.Principal;
 using BusinessApp.BLL.Managers;
 using BusinessApp.DAL.UnitOfWork;
@@ -18,14 +19,16 @@ namespace BusinessApp.AppService.V2.Features.Sites
         private readonly IBusinessAppPrincipalManager _businessAppPrincipalManager;
         private readonly IPrincipalManager _principalManager;
         private readonly ISharePointSiteManager _sharePointSiteManager;
+        private readonly SyncRolesPrincipalPostToOffice365Group _syncToOffice365Group;
 
         public SiteRolesPrincipalsPost(IBusinessAppUnitOfWork uow, IBusinessAppPrincipalManager businessAppPrincipalManager, IPrincipalManager principalManager,
-            ISharePointSiteManager sharePointSiteManager)
+            ISharePointSiteManager sharePointSiteManager, SyncRolesPrincipalPostToOffice365Group syncToOffice365Group)
         {
             _uow = uow;
             _businessAppPrincipalManager = businessAppPrincipalManager;
             _principalManager = principalManager;
             _sharePointSiteManager = sharePointSiteManager;
+            _syncToOffice365Group = syncToOffice365Group;
         }
 
         public async Task AddAsync(int siteId, int roleId, Command command)
@@ -44,7 +47,7 @@ namespace BusinessApp.AppService.V2.Features.Sites
             var siteRole = site.SiteRoles.FirstOrDefault(sr => sr.RoleRepositoryConfigRoleId == roleId);
             if (siteRole == null)
             {
-                siteRole = new BA_SiteRole { SiteId = siteId, RoleRepositoryConfigRoleId = roleId };
+                siteRole = new BA_SiteRole { Site = site, Role = role };
                 _uow.GetRepository<BA_SiteRole>().Add(siteRole);
             }
 
@@ -59,11 +62,14 @@ namespace BusinessApp.AppService.V2.Features.Sites
                 CreatedByPrincipalId = _principalManager.GetCurrentPrincipal()?.PrincipalID ?? principal.PrincipalID
             });
             _uow.SaveChanges();
-            siteRole = _uow.GetRepository<BA_SiteRole>().Query(sr => sr.Site, sr => sr.Role).First(sr => sr.Id == siteRole.Id);
-
             if (command.ApplyToWeb && site.Url != null && role.SharePointGroup != null)
             {
                 _sharePointSiteManager.AddToGroup(site.Url, role.SharePointGroup, principal.LoginName);
+            }
+
+            if (site.O365GroupId != null && (role.IsModernSiteOwners || role.IsModernSiteMembers))
+            {
+                await _syncToOffice365Group.SyncAsync(siteRole, principal);
             }
         }
 

@@ -43,7 +43,7 @@ namespace BusinessApp.AppService.V2.DomainLogic.Office365Groups.Features
                     {
                         //if the user doesnt have any other owner roles
                         await _graphService.Groups.RemoveOwnerAsync(groupId, userAsOwner);
-                        if (UserHasOtherRoleWithGroupMemberPermissions(siteRole, principalToRemove.PrincipalID, usersOtherGroups))
+                        if (UserHasOtherRoleWithGroupMemberPermissions(siteRole, principalToRemove.PrincipalID, usersOtherGroups) && !(await _graphService.Groups.ListMembersAsync(groupId)).Any(x => x.Id == userAsOwner.Id))
                         {
                             //if the user has another member role, add him to the group as member
                             await _graphService.Groups.AddMemberAsync(groupId, userAsOwner);
@@ -51,7 +51,7 @@ namespace BusinessApp.AppService.V2.DomainLogic.Office365Groups.Features
                     }
                 }
             }
-            else if (siteRole.Role.IsModernSiteMembers)
+            if (siteRole.Role.IsModernSiteMembers)
             {
                 owners = await _graphService.Groups.ListMembersAsync(groupId);
                 foreach (var principalToRemove in principalToRemoves)

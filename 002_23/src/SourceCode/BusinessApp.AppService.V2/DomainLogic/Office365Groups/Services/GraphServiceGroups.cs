@@ -158,10 +158,6 @@ namespace BusinessApp.AppService.V2.DomainLogic.Office365Groups.Services
         {
             var graphClient = await _graphAuthenticatedHttpClientFactory.GetGraphAuthenticatedHttpClientWithApplicationPermissionsAsync();
             var response = await graphClient.GetAsync<GraphListResponse<O365User>>(GraphVersion.V1_0, "/groups/" + groupId + "/members");
-            if (!response.Success)
-            {
-                throw new Exception(response.ErrorMessage);
-            }
             if (response.Success)
             {
                 return response.Content.Value;
