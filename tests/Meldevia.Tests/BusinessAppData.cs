@@ -1,43 +1,29 @@
 using System;
-using System.Collections.Generic;
 using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
-using Briretro.BLL.IoC;
-using Briretro.BLL.Managers;
-using Briretro.BLL.Objects;
 using Briretro.DAL.EF.DAL;
 using BusinessApp.Model;
 using Meldevia.CloudStandIn;
 using Newtonsoft.Json.Linq;
-using Unity;
 
 namespace Meldevia.Tests
 {
-    // BusinessApp test data: principals, an app and an instance written straight into the database, the SharePoint tenant file.
-    public static class BusinessAppData
+    // BusinessApp test data: principals (every user a test names, since a new one would be created by T-SQL the SQL Server
+    // stand-in cannot run), an app and an instance written straight into the database, the SharePoint tenant file.
+    public static partial class BusinessAppData
     {
         // Starts the program, and the cloud stand-in (Graph, Azure AD) with Data/BusinessAppCloud.json on the port of the
         // setting GraphBaseUrl; the caller stops it.
         public static CloudStandInServer Start()
         {
             TestProgram.Start();
-            Microsoft.SharePoint.Client.SharePointStandIn.TenantFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "BusinessAppTenant.json");
-
-            // Until the principal and AD managers (issue 5) are in the program: the same Principal table, read directly.
-            if (!Ioc.Container.IsRegistered<IPrincipalManager>())
-            {
-                Ioc.Container.RegisterType<IPrincipalManager, TablePrincipals>();
-            }
-
-            if (!Ioc.Container.IsRegistered<IADManager>())
-            {
-                Ioc.Container.RegisterType<IADManager, TableGroups>();
-            }
-
             var cloud = new CloudStandInServer();
             cloud.Start(new Uri(ConfigurationManager.AppSettings["GraphBaseUrl"]).Port, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "BusinessAppCloud.json"));
+            Microsoft.SharePoint.Client.SharePointStandIn.TenantFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "BusinessAppTenant.json");
+
+            RegisterMissingManagers();
             return cloud;
         }
 
@@ -95,74 +81,7 @@ namespace Meldevia.Tests
             return string.IsNullOrEmpty(text) ? null : JToken.Parse(text);
         }
 
-        // Azure AD groups as the principal table maps them (group principal with GroupId, its members).
-        private class TableGroups : IADManager
-        {
-            public IEnumerable<AzureGroup> GetGroupUsers(IEnumerable<Guid> groupIds)
-            {
-                var ids = groupIds.Select(id => (Guid?)id).ToList();
-                using (var db = new MeldeviaContainer())
-                {
-                    return db.Principal.Where(p => ids.Contains(p.GroupId)).ToList().Select(p => new AzureGroup
-                    {
-                        Id = p.GroupId.Value, Users = p.Members.Select(m => new AzureUser { PrincipalName = m.LoginName, Enabled = true }).ToList()
-                    }).ToList();
-                }
-            }
-        }
-
-        // The Principal table as the principal manager would give it (only what BusinessApp calls).
-        private class TablePrincipals : IPrincipalManager
-        {
-            private readonly IUserInfo _userInfo;
-
-            public TablePrincipals(IUserInfo userInfo)
-            {
-                _userInfo = userInfo;
-            }
-
-            public int DefaultPrincipalId => 1;
-
-            public PrincipalDto GetCurrentPrincipal() => string.IsNullOrEmpty(_userInfo.LoginName) ? null : EnsurePrincipal(_userInfo.LoginName);
-
-            public PrincipalDto EnsurePrincipal(string loginName) => GetPrincipalById(PrincipalId(loginName));
-
-            public PrincipalDto EnsurePrincipal(PrincipalDto principal) => principal.PrincipalID > 0 ? GetPrincipalById(principal.PrincipalID) : EnsurePrincipal(principal.LoginName);
-
-            public IEnumerable<PrincipalDto> EnsurePrincipals(IEnumerable<PrincipalDto> principals) => principals.Select(EnsurePrincipal).ToList();
-
-            public PrincipalDto GetPrincipalById(int id)
-            {
-                using (var db = new MeldeviaContainer())
-                {
-                    var principal = db.Principal.Find(id);
-                    return principal == null ? null : new PrincipalDto(principal);
-                }
-            }
-
-            public IEnumerable<PrincipalDto> GetUserGroups(int principalId)
-            {
-                using (var db = new MeldeviaContainer())
-                {
-                    return db.Principal.Where(p => p.Members.Any(m => m.PrincipalID == principalId)).ToList().Select(p => new PrincipalDto(p)).ToList();
-                }
-            }
-
-            public string DefaultPrincipalLoginName => throw new NotSupportedException();
-            public IEnumerable<PrincipalDto> GetGroupPrincipals(Guid groupId) => throw new NotSupportedException();
-            public IEnumerable<PrincipalDto> SearchPrincipals(string searchTerm, bool includeMeldeviaGroups = false, bool includeExternals = true, bool includeInternals = true) => throw new NotSupportedException();
-            public IEnumerable<PrincipalDto> SearchUsers(string searchTerm, bool includeExternals = true, bool includeInternals = true) => throw new NotSupportedException();
-            public IEnumerable<PrincipalDto> SearchGroups(string searchTerm, bool includeMeldeviaGroups = false) => throw new NotSupportedException();
-            public IEnumerable<PrincipalDto> GetAuthors(string loginName = "") => throw new NotSupportedException();
-            public IEnumerable<PrincipalDto> GetPrincipalByIds(IEnumerable<int> principalIds) => throw new NotSupportedException();
-            public void MapGroupPrincipals(MeldeviaContainer db, int groupPrincipalId, IEnumerable<int> memberPrincipalIds) => throw new NotSupportedException();
-            public void MapGroupPrincipals(int groupPrincipalId, IEnumerable<int> memberPrincipalIds) => throw new NotSupportedException();
-            public PrincipalDto SavePrincipal(PrincipalDto principal) => throw new NotSupportedException();
-            public void DeletePrincipal(int principalId) => throw new NotSupportedException();
-            public IEnumerable<PrincipalDto> GetUserMeldeviaGroups(string loginName) => throw new NotSupportedException();
-            public bool UserIsInMeldeviaGroups(string loginName, IEnumerable<Guid> lookupGroupIds) => throw new NotSupportedException();
-            public bool ForgetUser(string loginName) => throw new NotSupportedException();
-            public bool SingleAdGroupSync(Guid groupId) => throw new NotSupportedException();
-        }
+        // Registers managers the program does not have yet (BusinessAppBridges.cs, until issue 5 is merged).
+        static partial void RegisterMissingManagers();
     }
 }

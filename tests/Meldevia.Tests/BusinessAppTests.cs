@@ -35,6 +35,8 @@ namespace Meldevia.Tests
         {
             var instance = Instance(Admin);
             var bobId = PrincipalId(Requester);
+            PrincipalId(Carl);
+            PrincipalId(Dora);
             Assert.Equal(instance.Id, (int)Call(HttpMethod.Get, "Instances/App/" + instance.Title.Split(' ')[0], Requester).Single()["Id"]);
             Assert.Equal(instance.Title, (string)Call(HttpMethod.Get, "Instances/" + instance.Id, Requester).Single()["Title"]);
 
@@ -131,6 +133,7 @@ namespace Meldevia.Tests
             var bobId = PrincipalId(Requester);
             var carlId = PrincipalId(Carl);
             PrincipalId(Dora);
+            PrincipalId("sponsor@contoso.com");
             var sharePoint = Ioc.Resolve<ISharePointSiteManager>();
             Call(HttpMethod.Post, "Instances/" + instance.Id + "/SiteCreationPermissions", Admin, new[] { new { PrincipalID = bobId } });
             var siteTypeId = (int)Call(HttpMethod.Post, "SiteTypes/" + instance.Id + "/Create", Admin, "Project")["Id"];

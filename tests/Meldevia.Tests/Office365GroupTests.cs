@@ -39,6 +39,7 @@ namespace Meldevia.Tests
         {
             var instance = Instance(Admin);
             _instanceId = instance.Id;
+            PrincipalId(Dora);
             Call(HttpMethod.Post, "Instances/" + _instanceId + "/SiteCreationPermissions", Admin, new[] { new { PrincipalID = PrincipalId(Requester) } });
             _siteTypeId = (int)Call(HttpMethod.Post, "SiteTypes/" + _instanceId + "/Create", Admin, "Team site")["Id"];
             _owners = Role(new { Name = "Owners", SharePointGroup = "Owners", IsModernSiteOwners = true, CanEditRoles = true });
