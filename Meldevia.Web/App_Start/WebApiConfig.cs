@@ -35,6 +35,7 @@ namespace Meldevia.Web
 
             container.RegisterType<IMeldeviaTimerJobRepository, MeldeviaTimerJobRepository>(new ContainerControlledLifetimeManager());
             Ioc.Container = container;
+            AutoMapper.Mapper.Initialize(cfg => cfg.AddProfiles(typeof(Ioc).Assembly));
 
             config.DependencyResolver = new UnityResolver(container);
             config.MapHttpAttributeRoutes();

@@ -4,6 +4,7 @@ using System.Configuration;
 using System.Data;
 using System.Linq;
 using System.Net;
+using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
@@ -85,6 +86,13 @@ namespace Briretro.BLL.Utilities
                 Email = user.Email,
                 PictureURL = profilePictureManager.GetProxyUrl(user.LoginName, ctx.Url)
             };
+        }
+
+        // A name as a part of a SharePoint URL or mail nickname: letters without accents, digits, - and _ ("Ærø Team-1" -> "AeroeTeam-1").
+        public static string MakeValidSharePointUrlPart(string name)
+        {
+            var text = (name ?? string.Empty).Replace("Æ", "Ae").Replace("æ", "ae").Replace("Ø", "Oe").Replace("ø", "oe").Replace("ß", "ss").Normalize(NormalizationForm.FormD);
+            return new string(text.Where(c => (c < 128 && char.IsLetterOrDigit(c)) || c == '-' || c == '_').ToArray());
         }
 
         public static void QueueBackgroundWorkItem(Action<CancellationToken> workItem)
