@@ -1,5 +1,8 @@
+using System.Linq;
 using System.Net;
 using System.Net.Http;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Meldevia.Tests
@@ -19,7 +22,34 @@ namespace Meldevia.Tests
         public void CallsWithoutUserAreRefusedUnlessTheTokenCheckIsDisabled()
         {
             Assert.Equal(HttpStatusCode.Unauthorized, TestProgram.Send(HttpMethod.Get, "api/meldevia/365/timerjob/all").StatusCode);
-            Assert.Equal(HttpStatusCode.OK, TestProgram.Send(HttpMethod.Get, "api/meldevia/365/timerjob").StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, TestProgram.Send(HttpMethod.Get, "api/meldevia/365/timerjob/NoSuchJob/run").StatusCode);
+        }
+
+        [Fact]
+        public void TimerJobsAreListedUpdatedByTimerAdminsAndRunWhenDue()
+        {
+            const string Route = "api/meldevia/365/timerjob/";
+            var jobs = JArray.Parse(TestProgram.Send(HttpMethod.Get, Route + "all", "bob@contoso.com").Read()).Select(j => (string)j["Name"]).ToList();
+            Assert.Contains("MeldeviaLicenseCheck", jobs);
+            Assert.Equal(HttpStatusCode.Forbidden, TestProgram.Send(HttpMethod.Put, Route + "MeldeviaLicenseCheck", "bob@contoso.com", "{\"Enabled\":false}").StatusCode);
+            foreach (var job in jobs)
+            {
+                var enabled = job == "MeldeviaLicenseCheck" ? "true, \"IntervalInMinutes\": 5" : "false";
+                Assert.Equal(HttpStatusCode.NoContent, TestProgram.Send(HttpMethod.Put, Route + job, "timer@contoso.com", "{\"Enabled\":" + enabled + "}").StatusCode);
+            }
+
+            var before = TestProgram.Send(HttpMethod.Get, Route + "all", "bob@contoso.com").Read();
+            Assert.Equal(HttpStatusCode.OK, TestProgram.Send(HttpMethod.Get, Route).StatusCode);
+            var licence = JObject.Parse(TestProgram.Send(HttpMethod.Get, Route + "MeldeviaLicenseCheck", "bob@contoso.com").Read());
+            Assert.Equal("Succeeded", (string)licence["Result"]);
+            Assert.Equal(5, (int)licence["IntervalInMinutes"]);
+            Assert.Equal("http://127.0.0.1/api/meldevia/365/timerjob/MeldeviaLicenseCheck/run", (string)licence["InvokeJobLink"]);
+            var after = JArray.Parse(TestProgram.Send(HttpMethod.Get, Route + "all", "bob@contoso.com").Read());
+            Assert.All(after.Where(j => (string)j["Name"] != "MeldeviaLicenseCheck"), j => Assert.Contains(j.ToString(Formatting.None), before));
+
+            Assert.Equal(HttpStatusCode.OK, TestProgram.Send(HttpMethod.Get, Route).StatusCode);
+            Assert.Equal((string)licence["Started"], (string)JObject.Parse(TestProgram.Send(HttpMethod.Get, Route + "MeldeviaLicenseCheck", "bob@contoso.com").Read())["Started"]);
+            jobs.ForEach(job => TestProgram.Send(HttpMethod.Put, Route + job, "timer@contoso.com", "{\"Enabled\":true}"));
         }
 
         [Fact]
