@@ -4,7 +4,10 @@ set -e
 root=$(cd "$(dirname "$0")/.." && pwd)
 run=$root/.run
 web=$root/Meldevia.Web
-stop() { for p in "$run"/*.pid; do [ -f "$p" ] && kill "$(cat "$p")" 2>/dev/null; rm -f "$p"; done; return 0; }
+stop() {
+    for p in "$run"/*.pid; do [ -f "$p" ] && { kill "$(cat "$p")" 2>/dev/null || true; }; rm -f "$p"; done
+    pkill -f "/applications=/:$web/" || true; pkill -f "nginx -c $run/nginx.conf" || true; pkill -f "$root/stubs/(Cloud|Azurite)/" || true
+}
 stop
 [ "$1" = stop ] && exit 0
 mkdir -p "$run"/{body,proxy,fastcgi,uwsgi,scgi}
