@@ -41,6 +41,8 @@ namespace Meldevia.Tests
             // issue 8
             // issue 9 and 10
             ["MeldeviaRole:Modules_Global_Admin"] = "nbadmin@contoso.com",
+            ["ReachApiUri"] = "http://127.0.0.1:18100/",
+            ["ReachApiKey"] = "reach-test-key",
             // issue 11
             // issue 12
             // issue 13

@@ -5,3 +5,4 @@ namespace Noticeboard.BLL.Managers { }
 namespace Noticeboard.BLL.V3.Features.Factories { }
 namespace Noticeboard.BLL.V3.Features.Helpers { }
 namespace Noticeboard.BLL.V3.Features.Permissions { }
+namespace Noticeboard.BLL.Helpers { }

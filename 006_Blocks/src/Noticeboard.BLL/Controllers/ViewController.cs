@@ -99,7 +99,7 @@ namespace Noticeboard.BLL.Controllers
         [Route]
         public IHttpActionResult CreateView(ViewDto view)
         {
-            view.DeviceIdentifier.Equals("webpart", StringComparison.InvariantCulture);
+            view?.DeviceIdentifier?.Equals("webpart", StringComparison.InvariantCulture);
             return Ok(viewManager.CreateView(view));
         }
 
@@ -110,7 +110,7 @@ namespace Noticeboard.BLL.Controllers
             var item0 = await v3GetItems.GetItemByIdAsync(itemId, new GetItems.SingleItemOptions { commentsToGet = 0, likesToGet = 0 });
 
             if (item0 == null) {
-                return Ok(new { notfound = false });
+                return Ok(new { notfound = true });
             }
 
             var item = await itemManager.GetItemAsync(viewId, itemId);
@@ -119,7 +119,7 @@ namespace Noticeboard.BLL.Controllers
                 return Ok(new { item, allowed = true });
             }
 
-            return Ok(new { notfound = false });
+            return Ok(new { notfound = true });
         }
 
         [HttpGet]
@@ -129,6 +129,7 @@ namespace Noticeboard.BLL.Controllers
         {
             if (take > 100)
                 take = 100;
+            filters = filters ?? "";
 
             bool includeFutureItems = filters.ToLower().Contains("future"),
                 includeCurrentItems = filters.ToLower().Contains("current"),
@@ -151,6 +152,7 @@ namespace Noticeboard.BLL.Controllers
         {            
             if (take > 100)
                 take = 100;
+            filters = filters ?? "";
 
             var principalID = principalManager.GetCurrentPrincipal().PrincipalID;
             
@@ -249,7 +251,7 @@ namespace Noticeboard.BLL.Controllers
         [Route]
         public IHttpActionResult UpdateView(ViewDto view)
         {
-            view.DeviceIdentifier.ToLower().Equals("webpart", StringComparison.InvariantCulture);
+            view?.DeviceIdentifier?.ToLower().Equals("webpart", StringComparison.InvariantCulture);
             return Ok(viewManager.UpdateView(view));
         }
     }

@@ -53,7 +53,7 @@ namespace Noticeboard.BLL.SqlImplementations
 	            LEFT OUTER JOIN NB_ChannelRights ON SelectedChannels.ChannelID = NB_ChannelRights.ChannelID
 	            LEFT OUTER JOIN PrincipalGrouping as rightsPrincipal ON NB_ChannelRights.PrincipalID = rightsPrincipal.Groups_PrincipalID
 	            WHERE 			
-	            NB_ChannelRights.PrincipalID = @currentPrincipalId OR rightsPrincipal.Members_PrincipalID = @CurrentPrincipalId OR NB_ChannelRights.PrincipalID = 1
+	            NB_ChannelRights.PrincipalID = @currentPrincipalId OR rightsPrincipal.Members_PrincipalID = @currentPrincipalId OR NB_ChannelRights.PrincipalID = 1
 	            UNION ALL
 	            SELECT ChannelID, ParentChannelID FROM NB_Channel WHERE NB_Channel.ChannelID = 1
 				UNION ALL 
@@ -63,7 +63,7 @@ namespace Noticeboard.BLL.SqlImplementations
 		            LEFT OUTER JOIN PrincipalGrouping as rightsPrincipal ON NB_ChannelRights.PrincipalID = rightsPrincipal.Groups_PrincipalID
 	            WHERE 
 					ContainerParents.BreakRightsInherit = 1			
-					AND (NB_ChannelRights.PrincipalID = @currentPrincipalId OR rightsPrincipal.Members_PrincipalID = @CurrentPrincipalId OR NB_ChannelRights.PrincipalID = 1)
+					AND (NB_ChannelRights.PrincipalID = @currentPrincipalId OR rightsPrincipal.Members_PrincipalID = @currentPrincipalId OR NB_ChannelRights.PrincipalID = 1)
             ),
             AllowedChannelTree as (
 	            SELECT ChannelID, ParentChannelID

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Runtime.Caching;
 using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 
 namespace Briretro.BLL.Managers
 {
@@ -28,6 +29,18 @@ namespace Briretro.BLL.Managers
             Cache.Set(key, new Entry { Value = value, Expires = DateTimeOffset.UtcNow.Add(absoluteDuration.Duration) },
                 new CacheItemPolicy { SlidingExpiration = slidingDuration.Duration < absoluteDuration.Duration ? slidingDuration.Duration : absoluteDuration.Duration });
             return value;
+        }
+
+        public async Task<T> ExecuteCachedAsync<T>(Func<Task<T>> function, CacheDuration absoluteDuration, CacheDuration slidingDuration, params object[] keyParts)
+        {
+            var key = string.Join("_", keyParts.Select(p => p?.ToString()));
+            if (Cache.Get(key) is Entry cached && cached.Expires > DateTimeOffset.UtcNow)
+            {
+                return (T)cached.Value;
+            }
+
+            var value = await function();
+            return ExecuteCached(() => value, absoluteDuration, slidingDuration, keyParts);
         }
 
         public void Remove(string key)

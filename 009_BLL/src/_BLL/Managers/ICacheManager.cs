@@ -1,4 +1,5 @@
 using System;
+using System.Threading.Tasks;
 
 namespace Briretro.BLL.Managers
 {
@@ -6,6 +7,7 @@ namespace Briretro.BLL.Managers
     {
         T ExecuteCached<T>(Func<T> function, CacheDuration duration, params object[] keyParts);
         T ExecuteCached<T>(Func<T> function, CacheDuration absoluteDuration, CacheDuration slidingDuration, params object[] keyParts);
+        Task<T> ExecuteCachedAsync<T>(Func<Task<T>> function, CacheDuration absoluteDuration, CacheDuration slidingDuration, params object[] keyParts);
         void Remove(string key);
         void RemoveAll(string pattern);
     }

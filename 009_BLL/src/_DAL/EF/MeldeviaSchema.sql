@@ -42,6 +42,24 @@ CREATE TABLE [dbo].[SqlSetting] (
 GO
 -- issue 6
 -- issue 7
+-- (issue 10 needs the Comment table for the insights; the same definition as the issue-7 branch's, which the lead keeps)
+CREATE TABLE [dbo].[Comment] (
+    [CommentID] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [AuthorID] int NOT NULL REFERENCES [Principal]([PrincipalID]),
+    [TargetID] nvarchar(450) NOT NULL,
+    [TargetType] int NOT NULL,
+    [Content] nvarchar(max) NOT NULL,
+    [Picture] nvarchar(max) NULL,
+    [ExtendedProperties] nvarchar(max) NULL,
+    [Preview] bit NULL,
+    [PreviewMetadata] nvarchar(max) NULL,
+    [Status] int NOT NULL,
+    [DatePosted] datetimeoffset NOT NULL,
+    [DateModified] datetimeoffset NULL
+);
+GO
+CREATE INDEX [IX_Comment_Target] ON [dbo].[Comment] ([TargetID], [TargetType]);
+GO
 -- issue 8
 -- issue 9 and 10
 -- Noticeboard: content types, the channel tree (channel 1 is the root) with rights, items (dates in UTC) in channels,
@@ -112,6 +130,59 @@ CREATE TABLE [dbo].[NB_ItemTranslation] (
     PRIMARY KEY ([ItemID], [LanguageCode])
 );
 GO
+-- Channel sets (issue 10): the channels a view shows; per channel of a set the principals (users, groups, Everybody) for
+-- whom it is mandatory or suggested, the users who deselected a suggested one and the users' own selections. A view
+-- belongs to one set.
+CREATE TABLE [dbo].[NB_ChannelSet] (
+    [ChannelSetID] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [Name] nvarchar(255) NOT NULL
+);
+GO
+CREATE TABLE [dbo].[NB_ChannelSet_Channel] (
+    [ChannelSetID] int NOT NULL REFERENCES [NB_ChannelSet]([ChannelSetID]),
+    [ChannelID] int NOT NULL REFERENCES [NB_Channel]([ChannelID]),
+    [IsLimited] bit NOT NULL DEFAULT 0,
+    PRIMARY KEY ([ChannelSetID], [ChannelID])
+);
+GO
+CREATE TABLE [dbo].[NB_Mandatory] (
+    [ChannelSetID] int NOT NULL REFERENCES [NB_ChannelSet]([ChannelSetID]),
+    [ChannelID] int NOT NULL REFERENCES [NB_Channel]([ChannelID]),
+    [PrincipalID] int NOT NULL REFERENCES [Principal]([PrincipalID]),
+    PRIMARY KEY ([ChannelSetID], [ChannelID], [PrincipalID])
+);
+GO
+CREATE TABLE [dbo].[NB_Suggested] (
+    [ChannelSetID] int NOT NULL REFERENCES [NB_ChannelSet]([ChannelSetID]),
+    [ChannelID] int NOT NULL REFERENCES [NB_Channel]([ChannelID]),
+    [PrincipalID] int NOT NULL REFERENCES [Principal]([PrincipalID]),
+    PRIMARY KEY ([ChannelSetID], [ChannelID], [PrincipalID])
+);
+GO
+CREATE TABLE [dbo].[NB_SuggestedDeny] (
+    [NB_ChannelSetID] int NOT NULL REFERENCES [NB_ChannelSet]([ChannelSetID]),
+    [NB_ChannelId] int NOT NULL REFERENCES [NB_Channel]([ChannelID]),
+    [PrincipalID] int NOT NULL REFERENCES [Principal]([PrincipalID]),
+    PRIMARY KEY ([NB_ChannelSetID], [NB_ChannelId], [PrincipalID])
+);
+GO
+CREATE TABLE [dbo].[NB_Personal] (
+    [ChannelSetID] int NOT NULL REFERENCES [NB_ChannelSet]([ChannelSetID]),
+    [ChannelID] int NOT NULL REFERENCES [NB_Channel]([ChannelID]),
+    [PrincipalID] int NOT NULL REFERENCES [Principal]([PrincipalID]),
+    PRIMARY KEY ([ChannelSetID], [ChannelID], [PrincipalID])
+);
+GO
+CREATE TABLE [dbo].[NB_View] (
+    [ViewID] uniqueidentifier NOT NULL PRIMARY KEY,
+    [Name] nvarchar(255) NULL,
+    [DeviceIdentifier] nvarchar(100) NOT NULL,
+    [ChannelSetID] int NOT NULL REFERENCES [NB_ChannelSet]([ChannelSetID]),
+    [Settings] nvarchar(max) NULL,
+    [CreatedByID] int NOT NULL REFERENCES [Principal]([PrincipalID]),
+    [Created] datetime2 NOT NULL
+);
+GO
 INSERT INTO [NB_Channel] ([Name], [ParentChannelID], [BreakRightsInherit], [CanContainItems]) VALUES (N'Noticeboard', NULL, 0, 0);
 INSERT INTO [NB_ContentType] ([Name], [ExtendedProperties], [Active]) VALUES (N'News', N'{}', 1);
 INSERT INTO [NB_ContentType] ([Name], [ExtendedProperties], [Active]) VALUES (N'Video', N'{}', 1);
@@ -119,9 +190,10 @@ INSERT INTO [NB_ContentType] ([Name], [ExtendedProperties], [Active]) VALUES (N'
 INSERT INTO [NB_ContentType] ([Name], [ExtendedProperties], [Active]) VALUES (N'Office365Video', N'{}', 0);
 INSERT INTO [NB_ContentType] ([Name], [ExtendedProperties], [Active]) VALUES (N'CorporateNews', N'{}', 1);
 GO
--- The item feed (GetItems): the items the principal may read, filtered, newest first; result sets: TotalCount (after @skip,
--- at most @maxTotalCount), the page of items, then, when asked for, their comments (replies after their parents) and the
--- likes of the items, of the top comments and of the replies. Author, channels and tags come as <x><row>..</row></x>.
+-- The item feed (GetItems): the items the principal may read (of a view or a channel set: in the channels selected there),
+-- filtered, newest first; result sets: TotalCount (after @skip, at most @maxTotalCount), the page of items, then, when asked
+-- for, their comments (replies after their parents) and the likes of the items, of the top comments and of the replies.
+-- Author, channels and tags come as <x><row>..</row></x>.
 CREATE PROCEDURE [dbo].[NBGetItems]
     @principalId int, @isNoticeboardAdmin bit, @take int, @skip int, @likesToGet int, @commentsToGet int, @maxTotalCount int,
     @channelSetId int = NULL, @viewId uniqueidentifier = NULL, @itemId int = NULL,
@@ -131,8 +203,34 @@ CREATE PROCEDURE [dbo].[NBGetItems]
 AS
 BEGIN
     SET NOCOUNT ON;
-    IF @channelSetId IS NOT NULL OR @viewId IS NOT NULL
-        THROW 50000, N'NBGetItems: channel sets and views are not in this schema yet.', 1;
+    -- A view or a channel set: only the channels of its set that the principal has selected (mandatory for them, their
+    -- groups or Everybody; suggested so and not deselected; or their own selection), limited ones only when targeted.
+    DECLARE @setId int = @channelSetId;
+    IF @viewId IS NOT NULL
+        SET @setId = ISNULL((SELECT [ChannelSetID] FROM [NB_View] WHERE [ViewID] = @viewId), -1);
+    DECLARE @selected TABLE ([ChannelID] int PRIMARY KEY);
+    IF @setId IS NOT NULL
+    BEGIN
+        WITH [Me] AS (
+            SELECT @principalId AS [PrincipalID] UNION SELECT 1
+            UNION SELECT [Groups_PrincipalID] FROM [PrincipalGrouping] WHERE [Members_PrincipalID] = @principalId
+        ), [SetChannels] AS (
+            SELECT csc.[ChannelID], csc.[IsLimited],
+                CASE WHEN EXISTS (SELECT 1 FROM [NB_Mandatory] m INNER JOIN [Me] ON [Me].[PrincipalID] = m.[PrincipalID]
+                    WHERE m.[ChannelSetID] = csc.[ChannelSetID] AND m.[ChannelID] = csc.[ChannelID]) THEN 1 ELSE 0 END AS [Mandatory],
+                CASE WHEN EXISTS (SELECT 1 FROM [NB_Suggested] s INNER JOIN [Me] ON [Me].[PrincipalID] = s.[PrincipalID]
+                    WHERE s.[ChannelSetID] = csc.[ChannelSetID] AND s.[ChannelID] = csc.[ChannelID]) THEN 1 ELSE 0 END AS [Suggested],
+                CASE WHEN EXISTS (SELECT 1 FROM [NB_SuggestedDeny] d WHERE d.[NB_ChannelSetID] = csc.[ChannelSetID]
+                    AND d.[NB_ChannelId] = csc.[ChannelID] AND d.[PrincipalID] = @principalId) THEN 1 ELSE 0 END AS [Denied],
+                CASE WHEN EXISTS (SELECT 1 FROM [NB_Personal] p WHERE p.[ChannelSetID] = csc.[ChannelSetID]
+                    AND p.[ChannelID] = csc.[ChannelID] AND p.[PrincipalID] = @principalId) THEN 1 ELSE 0 END AS [Personal]
+            FROM [NB_ChannelSet_Channel] csc WHERE csc.[ChannelSetID] = @setId
+        )
+        INSERT INTO @selected ([ChannelID])
+        SELECT [ChannelID] FROM [SetChannels]
+        WHERE ([IsLimited] = 0 OR [Mandatory] = 1 OR [Suggested] = 1)
+            AND ([Mandatory] = 1 OR ([Suggested] = 1 AND [Denied] = 0) OR [Personal] = 1);
+    END;
 
     DECLARE @rights TABLE ([ChannelID] int PRIMARY KEY, [RightsLevel] int, [CanOnlyEditItsOwn] int);
     WITH [Principals] AS (
@@ -168,7 +266,8 @@ BEGIN
     WHERE (@itemId IS NULL OR i.[ItemID] = @itemId)
         AND EXISTS (SELECT 1 FROM [NB_Channel_Item] ci INNER JOIN @rights r ON r.[ChannelID] = ci.[NB_Channel_ChannelID]
             WHERE ci.[NB_Item_ItemID] = i.[ItemID]
-                AND (@channelIds IS NULL OR ci.[NB_Channel_ChannelID] IN (SELECT CAST([value] AS int) FROM STRING_SPLIT(@channelIds, N','))))
+                AND (@channelIds IS NULL OR ci.[NB_Channel_ChannelID] IN (SELECT CAST([value] AS int) FROM STRING_SPLIT(@channelIds, N',')))
+                AND (@setId IS NULL OR ci.[NB_Channel_ChannelID] IN (SELECT [ChannelID] FROM @selected)))
         AND (@mine = 0 OR i.[AuthorID] = @principalId OR i.[AlternateAuthorID] = @principalId)
         AND (@unread = 0 OR NOT EXISTS (SELECT 1 FROM [NB_Read] rd WHERE rd.[ItemID] = i.[ItemID] AND rd.[PrincipalID] = @principalId))
         AND ((@news | @video | @rss | @office365video | @corporatenews) = 0

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Threading.Tasks;
 using Briretro.DAL.Repository;
 
 namespace Briretro.DAL.UnitOfWork
@@ -7,6 +8,7 @@ namespace Briretro.DAL.UnitOfWork
     {
         IRepository<T> GetRepository<T>() where T : class;
         IEnumerable<T> SqlQuery<T>(string sql, params object[] parameters);
+        Task<IEnumerable<T>> SqlQueryAsync<T>(string sql, params object[] parameters);
         int SqlCommand(string sql, params object[] parameters);
         int SaveChanges();
     }

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Data.Entity;
 using System.Linq;
+using System.Threading.Tasks;
 using Briretro.DAL.EF.DAL;
 using Briretro.DAL.Repository;
 
@@ -19,6 +21,11 @@ namespace Briretro.DAL.UnitOfWork
         public IEnumerable<T> SqlQuery<T>(string sql, params object[] parameters)
         {
             return _context.Database.SqlQuery<T>(sql, parameters).ToList();
+        }
+
+        public async Task<IEnumerable<T>> SqlQueryAsync<T>(string sql, params object[] parameters)
+        {
+            return await _context.Database.SqlQuery<T>(sql, parameters).ToListAsync();
         }
 
         public int SqlCommand(string sql, params object[] parameters)

@@ -64,7 +64,7 @@ namespace Noticeboard.BLL.Managers
             command.Parameters.Add(new SqlParameter("startdate", startdate));
             command.Parameters.Add(new SqlParameter("channelId", channelId));
 
-            DbDataReader reader = command.ExecuteReader(CommandBehavior.Default);
+            DbDataReader reader = command.ExecuteReader(CommandBehavior.CloseConnection);
             if (reader.HasRows)
             {
                 result = (reader.Cast<IDataRecord>().Select(r => { return new UserInsights() { Name = (string)r["Name"], Amount = (int)r["Amount"] }; })).ToList();
@@ -110,7 +110,7 @@ namespace Noticeboard.BLL.Managers
             command.Parameters.Add(new SqlParameter("startdate", startdate));
             command.Parameters.Add(new SqlParameter("channelId", channelId));
 
-            DbDataReader reader = command.ExecuteReader();
+            DbDataReader reader = command.ExecuteReader(CommandBehavior.CloseConnection);
             if (reader.HasRows)
             {
                 result = (reader.Cast<IDataRecord>().Select(r => { return new NewsInsights() { Title = (string)r["Title"], ID= (int)r["ID"], Amount = (int)r["Amount"], Channel = (string)r["ChannelName"] }; })).ToList();
@@ -146,7 +146,7 @@ namespace Noticeboard.BLL.Managers
                                     select nb_item.Heading as Title, NB_Item.ItemID as ID, count(Comment.TargetID) as Amount, NB_Channel.Name as ChannelName
                                     from Comment
                                     inner join NB_Item
-                                    on Comment.TargetID = CAST(NB_Item.ItemID as nvarchar)
+                                    on Comment.TargetType = 1 and Comment.TargetID = CAST(NB_Item.ItemID as nvarchar)
                                     inner join NB_Channel_Item
                                     on NB_Item.ItemID = NB_Channel_Item.NB_Item_ItemID
                                     inner join NB_Channel
@@ -162,7 +162,7 @@ namespace Noticeboard.BLL.Managers
             command.Parameters.Add(new SqlParameter("channelId", channelId));
 
 
-            DbDataReader reader = command.ExecuteReader(CommandBehavior.Default);
+            DbDataReader reader = command.ExecuteReader(CommandBehavior.CloseConnection);
             if (reader.HasRows)
             {
                 result = (reader.Cast<IDataRecord>().Select(r => { return new NewsInsights() { Title = (string)r["Title"], ID = (int)r["ID"], Amount = (int)r["Amount"], Channel = (string)r["ChannelName"] }; })).ToList();
@@ -207,7 +207,7 @@ namespace Noticeboard.BLL.Managers
             command.CommandText = SQL;
             command.Parameters.Add(new SqlParameter("startdate", startdate));
 
-            DbDataReader reader = command.ExecuteReader(CommandBehavior.Default);
+            DbDataReader reader = command.ExecuteReader(CommandBehavior.CloseConnection);
             if (reader.HasRows)
             {
                 result = (reader.Cast<IDataRecord>().Select(r => { return new ChannelsInsights() { Channel = (string)r["ChannelName"], Amount = (int)r["Amount"] }; })).ToList();
@@ -269,7 +269,7 @@ namespace Noticeboard.BLL.Managers
             command.Parameters.Add(new SqlParameter("startdate", startdate));
             command.Parameters.Add(new SqlParameter("channelId", channelId));
 
-            DbDataReader reader = command.ExecuteReader(CommandBehavior.Default);
+            DbDataReader reader = command.ExecuteReader(CommandBehavior.CloseConnection);
             if (reader.HasRows)
             {
                 result = (reader.Cast<IDataRecord>().Select(r => { return new UserInsights() { Name = (string)r["Name"], Amount = (int)r["Amount"] }; })).ToList();
