@@ -48,7 +48,7 @@ namespace Noticeboard.BLL.SqlImplementations
             }
         }
 
-        // Items with their author, read flag and those of their channels that are among channelIds.
+        // Items with their author, read flag and those of their channels that are among channelIds (channels the user reads).
         internal static List<ItemDto> ToItemDtos(MeldeviaContainer db, List<NB_Item> items, ICollection<int> channelIds, int principalId)
         {
             var ids = items.Select(i => i.ItemID).ToList();
@@ -74,7 +74,8 @@ namespace Noticeboard.BLL.SqlImplementations
                 ContentType = contentTypes.FirstOrDefault(ct => ct.ContentTypeID == i.ContentTypeID)?.Name,
                 Author = authors.Where(a => a.PrincipalID == i.AuthorID).Select(a => new User { Id = a.PrincipalID, DisplayName = a.DisplayName, LoginName = a.LoginName }).FirstOrDefault(),
                 IsRead = read.Contains(i.ItemID),
-                Channels = channels.Where(x => x.NB_Item_ItemID == i.ItemID).Select(x => new ChannelDto { Id = x.c.ChannelID, Name = x.c.Name, ParentId = x.c.ParentChannelID, CanContainItems = x.c.CanContainItems }).ToList()
+                Channels = channels.Where(x => x.NB_Item_ItemID == i.ItemID)
+                    .Select(x => new ChannelDto { Id = x.c.ChannelID, Name = x.c.Name, ParentId = x.c.ParentChannelID, CanContainItems = x.c.CanContainItems, RightsLevel = 1, CanRead = true }).ToList()
             }).ToList();
         }
 
