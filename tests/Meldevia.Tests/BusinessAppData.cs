@@ -12,7 +12,7 @@ namespace Meldevia.Tests
 {
     // BusinessApp test data: principals (every user a test names, since a new one would be created by T-SQL the SQL Server
     // stand-in cannot run), an app and an instance written straight into the database, the SharePoint tenant file.
-    public static partial class BusinessAppData
+    public static class BusinessAppData
     {
         // Starts the program, and the cloud stand-in (Graph, Azure AD) with Data/BusinessAppCloud.json on the port of the
         // setting GraphBaseUrl; the caller stops it.
@@ -23,7 +23,6 @@ namespace Meldevia.Tests
             cloud.Start(new Uri(ConfigurationManager.AppSettings["GraphBaseUrl"]).Port, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "BusinessAppCloud.json"));
             Microsoft.SharePoint.Client.SharePointStandIn.TenantFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "BusinessAppTenant.json");
 
-            RegisterMissingManagers();
             return cloud;
         }
 
@@ -80,8 +79,5 @@ namespace Meldevia.Tests
 
             return string.IsNullOrEmpty(text) ? null : JToken.Parse(text);
         }
-
-        // Registers managers the program does not have yet (BusinessAppBridges.cs, until issue 5 is merged).
-        static partial void RegisterMissingManagers();
     }
 }
