@@ -3,3 +3,4 @@ namespace Briretro.DAL.EF.InterfaceEntities { }
 namespace Briretro.DAL.EF.Translations { }
 namespace Briretro.DAL.EF.Entities { }
 namespace Briretro.DAL.EF.Interfaces { }
+namespace Briretro.DAL.Rest { }

@@ -30,6 +30,12 @@ namespace Briretro.BLL.Managers
             return value;
         }
 
+        // Keeps the value under the key for the duration, in place of what the key held.
+        public void AddOrUpdate<T>(string key, T value, TimeSpan duration)
+        {
+            Cache.Set(key, new Entry { Value = value, Expires = DateTimeOffset.UtcNow.Add(duration) }, DateTimeOffset.UtcNow.Add(duration));
+        }
+
         public void Remove(string key)
         {
             Cache.Remove(key);

@@ -6,6 +6,7 @@ namespace Briretro.BLL.Managers
     {
         T ExecuteCached<T>(Func<T> function, CacheDuration duration, params object[] keyParts);
         T ExecuteCached<T>(Func<T> function, CacheDuration absoluteDuration, CacheDuration slidingDuration, params object[] keyParts);
+        void AddOrUpdate<T>(string key, T value, TimeSpan duration);
         void Remove(string key);
         void RemoveAll(string pattern);
     }

@@ -42,6 +42,17 @@ namespace Briretro.BLL.Managers
             Write(LogLevel.Error, message, null, source);
         }
 
+        // The data (e.g. the value that failed) is written with the message.
+        public void Warn(string message, Exception exception, string data, string source)
+        {
+            Write(LogLevel.Warn, data == null ? message : message + " (" + data + ")", exception, source);
+        }
+
+        public void Error(string message, object data, string source)
+        {
+            Write(LogLevel.Error, data == null ? message : message + " (" + data + ")", null, source);
+        }
+
         private static void Write(LogLevel level, string message, Exception exception, string source)
         {
             var entry = new LogEventInfo(level, log.Name, message) { Exception = exception };

@@ -49,3 +49,73 @@ GO
 -- issue 13
 -- issue 14
 -- issue 15
+CREATE TABLE [dbo].[PL_Category] (
+    [CategoryID] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [Name] nvarchar(max) NULL,
+    [IsSystemCategory] bit NOT NULL
+);
+GO
+CREATE TABLE [dbo].[PL_View] (
+    [ViewID] uniqueidentifier NOT NULL PRIMARY KEY,
+    [AllowPersonalLinks] bit NOT NULL,
+    [AllowUserSortPredefLinks] bit NOT NULL,
+    [AllowUserDeletePredefLinks] bit NOT NULL
+);
+GO
+CREATE TABLE [dbo].[PL_Link] (
+    [LinkID] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [CategoryID] int NULL REFERENCES [PL_Category]([CategoryID]),
+    [Name] nvarchar(max) NULL,
+    [Description] nvarchar(max) NULL,
+    [Url] nvarchar(max) NULL,
+    [ImageUrl] nvarchar(max) NULL,
+    [OpenInNewWindow] bit NOT NULL,
+    [PrincipalID] int NOT NULL,
+    [Type] int NOT NULL,
+    [BackgroundColor] nvarchar(50) NULL,
+    [FontColor] nvarchar(50) NULL,
+    [IconName] nvarchar(200) NULL,
+    [IsRound] bit NOT NULL,
+    [UseIcon] bit NOT NULL,
+    [IsSystemLink] bit NOT NULL
+);
+GO
+CREATE TABLE [dbo].[PL_LinkViewer] (
+    [LinkID] int NOT NULL REFERENCES [PL_Link]([LinkID]),
+    [PrincipalID] int NOT NULL,
+    PRIMARY KEY ([LinkID], [PrincipalID])
+);
+GO
+CREATE TABLE [dbo].[PL_ViewLink] (
+    [PL_View_ViewID] uniqueidentifier NOT NULL REFERENCES [PL_View]([ViewID]),
+    [PL_Link_LinkID] int NOT NULL REFERENCES [PL_Link]([LinkID]),
+    PRIMARY KEY ([PL_View_ViewID], [PL_Link_LinkID])
+);
+GO
+CREATE TABLE [dbo].[PL_ViewLinkDenied] (
+    [PrincipalID] int NOT NULL,
+    [LinkID] int NOT NULL REFERENCES [PL_Link]([LinkID]),
+    [ViewID] uniqueidentifier NOT NULL REFERENCES [PL_View]([ViewID]),
+    PRIMARY KEY ([PrincipalID], [LinkID], [ViewID])
+);
+GO
+CREATE TABLE [dbo].[PL_UserCategory] (
+    [Id] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [Name] nvarchar(max) NULL,
+    [ViewId] uniqueidentifier NOT NULL REFERENCES [PL_View]([ViewID])
+);
+GO
+CREATE TABLE [dbo].[PL_LinkOrder] (
+    [PrincipalID] int NOT NULL,
+    [UserCategoryId] int NOT NULL REFERENCES [PL_UserCategory]([Id]),
+    [ViewID] uniqueidentifier NOT NULL REFERENCES [PL_View]([ViewID]),
+    [Order] nvarchar(max) NULL,
+    PRIMARY KEY ([PrincipalID], [UserCategoryId], [ViewID])
+);
+GO
+CREATE TABLE [dbo].[PL_LinkUserCategory] (
+    [LinkID] int NOT NULL,
+    [UserCategoryId] int NOT NULL,
+    PRIMARY KEY ([LinkID], [UserCategoryId])
+);
+GO

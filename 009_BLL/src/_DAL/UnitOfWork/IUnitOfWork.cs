@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.Data;
+using System.Data.SqlClient;
 using Briretro.DAL.Repository;
 
 namespace Briretro.DAL.UnitOfWork
@@ -7,6 +9,7 @@ namespace Briretro.DAL.UnitOfWork
     {
         IRepository<T> GetRepository<T>() where T : class;
         IEnumerable<T> SqlQuery<T>(string sql, params object[] parameters);
+        int SqlQuery(string sql, CommandType commandType, params SqlParameter[] parameters);
         int SqlCommand(string sql, params object[] parameters);
         int SaveChanges();
     }

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
+using System.Data.SqlClient;
 using System.Linq;
 using Briretro.DAL.EF.DAL;
 using Briretro.DAL.Repository;
@@ -19,6 +21,35 @@ namespace Briretro.DAL.UnitOfWork
         public IEnumerable<T> SqlQuery<T>(string sql, params object[] parameters)
         {
             return _context.Database.SqlQuery<T>(sql, parameters).ToList();
+        }
+
+        // Runs the statement (text or stored procedure) on this unit's connection; the number of rows it changed.
+        public int SqlQuery(string sql, CommandType commandType, params SqlParameter[] parameters)
+        {
+            var connection = _context.Database.Connection;
+            var wasOpen = connection.State == ConnectionState.Open;
+            if (!wasOpen)
+            {
+                connection.Open();
+            }
+
+            try
+            {
+                using (var command = connection.CreateCommand())
+                {
+                    command.CommandText = sql;
+                    command.CommandType = commandType;
+                    command.Parameters.AddRange(parameters);
+                    return command.ExecuteNonQuery();
+                }
+            }
+            finally
+            {
+                if (!wasOpen)
+                {
+                    connection.Close();
+                }
+            }
         }
 
         public int SqlCommand(string sql, params object[] parameters)

@@ -606,7 +606,7 @@ namespace RevisionTimerjob
             var result = false;
             if (ngValue.Contains("==") || ngValue.Contains(">=") || ngValue.Contains("<=") || ngValue.Contains(">") || ngValue.Contains("<") || ngValue.Contains("!="))
             {
-                var values = ngValue.Split(new string[] { "==", ">=", "<=", ">", "<" }, StringSplitOptions.None);
+                var values = ngValue.Split(new string[] { "==", "!=", ">=", "<=", ">", "<" }, StringSplitOptions.None);
                 string op = ngValue.Contains("==") ? "==" : ngValue.Contains(">=") ? ">=" : ngValue.Contains("<=") ? "<=" : ngValue.Contains(">") ? ">" : ngValue.Contains("<") ? "<" : ngValue.Contains("!=") ? "!=" : "";
 
                 bool angularBindedRight = true;

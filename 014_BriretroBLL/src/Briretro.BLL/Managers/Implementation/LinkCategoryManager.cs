@@ -550,6 +550,11 @@ namespace PersonalLink.BLL.Managers.Implementation
         {
             var defaultCategory = uow.GetRepository<PL_UserCategory>().Query()
                     .SingleOrDefault(uc => uc.Name == uncategorizedCategoryName && uc.ViewId == view.ViewID);
+            if (defaultCategory == null)
+            {
+                defaultCategory = uow.GetRepository<PL_UserCategory>().Add(new PL_UserCategory { Name = uncategorizedCategoryName, ViewId = view.ViewID });
+                uow.SaveChanges();
+            }
 
             return defaultCategory;
         }

@@ -187,7 +187,7 @@ namespace PersonalLink.BLL.Managers.Implementation
 
             var dbAddedLink = _unitOfWork.GetRepository<PL_Link>().Add(new PL_Link
             {
-                CategoryID = linkToAdd?.CorporateCategoryID,
+                CategoryID = linkToAdd?.CorporateCategoryID == 0 ? null : linkToAdd?.CorporateCategoryID,
                 Description = linkToAdd.Description,
                 ImageUrl = linkToAdd.ImageUrl,
                 Name = linkToAdd.Name,

@@ -1,0 +1,7 @@
+namespace Briretro.BLL.Managers.Contracts
+{
+    public interface ITranslationManager
+    {
+        string Translate(string text, string locale, bool fallbackToText);
+    }
+}

@@ -1,0 +1,8 @@
+namespace PersonalLink.BLL.Objects
+{
+    public enum LinkOrderOperation
+    {
+        Add,
+        Delete
+    }
+}
