@@ -1,5 +1,7 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using System.Data;
+using System.Data.SqlClient;
 using Briretro.DAL.Repository;
 
 namespace Briretro.DAL.UnitOfWork
@@ -9,6 +11,7 @@ namespace Briretro.DAL.UnitOfWork
         IRepository<T> GetRepository<T>() where T : class;
         IEnumerable<T> SqlQuery<T>(string sql, params object[] parameters);
         Task<IEnumerable<T>> SqlQueryAsync<T>(string sql, params object[] parameters);
+        int SqlQuery(string sql, CommandType commandType, params SqlParameter[] parameters);
         int SqlCommand(string sql, params object[] parameters);
         int SaveChanges();
     }

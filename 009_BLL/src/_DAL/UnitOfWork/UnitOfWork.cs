@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Data.Entity;
+using System.Data;
+using System.Data.SqlClient;
 using System.Linq;
 using System.Threading.Tasks;
 using Briretro.DAL.EF.DAL;
@@ -26,6 +28,35 @@ namespace Briretro.DAL.UnitOfWork
         public async Task<IEnumerable<T>> SqlQueryAsync<T>(string sql, params object[] parameters)
         {
             return await _context.Database.SqlQuery<T>(sql, parameters).ToListAsync();
+        }
+
+        // Runs the statement (text or stored procedure) on this unit's connection; the number of rows it changed.
+        public int SqlQuery(string sql, CommandType commandType, params SqlParameter[] parameters)
+        {
+            var connection = _context.Database.Connection;
+            var wasOpen = connection.State == ConnectionState.Open;
+            if (!wasOpen)
+            {
+                connection.Open();
+            }
+
+            try
+            {
+                using (var command = connection.CreateCommand())
+                {
+                    command.CommandText = sql;
+                    command.CommandType = commandType;
+                    command.Parameters.AddRange(parameters);
+                    return command.ExecuteNonQuery();
+                }
+            }
+            finally
+            {
+                if (!wasOpen)
+                {
+                    connection.Close();
+                }
+            }
         }
 
         public int SqlCommand(string sql, params object[] parameters)
