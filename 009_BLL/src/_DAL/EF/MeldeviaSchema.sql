@@ -86,7 +86,8 @@ GO
 -- issue 8
 CREATE TABLE [dbo].[BA_App] (
     [Id] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
-    [Name] nvarchar(450) NOT NULL
+    [Name] nvarchar(450) NOT NULL,
+    [SiteTemplatePath] nvarchar(max) NULL
 );
 GO
 CREATE TABLE [dbo].[BA_Instance] (
