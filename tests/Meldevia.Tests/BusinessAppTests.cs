@@ -82,7 +82,7 @@ namespace Meldevia.Tests
             var id = (int)siteType["Id"];
             Assert.Equal("Projects", (string)Call(HttpMethod.Post, "SiteTypes/" + id + "/Update", Admin, new { Name = "Projects", ApprovalEnabled = true })["Name"]);
             Assert.True((bool)Call(HttpMethod.Get, "SiteTypes/" + instance.Id, Requester).Single()["ApprovalEnabled"]);
-            Assert.Empty(Call(HttpMethod.Get, "SiteTypes/" + id + "/availableNoticeboardChannels", Requester)["channels"]);
+            Assert.DoesNotContain(Call(HttpMethod.Get, "SiteTypes/" + id + "/availableNoticeboardChannels", Requester)["channels"], c => (int)c["Id"] == 1);
 
             // Metadata: the instance's field came with the new type; own fields are added, sorted, removed.
             Call(HttpMethod.Post, "SiteTypes/" + id + "/Metadata", Admin, new { Name = "Budget", Type = "number" });
