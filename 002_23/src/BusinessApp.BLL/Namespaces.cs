@@ -1,5 +1,6 @@
 // Namespaces that first-commit files of 002 import without using a type from them.
 namespace BusinessApp.BLL.RequestScope { }
+namespace BusinessApp.BLL.DomainServices { }
 namespace BusinessApp.BLL.Objects.UnifiedSitesList { }
 namespace BusinessApp.BLL.Managers.TemplateInstall { }
 namespace Noticeboard.BLL.Managers { }

@@ -23,6 +23,10 @@ namespace BusinessApp.Model
         public bool IsModernSiteMembers { get; set; }
         public bool CanEditMetadata { get; set; }
         public bool CanEditRoles { get; set; }
+
+        // Whether a holder of the role may add others to it, or remove those they added (course sign-up of colleagues).
+        public bool CanAddToOwnRole { get; set; }
+        public bool CanRemoveFromOwnRole { get; set; }
         public virtual ICollection<BA_RoleDefaultPrincipals> DefaultPrincipals { get; set; } = new List<BA_RoleDefaultPrincipals>();
     }
 }

@@ -136,6 +136,8 @@ namespace BusinessApp.BLL.Managers
             role.IsModernSiteMembers = roleDto.IsModernSiteMembers;
             role.CanEditMetadata = roleDto.CanEditMetadata;
             role.CanEditRoles = roleDto.CanEditRoles;
+            role.CanAddToOwnRole = roleDto.CanAddToOwnRole;
+            role.CanRemoveFromOwnRole = roleDto.CanRemoveFromOwnRole;
 
             var principalIds = (defaultPrincipals ?? Enumerable.Empty<PrincipalDto>())
                 .Select(p => _businessAppPrincipalManager.EnsurePrincipal(p).PrincipalID).Distinct().ToList();

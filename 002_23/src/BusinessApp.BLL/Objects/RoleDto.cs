@@ -15,6 +15,8 @@ namespace BusinessApp.BLL.Objects
         public bool IsModernSiteMembers { get; set; }
         public bool CanEditMetadata { get; set; }
         public bool CanEditRoles { get; set; }
+        public bool CanAddToOwnRole { get; set; }
+        public bool CanRemoveFromOwnRole { get; set; }
         public List<PrincipalDto> DefaultPrincipals { get; set; } = new List<PrincipalDto>();
     }
 }

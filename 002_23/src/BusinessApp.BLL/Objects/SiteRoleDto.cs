@@ -9,6 +9,8 @@ namespace BusinessApp.BLL.Objects
         public string InternalName { get; set; }
         public bool CanEditMetadata { get; set; }
         public bool CanEditRoles { get; set; }
+        public bool CanAddToOwnRole { get; set; }
+        public bool CanRemoveFromOwnRole { get; set; }
         public bool IsModernSiteOwners { get; set; }
         public bool IsModernSiteMembers { get; set; }
         public List<SiteRolePrincipalDto> Principals { get; set; } = new List<SiteRolePrincipalDto>();

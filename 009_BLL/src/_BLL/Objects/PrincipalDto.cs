@@ -11,6 +11,21 @@ namespace Briretro.BLL.Objects
         {
         }
 
+        public PrincipalDto(int principalId, string loginName, string displayName, Guid? groupId, PrincipalType type)
+        {
+            PrincipalID = principalId;
+            LoginName = loginName;
+            DisplayName = displayName;
+            GroupId = groupId;
+            Type = type;
+        }
+
+        public PrincipalDto(int principalId, string loginName, string displayName, string email, Guid? groupId, PrincipalType type)
+            : this(principalId, loginName, displayName, groupId, type)
+        {
+            Email = email;
+        }
+
         public PrincipalDto(Principal principal)
         {
             PrincipalID = principal.PrincipalID;

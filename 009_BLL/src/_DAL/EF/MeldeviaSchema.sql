@@ -422,6 +422,26 @@ GO
 CREATE INDEX [IX_Manual_PageId_Email] ON [dbo].[Manual] ([PageId], [Email]);
 GO
 -- issue 12
+ALTER TABLE [dbo].[BA_Role] ADD [CanAddToOwnRole] bit NOT NULL DEFAULT 0;
+ALTER TABLE [dbo].[BA_Role] ADD [CanRemoveFromOwnRole] bit NOT NULL DEFAULT 0;
+GO
+CREATE TABLE [dbo].[Courses_InstanceConfiguration] (
+    [InstanceId] int NOT NULL PRIMARY KEY,
+    [SignupTemplate] nvarchar(400) NULL,
+    [DeregisterTemplate] nvarchar(400) NULL,
+    [MessageToTeacherTemplate] nvarchar(400) NULL,
+    [CourseCanceledTemplate] nvarchar(400) NULL,
+    [ShareTemplate] nvarchar(400) NULL,
+    [RegisterColleagureTemplate] nvarchar(400) NULL,
+    [AddedToWaitinglistTemplate] nvarchar(400) NULL,
+    [NoLongerOnWaitinglistTemplate] nvarchar(400) NULL,
+    [MetadataChangedTemplate] nvarchar(400) NULL,
+    [PrintParticipantsTemplate] nvarchar(400) NULL,
+    [CalendarInviteTemplate] nvarchar(400) NULL,
+    [CalendarCancelTemplate] nvarchar(400) NULL,
+    [UserMovedFromWaitingListTemplate] nvarchar(400) NULL
+);
+GO
 -- issue 13
 -- issue 14
 -- issue 15

@@ -21,6 +21,7 @@ namespace CourseManagement.BLL.Managers
     using Briretro.BLL.Utilities;
     using Briretro.BLL.WebHooks.Events;
     using Briretro.DAL.UnitOfWork;
+    using UserInfo = global::CourseManagement.BLL.Objects.UserInfo;
 
     public class CourseManagement
     {
@@ -433,7 +434,7 @@ namespace CourseManagement.BLL.Managers
 
         public void SendEmailToParticipants(Guid sharePointSiteId, MailGenerator.GeneratedEmail email, bool includePeopleOnWaitingList, string detailPageUrl)
         {
-            SendEmailToParticipants(actionType.signup, sharePointSiteId, email, includePeopleOnWaitingList, detailPageUrl);
+            SendEmailToParticipants(actionType.mailParticipants, sharePointSiteId, email, includePeopleOnWaitingList, detailPageUrl);
         }
 
         public void SendEmailToParticipants(actionType action, Guid sharePointSiteId, MailGenerator.GeneratedEmail email, bool includePeopleOnWaitingList, string detailPageUrl)
@@ -812,9 +813,9 @@ namespace CourseManagement.BLL.Managers
 
         private bool canRemoveFromRole(CourseData data, PrincipalDto currentPrincipal, SiteRolePrincipalDto siteRolePrincipal)
         {
-            var rval = (currentPrincipal.PrincipalID == siteRolePrincipal.Id &&
-                        DateTime.UtcNow < data.RegistrationDeadline.UtcDateTime)
-                       || data.AllowCancelSignupAfterDeadline;
+            var rval = currentPrincipal.PrincipalID == siteRolePrincipal.Id &&
+                        (DateTime.UtcNow < data.RegistrationDeadline.UtcDateTime
+                       || data.AllowCancelSignupAfterDeadline);
 
             if (!rval)
             {
@@ -879,7 +880,7 @@ namespace CourseManagement.BLL.Managers
                         var sr = new SignupResponse() { IsSignup = true};
                         try
                         {
-                            courseData.Principal = new PrincipalDto(principal.Id, principal.LoginName, principal.DisplayName, principal.GroupId, principal.Type);
+                            courseData.Principal = new PrincipalDto(principal.Id, principal.LoginName, principal.DisplayName, principal.Email, principal.GroupId, principal.Type);
 
                             if (invokeResult)
                             {
@@ -1287,7 +1288,7 @@ namespace CourseManagement.BLL.Managers
         {
             bodyMail = getGeneratedEmail(action, data); 
 
-            MailGenerator.EmailTemplate calendarMailType = (action == actionType.cancel) ? MailGenerator.EmailTemplate.CalendarCancel : MailGenerator.EmailTemplate.CalendarRequest;
+            MailGenerator.EmailTemplate calendarMailType = (action == actionType.cancel) ? MailGenerator.EmailTemplate.CalendarCancel : MailGenerator.EmailTemplate.CalendarInvite;
 
             var args = setMailBody ? bodyMail.Body : "";
             return _mailGenerator.GetGeneratedEmail(calendarMailType, data, args);

@@ -245,7 +245,7 @@ namespace CourseManagement.BLL.Managers
             return result;
         }
 
-        public string ParseVariables(string template, CourseData data, List<string> doNotParseVariables, string message = "")
+        public string ParseVariables(string template, CourseData data, List<string> doNotParseVariables = null, string message = "")
         {
             if (string.IsNullOrEmpty(template))
             {
@@ -329,6 +329,7 @@ namespace CourseManagement.BLL.Managers
                             }
                             break;
                         case "Teacher":
+                            tName = tMail = string.Empty;
                             var teachers = data.Teachers.FirstOrDefault();
                             if (teachers != null)
                             {
@@ -347,6 +348,7 @@ namespace CourseManagement.BLL.Managers
                             }
                             break;
                         case "Organizor":
+                            tName = tMail = string.Empty;
                             var organizors = data.Organizors.FirstOrDefault();
                             if (organizors != null)
                             {

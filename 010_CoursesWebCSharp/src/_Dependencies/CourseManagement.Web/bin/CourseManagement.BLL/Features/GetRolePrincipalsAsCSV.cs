@@ -73,17 +73,17 @@ namespace CourseManagement.BLL.Features
 
             foreach (var row in users)
             {
-                sb.AppendFormat("\"{0}\"", row.AccountName.Replace("'", "''"));
+                sb.AppendFormat("\"{0}\"", row.AccountName.Replace("\"", "\"\""));
                 sb.Append(";");
-                sb.AppendFormat("\"{0}\"", row.Name.Replace("'", "''"));
+                sb.AppendFormat("\"{0}\"", row.Name.Replace("\"", "\"\""));
                 sb.Append(";");
-                sb.AppendFormat("\"{0}\"", row.Email?.Replace("'", "''") ?? "");
+                sb.AppendFormat("\"{0}\"", row.Email?.Replace("\"", "\"\"") ?? "");
                 sb.Append(";");
-                sb.AppendFormat("\"{0}\"", row.Department?.Replace("'", "''") ?? "");
+                sb.AppendFormat("\"{0}\"", row.Department?.Replace("\"", "\"\"") ?? "");
                 sb.Append(";");
-                sb.AppendFormat("\"{0}\"", row.Location?.Replace("'", "''") ?? "");
+                sb.AppendFormat("\"{0}\"", row.Location?.Replace("\"", "\"\"") ?? "");
                 sb.Append(";");
-                sb.AppendFormat("\"{0}\"", row.Phone?.Replace("'", "''") ?? "");
+                sb.AppendFormat("\"{0}\"", row.Phone?.Replace("\"", "\"\"") ?? "");
                 sb.AppendLine();
             }
 

@@ -115,7 +115,7 @@ namespace CourseManagement.BLL.Features
                         {
                             result.MetadataDefinitions.Add(new BusinessApp.BLL.Queries.Sites.MetadataDefinitionResult(metadata)
                             {
-                                IsSitetypeMetadata = siteQuery.Metadata.Any(MD => MD.MetadataDefinition.Id == metadata.MetadataDefinition.Id),
+                                IsSitetypeMetadata = JsonConvert.DeserializeObject<Newtonsoft.Json.Linq.JObject>(metadata.MetadataDefinition.Definition)["instanceDefinitionId"]?.Type == Newtonsoft.Json.Linq.JTokenType.Null,
                                 InstanceId = instanceId
                             });
                         }

@@ -1,0 +1,8 @@
+namespace CourseManagement.BLL.Objects
+{
+    public class UserInfo
+    {
+        public bool CanCreateSites { get; set; }
+        public bool IsExternal { get; set; }
+    }
+}
