@@ -29,7 +29,7 @@ namespace Meldevia.Tests
         {
             Directory.CreateDirectory(DataFolder);
             AppDomain.CurrentDomain.SetData("DataDirectory", DataFolder);
-            Azurite.EnsureStarted(DataFolder); // issue 6: blob storage
+            Azurite.EnsureStarted(DataFolder);
 
             // Mono's HttpRuntime swaps in the web configuration system, which outside a real host reads nothing once a
             // request's HttpContext exists: keep the application configuration (Web.config with the tests' Local.config) instead.

@@ -25,7 +25,7 @@ namespace Briretro.DAL.EF.DAL
             modelBuilder.Conventions.Remove<PluralizingTableNameConvention>();
             modelBuilder.Entity<Principal>().HasMany(p => p.Members).WithMany(p => p.Groups)
                 .Map(m => m.ToTable("PrincipalGrouping").MapLeftKey("Groups_PrincipalID").MapRightKey("Members_PrincipalID"));
-            OnPersonalLinksCreating(modelBuilder); // issue 15
+            OnPersonalLinksCreating(modelBuilder);
         }
     }
 }

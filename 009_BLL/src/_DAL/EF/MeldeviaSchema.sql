@@ -32,16 +32,12 @@ INSERT INTO [Language] ([LanguageTag], [DisplayName], [Active]) VALUES (N'de-de'
 INSERT INTO [Language] ([LanguageTag], [DisplayName], [Active]) VALUES (N'sv-se', N'Svenska', 0);
 INSERT INTO [Language] ([LanguageTag], [DisplayName], [Active]) VALUES (N'nb-no', N'Norsk', 0);
 GO
--- issue 4
--- issue 5
 CREATE TABLE [dbo].[SqlSetting] (
     [Key] nvarchar(450) NOT NULL PRIMARY KEY,
     [Value] nvarchar(max) NULL,
     [Date] datetime NOT NULL
 );
 GO
--- issue 6
--- issue 7
 CREATE TABLE [dbo].[Comment] (
     [CommentID] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     [AuthorID] int NOT NULL REFERENCES [Principal]([PrincipalID]),
@@ -83,7 +79,6 @@ CREATE TABLE [dbo].[SP_Read] (
     PRIMARY KEY ([TargetID], [PrincipalID])
 );
 GO
--- issue 8
 CREATE TABLE [dbo].[BA_App] (
     [Id] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     [Name] nvarchar(450) NOT NULL,
@@ -196,7 +191,6 @@ CREATE TABLE [dbo].[BA_SiteMetadata] (
     [Value] nvarchar(max) NULL
 );
 GO
--- issue 9 and 10
 -- Noticeboard: content types, the channel tree (channel 1 is the root) with rights, items (dates in UTC) in channels,
 -- their tags, translations and readers; the item feed is the stored procedure NBGetItems.
 CREATE TABLE [dbo].[NB_ContentType] (
@@ -265,7 +259,7 @@ CREATE TABLE [dbo].[NB_ItemTranslation] (
     PRIMARY KEY ([ItemID], [LanguageCode])
 );
 GO
--- Channel sets (issue 10): the channels a view shows; per channel of a set the principals (users, groups, Everybody) for
+-- Channel sets: the channels a view shows; per channel of a set the principals (users, groups, Everybody) for
 -- whom it is mandatory or suggested, the users who deselected a suggested one and the users' own selections. A view
 -- belongs to one set.
 CREATE TABLE [dbo].[NB_ChannelSet] (
@@ -491,7 +485,6 @@ BEGIN
     END
 END
 GO
--- issue 11
 CREATE TABLE [dbo].[Manual] (
     [ManualId] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     [PageId] nvarchar(50) NULL,
@@ -503,7 +496,6 @@ CREATE TABLE [dbo].[Manual] (
 GO
 CREATE INDEX [IX_Manual_PageId_Email] ON [dbo].[Manual] ([PageId], [Email]);
 GO
--- issue 12
 ALTER TABLE [dbo].[BA_Role] ADD [CanAddToOwnRole] bit NOT NULL DEFAULT 0;
 ALTER TABLE [dbo].[BA_Role] ADD [CanRemoveFromOwnRole] bit NOT NULL DEFAULT 0;
 GO
@@ -524,9 +516,6 @@ CREATE TABLE [dbo].[Courses_InstanceConfiguration] (
     [UserMovedFromWaitingListTemplate] nvarchar(400) NULL
 );
 GO
--- issue 13
--- issue 14
--- issue 15
 CREATE TABLE [dbo].[PL_Category] (
     [CategoryID] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     [Name] nvarchar(max) NULL,
