@@ -1,5 +1,4 @@
 using System;
-using System.Data.SqlClient;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
@@ -25,7 +24,6 @@ namespace Meldevia.Tests
     public class SocialTests : IDisposable
     {
         private const string Ingrid = "ingrid.berg@contoso.com", Oskar = "oskar.lund@contoso.com", Maja = "maja.holm@contoso.com", Nils = "nils.dahl@contoso.com";
-        private static int _lastItemId = 70000;
         private readonly CloudStandInServer _graph = new CloudStandInServer(), _embedly = new CloudStandInServer();
         private readonly int _ingrid, _oskar, _maja;
 
@@ -414,7 +412,12 @@ namespace Meldevia.Tests
 
         private static string NewItem()
         {
-            return Interlocked.Increment(ref _lastItemId).ToString();
+            using (var db = new MeldeviaContainer())
+            {
+                var item = db.NB_Item.Add(new NB_Item { Heading = "Item", Content = "", Startdate = DateTime.UtcNow, Enddate = DateTime.UtcNow.AddDays(1), Created = DateTime.UtcNow, Modified = DateTime.UtcNow, AuthorID = 1, ContentTypeID = 1 });
+                db.SaveChanges();
+                return item.ItemID.ToString();
+            }
         }
 
         private static void As(string login)
@@ -494,9 +497,6 @@ namespace Meldevia.Tests
         {
             using (var db = new MeldeviaContainer())
             {
-                db.Database.ExecuteSqlCommand("INSERT INTO NB_Item (ItemID, Heading, Content, Startdate, Enddate, Created, Modified, AuthorID, ContentTypeID) "
-                    + "SELECT @id, 'Item', '', GETUTCDATE(), GETUTCDATE(), GETUTCDATE(), GETUTCDATE(), @author, 1 WHERE NOT EXISTS (SELECT 1 FROM NB_Item WHERE ItemID = @id)",
-                    new SqlParameter("@id", item), new SqlParameter("@author", principal));
                 db.NB_Read.Add(new NB_Read { ItemID = item, PrincipalID = principal });
                 db.SaveChanges();
             }
