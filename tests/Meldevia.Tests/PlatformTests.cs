@@ -1,6 +1,10 @@
+using System;
+using System.Configuration;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using Briretro.BLL.IoC;
+using Briretro.BLL.Managers;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -50,6 +54,23 @@ namespace Meldevia.Tests
             Assert.Equal(HttpStatusCode.OK, TestProgram.Send(HttpMethod.Get, Route).StatusCode);
             Assert.Equal((string)licence["Started"], (string)JObject.Parse(TestProgram.Send(HttpMethod.Get, Route + "MeldeviaLicenseCheck", "bob@contoso.com").Read())["Started"]);
             jobs.ForEach(job => TestProgram.Send(HttpMethod.Put, Route + job, "timer@contoso.com", "{\"Enabled\":true}"));
+        }
+
+        [Fact]
+        public void TheSelfHostedTimerJobManagerCallsTheTimerJobEndpointEachMinute()
+        {
+            TestProgram.Start();
+            using (var listener = new HttpListener())
+            {
+                listener.Prefixes.Add(ConfigurationManager.AppSettings["AppUrl"]);
+                listener.Start();
+                var call = listener.GetContextAsync();
+                Ioc.Resolve<IMeldeviaTimerjobMananger>().Start();
+
+                Assert.True(call.Wait(TimeSpan.FromSeconds(90)));
+                Assert.Equal("/api/meldevia/365/timerjob", call.Result.Request.Url.AbsolutePath);
+                call.Result.Response.Close();
+            }
         }
 
         [Fact]
