@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
@@ -9,6 +10,7 @@ using Briretro.BLL.IoC;
 using Briretro.BLL.Managers;
 using Briretro.BLL.Objects;
 using Briretro.BLL.WebApiFilters;
+using Briretro.DAL.EF.DAL;
 using BusinessApp.BLL.Managers;
 using BusinessApp.Model;
 using CourseManagement.BLL.Features;
@@ -19,6 +21,8 @@ using Newtonsoft.Json.Linq;
 using Xunit;
 using static Meldevia.Tests.BusinessAppData;
 using CM = CourseManagement.BLL.Managers.CourseManagement;
+
+using Briretro.DAL.EF.DAL;
 
 namespace Meldevia.Tests
 {
@@ -51,9 +55,15 @@ namespace Meldevia.Tests
         private void CreateCourse()
         {
             SharePointStandIn.OutboxFolder = Path.Combine(TestProgram.DataFolder, "outbox-" + Guid.NewGuid().ToString("N"));
+            // Other tests may have made these users before, without an email, and cached them.
+            Ioc.Resolve<ICacheManager>().RemoveAll(string.Empty);
             foreach (var login in new[] { Bob, Carl, Teacher, Erik, Frank, Olaf, Guest })
             {
                 PrincipalId(login);
+                using (var db = new MeldeviaContainer())
+                {
+                    db.Database.ExecuteSqlCommand("UPDATE Principal SET Email = LoginName WHERE LoginName = @login AND (Email IS NULL OR Email = '')", new SqlParameter("@login", login));
+                }
             }
 
             _instanceId = Instance(Admin).Id;
