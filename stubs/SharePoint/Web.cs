@@ -22,6 +22,8 @@ namespace Microsoft.SharePoint.Client
         public WebInformation ParentWeb => Child<WebInformation>(() => W.Parent, null);
         public RegionalSettings RegionalSettings => Child<RegionalSettings>(() => W, null);
         public User GetUserById(int userId) => Child<User>(() => W.Site.Tenant.PrincipalById(W.Site, userId), "User cannot be found.");
+        public File GetFileByServerRelativeUrl(string serverRelativeUrl) => Child<File>(() => W.Site.Webs.SelectMany(w => w.Lists).SelectMany(l => l.Items)
+            .FirstOrDefault(i => i.File != null && Util.Same(i.FileRef, serverRelativeUrl))?.File, "File Not Found.");
         public User EnsureUser(string logonName) => Child<User>(() => W.Site.Tenant.FindUser(logonName), "The specified user " + logonName + " could not be found.");
         public void Update() { }
     }
