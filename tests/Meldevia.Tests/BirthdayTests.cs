@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -57,6 +58,24 @@ namespace Meldevia.Tests
             Assert.Equal(Expected(days, p => p.Location == "Oslo"), oslo);
             Assert.Equal(Expected(days, p => p.Department == "Sales" && p.Location == "Copenhagen"),
                 Birthdays(days, "bob@contoso.com", "useUsersDepartment=true&useUsersLocation=true"));
+        }
+
+        [Fact]
+        public void APersonsPictureUrlAnswersThePictureAndAnUnknownAccountNotFound()
+        {
+            TestProgram.Start();
+            SharePointStandIn.Reload();
+            var persons = JObject.Parse(TestProgram.Send(HttpMethod.Get, "api/meldevia/birthday?plusDays=400&sourceId=undefined&managedProp=undefined&useUsersDepartment=false&useUsersLocation=false", "bob@contoso.com").Read())["persons"];
+            var pictureUrl = (string)persons.Single(p => (string)p["Name"] == "Anna Berg")["PictureURL"];
+
+            var picture = TestProgram.Send(HttpMethod.Get, pictureUrl.Replace("http://127.0.0.1:8080/", ""), "bob@contoso.com");
+            Assert.Equal(HttpStatusCode.OK, picture.StatusCode);
+            Assert.Equal("image/jpeg", picture.Content.Headers.ContentType.MediaType);
+            var tenant = JObject.Parse(System.IO.File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "tenant.json")));
+            Assert.Equal(Convert.FromBase64String((string)tenant.SelectToken("$..[?(@.name == 'anna_contoso_com_MThumb.jpg')].contentBase64")), picture.Content.ReadAsByteArrayAsync().Result);
+
+            var unknown = TestProgram.Send(HttpMethod.Get, "api/meldevia/365/profileimage?accountName=nobody%40contoso.com&SPHostUrl=https%3a%2f%2fcontoso.sharepoint.com", "bob@contoso.com");
+            Assert.Equal(HttpStatusCode.NotFound, unknown.StatusCode);
         }
 
         [Fact]
