@@ -35,7 +35,7 @@ namespace Meldevia.Tests
         public ManualTests()
         {
             TestProgram.Start();
-            _programSettings = Settings(new Dictionary<string, string> { ["GraphBaseUrl"] = "http://127.0.0.1:18110", ["AzureAdBaseUrl"] = "http://127.0.0.1:18110" });
+            _programSettings = TestProgram.Settings(new Dictionary<string, string> { ["GraphBaseUrl"] = "http://127.0.0.1:18110", ["AzureAdBaseUrl"] = "http://127.0.0.1:18110" });
             SharePointStandIn.TenantFile = "Data/manual-tenant.json";
             Ioc.Resolve<ICacheManager>().RemoveAll("");
             using (var db = new MeldeviaContainer())
@@ -56,7 +56,7 @@ namespace Meldevia.Tests
         public void Dispose()
         {
             _cloud.Stop();
-            Settings(_programSettings);
+            TestProgram.Settings(_programSettings);
             SharePointStandIn.TenantFile = null;
             Ioc.Resolve<ICacheManager>().RemoveAll("");
         }
@@ -330,22 +330,6 @@ namespace Meldevia.Tests
                 file.CheckIn("", type);
                 ctx.ExecuteQuery();
             }
-        }
-
-        // Changes app settings of the test configuration in memory (Mono's client configuration system keeps the loaded
-        // Configuration; TestProgram restores that system); answers the values they had.
-        private static Dictionary<string, string> Settings(Dictionary<string, string> values)
-        {
-            var system = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
-            var settings = ((Configuration)system.GetType().GetProperty("Configuration", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(system)).AppSettings.Settings;
-            var before = values.Keys.ToDictionary(k => k, k => settings[k].Value);
-            foreach (var value in values)
-            {
-                settings[value.Key].Value = value.Value;
-                Assert.Equal(value.Value, ConfigurationManager.AppSettings[value.Key]);
-            }
-
-            return before;
         }
 
         private class Page

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Configuration;
 using System.Linq;
 using System.Net;
@@ -54,6 +55,42 @@ namespace Meldevia.Tests
             Assert.Equal(HttpStatusCode.OK, TestProgram.Send(HttpMethod.Get, Route).StatusCode);
             Assert.Equal((string)licence["Started"], (string)JObject.Parse(TestProgram.Send(HttpMethod.Get, Route + "MeldeviaLicenseCheck", "bob@contoso.com").Read())["Started"]);
             jobs.ForEach(job => TestProgram.Send(HttpMethod.Put, Route + job, "timer@contoso.com", "{\"Enabled\":true}"));
+        }
+
+        [Fact]
+        public void RunAllRequestsTheRunOfEachDueJobEachTimeAndLetsTheAnswerGo()
+        {
+            // Run asynchronously, RunAll requests {job}/run on the host of its own request (http://127.0.0.1/ in memory); the listener
+            // does not run the job, which stays due: three RunAll calls, three requests at least, though Mono gives two connections a host.
+            const string Route = "api/meldevia/365/timerjob/";
+            var interval = (int)JObject.Parse(TestProgram.Send(HttpMethod.Get, Route + "MeldeviaLicenseCheck", "bob@contoso.com").Read())["IntervalInMinutes"];
+            TestProgram.Send(HttpMethod.Put, Route + "MeldeviaLicenseCheck", "timer@contoso.com", "{\"Enabled\":true, \"IntervalInMinutes\": 0}");
+            var toggles = TestProgram.Settings(new Dictionary<string, string> { ["ActiveFeatureToggles"] = "Flag1" });
+            using (var listener = new HttpListener())
+            {
+                listener.Prefixes.Add("http://127.0.0.1:80/");
+                listener.Start();
+                try
+                {
+                    for (var i = 0; i < 3; i++)
+                    {
+                        Assert.Equal(HttpStatusCode.OK, TestProgram.Send(HttpMethod.Get, Route).StatusCode);
+                    }
+
+                    for (var i = 0; i < 3; i++)
+                    {
+                        var call = listener.GetContextAsync();
+                        Assert.True(call.Wait(TimeSpan.FromSeconds(10)));
+                        Assert.EndsWith("/run", call.Result.Request.Url.AbsolutePath);
+                        call.Result.Response.Close();
+                    }
+                }
+                finally
+                {
+                    TestProgram.Settings(toggles);
+                    TestProgram.Send(HttpMethod.Put, Route + "MeldeviaLicenseCheck", "timer@contoso.com", "{\"IntervalInMinutes\": " + interval + "}");
+                }
+            }
         }
 
         [Fact]

@@ -85,6 +85,22 @@ namespace Meldevia.Tests
         {
             return response.Content?.ReadAsStringAsync().Result;
         }
+
+        // Changes app settings of the test configuration in memory (Mono's client configuration system keeps the loaded
+        // Configuration; TestProgram restores that system); answers the values they had.
+        public static Dictionary<string, string> Settings(Dictionary<string, string> values)
+        {
+            var system = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+            var settings = ((Configuration)system.GetType().GetProperty("Configuration", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(system)).AppSettings.Settings;
+            var before = values.Keys.ToDictionary(k => k, k => settings[k].Value);
+            foreach (var value in values)
+            {
+                settings[value.Key].Value = value.Value;
+                Assert.Equal(value.Value, ConfigurationManager.AppSettings[value.Key]);
+            }
+
+            return before;
+        }
     }
 
     // Writes the test configuration before any test runs, so that nothing reads the configuration earlier.
