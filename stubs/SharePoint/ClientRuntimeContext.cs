@@ -7,7 +7,7 @@ using System.Net;
 
 namespace Microsoft.SharePoint.Client
 {
-    /// <summary>A connection to one web of the tenant. Writes apply at once; ExecuteQuery raises the errors the batch met.</summary>
+    /// <summary>A connection to one web of the tenant. Writes apply at once until the batch meets an error; ExecuteQuery raises the errors the batch met.</summary>
     public class ClientRuntimeContext : IDisposable
     {
         private readonly List<Exception> pending = new List<Exception>();
@@ -74,6 +74,12 @@ namespace Microsoft.SharePoint.Client
         internal void AddError(Exception e)
         {
             lock (pending) pending.Add(e);
+        }
+
+        /// <summary>The batch met an error: as in SharePoint, the operations after it are not applied.</summary>
+        internal bool Stopped
+        {
+            get { lock (pending) return pending.Count > 0; }
         }
 
         public void Dispose() { }

@@ -24,23 +24,31 @@ namespace Microsoft.SharePoint.Client
 
         public void CheckOut()
         {
+            if (Context.Stopped) return;
             var f = F;
-            var me = Context.CurrentPrincipal.LoginName;
+            var me = Context.CurrentPrincipal;
             lock (SharePointStandIn.Sync)
             {
-                if (f.CheckedOutBy == null) f.CheckedOutBy = me;
-                else if (!Util.Same(f.CheckedOutBy, me)) Fail("The file \"" + f.Item.FileRef + "\" is checked out for editing by " + f.CheckedOutBy + ".");
+                if (f.CheckedOutBy == null) f.CheckedOutBy = me.LoginName;
+                else if (!me.Matches(f.CheckedOutBy)) Fail("The file \"" + f.Item.FileRef + "\" is checked out for editing by " + f.CheckedOutBy + ".");
             }
         }
 
         public void CheckIn(string comment, CheckinType checkInType)
         {
+            if (Context.Stopped) return;
             var f = F;
+            var me = Context.CurrentPrincipal;
             lock (SharePointStandIn.Sync)
             {
                 if (f.CheckedOutBy == null)
                 {
                     Fail("The file \"" + f.Item.FileRef + "\" is not checked out.");
+                    return;
+                }
+                if (!me.Matches(f.CheckedOutBy))
+                {
+                    Fail("The file \"" + f.Item.FileRef + "\" is checked out for editing by " + f.CheckedOutBy + ".");
                     return;
                 }
                 f.CheckedOutBy = null;
@@ -50,6 +58,7 @@ namespace Microsoft.SharePoint.Client
 
         public void Publish(string comment)
         {
+            if (Context.Stopped) return;
             var f = F;
             lock (SharePointStandIn.Sync)
             {
@@ -62,6 +71,7 @@ namespace Microsoft.SharePoint.Client
 
         public void Approve(string comment)
         {
+            if (Context.Stopped) return;
             var f = F;
             lock (SharePointStandIn.Sync)
             {

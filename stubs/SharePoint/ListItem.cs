@@ -54,6 +54,12 @@ namespace Microsoft.SharePoint.Client
             lock (SharePointStandIn.Sync)
             {
                 var file = item.File;
+                if (file != null && file.CheckedOutBy != null && !me.Matches(file.CheckedOutBy)) Fail("The file \"" + item.FileRef + "\" is checked out for editing by " + file.CheckedOutBy + ".");
+                if (Context.Stopped)
+                {
+                    pending.Clear();
+                    return;
+                }
                 if (file != null && file.CheckedOutBy == null && item.List.ForceCheckout)
                 {
                     Fail("The file \"" + item.FileRef + "\" is not checked out.  You must first check out this document before making changes.");

@@ -41,6 +41,7 @@ namespace Meldevia.Tests
             Assert.Equal(Hr + "/SitePages/Policy.aspx", (string)hr[0]["Path"]);
 
             hr[0]["ChangeContact"] = true;
+            hr[1]["ChangeContact"] = true;
             hr[2]["ChangeContact"] = true;
             var post = TestProgram.Send(HttpMethod.Post, Route + "?account=bob@contoso.com", "admin@contoso.com", hr.ToString());
             Assert.Equal("true", post.Read());
@@ -49,7 +50,9 @@ namespace Meldevia.Tests
             Assert.Equal(new[] { "News", "Policy", "Team" }, Titles(bobs));
             Assert.All(bobs, p => Assert.Equal("Bob Dahl", (string)p["ActualContact"]));
             Assert.All(bobs, p => Assert.False((bool)p["IsCheckedOut"]));
-            Assert.Equal(new[] { "Holidays" }, Titles(Pages("anna@contoso.com", false, Hr)));
+            var annas = Pages("anna@contoso.com", false, Hr);
+            Assert.Equal(new[] { "Holidays" }, Titles(annas));
+            Assert.True((bool)annas[0]["IsCheckedOut"]);
             using (var ctx = new ClientContext(Hr))
             {
                 var policy = ctx.Web.Lists.GetByTitle("Site Pages").GetItemById(1);

@@ -7,7 +7,7 @@ namespace Microsoft.Online.SharePoint.TenantAdministration
 {
     public class Tenant : ClientObject
     {
-        public Tenant(ClientRuntimeContext context) : base(context, context.Tenant, null) { }
+        public Tenant(ClientRuntimeContext context) : base(context, context.SiteData == null ? null : context.Tenant, context.SiteData == null ? "The site does not exist." : null) { }
 
         /// <summary>Adds a site collection (root web with "Documents" and "Site Pages", owner in the Owners group).</summary>
         public SpoOperation CreateSite(SiteCreationProperties siteCreationProperties)
