@@ -42,7 +42,7 @@ namespace Meldevia.Tests
 
             // Administrators: only an administrator adds or removes one.
             Assert.Contains("UnauthorizedAccessException", Assert.Throws<HttpRequestException>(() => Call(HttpMethod.Post, "Instances/" + instance.Id + "/Administrators", Requester, new { LoginName = Requester })).Message);
-            Assert.Equal(Carl, (string)Call(HttpMethod.Post, "Instances/" + instance.Id + "/Administrators", Admin, new { LoginName = Carl })["LoginName"]);
+            Assert.Equal(Carl, (string)Call(HttpMethod.Post, "Instances/" + instance.Id + "/Administrators", Admin, new { LoginName = Carl })["DisplayName"]);
             Assert.Equal(new[] { Admin, Carl }, Call(HttpMethod.Get, "Instances/" + instance.Id + "/Administration", Requester)["Administrators"].Select(a => (string)a["LoginName"]).OrderBy(l => l));
             Call(HttpMethod.Delete, "Instances/" + instance.Id + "/Administrators/" + Carl, Admin);
             Call(HttpMethod.Post, "Instances/" + instance.Id + "/Administrators", Admin, new { LoginName = Dora });
@@ -104,6 +104,7 @@ namespace Meldevia.Tests
 
             // Roles with default principals.
             var role = Call(HttpMethod.Post, "SiteTypes/" + instance.Id + "/" + id + "/Roles", Admin, new { Name = "Members", SharePointGroup = "Members", DefaultPrincipals = new[] { new { PrincipalID = carlId } } });
+            Assert.Equal(Carl, (string)role["DefaultPrincipals"].Single()["LoginName"]);
             var roles = Call(HttpMethod.Get, "SiteTypes/" + instance.Id + "/" + id + "/Roles", Requester);
             Assert.Equal(Carl, (string)roles.Single()["DefaultPrincipals"].Single()["LoginName"]);
             Assert.Equal("Members", (string)Call(HttpMethod.Get, "Instances/" + instance.Id + "/Roles", Requester).Single()["Name"]);

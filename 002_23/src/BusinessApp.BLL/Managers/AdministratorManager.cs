@@ -44,7 +44,7 @@ namespace BusinessApp.BLL.Managers
                 _uow.SaveChanges();
             }
 
-            return ToDto(principal);
+            return ToDto(_principalManager.GetPrincipalById(principal.PrincipalID));
         }
 
         public IEnumerable<AdministratorDto> GetAllByPrincipalIds(List<int> principalIds, string instanceUrl)

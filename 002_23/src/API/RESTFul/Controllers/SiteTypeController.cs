@@ -209,7 +209,7 @@ namespace BusinessApp.AppService.Controllers
 
             this.clearV1SitesCache(instanceId);
 
-            return Mapper.Map<RoleDto>(result);
+            return GetRoles(instanceId, siteTypeId).Single(r => r.Id == result.RepositoryConfigRoleId);
         }
 
         [Route("{instanceId}/{siteTypeId}/Roles/{roleId}")]
