@@ -4,7 +4,7 @@ using System.Data.Entity.ModelConfiguration.Conventions;
 namespace Briretro.DAL.EF.DAL
 {
     // The Meldevia database (connection string "MeldeviaContainer"); its tables are created by MeldeviaSchema.sql.
-    // Each part's entities are added in a partial file of its own; tables are named as the entity classes.
+    // Each part's entities are added in a partial file of its own; tables are named as the entity classes, or by their [Table] attribute.
     public partial class MeldeviaContainer : DbContext
     {
         static MeldeviaContainer()

@@ -547,7 +547,7 @@ CREATE TABLE [dbo].[PL_Link] (
     [IsSystemLink] bit NOT NULL
 );
 GO
-CREATE TABLE [dbo].[PL_LinkViewer] (
+CREATE TABLE [dbo].[PL_LinkViewers] (
     [LinkID] int NOT NULL REFERENCES [PL_Link]([LinkID]),
     [PrincipalID] int NOT NULL,
     PRIMARY KEY ([LinkID], [PrincipalID])
@@ -580,9 +580,46 @@ CREATE TABLE [dbo].[PL_LinkOrder] (
     PRIMARY KEY ([PrincipalID], [UserCategoryId], [ViewID])
 );
 GO
-CREATE TABLE [dbo].[PL_LinkUserCategory] (
+CREATE TABLE [dbo].[PL_LinkUserCategories] (
     [LinkID] int NOT NULL,
     [UserCategoryId] int NOT NULL,
+    [PrincipalID] int NULL,
     PRIMARY KEY ([LinkID], [UserCategoryId])
+);
+GO
+-- Tables of parts not shipped here (push notifications, gamification, canteen menu, favourite sites) that the duplicate
+-- principals fix (ValidateDuplicatePrincipals) updates: only the columns it names.
+CREATE TABLE [dbo].[NB_NotificationLog] (
+    [PrincipalID] int NOT NULL,
+    [ItemID] int NOT NULL,
+    [DeviceID] nvarchar(450) NULL
+);
+GO
+CREATE TABLE [dbo].[NB_Personal_PushedEvents] (
+    [PrincipalID] int NOT NULL
+);
+GO
+CREATE TABLE [dbo].[NB_Personal_PushedEvent_Defaults] (
+    [PrincipalID] int NOT NULL
+);
+GO
+CREATE TABLE [dbo].[GF_Accolade] (
+    [Reciever_PrincipalID] int NOT NULL,
+    [Author_PrincipalID] int NOT NULL
+);
+GO
+CREATE TABLE [dbo].[GF_InternalTeamMember] (
+    [GF_InteralTeam_Id] int NOT NULL,
+    [Principal_PrincipalID] int NOT NULL
+);
+GO
+CREATE TABLE [dbo].[CM_CanteenEditor] (
+    [CM_Canteen_Id] int NOT NULL,
+    [Editors_PrincipalID] int NOT NULL
+);
+GO
+CREATE TABLE [dbo].[BA_PrincipalBA_Site] (
+    [FavouriteBy_PrincipalId] int NOT NULL,
+    [BA_Site_Id] int NOT NULL
 );
 GO

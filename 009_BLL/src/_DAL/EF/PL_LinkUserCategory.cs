@@ -3,6 +3,7 @@ using System.ComponentModel.DataAnnotations.Schema;
 
 namespace Briretro.DAL.EF.DAL
 {
+    [Table("PL_LinkUserCategories")]
     public class PL_LinkUserCategory
     {
         [Key, Column(Order = 0)]

@@ -4,6 +4,7 @@ using System.ComponentModel.DataAnnotations.Schema;
 namespace Briretro.DAL.EF.DAL
 {
     // The audience of a link: one row per principal.
+    [Table("PL_LinkViewers")]
     public class PL_LinkViewer
     {
         [Key, Column(Order = 0)]
