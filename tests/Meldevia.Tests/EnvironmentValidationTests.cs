@@ -1,8 +1,10 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using Briretro.BLL.EnvironmentValidation;
 using Briretro.BLL.IoC;
 using Briretro.BLL.Managers;
+using Briretro.DAL.EF.DAL;
 using Xunit;
 using Status = Briretro.BLL.EnvironmentValidation.EnvironmentValidationStatus;
 
@@ -25,6 +27,40 @@ namespace Meldevia.Tests
             var licence = results.Single(r => r.Name == "ValidateLicense");
             Assert.Equal(Status.Failed, licence.Status);
             Assert.Equal("Status: Missing", licence.Message);
+        }
+
+        [Fact]
+        public void TheDuplicatePrincipalsFixMergesUsersSharingALoginNameIntoTheFirst()
+        {
+            TestProgram.Start();
+            var login = "twin." + Guid.NewGuid().ToString("N").Substring(0, 8) + "@contoso.com";
+            var item = Guid.NewGuid().ToString("N");
+            int kept = Twin(login), merged = Twin(login), link;
+            using (var db = new MeldeviaContainer())
+            {
+                db.Like.Add(new Like { TargetID = item, TargetType = PostType.NBItem, PrincipalID = kept, Timestamp = DateTime.Now });
+                db.Like.Add(new Like { TargetID = item, TargetType = PostType.NBItem, PrincipalID = merged, Timestamp = DateTime.Now });
+                db.Like.Add(new Like { TargetID = item + "-other", TargetType = PostType.NBItem, PrincipalID = merged, Timestamp = DateTime.Now });
+                db.Comment.Add(new Comment { TargetID = item, TargetType = PostType.NBItem, Content = "Twin", AuthorID = merged, Status = CommentStatus.New, DatePosted = DateTimeOffset.Now });
+                var pl = db.PL_Link.Add(new PL_Link { Name = "Twin link", PrincipalID = merged });
+                db.SaveChanges();
+                link = pl.LinkID;
+                db.PL_LinkViewer.Add(new PL_LinkViewer { LinkID = link, PrincipalID = merged });
+                db.SaveChanges();
+            }
+
+            var runner = Ioc.Resolve<EnvironmentValidationRunner>();
+            Assert.Equal(Status.Warning, runner.Run(true).Single(r => r.Name == "ValidateNoDuplicatePrincipalsExists").Status);
+            Assert.Equal(IssueFixResult.IssueFixStatus.Success, runner.Fix("ValidateNoDuplicatePrincipalsExists").Status);
+
+            using (var db = new MeldeviaContainer())
+            {
+                Assert.Equal(new[] { kept }, db.Principal.Where(p => p.LoginName == login).Select(p => p.PrincipalID));
+                Assert.Equal(new[] { item, item + "-other" }, db.Like.Where(l => l.PrincipalID == kept).Select(l => l.TargetID).OrderBy(t => t));
+                Assert.Equal(new[] { kept, kept, kept }, new[] { db.Comment.Single(c => c.TargetID == item).AuthorID, db.PL_Link.Find(link).PrincipalID, db.PL_LinkViewer.Single(v => v.LinkID == link).PrincipalID });
+            }
+
+            Assert.Equal(Status.Success, runner.Run(true).Single(r => r.Name == "ValidateNoDuplicatePrincipalsExists").Status);
         }
 
         [Theory]
@@ -65,6 +101,16 @@ namespace Meldevia.Tests
             var exception = results.Single(r => r.Name == "ValidateDocumentationConnection");
             Assert.Equal(Status.UnhandledException, exception.Status);
             Assert.Contains("ArgumentNullException", exception.Message);
+        }
+
+        private static int Twin(string login)
+        {
+            using (var db = new MeldeviaContainer())
+            {
+                var twin = db.Principal.Add(new Principal { LoginName = login, DisplayName = "Twin", Type = PrincipalType.User });
+                db.SaveChanges();
+                return twin.PrincipalID;
+            }
         }
 
         private class Settings : Dictionary<string, string>, IAppSettingsManager

@@ -98,14 +98,66 @@ namespace Meldevia.Tests
         }
 
         [Fact]
-        public void ItemFeedAndItemStopAtTheStoredProcedureOnTheStandIn()
+        public void ItemFeedPagesAndFiltersTheItemsTheUserReads()
         {
-            foreach (var path in new[] { "items?filters=current&take=5", "items/1" })
+            var term = Guid.NewGuid().ToString("N");
+            var channel = Channel("Feed", rights: new[] { Tuple.Create(_nina, 2, false), Tuple.Create(_olav, 2, false) });
+            var archive = Channel("Feed archive", rights: new[] { Tuple.Create(_nina, 1, false), Tuple.Create(_olav, 2, false) });
+            var tagged = Item("News " + term, channel, start: -1);
+            tagged["Tags"] = JArray.Parse("[{\"Id\":\"" + Guid.NewGuid() + "\",\"TermSetId\":\"" + TermSet + "\",\"Labels\":[{\"Language\":1033,\"Value\":\"Finance\"}]}]");
+            int news = (int)Post("items", tagged, Nina)["Id"], rss = (int)Post("items", Item("RSS " + term, channel, contentType: 3, start: -2), Olav)["Id"];
+            int old = (int)Post("items", Item("Old " + term, archive, start: -4, end: -3), Olav)["Id"];
+            NoticeboardData.Item("Closed " + term, Channel("Closed", breakInherit: true), _olav);
+            Func<string, int[]> ids = query => Get("items?searchTerm=" + term + "&" + query, Nina)["Items"].Select(i => (int)i["Id"]).ToArray();
+            Func<double, string> date = days => Uri.EscapeDataString(DateTimeOffset.UtcNow.AddDays(days).ToString("o"));
+
+            var page = Get("items?searchTerm=" + term.ToUpperInvariant() + "&take=1&skip=1", Nina);
+            Assert.Equal(new[] { 3, rss }, new[] { (int)page["TotalCount"], (int)page["Items"].Single()["Id"] });
+            Assert.Equal(new[] { news, rss, old }, ids(""));
+            Assert.Equal(new[] { news }, ids("filters=mine"));
+            Assert.Equal(new[] { news, rss }, ids("filters=current"));
+            Assert.Equal(new[] { rss }, ids("contentTypes=rss"));
+            Assert.Equal(new[] { old }, ids("channelIds=" + archive));
+            Assert.Equal(new[] { rss, old }, ids("authorIds=" + _olav));
+            Assert.Equal(new[] { rss }, ids("minStartDate=" + date(-3) + "&maxStartDate=" + date(-1.5)));
+            Assert.Equal(new[] { news, rss }, ids("minEndDate=" + date(0)));
+            Assert.Equal(new[] { old }, ids("maxEndDate=" + date(0)));
+            using (var db = new MeldeviaContainer())
             {
-                var response = TestProgram.Send(HttpMethod.Get, Api + path, Nina);
-                Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
-                Assert.Contains("stored procedure", response.Read());
+                db.NB_Read.Add(new NB_Read { ItemID = rss, PrincipalID = _nina });
+                db.SaveChanges();
             }
+
+            Assert.Equal(new[] { news, old }, ids("filters=unread"));
+            var item = Get("items?searchTerm=" + term, Nina)["Items"][0];
+            Assert.Equal(new object[] { Nina, "News", 2, false }, new object[] { (string)item["Author"]["LoginName"], (string)item["ContentType"]["Name"], (int)item["Channels"].Single()["RightsLevel"], (bool)item["ReadByCurrentUser"] });
+            var byTag = new GetItems.ListOptions { searchTerm = term, tagIds = (string)tagged["Tags"][0]["Id"] };
+            AsUser(Nina, () => Assert.Equal(new[] { news }, Ioc.Resolve<GetItems>().GetItemsAsync(byTag).GetAwaiter().GetResult().Select(i => i.Id)));
+        }
+
+        [Fact]
+        public void ItemComesWithItsCommentsAndLikesWhenAskedFor()
+        {
+            var channel = Channel("Social", breakInherit: true, rights: new[] { Tuple.Create(_nina, 2, false) });
+            var id = (int)Post("items", Item("Social", channel), Nina)["Id"];
+            using (var db = new MeldeviaContainer())
+            {
+                var comment = db.Comment.Add(new Comment { TargetID = id.ToString(), TargetType = PostType.NBItem, Content = "Nice", AuthorID = _olav, Status = CommentStatus.New, DatePosted = DateTimeOffset.Now.AddMinutes(-2) });
+                db.SaveChanges();
+                db.Comment.Add(new Comment { TargetID = comment.CommentID.ToString(), TargetType = PostType.Comment, Content = "Thanks", AuthorID = _nina, Status = CommentStatus.New, DatePosted = DateTimeOffset.Now.AddMinutes(-1) });
+                db.Like.Add(new Like { TargetID = id.ToString(), TargetType = PostType.NBItem, PrincipalID = _olav, Timestamp = DateTime.Now });
+                db.Like.Add(new Like { TargetID = comment.CommentID.ToString(), TargetType = PostType.Comment, PrincipalID = _nina, Timestamp = DateTime.Now });
+                db.SaveChanges();
+            }
+
+            var item = Get("items/" + id + "?maxCommentsToGet=5&maxLikesToGet=5", Nina);
+            var comment1 = item["Comments"]["Items"].Single();
+            Assert.Equal(new object[] { 2, 1, false, Olav }, new object[] { (int)item["Comments"]["TotalCount"], (int)item["Likes"]["TotalCount"], (bool)item["LikedByCurrentUser"], (string)item["Likes"]["Items"].Single()["Author"]["LoginName"] });
+            Assert.Equal(new object[] { "Nice", Olav, true, Nina, "Thanks" }, new object[] { (string)comment1["Content"], (string)comment1["Author"]["LoginName"], (bool)comment1["LikedByCurrentUser"], (string)comment1["Likes"]["Items"].Single()["Author"]["LoginName"], (string)comment1["Replies"]["Items"].Single()["Content"] });
+
+            var plain = Get("items/" + id, Nina);
+            Assert.Equal(new[] { 2, 0, 0 }, new[] { (int)plain["Comments"]["TotalCount"], plain["Comments"]["Items"].Count(), plain["Likes"]["Items"].Count() });
+            Assert.Equal(JTokenType.Null, Get("items/" + id, Olav).Type);
         }
 
         [Fact]

@@ -213,25 +213,24 @@ namespace Meldevia.Tests
         }
 
         [Fact]
-        public void OneItemOfAViewStopsAtTheStoredProcedureOnTheStandIn()
+        public void OneItemOfAViewAndTheFeedsOfAViewAndItsSetHoldTheItemsOfTheSelectedChannels()
         {
-            int channel = NoticeboardData.Channel("Single"), outside = NoticeboardData.Channel("Outside");
-            var view = View(channel);
+            int channel = NoticeboardData.Channel("Single"), outside = NoticeboardData.Channel("Outside"), unselected = NoticeboardData.Channel("Unselected");
+            var view = View(channel, unselected);
             NoticeboardData.Mandatory(view.SetId, channel, 1);
             int item = NoticeboardData.Item("Single", channel, _olavId), other = NoticeboardData.Item("Outside", outside, _olavId);
+            NoticeboardData.Item("Unselected", unselected, _olavId);
 
-            var response = TestProgram.Send(HttpMethod.Get, Api + view.Id + "/items/" + item, _nina);
-            Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
-            Assert.Contains("stored procedure", response.Read());
+            var found = Send(HttpMethod.Get, view.Id + "/items/" + item, _nina);
+            Assert.Equal(new object[] { true, "Single", channel }, new object[] { (bool)found["allowed"], (string)found["item"]["Heading"], (int)found["item"]["Channels"].Single()["Id"] });
+            Assert.True((bool)Send(HttpMethod.Get, view.Id + "/items/" + other, _nina)["notfound"]);
+            Assert.True((bool)Send(HttpMethod.Get, view.Id + "/items/999999", _nina)["notfound"]);
 
-            // The view's own part of the job, after the V3 feed has found the item.
-            var items = Ioc.Resolve<ItemManager>();
+            var items = Ioc.Resolve<Noticeboard.BLL.V3.Features.GetItems>();
             NoticeboardData.AsUser(_nina, () =>
             {
-                var found = items.GetItemAsync(Guid.Parse(view.Id), item).GetAwaiter().GetResult();
-                Assert.Equal(new object[] { "Single", channel }, new object[] { found.Heading, found.Channels.Single().Id });
-                var hidden = items.GetItemAsync(Guid.Parse(view.Id), other).GetAwaiter().GetResult();
-                Assert.Equal(new object[] { null, 0 }, new object[] { hidden.Heading, hidden.Channels.Count() });
+                Assert.Equal(new[] { item }, items.GetItemsByViewAsync(Guid.Parse(view.Id), new Noticeboard.BLL.V3.Features.GetItems.ListOptions()).GetAwaiter().GetResult().Select(i => i.Id));
+                Assert.Equal(new[] { item }, items.GetItemsByChannelSetAsync(view.SetId, new Noticeboard.BLL.V3.Features.GetItems.ListOptions()).GetAwaiter().GetResult().Select(i => i.Id));
             });
         }
 

@@ -20,9 +20,10 @@ namespace Meldevia.Tests
     {
         private const string Api = "api/meldevia/365/principals/";
         private const string Graph = "http://127.0.0.1:18050/v1.0/";
-        private const string Ingrid = "ingrid.berg@contoso.com", Oskar = "oskar.lund@contoso.com", Maja = "maja.holm@contoso.com";
+        private const string Ingrid = "ingrid.berg@contoso.com", Oskar = "oskar.lund@contoso.com", Maja = "maja.holm@contoso.com", Nils = "nils.dahl@contoso.com";
         private const string Kim = "kim_outlook.com#EXT#@contoso.onmicrosoft.com", Lee = "lee_example.com#EXT#@contoso.onmicrosoft.com";
         private static readonly Guid IngridId = Guid.Parse("a0000000-0000-4000-8000-000000000001"), OskarId = Guid.Parse("a0000000-0000-4000-8000-000000000002");
+        private static readonly Guid MajaId = Guid.Parse("a0000000-0000-4000-8000-000000000003"), NilsId = Guid.Parse("a0000000-0000-4000-8000-000000000004");
         private static readonly Guid SalesId = Guid.Parse("b0000000-0000-4000-8000-000000000001"), NordicId = Guid.Parse("b0000000-0000-4000-8000-000000000002");
         private readonly CloudStandInServer _cloud = new CloudStandInServer();
 
@@ -59,6 +60,60 @@ namespace Meldevia.Tests
 
             var many = JObject.Parse(TestProgram.Send(HttpMethod.Post, Api + "ensureMany", Ingrid, "[{\"LoginName\":\"" + Ingrid + "\"},{\"LoginName\":\"" + Oskar + "\"}]").Read());
             Assert.Equal(new[] { ingrid, oskar }, many["principals"].Select(p => (int)p["PrincipalID"]));
+        }
+
+        [Fact]
+        public void FirstSignInAndEnsureCreateThePrincipalsOfDirectoryUsersNotInTheDatabase()
+        {
+            string maja = NewLogin(MajaId), oskar = NewLogin(OskarId), nils = NewLogin(NilsId);
+            var nordic = Group(NordicId, "Nordic Team", PrincipalType.Group);
+
+            var me = JObject.Parse(TestProgram.Send(HttpMethod.Get, Api + "me", maja).Read());
+            var id = (int)me["PrincipalID"];
+            Assert.Equal(new object[] { "Maja Holm", id, MajaId }, new object[] { (string)me["DisplayName"], Row(maja).PrincipalID, Row(maja).ADId });
+            Assert.Contains(id, MemberIds(nordic));   // the new user's groups
+            Ioc.Resolve<ICacheManager>().RemoveAll("Principal");
+            Assert.Equal(id, (int)JObject.Parse(TestProgram.Send(HttpMethod.Get, Api + "me", maja).Read())["PrincipalID"]);
+
+            var one = JObject.Parse(TestProgram.Send(HttpMethod.Post, Api + "ensure", Ingrid, "{\"LoginName\":\"" + oskar + "\"}").Read());
+            Assert.Equal(Row(oskar).PrincipalID, (int)one["principal"]["PrincipalID"]);
+            var many = JObject.Parse(TestProgram.Send(HttpMethod.Post, Api + "ensureMany", Ingrid, "[{\"LoginName\":\"" + nils + "\"},{\"LoginName\":\"" + oskar + "\"}]").Read());
+            Assert.Equal(new[] { Row(nils).PrincipalID, Row(oskar).PrincipalID }, many["principals"].Select(p => (int)p["PrincipalID"]));
+        }
+
+        [Fact]
+        public void EnsureCreatesAGroupPrincipalOnceAndThenFindsIt()
+        {
+            var groupId = Guid.NewGuid();
+            var json = "{\"Type\":2,\"GroupId\":\"" + groupId + "\",\"DisplayName\":\"Project group\"}";
+
+            // Created; the sync of the new group then ends at the (SqlConnection) cast for SqlBulkCopy.
+            Assert.Contains("SqlConnection", TestProgram.Send(HttpMethod.Post, Api + "ensure", Ingrid, json).Read());
+            using (var db = new MeldeviaContainer())
+            {
+                var created = db.Principal.Single(p => p.GroupId == groupId);
+                Assert.Equal(new object[] { PrincipalType.Group, "Project group", groupId }, new object[] { created.Type, created.DisplayName, created.ADId });
+                Assert.Equal(created.PrincipalID, (int)JObject.Parse(TestProgram.Send(HttpMethod.Post, Api + "ensure", Ingrid, json).Read())["principal"]["PrincipalID"]);
+                Assert.Single(db.Principal.Where(p => p.GroupId == groupId));
+            }
+        }
+
+        [Fact]
+        public void EnsureClaimGroupsMakesTheUserAMemberOfExactlyTheClaimedGroups()
+        {
+            var login = NewLogin(NilsId);
+            Guid first = Guid.NewGuid(), second = Guid.NewGuid();
+            var sync = Ioc.Resolve<PrincipalSyncronizer>();
+
+            sync.EnsureClaimGroups(login, new List<Guid> { first, second });
+            var user = Row(login).PrincipalID;
+            Assert.Equal(new[] { user }, MemberIds(GroupRow(first)));
+            Assert.Equal(new[] { user }, MemberIds(GroupRow(second)));
+
+            sync.EnsureClaimGroups(login, new List<Guid> { second });
+            Assert.Empty(MemberIds(GroupRow(first)));
+            Assert.Equal(new[] { user }, MemberIds(GroupRow(second)));
+            Assert.Equal(user, Row(login).PrincipalID);
         }
 
         [Fact]
@@ -269,18 +324,20 @@ namespace Meldevia.Tests
         }
 
         [Fact]
-        public void ADGroupSynchronizerRemovesMembersLeftAndRenamesGroups()
+        public void ADGroupSynchronizerAddsAndRemovesMembersAndRenamesGroups()
         {
             var ingrid = User(Ingrid, "Ingrid Berg", IngridId);
             var oskar = User(Oskar, "Oskar Lund", OskarId);
+            var nils = User(Nils, "Nils Dahl", NilsId);
             var sales = Group(SalesId, "Sales", PrincipalType.Group, ingrid, oskar);
             StartGroupDeltaHere();
 
             GraphCall("DELETE", $"groups/{SalesId}/members/{OskarId}/$ref");
+            GraphCall("POST", $"groups/{SalesId}/members/$ref", "{\"@odata.id\":\"" + Graph + "directoryObjects/" + NilsId + "\"}");
             GraphCall("PATCH", "groups/" + SalesId, "{\"displayName\":\"Sales and Marketing\"}");
             Ioc.Resolve<ADGroupSynchronizer>().SyncronizeAllUsers();
 
-            Assert.Equal(new[] { ingrid }, MemberIds(sales));
+            Assert.Equal(new[] { ingrid, nils }, MemberIds(sales));
             Assert.Equal("Sales and Marketing", Row(sales).DisplayName);
             Assert.NotNull(Row(sales).LastSync);
         }
@@ -340,6 +397,22 @@ namespace Meldevia.Tests
                 client.Headers[HttpRequestHeader.ContentType] = "application/json";
                 var answer = method == "GET" ? client.DownloadString(url) : client.UploadString(url, method, json ?? string.Empty);
                 return string.IsNullOrEmpty(answer) ? null : JObject.Parse(answer);
+            }
+        }
+
+        // A login of the directory user, not yet in the database.
+        private static string NewLogin(Guid userId)
+        {
+            var login = "new." + Guid.NewGuid().ToString("N").Substring(0, 8) + "@contoso.com";
+            GraphCall("PATCH", "users/" + userId, "{\"userPrincipalName\":\"" + login + "\"}");
+            return login;
+        }
+
+        private static int GroupRow(Guid groupId)
+        {
+            using (var db = new MeldeviaContainer())
+            {
+                return db.Principal.Single(p => p.GroupId == groupId).PrincipalID;
             }
         }
 

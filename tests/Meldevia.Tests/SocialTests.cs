@@ -261,39 +261,43 @@ namespace Meldevia.Tests
         }
 
         [Fact]
-        public void SetLikeStatusUnlikesButLikingStopsAtMergeOnTheSqlServerStandIn()
+        public void LikeTogglesTheUsersLikeAndSetLikeStatusSetsIt()
         {
             var item = NewItem();
-            AddLike(item, PostType.NBItem, _ingrid);
+            AddLike(item, PostType.NBItem, _oskar);
+            Func<string[]> likers = () => Social.GetLikes(item, PostType.NBItem).Select(l => l.Principal.LoginName).OrderBy(l => l).ToArray();
+
+            Assert.True(Social.Like(item, PostType.NBItem));
+            Assert.Equal(new[] { Ingrid, Oskar }, likers());
+            Assert.True(Social.Like(item, PostType.NBItem));
+            Assert.Equal(new[] { Oskar }, likers());
+            Assert.False(Social.Like("not-a-number", PostType.NBItem));
+
+            Assert.True(Social.SetLikeStatus(item, PostType.NBItem, true));
+            Assert.True(Social.SetLikeStatus(item, PostType.NBItem, true));
+            using (var db = new MeldeviaContainer())
+            {
+                Assert.Equal(1, db.Like.Count(l => l.TargetID == item && l.PrincipalID == _ingrid));
+            }
 
             Assert.True(Social.SetLikeStatus(item, PostType.NBItem, false));
-            Assert.Empty(Social.GetLikes(item, PostType.NBItem));
-
-            Assert.False(Social.SetLikeStatus(item, PostType.NBItem, true));   // DELETE runs, then MERGE [Like] is refused
-            Assert.Empty(Social.GetLikes(item, PostType.NBItem));
+            Assert.Equal(new[] { Oskar }, likers());
         }
 
         [Fact]
-        public void LikeTogglesWithMergeWhichTheSqlServerStandInRefuses()
-        {
-            var item = NewItem();
-
-            Assert.False(Social.Like(item, PostType.NBItem));
-            Assert.Empty(Social.GetLikes(item, PostType.NBItem));
-            Assert.False(Social.Like("not-a-number", PostType.NBItem));
-        }
-
-        [Fact]
-        public void MarkSPItemAsReadStopsAtMergeOnTheSqlServerStandIn()
+        public void MarkSPItemAsReadRecordsTheReadOfACommentedPageOnce()
         {
             var page = "page-" + NewItem();
             Comment(page, PostType.ContentPage, "read me", _oskar);
 
             Social.MarkSPItemAsRead(page);
+            Social.MarkSPItemAsRead(page);
+            Social.MarkSPItemAsRead(page + "-uncommented");
 
             using (var db = new MeldeviaContainer())
             {
-                Assert.False(db.SP_Read.Any(r => r.TargetID == page));
+                Assert.Equal(new[] { _ingrid }, db.SP_Read.Where(r => r.TargetID == page).Select(r => r.PrincipalID));
+                Assert.False(db.SP_Read.Any(r => r.TargetID == page + "-uncommented"));
             }
         }
 
