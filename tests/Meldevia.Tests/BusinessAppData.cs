@@ -10,8 +10,8 @@ using Newtonsoft.Json.Linq;
 
 namespace Meldevia.Tests
 {
-    // BusinessApp test data: principals (every user a test names, since a new one would be created by T-SQL the SQL Server
-    // stand-in cannot run), an app and an instance written straight into the database, the SharePoint tenant file.
+    // BusinessApp test data: principals (every user a test names, named by the login), an app and an instance written
+    // straight into the database, the SharePoint tenant file.
     public static class BusinessAppData
     {
         // Starts the program, and the cloud stand-in (Graph, Azure AD) with Data/BusinessAppCloud.json on the port of the

@@ -41,7 +41,7 @@ namespace Meldevia.Tests
             using (var db = new MeldeviaContainer())
             {
                 db.Database.ExecuteSqlCommand("DELETE FROM Manual");
-                // The users' principals (the stand-in cannot run the MERGE that adds a user on first sight).
+                // The users' principals, named by the login.
                 foreach (var login in new[] { Admin, Ingrid, Oskar, Maja, Nils }.Where(l => !db.Principal.Any(p => p.LoginName == l)))
                 {
                     db.Principal.Add(new Briretro.DAL.EF.DAL.Principal { LoginName = login, Type = PrincipalType.User, DisplayName = login, LanguageTag = "en-us" });
