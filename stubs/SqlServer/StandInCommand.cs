@@ -3,6 +3,7 @@ using System;
 using System.Data;
 using System.Data.Common;
 using System.Data.SQLite;
+using System.Linq;
 
 namespace Meldevia.SqlServerStandIn
 {
@@ -48,10 +49,22 @@ namespace Meldevia.SqlServerStandIn
         public override void Cancel() => inner.Cancel();
         protected override DbParameter CreateDbParameter() => new SQLiteParameter();
         public override void Prepare() { Sync(); inner.Prepare(); }
-        public override int ExecuteNonQuery() { Sync(); return inner.ExecuteNonQuery(); }
+        public override int ExecuteNonQuery()
+        {
+            var batch = Batch();
+            if (batch != null) return batch.Rows;
+            Sync();
+            return inner.ExecuteNonQuery();
+        }
 
         protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior)
         {
+            var batch = Batch();
+            if (batch != null)
+            {
+                if ((behavior & CommandBehavior.CloseConnection) != 0) connection.Close();   // the results are read already
+                return batch.Reader();
+            }
             Sync();
             var r = inner.ExecuteReader(behavior);
             return rewrite ? new StandInDataReader(r) : new StandInDataReader(r, true);
@@ -66,6 +79,24 @@ namespace Meldevia.SqlServerStandIn
                 while (r.NextResult()) { }   // the rest of the batch runs too, as on SQL Server
                 return v;
             }
+        }
+
+        /// <summary>A stored procedure, or a batch that needs StandInBatch (variables, IF, temporary tables, MERGE, EXEC), run now; else null.</summary>
+        StandInBatch Batch()
+        {
+            if (!rewrite || CommandType == CommandType.TableDirect) return null;
+            var batch = new StandInBatch(inner.Connection, inner.Transaction, parameters.Cast<DbParameter>().Select(StandInParameters.ToSqlite));
+            var t = Tsql.Lex(CommandText ?? "");
+            if (CommandType == CommandType.StoredProcedure)
+            {
+                int i = Tsql.NextSig(t, -1);
+                batch.RunProcedure(Tsql.QualifiedName(t, ref i));
+                return batch;
+            }
+            var statements = Tsql.Statements(t);
+            if (!StandInBatch.Needed(statements)) return null;
+            batch.Run(statements);
+            return batch;
         }
 
         void Sync()

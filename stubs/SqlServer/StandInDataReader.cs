@@ -20,7 +20,7 @@ namespace Meldevia.SqlServerStandIn
         readonly bool ef;   // EF's own queries: SQLite's values but for datetimeoffset columns
         public StandInDataReader(SQLiteDataReader inner, bool ef = false) { r = inner; this.ef = ef; }
 
-        static readonly Regex Date = new Regex(@"^\d{4}-\d\d-\d\d[ T]\d\d:\d\d(:\d\d(\.\d{1,7})?)?Z?$", RegexOptions.Compiled);
+        static readonly Regex Date = new Regex(@"^\d{4}-\d\d-\d\d[ T]\d\d:\d\d(:\d\d(\.\d{1,7})?)?(Z|[+-]\d\d:\d\d)?$", RegexOptions.Compiled);
         bool IntegerColumn(int i) { string d = r.GetDataTypeName(i); return d.Length == 0 || string.Equals(d, "INTEGER", StringComparison.OrdinalIgnoreCase); }
         public override object GetValue(int i)
         {
@@ -28,7 +28,8 @@ namespace Meldevia.SqlServerStandIn
             if (v != DBNull.Value && string.Equals(r.GetDataTypeName(i), "datetimeoffset", StringComparison.OrdinalIgnoreCase)) return new DateTimeOffset(r.GetDateTime(i));
             if (ef) return v;
             if (v is long l && l >= int.MinValue && l <= int.MaxValue && IntegerColumn(i)) return (int)l;
-            if (v is string s && s.Length <= 28 && r.GetDataTypeName(i).Length == 0 && Date.IsMatch(s)) return r.GetDateTime(i);   // MAX(date), DATEADD(...)
+            if (v is string s && s.Length <= 34 && r.GetDataTypeName(i).Length == 0 && Date.IsMatch(s))   // MAX(date), DATEADD(...); TODATETIMEOFFSET(...)
+                return s.Length > 6 && s[s.Length - 3] == ':' && (s[s.Length - 6] == '+' || s[s.Length - 6] == '-') ? (object)DateTimeOffset.Parse(s, CultureInfo.InvariantCulture) : r.GetDateTime(i);
             return v;
         }
         public override Type GetFieldType(int i)

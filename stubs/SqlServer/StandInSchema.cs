@@ -16,7 +16,7 @@ namespace Meldevia.SqlServerStandIn
     /// "MeldeviaSchema.sql" beside the database file; it is applied when a connection opens a database that has no tables.
     /// ALTER TABLE ... ADD [CONSTRAINT] (PRIMARY KEY, FOREIGN KEY, UNIQUE, DEFAULT ... FOR, columns) is merged into the table's
     /// CREATE TABLE; DROP, "IF OBJECT_ID(...) IS NOT NULL &lt;statement&gt;" and IF SCHEMA_ID(...) are skipped (the database is new),
-    /// and so is a CREATE PROCEDURE batch (its commands fail as CommandType.StoredProcedure does).
+    /// and a CREATE PROCEDURE batch is kept as text in table StandInProcedure (Name, Definition), which StandInBatch runs.
     /// </summary>
     public static class StandInSchema
     {
@@ -35,6 +35,7 @@ namespace Meldevia.SqlServerStandIn
         {
             var tables = new List<Tsql.TableDef>();
             var others = new List<List<Tok>>();
+            var procedures = new List<string>();
             foreach (var batch in Regex.Split(script, @"^\s*GO\s*;?\s*$", RegexOptions.Multiline | RegexOptions.IgnoreCase))
             {
                 bool skip = false;
@@ -48,13 +49,19 @@ namespace Meldevia.SqlServerStandIn
                         continue;
                     }
                     if (st[f].Is("BEGIN") || st[f].Is("COMMIT") || st[f].Is("ROLLBACK")) continue;   // the script runs in one transaction
-                    if (st[f].Is("CREATE") && n > 0 && (st[n].Is("PROCEDURE") || st[n].Is("PROC"))) break;   // the batch is the procedure: SQLite has none
+                    if (st[f].Is("CREATE") && n > 0 && (st[n].Is("PROCEDURE") || st[n].Is("PROC")))   // the batch is the procedure: SQLite has none
+                    {
+                        int name = Tsql.NextSig(st, n);
+                        procedures.Add("INSERT OR REPLACE INTO StandInProcedure (Name, Definition) VALUES ('" + Tsql.QualifiedName(st, ref name).Replace("'", "''") + "', '" + batch.Replace("'", "''") + "')");
+                        break;
+                    }
                     if (st[f].Is("ALTER") && n > 0 && st[n].Is("TABLE")) { Alter(st, n, tables); continue; }
                     if (st[f].Is("CREATE") && n > 0 && st[n].Is("TABLE")) { tables.Add(Tsql.ParseCreate(st)); continue; }
                     others.Add(st);
                 }
             }
-            return tables.Select(Tsql.EmitCreate).Concat(others.Select(Tsql.Statement)).Where(s => !string.IsNullOrWhiteSpace(s)).ToList();
+            if (procedures.Count > 0) procedures.Insert(0, "CREATE TABLE IF NOT EXISTS StandInProcedure (Name text PRIMARY KEY COLLATE NOCASE, Definition text)");
+            return tables.Select(Tsql.EmitCreate).Concat(others.Select(Tsql.Statement)).Concat(procedures).Where(s => !string.IsNullOrWhiteSpace(s)).ToList();
         }
 
         static void Alter(List<Tok> st, int tableWord, List<Tsql.TableDef> tables)

@@ -29,14 +29,14 @@ namespace Meldevia.SqlServerStandIn
         static readonly HashSet<string> Hints = new HashSet<string>(new[] { "NOLOCK", "HOLDLOCK", "UPDLOCK", "ROWLOCK", "PAGLOCK", "TABLOCK",
             "TABLOCKX", "XLOCK", "READPAST", "READUNCOMMITTED", "READCOMMITTED", "READCOMMITTEDLOCK", "REPEATABLEREAD", "SERIALIZABLE", "NOWAIT" }, Ci);
         static readonly HashSet<string> Starts = new HashSet<string>(new[] { "INSERT", "UPDATE", "DELETE", "SELECT", "DECLARE", "SET", "MERGE",
-            "CREATE", "DROP", "ALTER", "EXEC", "EXECUTE", "IF", "WHILE", "BEGIN", "END", "COMMIT", "ROLLBACK", "PRINT", "RETURN", "TRUNCATE", "USE" }, Ci);
+            "CREATE", "DROP", "ALTER", "EXEC", "EXECUTE", "IF", "ELSE", "WHILE", "BEGIN", "END", "COMMIT", "ROLLBACK", "PRINT", "RETURN", "TRUNCATE", "USE" }, Ci);
         static readonly HashSet<string> NotAlias = new HashSet<string>(new[] { "FROM", "JOIN", "ON", "AND", "OR", "WHERE", "INNER", "LEFT",
             "RIGHT", "OUTER", "CROSS", "FULL", "NOT" }, Ci);
         static readonly Dictionary<string, string> Blocked = new Dictionary<string, string>(Ci)
         {
             ["MERGE"] = "MERGE", ["WHILE"] = "WHILE", ["EXEC"] = "EXEC (stored procedures)", ["EXECUTE"] = "EXEC (stored procedures)",
             ["SP_EXECUTESQL"] = "sp_executesql", ["APPLY"] = "CROSS/OUTER APPLY", ["PIVOT"] = "PIVOT", ["UNPIVOT"] = "UNPIVOT",
-            ["RAISERROR"] = "RAISERROR", ["OBJECT_ID"] = "OBJECT_ID()", ["COL_LENGTH"] = "COL_LENGTH()", ["QUOTENAME"] = "QUOTENAME()",
+            ["RAISERROR"] = "RAISERROR", ["OBJECT_ID"] = "OBJECT_ID()", ["COL_LENGTH"] = "COL_LENGTH()",
             ["PARSENAME"] = "PARSENAME()", ["OPENJSON"] = "OPENJSON", ["OPENXML"] = "OPENXML",
         };
 
@@ -88,8 +88,16 @@ namespace Meldevia.SqlServerStandIn
         internal static int NextSig(List<Tok> t, int i) { for (i++; i < t.Count; i++) if (t[i].Sig) return i; return -1; }
         internal static int PrevSig(List<Tok> t, int i) { for (i--; i >= 0; i--) if (t[i].Sig) return i; return -1; }
         internal static string Bare(string name) => name.Trim('[', ']', '"');
-        static bool IsOp(List<Tok> t, int i, string op) => i >= 0 && i < t.Count && t[i].Kind == K.Op && t[i].Text == op;
-        static string Word(List<Tok> t, int i) => i >= 0 && t[i].Kind == K.Word ? t[i].Up : "";
+        internal static bool IsOp(List<Tok> t, int i, string op) => i >= 0 && i < t.Count && t[i].Kind == K.Op && t[i].Text == op;
+        internal static string Word(List<Tok> t, int i) => i >= 0 && t[i].Kind == K.Word ? t[i].Up : "";
+
+        /// <summary>The last part of a name such as [dbo].[x] starting at i; i moves to the next significant token (-1 at the end).</summary>
+        internal static string QualifiedName(List<Tok> t, ref int i)
+        {
+            string name = Bare(t[i].Text);
+            for (i = NextSig(t, i); IsOp(t, i, "."); i = NextSig(t, i)) { i = NextSig(t, i); name = Bare(t[i].Text); }
+            return name;
+        }
 
         internal static int Match(List<Tok> t, int open)
         {
@@ -125,8 +133,9 @@ namespace Meldevia.SqlServerStandIn
                     string u = x.Up, p = Word(cur, prev);
                     if (u == "CASE") cases++;
                     else if (u == "END" && cases > 0) cases--;
-                    else if (kind != null && StartsNew(u, kind, p, ref source)) flush();
+                    else if (kind != null && (cases == 0 || u != "ELSE") && StartsNew(u, kind, p, ref source)) flush();
                     if (u == "VALUES" && kind == "INSERT") source = true;
+                    if (u == "INSERT" && kind == "WITH") { kind = "INSERT"; source = false; }   // WITH ... INSERT INTO t SELECT ...
                 }
                 cur.Add(x);
                 if (x.Sig)
@@ -150,7 +159,7 @@ namespace Meldevia.SqlServerStandIn
                     if ((kind == "INSERT" || kind == "WITH" || kind == "CREATE") && !source) { source = true; return false; }   // CREATE VIEW v AS SELECT
                     return true;
                 case "INSERT": case "UPDATE": case "DELETE":
-                    if (kind == "CREATE" || kind == "ALTER" || p == "THEN") return false;   // ON DELETE CASCADE; MERGE ... THEN INSERT
+                    if (kind == "ALTER" || p == "ON" || p == "THEN") return false;   // ON DELETE CASCADE; MERGE ... THEN INSERT
                     if (kind == "WITH" && !source) { source = true; return false; }
                     return true;
                 case "SET": return !(kind == "UPDATE" || kind == "MERGE" || kind == "CREATE" || kind == "ALTER" || p == "DELETE" || p == "UPDATE");
@@ -180,7 +189,7 @@ namespace Meldevia.SqlServerStandIn
                     throw Unsupported(v >= 0 && Word(t, NextSig(t, v)) == "TABLE" ? "table variable (DECLARE @t TABLE)" : "DECLARE @variable");
                 }
                 if (u == "OUTPUT" && (next == "INSERTED" || next == "DELETED")) throw Unsupported("OUTPUT ... INTO");
-                if (u == "FOR" && (next == "XML" || next == "JSON")) throw Unsupported("FOR " + next);
+                if (u == "FOR" && (next == "XML" || next == "JSON") && (depth == 0 || next == "JSON" || Word(t, NextSig(t, NextSig(t, i))) != "PATH")) throw Unsupported("FOR " + next + " (but in a subquery's FOR XML PATH)");
                 if (u == "BEGIN" && (next == "TRY" || next == "CATCH")) throw Unsupported("BEGIN TRY/CATCH");
                 if (u == "INTO" && kind == "SELECT" && depth == 0) throw Unsupported(next.StartsWith("#") ? "#temp table (SELECT ... INTO " + next + ")" : "SELECT ... INTO");
                 if (u == "TOP" && (kind == "UPDATE" || kind == "DELETE") && PrevSig(t, i) == NextSig(t, -1)) throw Unsupported(kind + " TOP (n)");
@@ -326,6 +335,7 @@ namespace Meldevia.SqlServerStandIn
                     if ((p >= a && t[p].Kind == K.Str) || (n >= 0 && t[n].Kind == K.Str)) { sb.Append("||"); continue; }
                 }
                 if (IsOp(t, i, "(") && HintList(t, i, out int c1)) { i = c1; continue; }   // bare (NOLOCK)
+                if (IsOp(t, i, "(") && Word(t, n) == "SELECT" && XmlPath(t, i, out string xml, out int c3)) { sb.Append(xml); i = c3; continue; }
                 if ((x.Kind == K.Word || x.Kind == K.Name) && Ci.Equals(Bare(x.Text), "dbo") && IsOp(t, i + 1, ".")) { i++; continue; }
                 if (x.Kind == K.Word)
                 {
@@ -371,6 +381,24 @@ namespace Meldevia.SqlServerStandIn
                 case "MONTH": return "CAST(strftime('%m', " + Args(t, open, close)[0] + ") AS INTEGER)";
                 case "DAY": return "CAST(strftime('%d', " + Args(t, open, close)[0] + ") AS INTEGER)";
                 case "DATEADD": { var a = Args(t, open, close); return DateAdd(a[0], a[1], a[2]); }
+                case "STRING_AGG": return "group_concat(" + string.Join(", ", Args(t, open, close)) + ")";
+                case "TODATETIMEOFFSET":   // text with the offset: StandInDataReader reads it as DateTimeOffset
+                {
+                    var a = Args(t, open, close);
+                    return "(strftime('%Y-%m-%d %H:%M:%f', " + a[0] + ") || printf('%s%02d:%02d', CASE WHEN (" + a[1] + ") < 0 THEN '-' ELSE '+' END, abs(" + a[1] + ") / 60, abs(" + a[1] + ") % 60))";
+                }
+                case "QUOTENAME":
+                {
+                    var a = Args(t, open, close);
+                    string q = a.Count > 1 ? a[1].Substring(1, a[1].Length - 2).Replace("''", "'") : "[", end = q == "[" || q == "]" ? "]" : q;
+                    return "('" + (end == "]" ? "[" : q).Replace("'", "''") + "' || replace(" + a[0] + ", '" + end.Replace("'", "''") + "', '" + (end + end).Replace("'", "''") + "') || '" + end.Replace("'", "''") + "')";
+                }
+                case "STRING_SPLIT":   // a table of one column, value
+                {
+                    var a = Args(t, open, close);
+                    return "(WITH RECURSIVE [split]([value], [rest]) AS (SELECT NULL, " + a[0] + " || " + a[1] + " UNION ALL SELECT substr([rest], 1, instr([rest], " + a[1]
+                        + ") - 1), substr([rest], instr([rest], " + a[1] + ") + length(" + a[1] + ")) FROM [split] WHERE [rest] <> '') SELECT [value] FROM [split] WHERE [value] IS NOT NULL)";
+                }
                 case "CONVERT": { var a = Args(t, open, close); return Cast(a[1], a[0]); }
                 case "CAST":
                     int d = 0;
@@ -383,6 +411,44 @@ namespace Meldevia.SqlServerStandIn
                     return null;
                 default: return null;
             }
+        }
+
+        /// <summary>
+        /// (SELECT a AS x, b ... FROM ... FOR XML PATH('row')[, ROOT('r')]) -> the same text built by SQLite: an element per row and per
+        /// non-NULL column (named by its alias or column name), text XML-escaped, NULL when there is no row.
+        /// </summary>
+        static bool XmlPath(List<Tok> t, int open, out string xml, out int close)
+        {
+            close = Match(t, open);
+            xml = null;
+            int depth = 0, from = -1, fx = -1;
+            for (int i = open + 1; i < close; i++)
+            {
+                if (IsOp(t, i, "(")) depth++;
+                else if (IsOp(t, i, ")")) depth--;
+                else if (depth == 0 && from < 0 && t[i].Is("FROM")) from = i;
+                else if (depth == 0 && t[i].Is("FOR") && Word(t, NextSig(t, i)) == "XML") { fx = i; break; }
+            }
+            if (fx < 0) return false;
+            string row = "", root = null;
+            for (int i = NextSig(t, NextSig(t, fx)); i >= 0 && i < close; i = NextSig(t, i))
+            {
+                if (t[i].Kind != K.Word || !IsOp(t, NextSig(t, i), "(")) continue;
+                string arg = t[NextSig(t, NextSig(t, i))].Text.TrimStart('N', 'n').Trim('\'');
+                if (t[i].Is("PATH")) row = arg;
+                else if (t[i].Is("ROOT")) root = arg;
+            }
+            var items = new List<string>();
+            foreach (var item in SplitCommas(t, NextSig(t, open) + 1, from < 0 ? fx : from))
+            {
+                int last = PrevSig(item, item.Count), before = PrevSig(item, last);
+                string name = Bare(item[last].Text), e = Expr(item, 0, before >= 0 && item[before].Is("AS") ? before : item.Count).Trim();
+                items.Add("CASE WHEN (" + e + ") IS NULL THEN '' ELSE '<" + name + ">' || replace(replace(replace(CAST((" + e + ") AS TEXT), '&', '&amp;'), '<', '&lt;'), '>', '&gt;') || '</" + name + ">' END");
+            }
+            string rows = (row.Length > 0 ? "'<" + row + ">' || " : "") + string.Join(" || ", items) + (row.Length > 0 ? " || '</" + row + ">'" : "");
+            xml = "(SELECT " + (root != null ? "'<" + root + ">' || " : "") + "group_concat([xml], '')" + (root != null ? " || '</" + root + ">'" : "")
+                + " FROM (SELECT " + rows + " AS [xml] " + (from < 0 ? "" : Expr(t, from, fx)) + "))";
+            return true;
         }
 
         static string DateAdd(string unit, string n, string x)
