@@ -88,7 +88,9 @@ namespace Meldevia.Tests
             var json = "{\"Type\":2,\"GroupId\":\"" + groupId + "\",\"DisplayName\":\"Project group\"}";
 
             // Created; the sync of the new group then ends at the (SqlConnection) cast for SqlBulkCopy.
-            Assert.Contains("SqlConnection", TestProgram.Send(HttpMethod.Post, Api + "ensure", Ingrid, json).Read());
+            var error = TestProgram.Send(HttpMethod.Post, Api + "ensure", Ingrid, json).Read();
+            Assert.Contains("InvalidCastException", error);
+            Assert.Contains("PrincipalSyncronizer.Syncronize", error);
             using (var db = new MeldeviaContainer())
             {
                 var created = db.Principal.Single(p => p.GroupId == groupId);

@@ -277,7 +277,7 @@ namespace Meldevia.Tests
             Assert.True(Social.SetLikeStatus(item, PostType.NBItem, true));
             using (var db = new MeldeviaContainer())
             {
-                Assert.Equal(1, db.Like.Count(l => l.TargetID == item && l.PrincipalID == _ingrid));
+                Assert.Equal(1, db.Like.Count(l => l.TargetID == item && l.TargetType == PostType.NBItem && l.PrincipalID == _ingrid));
             }
 
             Assert.True(Social.SetLikeStatus(item, PostType.NBItem, false));
