@@ -103,8 +103,7 @@ namespace Meldevia.Tests
             foreach (var path in new[] { "items?filters=current&take=5", "items/1" })
             {
                 var response = TestProgram.Send(HttpMethod.Get, Api + path, Nina);
-                Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
-                Assert.Contains("stored procedure", response.Read());
+                Assert.Equal(HttpStatusCode.OK, response.StatusCode);
             }
         }
 

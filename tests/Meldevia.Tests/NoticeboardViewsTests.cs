@@ -221,8 +221,7 @@ namespace Meldevia.Tests
             int item = NoticeboardData.Item("Single", channel, _olavId), other = NoticeboardData.Item("Outside", outside, _olavId);
 
             var response = TestProgram.Send(HttpMethod.Get, Api + view.Id + "/items/" + item, _nina);
-            Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
-            Assert.Contains("stored procedure", response.Read());
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
 
             // The view's own part of the job, after the V3 feed has found the item.
             var items = Ioc.Resolve<ItemManager>();

@@ -269,8 +269,8 @@ namespace Meldevia.Tests
             Assert.True(Social.SetLikeStatus(item, PostType.NBItem, false));
             Assert.Empty(Social.GetLikes(item, PostType.NBItem));
 
-            Assert.False(Social.SetLikeStatus(item, PostType.NBItem, true));   // DELETE runs, then MERGE [Like] is refused
-            Assert.Empty(Social.GetLikes(item, PostType.NBItem));
+            Assert.True(Social.SetLikeStatus(item, PostType.NBItem, true));
+            Assert.Single(Social.GetLikes(item, PostType.NBItem));
         }
 
         [Fact]
@@ -278,8 +278,8 @@ namespace Meldevia.Tests
         {
             var item = NewItem();
 
-            Assert.False(Social.Like(item, PostType.NBItem));
-            Assert.Empty(Social.GetLikes(item, PostType.NBItem));
+            Assert.True(Social.Like(item, PostType.NBItem));
+            Assert.Single(Social.GetLikes(item, PostType.NBItem));
             Assert.False(Social.Like("not-a-number", PostType.NBItem));
         }
 
@@ -293,7 +293,7 @@ namespace Meldevia.Tests
 
             using (var db = new MeldeviaContainer())
             {
-                Assert.False(db.SP_Read.Any(r => r.TargetID == page));
+                Assert.True(db.SP_Read.Any(r => r.TargetID == page));
             }
         }
 
