@@ -135,6 +135,7 @@ namespace Meldevia.SqlServerStandIn
                     foreach (var d in Tsql.SplitCommas(st, n, st.Count))
                     {
                         int v = Tsql.NextSig(d, -1), type = Tsql.NextSig(d, v), eq = d.FindIndex(x => x.Kind == K.Op && x.Text == "=");
+                        if (d[v].Kind != K.Var) throw Tsql.Unsupported("DECLARE cursor");
                         if (!d[type].Is("TABLE")) { vars[d[v].Text] = eq < 0 ? DBNull.Value : Scalar(d, eq + 1, d.Count); continue; }
                         tableVars.Add(d[v].Text);
                         var create = Tsql.Lex("CREATE TABLE [" + d[v].Text + "] ");
@@ -150,6 +151,7 @@ namespace Meldevia.SqlServerStandIn
                     break;
                 case "MERGE": Merge(st); return;
                 case "EXEC": case "EXECUTE":
+                    if (Tsql.IsOp(st, n, "(")) throw Tsql.Unsupported("EXEC (dynamic SQL)");
                     string name = Tsql.QualifiedName(st, ref n);
                     var args = new Dictionary<string, object>(Ci);
                     foreach (var a in n < 0 ? new List<List<Tok>>() : Tsql.SplitCommas(st, n, st.Count))
