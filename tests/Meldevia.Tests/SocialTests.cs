@@ -258,6 +258,7 @@ namespace Meldevia.Tests
             AddLike(item, PostType.Comment, _ingrid);
 
             Assert.Equal(new[] { Maja, Oskar }, Social.GetLikes(item, PostType.NBItem).Select(l => l.Principal.LoginName).OrderBy(l => l));
+            Social.SetLikeStatus(item, PostType.Comment, false);   // a later comment may get this id
         }
 
         [Fact]
