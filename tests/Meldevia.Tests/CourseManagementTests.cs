@@ -55,14 +55,14 @@ namespace Meldevia.Tests
         private void CreateCourse()
         {
             SharePointStandIn.OutboxFolder = Path.Combine(TestProgram.DataFolder, "outbox-" + Guid.NewGuid().ToString("N"));
-            // Other tests may have made these users before, without an email, and cached them.
+            // Other tests may have made these users before, without an email or with their directory name, and cached them.
             Ioc.Resolve<ICacheManager>().RemoveAll(string.Empty);
-            foreach (var login in new[] { Bob, Carl, Teacher, Erik, Frank, Olaf, Guest })
+            foreach (var login in new[] { Admin, Bob, Carl, Teacher, Erik, Frank, Olaf, Guest })
             {
                 PrincipalId(login);
                 using (var db = new MeldeviaContainer())
                 {
-                    db.Database.ExecuteSqlCommand("UPDATE Principal SET Email = LoginName WHERE LoginName = @login AND (Email IS NULL OR Email = '')", new SqlParameter("@login", login));
+                    db.Database.ExecuteSqlCommand("UPDATE Principal SET Email = LoginName, DisplayName = LoginName WHERE LoginName = @login", new SqlParameter("@login", login));
                 }
             }
 
