@@ -84,18 +84,17 @@ namespace Meldevia.SqlServerStandIn
         /// <summary>A stored procedure, or a batch that needs StandInBatch (variables, IF, temporary tables, MERGE, EXEC), run now; else null.</summary>
         StandInBatch Batch()
         {
-            if (!rewrite || CommandType == CommandType.TableDirect) return null;
-            var batch = new StandInBatch(inner.Connection, inner.Transaction, parameters.Cast<DbParameter>().Select(StandInParameters.ToSqlite));
+            if (!rewrite || CommandType == CommandType.TableDirect || (CommandType == CommandType.Text && lastText == CommandText)) return null;   // Sync has it
             var t = Tsql.Lex(CommandText ?? "");
-            if (CommandType == CommandType.StoredProcedure)
+            var statements = CommandType == CommandType.StoredProcedure ? null : Tsql.Statements(t);
+            if (statements != null && !StandInBatch.Needed(statements)) return null;
+            var batch = new StandInBatch(inner.Connection, inner.Transaction, parameters.Cast<DbParameter>().Select(StandInParameters.ToSqlite));
+            if (statements != null) batch.Run(statements);
+            else
             {
                 int i = Tsql.NextSig(t, -1);
                 batch.RunProcedure(Tsql.QualifiedName(t, ref i));
-                return batch;
             }
-            var statements = Tsql.Statements(t);
-            if (!StandInBatch.Needed(statements)) return null;
-            batch.Run(statements);
             return batch;
         }
 
