@@ -212,13 +212,27 @@ namespace Meldevia.Tests
                 goneId = gone.Id;
             }
 
-            Assert.False((bool)Call(HttpMethod.Post, "Sites/DeleteIfSiteNotExists", Requester, url + "-gone"));
+            Assert.Contains("UnauthorizedAccessException", Assert.Throws<HttpRequestException>(() => Call(HttpMethod.Post, "Sites/DeleteIfSiteNotExists", Requester, url + "-gone")).Message);
+            Assert.False((bool)Call(HttpMethod.Post, "Sites/DeleteIfSiteNotExists", Admin, url + "-gone"));
             using (var db = new MeldeviaContainer())
             {
                 Assert.Null(db.BA_Site.Find(goneId));
             }
 
             Assert.StartsWith("400", Assert.Throws<HttpRequestException>(() => Call(HttpMethod.Delete, "SiteTypes/" + instance.Id + "/" + siteTypeId, Admin)).Message);
+        }
+
+        [Fact]
+        public void ARolesGroupIsTheWebsOwnAmongTheSiteCollectionsGroups()
+        {
+            // The site collection's groups: "Harbour Members" of its root web first, then "North Members" of its subsite North.
+            var sharePoint = Ioc.Resolve<ISharePointSiteManager>();
+            const string north = "https://contoso.sharepoint.com/sites/harbour/north";
+            sharePoint.AddToGroup(north, "Members", Dora);
+            Assert.Equal(new[] { Dora }, sharePoint.GetGroupMembers(north, "North Members"));
+            Assert.Empty(sharePoint.GetGroupMembers(north, "Harbour Members"));
+            sharePoint.RemoveFromGroup(north, "Members", Dora);
+            Assert.Empty(sharePoint.GetGroupMembers(north, "North Members"));
         }
     }
 }

@@ -96,9 +96,12 @@ namespace BusinessApp.BLL.Managers
         {
             var groups = context.Web.SiteGroups;
             context.Load(groups);
+            context.Load(context.Web);
             context.ExecuteQuery();
+            // The group so named, or the web's own ("<title> Members"), before another web's of the site collection.
             var found = groups.FirstOrDefault(g => g.Title.Equals(group, StringComparison.OrdinalIgnoreCase)
-                || g.Title.EndsWith(" " + group, StringComparison.OrdinalIgnoreCase));
+                || g.Title.Equals(context.Web.Title + " " + group, StringComparison.OrdinalIgnoreCase))
+                ?? groups.FirstOrDefault(g => g.Title.EndsWith(" " + group, StringComparison.OrdinalIgnoreCase));
             if (found == null)
             {
                 throw new ArgumentException("The site " + context.Url + " has no group " + group);

@@ -66,6 +66,7 @@ namespace BusinessApp.BLL.Managers
         public void DeleteByUrl(string url)
         {
             var trimmed = (url ?? "").TrimEnd('/');
+            _uow.GetRepository<BA_Site>().Query().Where(s => s.Url == trimmed).Select(s => s.SiteType.InstanceId).ToList().ForEach(_roleManager.EnsureCurrentUserIsInstanceAdmin);
             _uow.GetRepository<BA_Site>().Query().Where(s => s.Url == trimmed).Select(s => s.Id).ToList().ForEach(Delete);
         }
 
