@@ -1,7 +1,11 @@
 using System;
+using System.Collections.Generic;
+using System.Configuration;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Briretro.BLL.IoC;
@@ -12,6 +16,7 @@ using BusinessApp.AppService.V2.DomainLogic.Office365.MicrosoftGraph.Features;
 using BusinessApp.AppService.V2.DomainLogic.Office365Groups.Services;
 using Meldevia.CloudStandIn;
 using Microsoft.SharePoint.Client;
+using Newtonsoft.Json.Linq;
 using Xunit;
 using static Meldevia.Tests.BusinessAppData;
 
@@ -172,6 +177,51 @@ namespace Meldevia.Tests
             Assert.False(team.IsCompleted);
             _graph.Groups.AddOwnerAsync(group, _graph.Users.GetUserByUserPrincipalNameAsync(Admin).Result).Wait();
             Assert.Equal(group, team.Result.Id);
+        }
+
+        [Fact]
+        public void OwnersAndMembersOverSeveralPagesAreAllListed()
+        {
+            // The stand-in again, with pages of one and Field crew's two members as its owners too.
+            var data = JObject.Parse(System.IO.File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "BusinessAppCloud.json")));
+            data["pageSize"] = 1;
+            data["groups"][0]["owners"] = data["groups"][0]["members"];
+            var file = Path.Combine(TestProgram.DataFolder, "paged-cloud.json");
+            System.IO.File.WriteAllText(file, data.ToString());
+            _cloud.Stop();
+            _cloud.Start(new Uri(ConfigurationManager.AppSettings["GraphBaseUrl"]).Port, file);
+            var crew = new[] { "frank@contoso.com", "gina@contoso.com" };
+            Assert.Equal(crew, _graph.Groups.ListMembersAsync(FieldCrew).Result.Select(u => u.UserPrincipalName).OrderBy(u => u));
+            Assert.Equal(crew, _graph.Groups.ListOwnersAsync(FieldCrew).Result.Select(u => u.UserPrincipalName).OrderBy(u => u));
+        }
+
+        [Fact]
+        public void AGatewayErrorWithoutGraphsErrorBodyIsAGraphException()
+        {
+            _graph.Groups.GetGroupAsync(FieldCrew).Wait();
+            _cloud.Stop();
+            using (var gateway = new HttpListener())
+            {
+                // A gateway in Graph's place answers 502 with an empty body, then with a page of its own.
+                var bodies = new Queue<string>(new[] { "", "<html><body>502 Bad Gateway</body></html>" });
+                gateway.Prefixes.Add(ConfigurationManager.AppSettings["GraphBaseUrl"] + "/");
+                gateway.Start();
+                Task.Run(() =>
+                {
+                    while (bodies.Count > 0)
+                    {
+                        var response = gateway.GetContext().Response;
+                        var body = Encoding.UTF8.GetBytes(bodies.Dequeue());
+                        response.StatusCode = 502;
+                        response.OutputStream.Write(body, 0, body.Length);
+                        response.Close();
+                    }
+                });
+                var typed = Assert.IsType<GraphException>(Assert.Throws<AggregateException>(() => _graph.Groups.GetGroupAsync(FieldCrew).Result).InnerException);
+                Assert.Equal(HttpStatusCode.BadGateway, typed.StatusCode);
+                var plain = Assert.IsType<GraphException>(Assert.Throws<AggregateException>(() => _graph.Groups.DeleteAsync(FieldCrew).Wait()).InnerException);
+                Assert.Equal(HttpStatusCode.BadGateway, plain.StatusCode);
+            }
         }
 
         [Fact]

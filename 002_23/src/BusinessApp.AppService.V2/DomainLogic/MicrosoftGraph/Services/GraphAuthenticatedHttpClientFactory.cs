@@ -50,8 +50,9 @@ namespace BusinessApp.AppService.V2.DomainLogic.MicrosoftGraph.Services
 
         private async Task<GraphHttpClient> CreateAsync(Dictionary<string, string> form)
         {
+            var token = await GetTokenAsync(form);
             var http = new HttpClient(new GraphBaseUrlHandler(_appSettingsManager.GetAppSetting("GraphBaseUrl")));
-            http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", await GetTokenAsync(form));
+            http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
             var client = new GraphHttpClient(http);
             lock (_clients)
             {

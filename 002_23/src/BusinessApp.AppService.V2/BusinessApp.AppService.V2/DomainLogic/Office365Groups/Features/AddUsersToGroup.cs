@@ -30,7 +30,7 @@ namespace BusinessApp.AppService.V2.DomainLogic.Office365Groups.Features
         {
             var siteRoles = _buow.GetRepository<BA_SiteRole>()
                 .Query(x => x.SiteRolePrincipals, x => x.Role)
-                .Where(x => x.Site.Id == siteId && (x.Role.IsModernSiteOwners || x.Role.IsModernSiteMembers)).ToList();
+                .Where(x => x.Site.Id == siteId && (x.Role.IsModernSiteOwners || x.Role.IsModernSiteMembers)).OrderByDescending(x => x.Role.IsModernSiteOwners).ToList();
             var owners = (await _graphService.Groups.ListOwnersAsync(groupId)).ToList();
             var members = (await _graphService.Groups.ListMembersAsync(groupId)).ToList();
             foreach (var siteRole in siteRoles)

@@ -69,7 +69,7 @@ namespace BusinessApp.AppService.V2.DomainLogic.Office365Groups.Features
             if (principalToAdd.Type == Briretro.DAL.EF.DAL.PrincipalType.AzureGroup)
             {
                 var grp = _adManager.GetGroupUsers(new[] { principalToAdd.GroupId.Value }).FirstOrDefault();
-                var users = _principalManager.EnsurePrincipals(grp.Users.Select(u => new PrincipalDto { LoginName = u.PrincipalName, Type = Briretro.DAL.EF.DAL.PrincipalType.User }));
+                var users = _principalManager.EnsurePrincipals(grp.Users.Where(u => u.Enabled).Select(u => new PrincipalDto { LoginName = u.PrincipalName, Type = Briretro.DAL.EF.DAL.PrincipalType.User }));
                 await SyncAsync(siteRole, users);
             }
             else

@@ -81,8 +81,8 @@ namespace BusinessApp.AppService.V2.DomainLogic.Office365Groups.Services
         {
             if (!response.IsSuccessStatusCode)
             {
-                var error = JsonConvert.DeserializeObject<GraphEndpointError>(await response.Content.ReadAsStringAsync());
-                return new GraphHttpClientResponse(response.IsSuccessStatusCode, response.StatusCode, error.error.message);
+                var error = await ReadErrorAsync(response);
+                return new GraphHttpClientResponse(response.IsSuccessStatusCode, response.StatusCode, error?.error?.message ?? response.ReasonPhrase);
             }
 
             if (response.Headers.Location != null)
@@ -95,12 +95,25 @@ namespace BusinessApp.AppService.V2.DomainLogic.Office365Groups.Services
         {
             if (!response.IsSuccessStatusCode)
             {
-                var error = JsonConvert.DeserializeObject<GraphEndpointError>(await response.Content.ReadAsStringAsync());
-                return new GraphHttpClientResponse<T>(response.IsSuccessStatusCode, response.StatusCode, error.error.message);
+                var error = await ReadErrorAsync(response);
+                return new GraphHttpClientResponse<T>(response.IsSuccessStatusCode, response.StatusCode, error?.error?.message ?? response.ReasonPhrase);
             }
 
             T content = JsonConvert.DeserializeObject<T>(await response.Content.ReadAsStringAsync());
             return new GraphHttpClientResponse<T>(response.IsSuccessStatusCode, response.StatusCode, content);
+        }
+
+        // Graph's error body; null when the body is empty or not Graph's error JSON (e.g. a gateway's own error page).
+        private static async Task<GraphEndpointError> ReadErrorAsync(HttpResponseMessage response)
+        {
+            try
+            {
+                return JsonConvert.DeserializeObject<GraphEndpointError>(await response.Content.ReadAsStringAsync());
+            }
+            catch (JsonException)
+            {
+                return null;
+            }
         }
 
         #region Dispose

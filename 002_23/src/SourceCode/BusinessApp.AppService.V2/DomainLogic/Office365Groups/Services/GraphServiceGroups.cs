@@ -125,7 +125,7 @@ namespace BusinessApp.AppService.V2.DomainLogic.Office365Groups.Services
         public async Task<IEnumerable<O365User>> ListOwnersAsync(string groupId)
         {
             var graphClient = await _graphAuthenticatedHttpClientFactory.GetGraphAuthenticatedHttpClientWithApplicationPermissionsAsync();
-            var response = await graphClient.GetAsync<GraphListResponse<O365User>>(GraphVersion.V1_0, "/groups/" + groupId + "/owners");
+            var response = await GetAllPagesAsync(graphClient, "/groups/" + groupId + "/owners");
             if (response.Success)
             {
                 return response.Content.Value;
@@ -157,12 +157,29 @@ namespace BusinessApp.AppService.V2.DomainLogic.Office365Groups.Services
         public async Task<IEnumerable<O365User>> ListMembersAsync(string groupId)
         {
             var graphClient = await _graphAuthenticatedHttpClientFactory.GetGraphAuthenticatedHttpClientWithApplicationPermissionsAsync();
-            var response = await graphClient.GetAsync<GraphListResponse<O365User>>(GraphVersion.V1_0, "/groups/" + groupId + "/members");
+            var response = await GetAllPagesAsync(graphClient, "/groups/" + groupId + "/members");
             if (response.Success)
             {
                 return response.Content.Value;
             }
             throw new GraphException(response);
+        }
+
+        // The list with every page of it: Graph answers a long list a page at a time, each naming the next in @odata.nextLink.
+        private static async Task<GraphHttpClientResponse<GraphListResponse<O365User>>> GetAllPagesAsync(GraphHttpClient graphClient, string requestUri)
+        {
+            var response = await graphClient.GetAsync<GraphListResponse<O365User>>(GraphVersion.V1_0, requestUri);
+            var page = response;
+            while (page.Success && page.Content.NextLink != null)
+            {
+                page = await graphClient.GetAsync<GraphListResponse<O365User>>(GraphVersion.V1_0, new Uri(page.Content.NextLink).PathAndQuery.Substring("/v1.0".Length));
+                if (page.Success)
+                {
+                    response.Content.Value.AddRange(page.Content.Value);
+                }
+            }
+
+            return page.Success ? response : page;
         }
     }
 }
