@@ -91,8 +91,9 @@ namespace Analytics.BLL.TimerJobs
                 {
                     oQueries = JsonConvert.DeserializeObject<List<Query>>(_configurationManager.GetMeldeviaConfiguration(true).XPathSelectElement("/Config/Analytics/Query")?.Value);
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    _logger.Warn("Analytics query configuration is missing or invalid: " + ex.Message, ex);
                     oQueries = new List<Query>();
                 }
 
@@ -252,13 +253,15 @@ namespace Analytics.BLL.TimerJobs
                                  INSERT ({string.Join(",", dRow.Keys.Select(k => "[" + k.Replace("]", "]]") + "]"))})
                                  VALUES ({string.Join(",", dRow.Keys.Select(k => "S.[" + k.Replace("]", "]]") + "]"))});";
 
-            SqlCommand sqlCommand = new SqlCommand(sqlInsertOrUpdateTable, oConn);
-            for (int i = 0; i < keys.Count; i++)
+            using (SqlCommand sqlCommand = new SqlCommand(sqlInsertOrUpdateTable, oConn))
             {
-                sqlCommand.Parameters.AddWithValue("p" + i, dRow[keys[i]] ?? "");
-            }
+                for (int i = 0; i < keys.Count; i++)
+                {
+                    sqlCommand.Parameters.AddWithValue("p" + i, dRow[keys[i]] ?? DBNull.Value);
+                }
 
-            sqlCommand.ExecuteNonQuery();
+                sqlCommand.ExecuteNonQuery();
+            }
 
         }
 
