@@ -44,7 +44,7 @@ namespace Meldevia.Tests
             hr[1]["ChangeContact"] = true;
             hr[2]["ChangeContact"] = true;
             var post = TestProgram.Send(HttpMethod.Post, Route + "?account=bob@contoso.com", "admin@contoso.com", hr.ToString());
-            Assert.Equal("true", post.Read());
+            Assert.Equal("false", post.Read());   // Holidays, checked out by Carl, keeps its contact: the post says so
 
             var bobs = Pages("bob@contoso.com", true);
             Assert.Equal(new[] { "News", "Policy", "Team" }, Titles(bobs));

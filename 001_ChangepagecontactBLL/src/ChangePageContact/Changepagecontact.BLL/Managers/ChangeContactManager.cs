@@ -26,8 +26,9 @@ namespace ChangePageContact.BLL.Managers
             _logger = logger;
         }
 
-        public void UpdateContact(string account,List<PageModel> pages)
+        public bool UpdateContact(string account,List<PageModel> pages)
         {
+            var updated = true;
             foreach(var page in pages)
             {
                 var path = getBaseUrl(page.Path);
@@ -69,10 +70,11 @@ namespace ChangePageContact.BLL.Managers
                     catch (Exception exception)
                     {
                         _logger.Error(string.Format("Error occurred during the 'UpdateContact' operation. Error message: {0}", exception.Message), exception);
+                        updated = false;
                     }
                 }
             }
-            
+            return updated;
         }
         public IEnumerable<PageModel> GetPages(string account, bool includeAllSiteCollections)
         {
@@ -174,7 +176,10 @@ namespace ChangePageContact.BLL.Managers
                         IsModern = IsModern
                     });
                 }
-                catch (Exception) { }
+                catch (Exception exception)
+                {
+                    _logger.Error(string.Format("Error occurred during the 'GetPages' operation. Error message: {0}", exception.Message), exception);
+                }
 
             }
             foreach (var cachedContext in cache.Values)

@@ -40,8 +40,7 @@ namespace ChangePageContact.BLL
             {
                 throw new System.ArgumentException("Cannot be empty", "account");
             }
-            _changeContactManager.UpdateContact(account, pages);
-            return true;
+            return _changeContactManager.UpdateContact(account, pages);
         }
     }
 }
