@@ -89,6 +89,17 @@ namespace Meldevia.Tests
         }
 
         [Fact]
+        public void AFormWhoseWebIsMissingFailsAndIsNotSaved()
+        {
+            TestProgram.Start();
+            var file = "webforms/" + Guid.NewGuid().ToString("N") + ".xml";
+            var form = Form(file, new FieldJson { type = "text", label = "Full name" });
+            form.WebServerRelativeUrl = "/sites/hr/gone";
+            Assert.ThrowsAny<Exception>(() => Save(form));
+            Assert.Empty(Ioc.Resolve<WebformManager>().LoadWebform(file).Rows);
+        }
+
+        [Fact]
         public void AFormNotSavedLoadsEmpty()
         {
             TestProgram.Start();

@@ -162,6 +162,7 @@ namespace Webform.BLL.Managers
 
             } catch (Exception) {
                 System.Diagnostics.Debug.WriteLine("no context");
+                throw;
             }
          
         }
