@@ -121,6 +121,18 @@ namespace Meldevia.Tests
         }
 
         [Fact]
+        public void ALinkMovesToACategoryThatHasNoOrderYet()
+        {
+            var view = View(personalLinks: true, userSorting: true, userRemoving: true);
+            var tools = Category(view, "Tools");
+            var wiki = Predefined(view, "Wiki", tools);
+            wiki.UserCategoryID = Category(view, "News").Id;
+            As(Admin, () => Links.UpdateLink(view, wiki, true));
+
+            Assert.Equal(new[] { "Uncategorized: ", "Tools: ", "News: Wiki" }, Seen(Admin, view));
+        }
+
+        [Fact]
         public void CorporateLinksWithTheirAudienceAreAssignedToViewsAndGoWithTheirCategory()
         {
             var view = View(personalLinks: false, userSorting: true, userRemoving: true);

@@ -98,8 +98,9 @@ namespace PersonalLink.BLL.Managers.Implementation
 
                 return getCategories(view, true, viewerId);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                _logger.Error(ex.Message, ex);
                 return new List<CategoryDto>();
             }
         }
@@ -507,13 +508,15 @@ namespace PersonalLink.BLL.Managers.Implementation
                 var orphinedLinkOrders = linkOrders.Where(lo => deletedCategoriesIds.Contains(lo.UserCategoryId)).ToList();
                 var usersPersonalLinksIds = linkRepo.Query().Where(l => l.PrincipalID == viewerId && l.Type == PersonalLinkType.Personal).Select(l => l.LinkID).ToList();
 
-                var uncategorizedCategoryOrder = linkOrderRepo.Query().SingleOrDefault(lo => lo.PrincipalID == viewerId && lo.UserCategoryId == uncategorizedCategoryId);
+                var uncategorizedCategoryOrder = linkOrderRepo.Query().SingleOrDefault(lo => lo.PrincipalID == viewerId && lo.UserCategoryId == uncategorizedCategoryId)
+                    ?? new PL_LinkOrder { UserCategoryId = uncategorizedCategoryId, PrincipalID = viewerId, ViewID = view.ViewID };
                 orphinedLinkOrders.ForEach(lo =>
                 {
                     var linkIds = _linkCollectionUtility.GetLinkOrderList(lo.Order).Intersect(usersPersonalLinksIds).ToArray();
                     uncategorizedCategoryOrder.Order = _linkCollectionUtility.UpdateLinkOrderString(uncategorizedCategoryOrder.Order, LinkOrderOperation.Add, linkIds);
                 });
-                linkOrderRepo.Update(uncategorizedCategoryOrder);
+                linkOrderRepo.AddOrUpdate(uncategorizedCategoryOrder);
+                uow.SaveChanges();
             }
         }
 
@@ -541,7 +544,8 @@ namespace PersonalLink.BLL.Managers.Implementation
                 FontColor = dblink.FontColor,
                 IconName = dblink.IconName,
                 IsRound = dblink.IsRound,
-                UseIcon = dblink.UseIcon
+                UseIcon = dblink.UseIcon,
+                IsSystemLink = dblink.IsSystemLink
             };
             return link;
         }

@@ -277,12 +277,14 @@ namespace PersonalLink.BLL.Managers.Implementation
 
                 if (currentOrderList != savedOrderlist)
                 {
+                    if (currentOrderList == null)
+                        currentOrderList = new PL_LinkOrder { UserCategoryId = linkToUpdate.UserCategoryID, Order = string.Empty, PrincipalID = editorLinkId, ViewID = viewId.Value };
                     if (currentOrderList != null && savedOrderlist != null)
                     {
                         currentOrderList.Order = _linkCollectionUtility.UpdateLinkOrderString(currentOrderList.Order, LinkOrderOperation.Add, linkToUpdate.Id);
                         savedOrderlist.Order = _linkCollectionUtility.UpdateLinkOrderString(savedOrderlist.Order, LinkOrderOperation.Delete, linkToUpdate.Id);
 
-                        linkOrderRepo.Update(currentOrderList);
+                        linkOrderRepo.AddOrUpdate(currentOrderList);
                         linkOrderRepo.Update(savedOrderlist);
                     }
                 }
@@ -307,6 +309,8 @@ namespace PersonalLink.BLL.Managers.Implementation
             var deniedRepo = _unitOfWork.GetRepository<PL_ViewLinkDenied>();
 
             var linkToDelete = linkRepo.GetByKey(linkId);
+            if (linkToDelete == null)
+                return false;
             if (linkToDelete.Type != PersonalLinkType.CorporateList)
             {
                 linkOrderRepo.Query().Where(lo => lo.PrincipalID == _principalManager.DefaultPrincipalId)
