@@ -246,6 +246,7 @@ namespace DepartmentUsers.BLL
             {
 
                 _logger.Error("Error getting department users: " + ex.Message);
+                throw;
             }
 
             return retVal.OrderBy(user => user.Name).ToList();
