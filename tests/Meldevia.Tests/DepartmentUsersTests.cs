@@ -42,8 +42,10 @@ namespace Meldevia.Tests
             Assert.Equal(new[] { "Ada Admin", "Anna Berg", "Carl Eng", "Dina Falk", "Erik Gran" }, Names(Users(TestProgram.Send(HttpMethod.Get, Route + "?query=Oslo", "bob@contoso.com"))));
             // A department narrows a query down to its people.
             Assert.Equal(new[] { "Carl Eng" }, Names(Users(TestProgram.Send(HttpMethod.Get, Route + "?query=Oslo&department=HR", "bob@contoso.com"))));
-            // Neither a department nor a query: search refuses the empty query, and the request fails (no empty list is cached).
-            Assert.Equal(HttpStatusCode.InternalServerError, TestProgram.Send(HttpMethod.Get, Route + "?department=", "bob@contoso.com").StatusCode);
+            // Neither a department nor a query: nobody comes back.
+            Assert.Empty(Users(TestProgram.Send(HttpMethod.Get, Route + "?department=", "bob@contoso.com")));
+            // A row's date that does not parse fails the request: no empty list is answered and cached.
+            Assert.Equal(HttpStatusCode.InternalServerError, TestProgram.Send(HttpMethod.Get, Route + "?department=sales&selectProperties=w365HireDate", "bob@contoso.com").StatusCode);
         }
 
         [Fact]

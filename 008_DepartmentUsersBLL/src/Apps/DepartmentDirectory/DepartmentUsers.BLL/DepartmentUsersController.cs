@@ -175,6 +175,7 @@ namespace DepartmentUsers.BLL
                 }
 
                 string actualQuery = query.Length > 0 ? query : (string.IsNullOrEmpty(department) ? "" : ("Department:\"" + department + "\""));
+                if (actualQuery.Length == 0) return retVal;
 
                 var items = _searchManager.GetPersonsByQuery(actualQuery, 0, 500, resultSource, selectedProperties, clientContext).ResultRows;
                 
