@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Runtime.Remoting.Messaging;
+using System.Threading.Tasks;
 using Briretro.BLL.IoC;
 using Briretro.BLL.Managers;
 using Briretro.BLL.Objects;
@@ -69,11 +70,12 @@ namespace Meldevia.Tests
             var name = "News " + Guid.NewGuid().ToString("N");
             var news = Channel(name, rights: new[] { Tuple.Create(_nina, 2, false) });
             var local = Channel("Local", parent: news);
+            var notes = Channel("Notes", parent: news, rights: new[] { Tuple.Create(_nina, 1, false) });
             var board = Channel("Board", breakInherit: true);
 
             var channels = Get("channels", Nina);
             Assert.Equal(1, (int)channels.Single(c => (int)c["Id"] == 1)["RightsLevel"]);
-            Assert.Equal(new[] { 2, 2 }, new[] { news, local }.Select(id => (int)channels.Single(c => (int)c["Id"] == id)["RightsLevel"]));
+            Assert.Equal(new[] { 2, 2, 1 }, new[] { news, local, notes }.Select(id => (int)channels.Single(c => (int)c["Id"] == id)["RightsLevel"]));
             Assert.DoesNotContain(channels, c => (int)c["Id"] == board);
             Assert.DoesNotContain(Get("channels?filters=writable", Nina), c => (int)c["Id"] == 1);
             Assert.Equal(new[] { news }, Get("channels?channelSearchTerm=" + name.ToUpperInvariant(), Nina).Select(c => (int)c["Id"]));
@@ -228,6 +230,36 @@ namespace Meldevia.Tests
                 Assert.Equal(new[] { "640" }, ((JObject)properties["oembed"]).Properties().Select(p => p.Name));
                 Assert.Equal("http://127.0.0.1:18090/launch.jpg", (string)properties["videoImage"]);
                 Assert.Equal("http://127.0.0.1:18090/launch.jpg", (string)properties["videoImageV3"]["original"]);
+            }
+        }
+
+        [Fact]
+        public void VideoImageIsTheWidestThumbnailThereIs()
+        {
+            var item = Item("Clip", Channel("Clips", rights: new[] { Tuple.Create(_nina, 2, false) }), contentType: 2);
+            item["ExtendedProperties"] = new JObject { ["link"] = "http://127.0.0.1:18091/clip" };
+            using (var listener = new HttpListener())
+            {
+                // The page's oEmbed answers each width asked for; the widest (1024) has no thumbnail.
+                listener.Prefixes.Add("http://127.0.0.1:18091/");
+                listener.Start();
+                Task.Run(() =>
+                {
+                    while (true)
+                    {
+                        var context = listener.GetContext();
+                        var width = context.Request.QueryString["maxwidth"];
+                        using (var writer = new StreamWriter(context.Response.OutputStream))
+                        {
+                            writer.Write(width == null ? "<link rel='alternate' type='application/json+oembed' href='/o'>"
+                                : "{\"type\":\"video\",\"width\":" + width + (width == "1024" ? "" : ",\"thumbnail_url\":\"/" + width + ".jpg\"") + "}");
+                        }
+
+                        context.Response.Close();
+                    }
+                });
+                var properties = Post("items", item, Nina)["ExtendedProperties"];
+                Assert.Equal(new[] { "/640.jpg", "/640.jpg" }, new[] { (string)properties["videoImage"], (string)properties["videoImageV3"]["original"] });
             }
         }
 

@@ -56,8 +56,8 @@ namespace Noticeboard.BLL.V3.Features
 					|| item.ExtendedProperties.Value<string>("videoImage") == null)
 					&& Embed.Any(e => e.Value.Thumbnail_url != null))
 				{
-					item.ExtendedProperties["videoImage"] = JToken.FromObject(Embed.Last().Value.Thumbnail_url);
-					Embed.Add("original", Embed.Last().Value);
+					item.ExtendedProperties["videoImage"] = JToken.FromObject(Embed.Last(e => e.Value.Thumbnail_url != null).Value.Thumbnail_url);
+					Embed.Add("original", Embed.Last(e => e.Value.Thumbnail_url != null).Value);
 
 					var videoImageV3 = JObject.FromObject(Embed.ToDictionary(k => k.Key, v => v.Value.Thumbnail_url));
 					item.ExtendedProperties["videoImageV3"] = videoImageV3;

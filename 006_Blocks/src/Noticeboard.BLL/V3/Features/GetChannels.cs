@@ -73,7 +73,7 @@ namespace Noticeboard.BLL.V3.Features
 
                 inherit(channels.First(p => p.ChannelID == c.ParentChannelID.Value));
                 ChannelDetailed channel = byId[c.ChannelID], parent = byId[c.ParentChannelID.Value];
-                if (parent.RightsLevel > channel.RightsLevel)
+                if (!own.ContainsKey(c.ChannelID) && parent.RightsLevel > channel.RightsLevel)
                 {
                     channel.RightsLevel = parent.RightsLevel;
                     channel.EditorsCanOnlyEditOwn = parent.EditorsCanOnlyEditOwn;
