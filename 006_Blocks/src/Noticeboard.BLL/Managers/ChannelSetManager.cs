@@ -152,10 +152,14 @@ namespace Noticeboard.BLL.Managers
 
         internal int CreateChannelSet(MeldeviaContainer db, string name, List<int> channelIds)
         {
-            var set = db.NB_ChannelSet.Add(new NB_ChannelSet { Name = string.IsNullOrWhiteSpace(name) ? throw new ArgumentException("A channel set needs a name") : name });
-            db.SaveChanges();
-            SetChannels(db, set.ChannelSetID, channelIds);
-            return set.ChannelSetID;
+            using (var transaction = db.Database.BeginTransaction())
+            {
+                var set = db.NB_ChannelSet.Add(new NB_ChannelSet { Name = string.IsNullOrWhiteSpace(name) ? throw new ArgumentException("A channel set needs a name") : name });
+                db.SaveChanges();
+                SetChannels(db, set.ChannelSetID, channelIds);
+                transaction.Commit();
+                return set.ChannelSetID;
+            }
         }
 
         // The set's channels become the given ones; those it keeps keep their limited flag.

@@ -72,7 +72,7 @@ namespace Noticeboard.BLL.Managers
                 ExcludeRead = filters.Contains("unread"),
                 ShowOnlyMine = filters.Contains("mine")
             });
-            return new PageableResult<ItemDto> { Items = news.Items, TotalCount = news.TotalCount, Skip = skip, Take = take };
+            return new PageableResult<ItemDto> { Items = news.Items, TotalCount = news.TotalCount, Skip = skip, Take = Math.Min(take, 100) };
         }
 
         // The current items of the view that the user has not read.

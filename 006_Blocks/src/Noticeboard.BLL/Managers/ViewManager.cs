@@ -86,11 +86,12 @@ namespace Noticeboard.BLL.Managers
                 saved.DeviceIdentifier = DeviceIdentifier(view.DeviceIdentifier) ?? saved.DeviceIdentifier;
                 saved.Settings = view.Settings?.ToString(Formatting.None) ?? saved.Settings;
                 saved.ChannelSetID = view.ChannelSetId > 0 ? ExistingSet(db, view.ChannelSetId) : saved.ChannelSetID;
-                db.SaveChanges();
                 if (view.ChannelIds != null)
                 {
                     _channelSetManager.SetChannels(db, saved.ChannelSetID, view.ChannelIds);
                 }
+
+                db.SaveChanges();
             }
 
             return GetView(view.ViewId);

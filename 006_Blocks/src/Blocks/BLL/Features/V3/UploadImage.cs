@@ -84,7 +84,8 @@ namespace Noticeboard.BLL.V3.Features
 
         private static string GetImageHash(byte[] contentBytes)
         {
-            return MD5.Create()
+            using (var md5 = MD5.Create())
+            return md5
                 .ComputeHash(contentBytes)
                 .Select(b => b.ToString("x2"))
                 .Aggregate((a, b) => a + b);
@@ -162,6 +163,7 @@ namespace Noticeboard.BLL.V3.Features
                         {
                             var origImg = System.Drawing.Image.FromStream(inStream);
                             int currentContentWidth = origImg.Width;
+                            origImg.Dispose();
                             for (int i = 0; i < imageSizes.Count; i++)
                             {
                                 inStream.Position = 0;
