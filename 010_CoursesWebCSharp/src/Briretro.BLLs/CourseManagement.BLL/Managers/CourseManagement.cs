@@ -124,7 +124,7 @@ namespace CourseManagement.BLL.Managers
                         _siteManager.RemoveUserFromRole(sharePointSiteId, courseData.ParticipantsRole.Id, participant);
                         clearV1SitesCache(courseData.Instance.Id);
 
-                        if (moveNextInline && courseData.EnableWaitingList &&  courseData.WaitingListRole.Principals.Count() > 0)
+                        if (moveNextInline && courseData.EnableWaitingList &&  courseData.WaitingListRole?.Principals.Count() > 0)
                         {
                             // move first on waiting list to participant
                             var principalOnTopOfWaitinglist = courseData.WaitingListRole.Principals.OrderBy(p => p.Added).ToArray()[0];
@@ -174,7 +174,7 @@ namespace CourseManagement.BLL.Managers
                                     cancelCalendarEvent(courseData);
                                 }
 
-                                rval.CalendarInviteIsSend = true;
+                                rval.CalendarInviteIsSend = invokeResult && courseData.CourseStatus == CourseStatus.active;
                             }
                         }
                         catch (Exception ex)
@@ -887,7 +887,7 @@ namespace CourseManagement.BLL.Managers
                                 sendCalendarRequest(action, courseData);
                             }
 
-                            sr.CalendarInviteIsSend = true;
+                            sr.CalendarInviteIsSend = invokeResult && courseData.CourseStatus == CourseStatus.active;
                             sr.Success = true;
                             sr.DisplayName = principal.DisplayName;
                             sr.LoginName = principal.LoginName;
@@ -1037,7 +1037,7 @@ namespace CourseManagement.BLL.Managers
                                 sendCalendarRequest(action, courseData);
                             }
 
-                            rval.CalendarInviteIsSend = true;
+                            rval.CalendarInviteIsSend = invokeResult && courseData.CourseStatus == CourseStatus.active;
                         }
                     }
                     catch(Exception ex)
@@ -1050,7 +1050,7 @@ namespace CourseManagement.BLL.Managers
 
                     try
                     {
-                        if (!string.IsNullOrWhiteSpace(userMessage.Replace("<br>", "").Replace("<br />", "").Replace("\r", "").Replace("\n", "")))
+                        if (!string.IsNullOrWhiteSpace(userMessage?.Replace("<br>", "").Replace("<br />", "").Replace("\r", "").Replace("\n", "")))
                         {
                             if (doSendUserMessage)
                             {

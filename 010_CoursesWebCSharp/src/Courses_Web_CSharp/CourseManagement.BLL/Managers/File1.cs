@@ -195,7 +195,7 @@ namespace CourseManagement.BLL.Managers
                 }
             }
             var template = _htmlTemplateManager.GetTemplates(true, $"CourseManagement/Templates/EmailTemplates/", true, true)
-                       .FirstOrDefault(x => x.Name.ToLowerInvariant() == Path.GetFileName(templatePath).ToLowerInvariant());
+                       .FirstOrDefault(x => x.Name.ToLowerInvariant() == Path.GetFileName(templatePath)?.ToLowerInvariant());
 
             if (template == null)
             {

@@ -43,7 +43,7 @@ namespace CourseManagement.BLL.Features
                     {
                         Id = metadata.Id,
                         DateValue = metadata.Value is DateTimeOffset ? (DateTimeOffset)metadata.Value : DateTimeOffset.MinValue,
-                        Value = metadata.Value != null ? ((string)metadata.Definition["type"]) == "select" ? $"{{\"name\": \"{"" + metadata.Value}\", \"value\": \"{"" + metadata.Value}\"}}" : metadata.Value : "",
+                        Value = metadata.Value != null ? ((string)metadata.Definition["type"]) == "select" ? $"{{\"name\": {JsonConvert.ToString("" + metadata.Value)}, \"value\": {JsonConvert.ToString("" + metadata.Value)}}}" : metadata.Value : "",
                         MetadataDefinition = new MetadataDefinitionQueryItem
                         {
                             Id = (int)metadata.Definition["id"],
