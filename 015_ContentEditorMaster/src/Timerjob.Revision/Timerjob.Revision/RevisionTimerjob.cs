@@ -126,7 +126,7 @@ namespace RevisionTimerjob
                 {
                     XDocument meldeviaConfig = _configurationManager.GetMeldeviaConfiguration(true);
                     bool showAllPrevious = false;
-                    bool.TryParse((meldeviaConfig?.XPathSelectElement("/Config/RevisionTimerjob/AfterDueDay")).Value, out showAllPrevious);
+                    bool.TryParse((meldeviaConfig?.XPathSelectElement("/Config/RevisionTimerjob/AfterDueDay"))?.Value, out showAllPrevious);
                     if (showAllPrevious)
                     {
                         FindPages(clientContext, 0, 0, rootWebUrl, cultureInfo.Name, userMails, true, sourceId);
@@ -170,7 +170,7 @@ namespace RevisionTimerjob
                     days.Add(day);
                 }
             }
-            catch (Exception) { }
+            catch (Exception ex) { _logger.Error("Error reading the days to send revision e-mails on.", ex, null, GetType().FullName); }
             return days;
         }
 
