@@ -116,6 +116,22 @@ namespace Meldevia.Tests
             Assert.Empty(MemberIds(GroupRow(first)));
             Assert.Equal(new[] { user }, MemberIds(GroupRow(second)));
             Assert.Equal(user, Row(login).PrincipalID);
+
+            sync.EnsureClaimGroups(login, new List<Guid>());
+            Assert.Empty(MemberIds(GroupRow(second)));
+        }
+
+        [Fact]
+        public void SyncronizeUsersGroupsAddsTheMissingMembershipsOnly()
+        {
+            var maja = User(Maja, "Maja Holm");
+            var nordic = Group(NordicId, "Nordic Team", PrincipalType.Group, maja);
+            var sales = Group(SalesId, "Sales", PrincipalType.Group);
+
+            Ioc.Resolve<PrincipalSyncronizer>().SyncronizeUsersGroups(Maja);
+
+            Assert.Equal(new[] { maja }, MemberIds(nordic));
+            Assert.Equal(new[] { maja }, MemberIds(sales));
         }
 
         [Fact]
@@ -266,6 +282,7 @@ namespace Meldevia.Tests
         {
             User(Ingrid, "Ingrid (old name)");
             User(Kim, "Kim");
+            User(Lee, "Lee (invited)");
 
             Assert.Equal(HttpStatusCode.OK, TestProgram.Send(HttpMethod.Get, "api/meldevia/365/timerjob/PrincipalNameSync/run").StatusCode);
 
@@ -276,6 +293,7 @@ namespace Meldevia.Tests
             Assert.NotNull(ingrid.LastSync);
             Assert.Equal("Kim Sorensen", Row(Kim).DisplayName);
             Assert.Equal("kim@outlook.com", Row(Kim).Email);
+            Assert.Equal(new[] { "Lee (invited)", "lee@example.com" }, new[] { Row(Lee).DisplayName, Row(Lee).Email });   // a guest without a name
         }
 
         [Fact]
@@ -306,10 +324,12 @@ namespace Meldevia.Tests
 
             User(Oskar, "Oskar (changed here)");
             GraphCall("PATCH", "users/" + IngridId, "{\"displayName\":\"Ingrid Berg-Lund\"}");
+            GraphCall("PATCH", "users/" + IngridId, "{\"mail\":null}");
             sync.SyncronizeAllUsers();
 
             Assert.Equal("Ingrid Berg-Lund", Row(Ingrid).DisplayName);
             Assert.Equal("Oskar (changed here)", Row(Oskar).DisplayName);
+            Assert.Equal(Ingrid, Row(Ingrid).Email);   // the directory has no mail for her now
         }
 
         [Fact]
@@ -342,6 +362,15 @@ namespace Meldevia.Tests
             Assert.Equal(new[] { ingrid, nils }, MemberIds(sales));
             Assert.Equal("Sales and Marketing", Row(sales).DisplayName);
             Assert.NotNull(Row(sales).LastSync);
+
+            // A delta with the members of Sales on two pages, as the directory splits a large group's changes.
+            var settings = Ioc.Resolve<ISqlSettingsManager>();
+            var member = "\"members@delta\":[{{\"@odata.type\":\"#microsoft.graph.user\",\"id\":\"{0}\"{1}}}]";
+            var last = Page("\"@odata.deltaLink\":\"" + settings.GetSettings(ADGroupSynchronizer.SettingNameForDeltaUrl).Value + "\"", string.Format(member, OskarId, ""));
+            settings.AddOrUpdateSettings(ADGroupSynchronizer.SettingNameForDeltaUrl, Page("\"@odata.nextLink\":\"" + last + "\"", string.Format(member, NilsId, ",\"@removed\":{\"reason\":\"deleted\"}")));
+            Ioc.Resolve<ADGroupSynchronizer>().SyncronizeAllUsers();
+
+            Assert.Equal(new[] { ingrid, oskar }, MemberIds(sales));
         }
 
         [Fact]
@@ -389,6 +418,14 @@ namespace Meldevia.Tests
             var settings = Ioc.Resolve<ISqlSettingsManager>();
             settings.AddOrUpdateSettings(ADGroupSynchronizer.SettingNameForDeltaUrl, url);
             settings.AddOrUpdateSettings(ADNameSynchronizer.SettingNameForADSyncUsersCompletedAtLeastOnce, "true");
+        }
+
+        // A page of a groups delta with Sales and its member changes, as a file; answers its address.
+        private static string Page(string link, string members)
+        {
+            var file = Path.GetTempFileName();
+            File.WriteAllText(file, "{\"value\":[{\"id\":\"" + SalesId + "\"," + members + "}]," + link + "}");
+            return new Uri(file).AbsoluteUri;
         }
 
         private static JObject GraphCall(string method, string url, string json = null)

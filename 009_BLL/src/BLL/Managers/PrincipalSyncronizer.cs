@@ -251,7 +251,7 @@ where (@limitToThisGroup is null or GroupPrincipal.GroupId = @limitToThisGroup)"
 
                         if (adUser != null)
                         {
-                            if (!adUser.displayName.Equals(dbUser.DisplayName))
+                            if (adUser.displayName != null && !adUser.displayName.Equals(dbUser.DisplayName))
                             {
                                 dbUser.DisplayName = adUser.displayName;
                             }
@@ -312,7 +312,8 @@ where (@limitToThisGroup is null or GroupPrincipal.GroupId = @limitToThisGroup)"
                     select @PrincipalId = PrincipalId from Principal where lower(LoginName) = @LoginName
                     
                     insert into PrincipalGrouping (Groups_PrincipalID, Members_PrincipalID)
-                    select PrincipalId, @PrincipalId from Principal where {groupsIn}";
+                    select PrincipalId, @PrincipalId from Principal where ({groupsIn})
+                    and not exists(select * from PrincipalGrouping PG where PG.Groups_PrincipalID = Principal.PrincipalId and PG.Members_PrincipalID = @PrincipalId)";
 
                     cmd.ExecuteNonQuery();
 
@@ -348,7 +349,7 @@ CREATE TABLE #GroupIds (
     GroupId uniqueidentifier
 );
 
-{groupsIds.Select(id => string.Format("INSERT INTO #GroupIds(GroupId) values('{0}') ", id)).Aggregate((a, b) => a + b)}
+{groupsIds.Select(id => string.Format("INSERT INTO #GroupIds(GroupId) values('{0}') ", id)).Aggregate(string.Empty, (a, b) => a + b)}
 
 --INSERT INTO #GroupIds(GroupId) values('ad2c26d2-be54-447f-8b0d-6f05d6f8ddcf')
 --INSERT INTO #GroupIds(GroupId) values('78ea0f90-64c3-41b2-a40f-33ab634a70df')

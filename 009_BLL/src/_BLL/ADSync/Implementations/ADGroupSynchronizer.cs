@@ -70,6 +70,7 @@ namespace Briretro.BLL.ADSync
                                       .Where(x => x.HasValue)
                                       .Select(x => x.Value)
                                       .ToList();
+            var groupIdsNotSeen = groupIds.ToList();
 
             _logger.Info("Fetching delta groups");
 
@@ -90,7 +91,7 @@ namespace Briretro.BLL.ADSync
 
                 url = data.DeltaLink ?? data.NextLink;
 
-                UpdateGroupsInDatabase(groupIds, itemsToProcess);
+                UpdateGroupsInDatabase(groupIds, groupIdsNotSeen, itemsToProcess);
                 itemsToProcess.Clear();
                 _sqlSettingsManager.AddOrUpdateSettings(SettingNameForDeltaUrl, url);
             }
@@ -98,14 +99,14 @@ namespace Briretro.BLL.ADSync
 
             if (executeRemove)
             {
-                foreach (var groupId in groupIds)
+                foreach (var groupId in groupIdsNotSeen)
                 {
                     RemoveGroupMemberships(groupId);
                 }
             }
         }
 
-        private void UpdateGroupsInDatabase(List<Guid> databaseGroupIds, List<Group> groupsChanged)
+        private void UpdateGroupsInDatabase(List<Guid> databaseGroupIds, List<Guid> groupIdsNotSeen, List<Group> groupsChanged)
         {
             _logger.Info(groupsChanged.Count + " groups to synchronize with a total of " +
                          groupsChanged.Where(x => x.Members != null)
@@ -119,7 +120,7 @@ namespace Briretro.BLL.ADSync
 
                 if (databaseGroupIds.Contains(group.Id))
                 {
-                    databaseGroupIds.Remove(group.Id);
+                    groupIdsNotSeen.Remove(group.Id);
                     if (group.Removed != null)
                     {
                         _logger.Info($"Group removed {group.Id} reason '{group.Removed.Reason}'");

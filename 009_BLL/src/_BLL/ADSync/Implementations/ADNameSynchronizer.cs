@@ -95,7 +95,7 @@ namespace Briretro.BLL.ADSync
                     $@"UPDATE [Principal]
                 SET [DisplayName] = ISNULL(@DisplayName{i}, [DisplayName])
                     ,[LastSync] = GETDATE()
-                    ,[Email] = @Email{i}
+                    ,[Email] = ISNULL(@Email{i}, [Email])
                     ,[ADId] = @ADId{i}
                 WHERE [LoginName] = @LoginName{i}");
 
