@@ -7,6 +7,7 @@ using System.Net.Http;
 using Briretro.BLL.ADSync;
 using Briretro.BLL.IoC;
 using Briretro.BLL.Managers;
+using Briretro.BLL.Objects;
 using Briretro.BLL.Services;
 using Briretro.DAL.EF.DAL;
 using Meldevia.CloudStandIn;
@@ -132,6 +133,22 @@ namespace Meldevia.Tests
 
             Assert.Equal(new[] { maja }, MemberIds(nordic));
             Assert.Equal(new[] { maja }, MemberIds(sales));
+        }
+
+        [Fact]
+        public void PrincipalsByIdFollowSavesAndForgets()
+        {
+            var manager = Ioc.Resolve<IPrincipalManager>();
+            var login = NewLogin(OskarId);
+            var id = User(login, "Oskar Lund");
+            Assert.Equal("Oskar Lund", manager.GetPrincipalById(id).DisplayName);
+
+            manager.SavePrincipal(new PrincipalDto { PrincipalID = id, Type = PrincipalType.User, LoginName = login, DisplayName = "Oskar L.", LanguageTag = "en-us" });
+            Assert.Equal("Oskar L.", manager.GetPrincipalById(id).DisplayName);
+
+            Assert.Equal("true", TestProgram.Send(HttpMethod.Post, Api + "forgetUser", "admin@contoso.com", "{\"LoginName\":\"" + login + "\"}").Read());
+            Assert.Null(manager.GetPrincipalById(id));
+            Assert.Empty(manager.GetPrincipalByIds(new int[0]));
         }
 
         [Fact]

@@ -113,8 +113,9 @@ namespace Briretro.BLL.Managers
                 groupPrincipals = _cacheManager.ExecuteCached(function, CacheDuration.Long, CacheDuration.Medium,
                     cacheKey);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                _logger.Error("Error getting group principals: " + groupId, ex, null);
             }
 
             return groupPrincipals;
@@ -136,6 +137,10 @@ namespace Briretro.BLL.Managers
 
                 principal = _cacheManager.ExecuteCached(function, CacheDuration.Long, CacheDuration.Medium,
                     GetCacheKey(loginName));
+            }
+            catch (TokenExpiredException)
+            {
+                throw;
             }
             catch (Exception ex)
             {
@@ -360,7 +365,7 @@ namespace Briretro.BLL.Managers
 
         public IEnumerable<PrincipalDto> GetPrincipalByIds(IEnumerable<int> principalIds)
         {
-            var random_cache_key = "Principals." + principalIds.Select(id => id.ToString()).Aggregate((a, b) => a + "." + b);
+            var random_cache_key = "Principals." + string.Join(".", principalIds);
             Func<IEnumerable<PrincipalDto>> function = () =>
             {
                 using (var dbContext = new MeldeviaContainer())
@@ -693,6 +698,7 @@ namespace Briretro.BLL.Managers
                         LanguageTag = principal.LanguageTag
                     };
                 }
+                _cacheManager.Remove($"Principal.{principal.PrincipalID}");
                 if (!string.IsNullOrWhiteSpace(principal.LoginName))
                 {
                     _cacheManager.Remove(GetCacheKey(principal.LoginName));
@@ -794,6 +800,7 @@ namespace Briretro.BLL.Managers
                                      WHERE LoginName=@LoginName AND [Type] = @Type";
                 cmd.ExecuteNonQuery();
             }
+            _cacheManager.RemoveAll("Principal");
             return true;
         }
         
