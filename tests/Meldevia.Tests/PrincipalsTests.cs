@@ -7,6 +7,7 @@ using System.Net.Http;
 using Briretro.BLL.ADSync;
 using Briretro.BLL.IoC;
 using Briretro.BLL.Managers;
+using Briretro.BLL.Objects;
 using Briretro.BLL.Services;
 using Briretro.DAL.EF.DAL;
 using Meldevia.CloudStandIn;
@@ -116,6 +117,38 @@ namespace Meldevia.Tests
             Assert.Empty(MemberIds(GroupRow(first)));
             Assert.Equal(new[] { user }, MemberIds(GroupRow(second)));
             Assert.Equal(user, Row(login).PrincipalID);
+
+            sync.EnsureClaimGroups(login, new List<Guid>());
+            Assert.Empty(MemberIds(GroupRow(second)));
+        }
+
+        [Fact]
+        public void SyncronizeUsersGroupsAddsTheMissingMembershipsOnly()
+        {
+            var maja = User(Maja, "Maja Holm");
+            var nordic = Group(NordicId, "Nordic Team", PrincipalType.Group, maja);
+            var sales = Group(SalesId, "Sales", PrincipalType.Group);
+
+            Ioc.Resolve<PrincipalSyncronizer>().SyncronizeUsersGroups(Maja);
+
+            Assert.Equal(new[] { maja }, MemberIds(nordic));
+            Assert.Equal(new[] { maja }, MemberIds(sales));
+        }
+
+        [Fact]
+        public void PrincipalsByIdFollowSavesAndForgets()
+        {
+            var manager = Ioc.Resolve<IPrincipalManager>();
+            var login = NewLogin(OskarId);
+            var id = User(login, "Oskar Lund");
+            Assert.Equal("Oskar Lund", manager.GetPrincipalById(id).DisplayName);
+
+            manager.SavePrincipal(new PrincipalDto { PrincipalID = id, Type = PrincipalType.User, LoginName = login, DisplayName = "Oskar L.", LanguageTag = "en-us" });
+            Assert.Equal("Oskar L.", manager.GetPrincipalById(id).DisplayName);
+
+            Assert.Equal("true", TestProgram.Send(HttpMethod.Post, Api + "forgetUser", "admin@contoso.com", "{\"LoginName\":\"" + login + "\"}").Read());
+            Assert.Null(manager.GetPrincipalById(id));
+            Assert.Empty(manager.GetPrincipalByIds(new int[0]));
         }
 
         [Fact]
@@ -266,6 +299,7 @@ namespace Meldevia.Tests
         {
             User(Ingrid, "Ingrid (old name)");
             User(Kim, "Kim");
+            User(Lee, "Lee (invited)");
 
             Assert.Equal(HttpStatusCode.OK, TestProgram.Send(HttpMethod.Get, "api/meldevia/365/timerjob/PrincipalNameSync/run").StatusCode);
 
@@ -276,6 +310,7 @@ namespace Meldevia.Tests
             Assert.NotNull(ingrid.LastSync);
             Assert.Equal("Kim Sorensen", Row(Kim).DisplayName);
             Assert.Equal("kim@outlook.com", Row(Kim).Email);
+            Assert.Equal(new[] { "Lee (invited)", "lee@example.com" }, new[] { Row(Lee).DisplayName, Row(Lee).Email });   // a guest without a name
         }
 
         [Fact]
@@ -306,10 +341,12 @@ namespace Meldevia.Tests
 
             User(Oskar, "Oskar (changed here)");
             GraphCall("PATCH", "users/" + IngridId, "{\"displayName\":\"Ingrid Berg-Lund\"}");
+            GraphCall("PATCH", "users/" + IngridId, "{\"mail\":null}");
             sync.SyncronizeAllUsers();
 
             Assert.Equal("Ingrid Berg-Lund", Row(Ingrid).DisplayName);
             Assert.Equal("Oskar (changed here)", Row(Oskar).DisplayName);
+            Assert.Equal(Ingrid, Row(Ingrid).Email);   // the directory has no mail for her now
         }
 
         [Fact]
@@ -342,6 +379,15 @@ namespace Meldevia.Tests
             Assert.Equal(new[] { ingrid, nils }, MemberIds(sales));
             Assert.Equal("Sales and Marketing", Row(sales).DisplayName);
             Assert.NotNull(Row(sales).LastSync);
+
+            // A delta with the members of Sales on two pages, as the directory splits a large group's changes.
+            var settings = Ioc.Resolve<ISqlSettingsManager>();
+            var member = "\"members@delta\":[{{\"@odata.type\":\"#microsoft.graph.user\",\"id\":\"{0}\"{1}}}]";
+            var last = Page("\"@odata.deltaLink\":\"" + settings.GetSettings(ADGroupSynchronizer.SettingNameForDeltaUrl).Value + "\"", string.Format(member, OskarId, ""));
+            settings.AddOrUpdateSettings(ADGroupSynchronizer.SettingNameForDeltaUrl, Page("\"@odata.nextLink\":\"" + last + "\"", string.Format(member, NilsId, ",\"@removed\":{\"reason\":\"deleted\"}")));
+            Ioc.Resolve<ADGroupSynchronizer>().SyncronizeAllUsers();
+
+            Assert.Equal(new[] { ingrid, oskar }, MemberIds(sales));
         }
 
         [Fact]
@@ -389,6 +435,14 @@ namespace Meldevia.Tests
             var settings = Ioc.Resolve<ISqlSettingsManager>();
             settings.AddOrUpdateSettings(ADGroupSynchronizer.SettingNameForDeltaUrl, url);
             settings.AddOrUpdateSettings(ADNameSynchronizer.SettingNameForADSyncUsersCompletedAtLeastOnce, "true");
+        }
+
+        // A page of a groups delta with Sales and its member changes, as a file; answers its address.
+        private static string Page(string link, string members)
+        {
+            var file = Path.GetTempFileName();
+            File.WriteAllText(file, "{\"value\":[{\"id\":\"" + SalesId + "\"," + members + "}]," + link + "}");
+            return new Uri(file).AbsoluteUri;
         }
 
         private static JObject GraphCall(string method, string url, string json = null)
