@@ -47,6 +47,10 @@ namespace Meldevia.Tests
                 link = pl.LinkID;
                 db.PL_LinkViewer.Add(new PL_LinkViewer { LinkID = link, PrincipalID = merged });
                 db.SaveChanges();
+                foreach (var table in PushedEvents)
+                {
+                    db.Database.ExecuteSqlCommand($"INSERT INTO {table} (PrincipalID) VALUES ({kept}), ({merged})");
+                }
             }
 
             var runner = Ioc.Resolve<EnvironmentValidationRunner>();
@@ -58,6 +62,8 @@ namespace Meldevia.Tests
                 Assert.Equal(new[] { kept }, db.Principal.Where(p => p.LoginName == login).Select(p => p.PrincipalID));
                 Assert.Equal(new[] { item, item + "-other" }, db.Like.Where(l => l.PrincipalID == kept).Select(l => l.TargetID).OrderBy(t => t));
                 Assert.Equal(new[] { kept, kept, kept }, new[] { db.Comment.Single(c => c.TargetID == item).AuthorID, db.PL_Link.Find(link).PrincipalID, db.PL_LinkViewer.Single(v => v.LinkID == link).PrincipalID });
+                // The kept principal's pushed-event rows stay single.
+                Assert.Equal(new[] { 1, 1 }, PushedEvents.Select(t => db.Database.SqlQuery<int>($"SELECT COUNT(*) FROM {t} WHERE PrincipalID = {kept}").Single()));
             }
 
             Assert.Equal(Status.Success, runner.Run(true).Single(r => r.Name == "ValidateNoDuplicatePrincipalsExists").Status);
@@ -102,6 +108,8 @@ namespace Meldevia.Tests
             Assert.Equal(Status.UnhandledException, exception.Status);
             Assert.Contains("ArgumentNullException", exception.Message);
         }
+
+        private static readonly string[] PushedEvents = { "NB_Personal_PushedEvents", "NB_Personal_PushedEvent_Defaults" };
 
         private static int Twin(string login)
         {

@@ -172,7 +172,7 @@ and PrincipalID not in (
 	from NB_Personal_PushedEvents as existingData
 	join #DupletFixMap as duplets ON existingData.PrincipalID = duplets.destPrincipalId
 	where 
-		NB_Personal_PushedEvents.PrincipalID = existingData.PrincipalID
+		NB_Personal_PushedEvents.PrincipalID = duplets.srcPrincipalId
 )
 delete from NB_Personal_PushedEvents Where PrincipalID in (select SrcPrincipalId from #DupletFixMap)
 
@@ -183,7 +183,7 @@ and PrincipalID not in (
 	from NB_Personal_PushedEvent_Defaults as existingData
 	join #DupletFixMap as duplets ON existingData.PrincipalID = duplets.destPrincipalId
 	where 
-		NB_Personal_PushedEvent_Defaults.PrincipalID = existingData.PrincipalID
+		NB_Personal_PushedEvent_Defaults.PrincipalID = duplets.srcPrincipalId
 )
 delete from NB_Personal_PushedEvent_Defaults Where PrincipalID in (select SrcPrincipalId from #DupletFixMap)
 
