@@ -1,3 +1,4 @@
+using System;
 using System.Net;
 using System.Web;
 using Briretro.BLL.Managers;
@@ -5,8 +6,9 @@ using Microsoft.SharePoint.Client;
 
 namespace Briretro.BLL.Factories
 {
-    // Contexts on the host web (query string SPHostUrl, else setting TenantSiteUrl) or a given URL: user contexts act as
-    // the signed-in user, app-only ones as the app, search-user ones as setting SearchUserLoginName (empty: the app).
+    // Contexts on the host web (query string SPHostUrl, else setting TenantSiteUrl) or a given URL of the tenant (the host
+    // of TenantSiteUrl or its my-site host; any other is refused): user contexts act as the signed-in user, app-only ones
+    // as the app, search-user ones as setting SearchUserLoginName (empty: the app).
     public class SharepointContextFactory : ISharepointContextFactory
     {
         private readonly IAppSettingsManager _appSettingsManager;
@@ -33,8 +35,14 @@ namespace Briretro.BLL.Factories
 
         private string HostUrl => HttpContext.Current?.Request.QueryString["SPHostUrl"] ?? _appSettingsManager.GetAppSetting("TenantSiteUrl");
 
-        private static ClientContext Create(string url, string loginName)
+        private ClientContext Create(string url, string loginName)
         {
+            var tenant = new Uri(_appSettingsManager.GetAppSetting("TenantSiteUrl")).Host;
+            if (!Uri.TryCreate(url, UriKind.Absolute, out var uri) || (uri.Host != tenant && uri.Host != tenant.Insert(tenant.IndexOf('.'), "-my")))
+            {
+                throw new ArgumentException("Not a SharePoint URL of the tenant: " + url, nameof(url));
+            }
+
             var ctx = new ClientContext(url);
             if (!string.IsNullOrEmpty(loginName))
             {

@@ -12,7 +12,8 @@ using Microsoft.SharePoint.Client.UserProfiles;
 
 namespace Briretro.BLL.Controllers
 {
-    // The profile pictures that ProfilePictureManager links to, read from SharePoint with the app's own access.
+    // The profile pictures that ProfilePictureManager links to: an account's picture URL is looked up with the app's own
+    // access, the picture is read from SharePoint with the caller's.
     [RoutePrefix("api/meldevia/365/profileimage")]
     public class ProfileImageController : ApiController
     {
@@ -44,7 +45,7 @@ namespace Briretro.BLL.Controllers
             }
 
             var pictureUri = new Uri(url);
-            using (var ctx = _sharepointContextFactory.GetAppOnlyClientContext(pictureUri.GetLeftPart(UriPartial.Authority)))
+            using (var ctx = _sharepointContextFactory.GetClientContext(pictureUri.GetLeftPart(UriPartial.Authority)))
             {
                 var bytes = new MemoryStream();
                 try
