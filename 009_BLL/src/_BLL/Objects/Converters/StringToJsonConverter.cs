@@ -28,7 +28,7 @@ namespace Briretro.BLL.Objects.Converters
         public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
         {
             var token = JToken.Load(reader);
-            return token.Type == JTokenType.Null ? null : token.Type == JTokenType.String ? (string)token : token.ToString(Formatting.None);
+            return token.Type == JTokenType.Null ? null : token.ToString(Formatting.None);
         }
     }
 }
