@@ -55,6 +55,7 @@ namespace Briretro.BLL.Managers
             }
             catch (Exception ex)
             {
+                _logger.Error("SelfHostedTimerJob could not call " + url, ex, source: "SelfHostedTimerJob");
                 return "Error: " + ex.ToString();
             }
         }

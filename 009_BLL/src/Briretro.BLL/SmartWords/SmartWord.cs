@@ -22,7 +22,7 @@ namespace Briretro.BLL.SmartWords
                 return input;
             }
 
-            var replace = Regex.Replace(input, @"\[" + SmartWordTag + @"\]", SmartWordValue, RegexOptions.IgnoreCase);
+            var replace = Regex.Replace(input, @"\[" + SmartWordTag + @"\]", SmartWordValue.Replace("$", "$$"), RegexOptions.IgnoreCase);
             
             return replace;
         }

@@ -47,8 +47,10 @@ namespace Briretro.BLL.EnvironmentValidation
         {
             try
             {
-                WebClient webClient = new WebClient();
-                webClient.DownloadString(_appSettingsManager.GetAppSetting("DocumentationHostUrl"));
+                using (WebClient webClient = new WebClient())
+                {
+                    webClient.DownloadString(_appSettingsManager.GetAppSetting("DocumentationHostUrl"));
+                }
             }
             catch (WebException ex)
             {
