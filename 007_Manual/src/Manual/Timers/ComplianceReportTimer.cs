@@ -93,7 +93,7 @@ namespace Manual.Timers
                         List<UserManualPage> usermanualPages = complianceReport.UserManualPages;
                         usermanualPages = usermanualPages.OrderBy(p => p.Path).ToList();
 
-                        string csvFileName = siteCollection.Title + " " + now.ToString("yyyy-MM-dd HH-mm") + ".csv";
+                        string csvFileName = string.Join("_", siteCollection.Title.Split(Path.GetInvalidFileNameChars())) + " " + now.ToString("yyyy-MM-dd HH-mm") + ".csv";
                         string csvFullFilePath = TempFilePath + "/" + csvFileName;
                         CreateCSVFile(csvFullFilePath, usermanualPages);
 
@@ -245,7 +245,7 @@ namespace Manual.Timers
         MeldeviaUser GetUserInfo(User principal)
         {
             return _cacheManager.ExecuteCached(() => {
-                var user = _adManager.SearchUsers(principal.Title).ToList().FirstOrDefault(u => principal.LoginName.Contains(u.PrincipalName));
+                var user = _adManager.SearchUsers(principal.Title).ToList().FirstOrDefault(u => string.Equals(principal.LoginName.Split('|').Last(), u.PrincipalName, StringComparison.OrdinalIgnoreCase));
                 if (user != null)
                 {
                     return new MeldeviaUser {AccountName = user.PrincipalName, Department = user.Department, Email = user.Email, Name = user.DisplayName};
@@ -289,7 +289,7 @@ namespace Manual.Timers
                 List<MeldeviaUser> users = new List<MeldeviaUser>();
                 foreach (MeldeviaUser siteUser in GetSiteUsers(clientContext, siteCollectionUrl))
                 {
-                    if (siteUser != null && !Briretro.BLL.Utilities.Utilities.IsExternal(siteUser.AccountName, _appSettingsManager, Briretro.BLL.IoC.Ioc.Resolve<IFeatureToggleManager>()) && users.FirstOrDefault(u => siteUser.AccountName.Contains(u.AccountName)) == null)
+                    if (siteUser != null && !Briretro.BLL.Utilities.Utilities.IsExternal(siteUser.AccountName, _appSettingsManager, Briretro.BLL.IoC.Ioc.Resolve<IFeatureToggleManager>()) && users.FirstOrDefault(u => string.Equals(siteUser.AccountName, u.AccountName, StringComparison.OrdinalIgnoreCase)) == null)
                     {
                         string email = siteUser?.Email;
                         if (String.IsNullOrEmpty(email))
@@ -346,7 +346,7 @@ namespace Manual.Timers
                                 switch (principal.PrincipalType)
                                 {
                                     case PrincipalType.User:
-                                        if (mustReadPageValues.FirstOrDefault(u => principal.LoginName.Contains(u.AccountName)) != null) continue;
+                                        if (mustReadPageValues.FirstOrDefault(u => string.Equals(principal.LoginName.Split('|').Last(), u.AccountName?.Split('|').Last(), StringComparison.OrdinalIgnoreCase)) != null) continue;
                                         meldeviaUserInfo = GetUserInfo(principal);
                                         if (meldeviaUserInfo != null) mustReadPageValues.Add(meldeviaUserInfo);
                                         break;
@@ -360,7 +360,7 @@ namespace Manual.Timers
                                         {
                                             foreach (MeldeviaUser siteUser in GetAllUsersExceptExternal(clientContext, siteCollectionUrl))
                                             {
-                                                if (siteUser != null && mustReadPageValues.FirstOrDefault(u => siteUser.AccountName.Contains(u.AccountName)) == null)
+                                                if (siteUser != null && mustReadPageValues.FirstOrDefault(u => string.Equals(siteUser.AccountName.Split('|').Last(), u.AccountName?.Split('|').Last(), StringComparison.OrdinalIgnoreCase)) == null)
                                                 {
                                                     mustReadPageValues.Add(siteUser);
                                                 }
@@ -379,7 +379,7 @@ namespace Manual.Timers
                                         break;
 
                                     default:
-                                        if (!String.IsNullOrEmpty(principal.Email) && mustReadPageValues.FirstOrDefault(u => principal.LoginName.Contains(u.AccountName)) == null)
+                                        if (!String.IsNullOrEmpty(principal.Email) && mustReadPageValues.FirstOrDefault(u => string.Equals(principal.LoginName.Split('|').Last(), u.AccountName?.Split('|').Last(), StringComparison.OrdinalIgnoreCase)) == null)
                                         {
                                             mustReadPageValues.Add(new MeldeviaUser
                                             {
@@ -532,7 +532,7 @@ namespace Manual.Timers
             {
                 return _cacheManager.ExecuteCached(() => {
                     List<MeldeviaUser> users = new List<MeldeviaUser>();
-                    Microsoft.SharePoint.Client.Group group = sitecollectionContext.Site.OpenWebById(sitecollectionContext.Web.Id).SiteGroups.GetByName(groupName);
+                    Microsoft.SharePoint.Client.Group group = sitecollectionContext.Web.SiteGroups.GetByName(groupName);
 
                     sitecollectionContext.Load(group);
                     sitecollectionContext.Load(group.Users);
@@ -566,7 +566,7 @@ namespace Manual.Timers
             {
                 return _cacheManager.ExecuteCached(() => {
                     List<MeldeviaUser> users = new List<MeldeviaUser>();
-                    Web web = sitecollectionContext.Site.OpenWebById(sitecollectionContext.Web.Id);
+                    Web web = sitecollectionContext.Web;
 
                     sitecollectionContext.Load(web);
                     sitecollectionContext.Load(web.SiteUsers);
@@ -723,7 +723,7 @@ namespace Manual.Timers
         {
             value = value ?? "";
             string validValue = value;
-            if (value.Contains(","))
+            if (value.IndexOfAny(new[] { ',', '"', '\r', '\n' }) >= 0)
             {
                 if (value.Contains("\""))
                 {
