@@ -319,7 +319,7 @@ namespace Manual.Controllers
 				}
 				catch (Exception)
 				{
-					return returnValue;
+					throw;
 				}
 			};
 
@@ -392,7 +392,7 @@ namespace Manual.Controllers
 				}
 				catch (Exception)
 				{
-					return returnValue;
+					throw;
 				}
 			};
 
@@ -539,7 +539,7 @@ contenttypeid:""0x0101009D1CB255DA76424F860D91F20E6C41180077C2F34598E1437D8981D9
 								newResult.AddRange(GetPartialResultMustReadPages(startRow, resultRows, siteUrl, limittedGroupList, resultSource, additionalProps));
 							}
 
-							return newResult;
+							return newResult.GroupBy(r => r["Path"]).Select(r => r.First()).ToList();
 						}
 
 						resultRows = GetPartialResultMustReadPages(startRow, resultRows, siteUrl, userGroups, resultSource, additionalProps);
@@ -574,7 +574,7 @@ contenttypeid:""0x0101009D1CB255DA76424F860D91F20E6C41180077C2F34598E1437D8981D9
 							newResult.AddRange(GetPartialResultRelevantPages(startRow, resultRows, siteUrl, limittedGroupList, resultSource, additionalProps));
 						}
 
-						return newResult;
+						return newResult.GroupBy(r => r["Path"]).Select(r => r.First()).ToList();
 					}
 
 					resultRows = GetPartialResultRelevantPages(startRow, resultRows, siteUrl, userGroups, resultSource, additionalProps);
@@ -707,7 +707,7 @@ contenttypeid:""0x0101009D1CB255DA76424F860D91F20E6C41180077C2F34598E1437D8981D9
 
 					if (result.Value[0].TotalRows > (startRow + 500))
 					{
-						return SearchForMustReadPages(startRow + 500, resultRows, siteUrl, resultSource, additionalProps).ToList();
+						return GetPartialResultMustReadPages(startRow + 500, resultRows, siteUrl, userGroups, resultSource, additionalProps).ToList();
 					}
 
 					return resultRows.ToList();
@@ -761,7 +761,7 @@ contenttypeid:""0x0101009D1CB255DA76424F860D91F20E6C41180077C2F34598E1437D8981D9
 
 					if (result.Value[0].TotalRows > (startRow + 500))
 					{
-						return SearchForRelevantPages(startRow + 500, resultRows, siteUrl, resultSource, additionalProps).ToList();
+						return GetPartialResultRelevantPages(startRow + 500, resultRows, siteUrl, userGroups, resultSource, additionalProps).ToList();
 					}
 
 					return resultRows.ToList();

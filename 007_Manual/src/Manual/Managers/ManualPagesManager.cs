@@ -158,7 +158,7 @@ namespace Manual.Managers
                     if (oManual != null)
                     {
                         oManual.PageVersion = pageVersion;
-                        oManual.PageFinder = manualDto.WebServerRelativeUrl;
+                        oManual.PageFinder = manualDto.WebServerRelativeUrl + "#" + manualDto.PageListId + "#" + manualDto.PageId;
                         oManual.TimeStamp = DateTime.Today;
                     }
                     else
