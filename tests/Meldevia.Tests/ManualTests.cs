@@ -292,6 +292,52 @@ namespace Meldevia.Tests
             }
         }
 
+        [Fact]
+        public void ComplianceTimerKeepsAReaderWhoseLoginEndsInAnothersAndTakesASlashInTheSiteTitle()
+        {
+            // Lars Berg (berg@contoso.com) must read Code of Conduct before Ingrid Berg; the handbook is titled "HR/Legal".
+            SharePointStandIn.TenantFile = Copy("manual-tenant.json", t =>
+            {
+                ((JArray)t["users"]).Add(JObject.Parse("{'email':'berg@contoso.com','title':'Lars Berg'}"));
+                t["sites"][1]["webs"][0]["title"] = "HR/Legal";
+                t["sites"][1]["webs"][0]["lists"][0]["items"][0]["values"]["W365_ManualMustRead"] = new JArray("berg@contoso.com", Ingrid);
+            });
+            _cloud.Stop();
+            _cloud.Start(18110, Copy("directory.json", d => ((JArray)d["users"]).Add(JObject.Parse("{'id':'a0000000-0000-4000-8000-000000000099','displayName':'Lars Berg','userPrincipalName':'berg@contoso.com'}"))));
+
+            TestProgram.Send(HttpMethod.Get, "api/meldevia/365/timerjob/" + Uri.EscapeDataString("Handbook Compliance Report Timer") + "/run");
+            using (var ctx = new ClientContext(Handbook))
+            {
+                var csv = ctx.Web.Lists.GetByTitle("Documents").RootFolder.Folders.Single(f => f.Name == "Compliance").Files.Single();
+                Assert.StartsWith("HR_Legal " + DateTime.Now.ToString("yyyy-MM-dd"), csv.Name);
+                var lines = new StreamReader(csv.OpenBinaryStream().Value, Encoding.UTF8).ReadToEnd().Split(new[] { Environment.NewLine }, StringSplitOptions.None);
+                Assert.Equal(new[] { "Lars Berg", "Ingrid Berg" }, lines.Where(l => l.StartsWith("Code of Conduct,")).Select(l => l.Split(',')[4]));
+            }
+        }
+
+        [Fact]
+        public void PageContactsAndVersionsOfAMajorVersionAreLoadedAgainAfterAFailedLoad()
+        {
+            string responsible = Conduct.Route("pageresponsible", "2_0"), versions = Expenses.Route("pageversions", "3_0");
+            SharePointStandIn.TenantFile = "Data/unreachable.json";
+            TestProgram.Send(HttpMethod.Get, responsible, Ingrid);
+            TestProgram.Send(HttpMethod.Get, versions, Ingrid);
+
+            SharePointStandIn.TenantFile = "Data/manual-tenant.json";
+            Assert.Equal("Oskar Lund", (string)Get(responsible, Ingrid).SelectToken("PrimaryMeldeviaUser.Name"));
+            Assert.Equal(1536, (int)Get(versions, Ingrid)["MajorVersionId"]);
+        }
+
+        // A changed copy of a file of Data/, beside it.
+        private static string Copy(string file, Action<JObject> change)
+        {
+            var path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", file);
+            var data = JObject.Parse(System.IO.File.ReadAllText(path));
+            change(data);
+            System.IO.File.WriteAllText(path = path.Replace(file, "changed-" + file), data.ToString());
+            return path;
+        }
+
         private static string CanMarkAsRead(string user, Page page, string version)
         {
             var response = TestProgram.Send(HttpMethod.Get, page.Route("canmarkasread", version), user);
