@@ -65,10 +65,14 @@ namespace Meldevia.Tests
             var topComment = Comment(_first, 1);
             Comment(_first, 1);
             Comment(topComment, 2);
-            Comment(_second, 2);   // a reply to the comment with the same number as the item
+            var planted = Comment(_second, 2);   // a reply to the comment with the same number as the item
 
             var news = (List<NewsInsights>)_insights.GetMostCommentedNews(_channel, _since).Data;
             Assert.Equal(new[] { _first + " 2", _second + " 1" }, news.Select(n => n.ID + " " + n.Amount));
+            using (var db = new MeldeviaContainer())
+            {
+                db.Database.ExecuteSqlCommand("DELETE FROM Comment WHERE CommentID = " + planted);   // a later comment may get that number
+            }
         }
 
         [Fact]
