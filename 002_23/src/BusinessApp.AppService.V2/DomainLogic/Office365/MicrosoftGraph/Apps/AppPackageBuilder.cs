@@ -10,9 +10,9 @@ namespace BusinessApp.AppService.V2.DomainLogic.Office365.MicrosoftGraph.Apps
     {
         public MemoryStream BuildZipFileMemoryStream(string path)
         {
-            MemoryStream temp = new MemoryStream();
+            MemoryStream memoryStream = new MemoryStream();
 
-            using (ZipArchive archive = new ZipArchive(temp, ZipArchiveMode.Create, true))
+            using (ZipArchive archive = new ZipArchive(memoryStream, ZipArchiveMode.Create, true))
             {
                 foreach (string file in Directory.EnumerateFiles(path))
                 {
@@ -25,8 +25,8 @@ namespace BusinessApp.AppService.V2.DomainLogic.Office365.MicrosoftGraph.Apps
                 }
             }
 
-            temp.Position = 0;
-            return temp;
+            memoryStream.Position = 0;
+            return memoryStream;
         }   
     }
 }
