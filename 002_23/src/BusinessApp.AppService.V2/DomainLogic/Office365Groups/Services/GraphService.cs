@@ -14,8 +14,8 @@ namespace BusinessApp.AppService.V2.DomainLogic.Office365Groups.Services
     public class GraphService : IDisposable
     {
         private IGraphAuthenticatedHttpClientFactory _graphAuthenticatedHttpClientFactory;
-        private HttpClient _hHttpClientAppPermissions;
-        private HttpClient _hHttpClientDelegatePermissions;
+        private HttpClient _httpClientAppPermissions;
+        private HttpClient _httpClientDelegatePermissions;
 
         private readonly IAppSettingsManager _appSettingsManager;
         private readonly ILogger _logger;
