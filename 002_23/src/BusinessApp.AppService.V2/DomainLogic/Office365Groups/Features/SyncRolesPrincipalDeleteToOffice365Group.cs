@@ -53,19 +53,19 @@ namespace BusinessApp.AppService.V2.DomainLogic.Office365Groups.Features
             }
             if (siteRole.Role.IsModernSiteMembers)
             {
-                owners = await _graphService.Groups.ListMembersAsync(groupId);
+                var members = await _graphService.Groups.ListMembersAsync(groupId);
                 foreach (var principalToRemove in principalToRemoves)
                 {
                     //removing users group member role
-                    var userAsOwner = owners.FirstOrDefault(x => x.UserPrincipalName.ToLower() == principalToRemove.LoginName.ToLower());
+                    var userAsMember = members.FirstOrDefault(x => x.UserPrincipalName.ToLower() == principalToRemove.LoginName.ToLower());
 
                     //get users other groups, excluding the current one (in case we are currently removing the group and not the user from this role)
                     var usersOtherGroups = _principalManager.GetUserGroups(principalToRemove.PrincipalID).Where(g => groupBeingRemoved == null || g.PrincipalID != groupBeingRemoved.PrincipalID);
 
-                    if (userAsOwner != null && !UserHasOtherRoleWithGroupMemberPermissions(siteRole, principalToRemove.PrincipalID, usersOtherGroups))
+                    if (userAsMember != null && !UserHasOtherRoleWithGroupMemberPermissions(siteRole, principalToRemove.PrincipalID, usersOtherGroups))
                     {
                         //if the user doesnt have any other member roles
-                        await _graphService.Groups.RemoveMemberAsync(groupId, userAsOwner);
+                        await _graphService.Groups.RemoveMemberAsync(groupId, userAsMember);
                     }
                 }
             }
