@@ -53,9 +53,9 @@ namespace BusinessApp.AppService.V2.DomainLogic.Office365.MicrosoftGraph.Feature
                         team = await _graphService.Teams.GetTeamAsync(groupId);
                         _logger.Info($"Team was created.");
                     }
-                    catch (GraphException ex2)
+                    catch (GraphException getTeamException)
                     {
-                        _logger.Info($"Team creation still unsuccesfull. Going for retry number {retryCount}. Message: {ex2.Message}");
+                        _logger.Info($"Team creation still unsuccesfull. Going for retry number {retryCount}. Message: {getTeamException.Message}");
                         return await CreateTeamWithRetryAsync(groupId, teamName, retryCount);
                     }
                 }
