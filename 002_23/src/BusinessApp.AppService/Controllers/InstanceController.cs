@@ -169,9 +169,7 @@ namespace BusinessApp.AppService.Controllers
         [HttpGet]
         public IEnumerable<PrincipalDto> GetSiteCreationPermissions(int instanceId)
         {
-            var sitecreationPermissions = _instanceManager.GetSiteCreationPermissions(instanceId);
-
-            return sitecreationPermissions;
+            return _instanceManager.GetSiteCreationPermissions(instanceId);
         }
 
         [Route("{instanceId}/SiteCreationPermissions")]

@@ -84,12 +84,11 @@ namespace BusinessApp.AppService.Controllers
                 sitetype.IsReadyForCreation = _siteTypeManager.IsSitetypeReadyForCreation(sitetype.Id);
             }
 
-            var dto = new NewSiteFormDto
+            return new NewSiteFormDto
             {
                 HasAvailableRepositories = true,
                 SiteTypes = sitetypes
             };
-            return dto;
         }
 
         [Route]

@@ -186,8 +186,7 @@ namespace BusinessApp.AppService.Controllers
 
                 foreach (var principal in role.DefaultPrincipals)
                 {
-                    var p = _principalManager.GetPrincipalById(principal.PrincipalId);
-                    roleDto.DefaultPrincipals.Add(p);
+                    roleDto.DefaultPrincipals.Add(_principalManager.GetPrincipalById(principal.PrincipalId));
                 }
 
                 result.Add(roleDto);
