@@ -7,7 +7,7 @@ using Unity.Lifetime;
 namespace BusinessApp.BLL
 {
     // BusinessApp's part of the start: the managers and features a controller gets share one unit of work (one
-    // database context), as they did per request in the product, so a site created by one is the site the other returns.
+    // database context), so a site created by one is the site the other returns.
     public class BusinessAppModule : IMeldeviaModule
     {
         public void ApplicationStart()

@@ -1,4 +1,4 @@
-// Namespaces that first-commit files of 002 import without using a type from them.
+// Namespaces that BusinessApp files import without using a type from them.
 namespace BusinessApp.BLL.RequestScope { }
 namespace BusinessApp.BLL.DomainServices { }
 namespace BusinessApp.BLL.Objects.UnifiedSitesList { }
