@@ -256,13 +256,13 @@ namespace RevisionTimerjob
             {
                 resultCount++;
                 string email = null;
-                string rawPublishingContactOWSUSERValue = null;
+                string rawUserValue = null;
                 try
                 {
                     if (item["W365ContactOWSUSER"] != null)
                     {
                         email = ExtractEmailFromManagedPropUserValue(item["W365ContactOWSUSER"].ToString());
-                        rawPublishingContactOWSUSERValue = item["W365ContactOWSUSER"].ToString();
+                        rawUserValue = item["W365ContactOWSUSER"].ToString();
                     }
                 }
                 catch (Exception e)
@@ -277,7 +277,7 @@ namespace RevisionTimerjob
                     if (item["PublishingContactOWSUSER"] != null && string.IsNullOrEmpty(email))
                     {
                         email = ExtractEmailFromManagedPropUserValue(item["PublishingContactOWSUSER"].ToString());
-                        rawPublishingContactOWSUSERValue = item["PublishingContactOWSUSER"].ToString();
+                        rawUserValue = item["PublishingContactOWSUSER"].ToString();
                     }
                 }
                 catch (Exception e)
@@ -290,7 +290,7 @@ namespace RevisionTimerjob
                     if (item["EditorOWSUSER"] != null && string.IsNullOrEmpty(email))
                     {
                         email = ExtractEmailFromManagedPropUserValue(item["EditorOWSUSER"].ToString());
-                        rawPublishingContactOWSUSERValue = item["EditorOWSUSER"]?.ToString();
+                        rawUserValue = item["EditorOWSUSER"]?.ToString();
                     }
                 }
                 catch (Exception e)
@@ -351,7 +351,7 @@ namespace RevisionTimerjob
                         titleAsString = "NO TITLE";
                     }
 
-                    _logger.Info($"{resultCount} out of {results.Value[0].ResultRows.Count()}: Unable to add {titleAsString} to user mails while no e-mail was found for {rawPublishingContactOWSUSERValue}", null, GetType().FullName);
+                    _logger.Info($"{resultCount} out of {results.Value[0].ResultRows.Count()}: Unable to add {titleAsString} to user mails while no e-mail was found for {rawUserValue}", null, GetType().FullName);
                 }
             }
             if (results.Value[0].ResultRows.Count() >= 500)
