@@ -61,19 +61,19 @@ namespace Manual.Managers
                 if (clientContext != null)
                 {
                     Web web = SPHostUrl.IndexOf(webServerRelativeUrl) == -1 ? clientContext.Site.OpenWeb(webServerRelativeUrl) : clientContext.Web;
-                    var items = web.Lists.GetById(new Guid(pageListId)).GetItemById(pageId);
-                    clientContext.Load(items, oItem => oItem["W365_ManualMustRead"], oItem => oItem["UniqueId"]);
-                    var file = items.File;
+                    var item = web.Lists.GetById(new Guid(pageListId)).GetItemById(pageId);
+                    clientContext.Load(item, oItem => oItem["W365_ManualMustRead"], oItem => oItem["UniqueId"]);
+                    var file = item.File;
                     clientContext.Load(file, f => f.MajorVersion);
                     clientContext.ExecuteQueryRetry(7, 5000);
                     int verisonNumber = file.MajorVersion;
                     string pageVersion = verisonNumber.ToString() ?? "";
-                    string pageUniqueId = items["UniqueId"].ToString();
+                    string pageUniqueId = item["UniqueId"].ToString();
                     IEnumerable<string> groups = GetUserGroups(_userInfo.LoginName);
 
-                    if (items["W365_ManualMustRead"] != null)
+                    if (item["W365_ManualMustRead"] != null)
                     {
-                        var users = (FieldUserValue[])items["W365_ManualMustRead"];
+                        var users = (FieldUserValue[])item["W365_ManualMustRead"];
                         foreach (var user in users)
                         {
                             var principal = GetUserFieldPrincipal(clientContext, user);
@@ -144,13 +144,13 @@ namespace Manual.Managers
             if (clientContext != null)
             {
                 Web web = manualDto.SPHostUrl.IndexOf(manualDto.WebServerRelativeUrl) == -1 ? clientContext.Site.OpenWeb(manualDto.WebServerRelativeUrl) : clientContext.Web;
-                var items = web.Lists.GetById(new Guid(manualDto.PageListId)).GetItemById(manualDto.PageId);
-                clientContext.Load(items, oItem => oItem["UniqueId"]);
-                var file = items.File;
+                var item = web.Lists.GetById(new Guid(manualDto.PageListId)).GetItemById(manualDto.PageId);
+                clientContext.Load(item, oItem => oItem["UniqueId"]);
+                var file = item.File;
                 clientContext.Load(file, f => f.MajorVersion);
                 clientContext.ExecuteQueryRetry(7, 5000);
                 string pageVersion = file.MajorVersion.ToString() ?? "";
-                string pageUniqueId = items["UniqueId"].ToString();
+                string pageUniqueId = item["UniqueId"].ToString();
 
                 using (var dc = new MeldeviaContainer())
                 {
@@ -221,10 +221,10 @@ namespace Manual.Managers
                     User user = ctx.Web.CurrentUser;
                     ctx.Load(user, u => u.Groups);
                     ctx.ExecuteQueryRetry(7, 5000);
-                    foreach (Group r in user.Groups)
+                    foreach (Group group in user.Groups)
                     {
-                        if (!string.IsNullOrEmpty(r.Title))
-                            groups.Add(r.Title);
+                        if (!string.IsNullOrEmpty(group.Title))
+                            groups.Add(group.Title);
                     }
                 }
             }
