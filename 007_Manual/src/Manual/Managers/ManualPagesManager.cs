@@ -66,8 +66,7 @@ namespace Manual.Managers
                     var file = item.File;
                     clientContext.Load(file, f => f.MajorVersion);
                     clientContext.ExecuteQueryRetry(7, 5000);
-                    int verisonNumber = file.MajorVersion;
-                    string pageVersion = verisonNumber.ToString() ?? "";
+                    string pageVersion = file.MajorVersion.ToString() ?? "";
                     string pageUniqueId = item["UniqueId"].ToString();
                     IEnumerable<string> groups = GetUserGroups(_userInfo.LoginName);
 

@@ -611,10 +611,9 @@ namespace Manual.Timers
                         {
                             if (documentLibrary.BaseType == BaseType.DocumentLibrary)
                             {
-                                List documentLibraryWithFolder = documentLibrary;
-                                clientContext.Load(documentLibraryWithFolder, doc => doc.RootFolder, doc => doc.RootFolder.Folders);
+                                clientContext.Load(documentLibrary, doc => doc.RootFolder, doc => doc.RootFolder.Folders);
                                 clientContext.ExecuteQueryRetry();
-                                Folder compliantFolder = documentLibraryWithFolder.RootFolder.Folders.FirstOrDefault(f => f.Name.ToLower() == DocumentLibraryFolderName.ToLower());
+                                Folder compliantFolder = documentLibrary.RootFolder.Folders.FirstOrDefault(f => f.Name.ToLower() == DocumentLibraryFolderName.ToLower());
                                 if (compliantFolder != null) return new KeyValuePair<string, string>(site.Url, documentLibrary.Title);
                             }
                         }
