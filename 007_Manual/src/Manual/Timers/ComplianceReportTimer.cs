@@ -82,22 +82,22 @@ namespace Manual.Timers
                 _logger.Info("Running " + Name, null, null);
                 IDictionary<string, ComplianceReport> complianceReports = GetUserHandBookPages();
                 _logger.Info($"Found {complianceReports.Count} user handbook pages to upload compliance report in.", null, null);
-                foreach(string siteCollectionUrl in complianceReports.Keys)
+                foreach(string webUrl in complianceReports.Keys)
                 {
-                    using (ClientContext clientContext = _sharepointContextFactory.GetAppOnlyClientContext(siteCollectionUrl))
+                    using (ClientContext clientContext = _sharepointContextFactory.GetAppOnlyClientContext(webUrl))
                     {
-                        Web siteCollection = clientContext.Web;
-                        clientContext.Load(siteCollection);
+                        Web web = clientContext.Web;
+                        clientContext.Load(web);
                         clientContext.ExecuteQueryRetry();
-                        ComplianceReport complianceReport = complianceReports[siteCollectionUrl];
+                        ComplianceReport complianceReport = complianceReports[webUrl];
                         List<UserManualPage> usermanualPages = complianceReport.UserManualPages;
                         usermanualPages = usermanualPages.OrderBy(p => p.Path).ToList();
 
-                        string csvFileName = string.Join("_", siteCollection.Title.Split(Path.GetInvalidFileNameChars())) + " " + now.ToString("yyyy-MM-dd HH-mm") + ".csv";
+                        string csvFileName = string.Join("_", web.Title.Split(Path.GetInvalidFileNameChars())) + " " + now.ToString("yyyy-MM-dd HH-mm") + ".csv";
                         string csvFullFilePath = TempFilePath + "/" + csvFileName;
                         CreateCSVFile(csvFullFilePath, usermanualPages);
 
-                        UploadToDocumentLibrary(siteCollection.Url, complianceReport.DocumentLibraryListTitle, csvFullFilePath);
+                        UploadToDocumentLibrary(web.Url, complianceReport.DocumentLibraryListTitle, csvFullFilePath);
                     }
                 }
                 _logger.Info("Completed " + Name, null, null);
@@ -321,11 +321,11 @@ namespace Manual.Timers
 
                 try
                 {
-                    var siteCollection = clientContext.Site.OpenWebById(webId);
-                    var pageList = siteCollection.Lists.GetById(pageListId);
+                    var web = clientContext.Site.OpenWebById(webId);
+                    var pageList = web.Lists.GetById(pageListId);
                     var pageItem = pageList.GetItemById(pageItemId);
 
-                    clientContext.Load(siteCollection, w => w.Title, w => w.Url, w => w.Lists);
+                    clientContext.Load(web, w => w.Title, w => w.Url, w => w.Lists);
                     clientContext.Load(pageList);
                     clientContext.Load(pageItem);
                     clientContext.ExecuteQueryRetry();
@@ -338,7 +338,7 @@ namespace Manual.Timers
                         {
                             try
                             {
-                                var principal = siteCollection.GetUserById(fieldUserValue.LookupId);
+                                var principal = web.GetUserById(fieldUserValue.LookupId);
                                 clientContext.Load(principal);
                                 clientContext.ExecuteQuery();
 
@@ -579,8 +579,8 @@ namespace Manual.Timers
                             string email = siteUser.Email;
                             if (String.IsNullOrEmpty(email))
                             {
-                                var mustreadByAccountSplit = siteUser.LoginName.Split('|');
-                                if (mustreadByAccountSplit != null && mustreadByAccountSplit.Length > 0) email = mustreadByAccountSplit[mustreadByAccountSplit.Length - 1];
+                                var siteUserAccountNameSplit = siteUser.LoginName.Split('|');
+                                if (siteUserAccountNameSplit != null && siteUserAccountNameSplit.Length > 0) email = siteUserAccountNameSplit[siteUserAccountNameSplit.Length - 1];
                             }
 
                             users.Add(new MeldeviaUser { Name = siteUser.Title, AccountName = siteUser.LoginName, Email = email, Department = "" });
