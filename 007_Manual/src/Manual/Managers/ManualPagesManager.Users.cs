@@ -10,7 +10,7 @@ using PrincipalType = Microsoft.SharePoint.Client.Utilities.PrincipalType;
 
 namespace Manual.Managers
 {
-    // The part of ManualPagesManager the first commit lacks: the users a required reader stands for, and all reads.
+    // The users a required reader stands for, and the reads of all users.
     public partial class ManualPagesManager
     {
         private const string EveryoneClaim = "c:0(.s|true";
