@@ -48,7 +48,7 @@ namespace Briretro.BLL.ADSync
             }
 
             _logger.Info("Fetching delta users");
-            var jRes = new JsonSerializer();
+            var jsonSerializer = new JsonSerializer();
 
             var itemsToProcess = new List<GetUserDeltaResult.UserDeltaResult>();
 
@@ -60,7 +60,7 @@ namespace Briretro.BLL.ADSync
                 using (var sr = new StreamReader(wc.OpenRead(url) ?? throw new InvalidOperationException($"Web client cannot read from {url}")))
                 using (JsonReader reader = new JsonTextReader(sr))
                 {
-                    data = jRes.Deserialize<GetUserDeltaResult>(reader);
+                    data = jsonSerializer.Deserialize<GetUserDeltaResult>(reader);
 
                     itemsToProcess.AddRange(data.Value.Where(i => !string.IsNullOrEmpty(i.UserPrincipalName)));
                 }

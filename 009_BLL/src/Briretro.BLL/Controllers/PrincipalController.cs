@@ -150,7 +150,7 @@ namespace Briretro.BLL.Controllers
         {
             var totalCount = 0;
 
-            var enumerable = new List<Principal>();
+            var members = new List<Principal>();
 
             using (var db = new MeldeviaContainer())
             {
@@ -162,14 +162,14 @@ namespace Briretro.BLL.Controllers
 
                     totalCount = audience.Members.Where((p) => p.LoginName != "(removed)").Count();
 
-                    enumerable = audience.Members.Where((p) => p.LoginName != "(removed)").OrderBy(m => m.DisplayName).ThenBy(m => m.LoginName).Skip(skip).Take(take).ToList();
+                    members = audience.Members.Where((p) => p.LoginName != "(removed)").OrderBy(m => m.DisplayName).ThenBy(m => m.LoginName).Skip(skip).Take(take).ToList();
                 }
             }
 
             return new
             {
                 memberCount = totalCount,
-                audienceMembers = enumerable.Where((p) => p.LoginName != "(removed)").Select(p => new PrincipalDto { PrincipalID = p.PrincipalID, Type = p.Type, DisplayName = p.DisplayName, Email = p.Email, LoginName = p.LoginName }).ToList()
+                audienceMembers = members.Where((p) => p.LoginName != "(removed)").Select(p => new PrincipalDto { PrincipalID = p.PrincipalID, Type = p.Type, DisplayName = p.DisplayName, Email = p.Email, LoginName = p.LoginName }).ToList()
             };
         }
 

@@ -56,7 +56,7 @@ namespace Briretro.BLL.Controllers
             {
                 if (tjRunner.ShouldRunNow())
                 {
-                    var port = HttpContext.Current.Request.Url.GetLeftPart(UriPartial.Authority) + "/";
+                    var baseUrl = HttpContext.Current.Request.Url.GetLeftPart(UriPartial.Authority) + "/";
 
                     if (DoNotRunTimerjobsAsync || IsDevelopmentMachine)
                     {
@@ -64,7 +64,7 @@ namespace Briretro.BLL.Controllers
                     }
                     else
                     {
-                        string url = $"{port}api/meldevia/365/timerjob/{tjRunner.Name}/run";
+                        string url = $"{baseUrl}api/meldevia/365/timerjob/{tjRunner.Name}/run";
                         ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                         var result = HttpWebRequest.Create(url).GetResponseAsync().ContinueWith(t => (t.IsFaulted ? (t.Exception.InnerException as WebException)?.Response : t.Result)?.Dispose());                        
                     }

@@ -190,17 +190,17 @@ namespace Briretro.BLL.Managers
             }
 
             {
-                var random_cache_key = string.Empty;
+                var cacheKey = string.Empty;
                 switch (principal.Type)
                 {
                     case PrincipalType.User:
-                        random_cache_key = "Principal.User." + principal.LoginName;
+                        cacheKey = "Principal.User." + principal.LoginName;
                         break;
                     case PrincipalType.Group:
-                        random_cache_key = $"Principal.Group.{principal.GroupId}";
+                        cacheKey = $"Principal.Group.{principal.GroupId}";
                         break;
                     default:
-                        random_cache_key = "Principal." + principal.Type + "." + principal.DisplayName;
+                        cacheKey = "Principal." + principal.Type + "." + principal.DisplayName;
                         break;
                 }
                 Func<PrincipalDto> function = () =>
@@ -234,13 +234,13 @@ namespace Briretro.BLL.Managers
                     return principal;
                 };
                 return _cacheManager.ExecuteCached(function, CacheDuration.Long, CacheDuration.Medium,
-                    random_cache_key);
+                    cacheKey);
             }
         }
 
         public PrincipalDto GetPrincipalById(int id)
         {
-            var random_cache_key = $"Principal.{id}";
+            var cacheKey = $"Principal.{id}";
 
             Func<PrincipalDto> function = () =>
             {
@@ -265,7 +265,7 @@ namespace Briretro.BLL.Managers
                 return principal;
             };
 
-            return _cacheManager.ExecuteCached(function, CacheDuration.Long, CacheDuration.Medium, random_cache_key);
+            return _cacheManager.ExecuteCached(function, CacheDuration.Long, CacheDuration.Medium, cacheKey);
         }
 
         private bool isExternalUser(PrincipalDto principal)
@@ -317,7 +317,7 @@ namespace Briretro.BLL.Managers
 
             if (includeMeldeviaGroups)
             {
-                var wg = _unitOfWork.GetRepository<Principal>().SqlQuery($"SELECT * FROM Principal WHERE Type > {(int)PrincipalType.Group} AND DisplayName LIKE @SearchTerm",
+                var meldeviaGroups = _unitOfWork.GetRepository<Principal>().SqlQuery($"SELECT * FROM Principal WHERE Type > {(int)PrincipalType.Group} AND DisplayName LIKE @SearchTerm",
                         new object[] { new SqlParameter("SearchTerm", searchTerm + "%") })
                     .Select(g => new PrincipalDto
                     {
@@ -330,7 +330,7 @@ namespace Briretro.BLL.Managers
                         LoginName = g.LoginName,
                         Type = g.Type
                     });
-                return groups.Union(wg);
+                return groups.Union(meldeviaGroups);
             }
 
             return groups;
@@ -365,7 +365,7 @@ namespace Briretro.BLL.Managers
 
         public IEnumerable<PrincipalDto> GetPrincipalByIds(IEnumerable<int> principalIds)
         {
-            var random_cache_key = "Principals." + string.Join(".", principalIds);
+            var cacheKey = "Principals." + string.Join(".", principalIds);
             Func<IEnumerable<PrincipalDto>> function = () =>
             {
                 using (var dbContext = new MeldeviaContainer())
@@ -387,7 +387,7 @@ namespace Briretro.BLL.Managers
 
 
             return _cacheManager.ExecuteCached<IEnumerable<PrincipalDto>>(function, CacheDuration.Long,
-                CacheDuration.Medium, random_cache_key);
+                CacheDuration.Medium, cacheKey);
         }
 
 
@@ -519,7 +519,7 @@ namespace Briretro.BLL.Managers
 
         public IEnumerable<PrincipalDto> GetUserGroups(int principalId)
         {
-            var random_cache_key = $"Principal.Groups.{principalId}";
+            var cacheKey = $"Principal.Groups.{principalId}";
 
             Func<IEnumerable<PrincipalDto>> function = () =>
             {
@@ -543,7 +543,7 @@ namespace Briretro.BLL.Managers
                 return groups;
             };
 
-            return _cacheManager.ExecuteCached(function, CacheDuration.Medium, CacheDuration.Medium, random_cache_key);
+            return _cacheManager.ExecuteCached(function, CacheDuration.Medium, CacheDuration.Medium, cacheKey);
         }
 
         public void MapGroupPrincipals(MeldeviaContainer db, int groupPrincipalId, IEnumerable<int> memberPrincipalIds)
@@ -582,9 +582,9 @@ namespace Briretro.BLL.Managers
                     cmd.CommandText = insertPartial + " " + values;
 
                     cmd.Parameters.Add(new SqlParameter("GroupPrincipalId", groupPrincipalId));
-                    for (var i2 = 0; i2 < segment.Count; i2++)
+                    for (var memberIndex = 0; memberIndex < segment.Count; memberIndex++)
                     {
-                        cmd.Parameters.Add(new SqlParameter($"MemberPrincipalId_{i2}", segment[i2]));
+                        cmd.Parameters.Add(new SqlParameter($"MemberPrincipalId_{memberIndex}", segment[memberIndex]));
                     }
 
                     cmd.ExecuteNonQuery();
@@ -736,7 +736,7 @@ namespace Briretro.BLL.Managers
 
         public IEnumerable<PrincipalDto> GetUserMeldeviaGroups(string loginName)
         {
-            var random_cache_key = "Principal.GroupIds." + loginName;
+            var cacheKey = "Principal.GroupIds." + loginName;
 
             Func<IEnumerable<PrincipalDto>> function = () =>
             {
@@ -760,7 +760,7 @@ namespace Briretro.BLL.Managers
             };
 
             return _cacheManager.ExecuteCached(function, CacheDuration.Medium,
-                CacheDuration.Medium, random_cache_key);
+                CacheDuration.Medium, cacheKey);
         }
         public bool UserIsInMeldeviaGroups(string loginName, IEnumerable<Guid> lookupGroupIds)
         {

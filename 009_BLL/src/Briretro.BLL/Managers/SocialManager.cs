@@ -417,16 +417,16 @@ namespace Briretro.BLL.Managers
 
         private LikeDto GetLike(string postId, PostType postType, int iPrincipalID)
         {
-            LikeDto oIncommingPresence;
+            LikeDto like;
 
             using (var ctx = new MeldeviaContainer())
             {
-                oIncommingPresence = ctx.Like.Where(l => l.TargetID == postId && l.TargetType == postType && l.PrincipalID == iPrincipalID)
+                like = ctx.Like.Where(l => l.TargetID == postId && l.TargetType == postType && l.PrincipalID == iPrincipalID)
                    .Select(l => new LikeDto { Principal = new PrincipalDto { PrincipalID = l.Principal.PrincipalID, LoginName = l.Principal.LoginName, DisplayName = l.Principal.DisplayName, Type = l.Principal.Type } })
                    .Distinct().ToList().FirstOrDefault();
             }
 
-            return oIncommingPresence;
+            return like;
         }
 
         public bool SetLikeStatus(string postId, PostType postType, bool liked)
