@@ -224,7 +224,7 @@ where (@limitToThisGroup is null or GroupPrincipal.GroupId = @limitToThisGroup)"
             _logger.Info("Start syncronizing percentage: " + limitInPercent + "%");
             using (var context = new MeldeviaContainer())
             {
-                var query = context.Principal.Where(user => user.Type == PrincipalType.User && user.PrincipalID > 1).OrderBy(user => user.LastSync) as IOrderedQueryable<Principal>;
+                var query = context.Principal.Where(user => user.Type == PrincipalType.User && user.PrincipalID > 1).OrderBy(user => user.LastSync);
 
                 if (limitInPercent < 100)
                 {

@@ -49,7 +49,7 @@ namespace Briretro.BLL.Managers
                         CC = settings.CC,
                         From = settings.From,
                         Subject = settings.Subject,
-                        To = settings.To != null && settings.To.Count() > 0 ? (IEnumerable<string>)settings.To : new List<string> { null }
+                        To = settings.To != null && settings.To.Count() > 0 ? settings.To : new List<string> { null }
                     };
 
                     Utility.SendEmail(ctx, properties);
