@@ -247,11 +247,7 @@ namespace Briretro.BLL.Controllers
         [MeldeviaRoleMembersOnly(MeldeviaRole.Admin_Global_Admin, MeldeviaRole.Admin_Audience_Admin)]
         public IHttpActionResult SingleAdGroupSync([FromBody] Guid groupId)
         {
-            var passed = true;
-
-            passed = _principalManager.SingleAdGroupSync(groupId);
-
-            return Ok(passed);
+            return Ok(_principalManager.SingleAdGroupSync(groupId));
         }
     }
 }

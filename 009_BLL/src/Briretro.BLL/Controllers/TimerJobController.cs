@@ -66,7 +66,7 @@ namespace Briretro.BLL.Controllers
                     {
                         string url = $"{baseUrl}api/meldevia/365/timerjob/{tjRunner.Name}/run";
                         ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-                        var result = HttpWebRequest.Create(url).GetResponseAsync().ContinueWith(t => (t.IsFaulted ? (t.Exception.InnerException as WebException)?.Response : t.Result)?.Dispose());                        
+                        HttpWebRequest.Create(url).GetResponseAsync().ContinueWith(t => (t.IsFaulted ? (t.Exception.InnerException as WebException)?.Response : t.Result)?.Dispose());                        
                     }
                 }
             }

@@ -526,7 +526,7 @@ namespace Briretro.BLL.Managers
                 var groups = new List<PrincipalDto>();
                 using (var dbContext = new MeldeviaContainer())
                 {
-                    var compounds = dbContext.Principal
+                    groups = dbContext.Principal
                         .Where(p => p.Members.Any(m => m.PrincipalID == principalId))
                         .Select(p => new PrincipalDto
                         {
@@ -538,7 +538,6 @@ namespace Briretro.BLL.Managers
                             LanguageTag = p.LanguageTag,
                             Type = p.Type
                         }).ToList();
-                    groups = compounds;
                 }
                 return groups;
             };

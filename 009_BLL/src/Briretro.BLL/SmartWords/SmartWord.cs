@@ -22,9 +22,7 @@ namespace Briretro.BLL.SmartWords
                 return input;
             }
 
-            var replace = Regex.Replace(input, @"\[" + SmartWordTag + @"\]", SmartWordValue.Replace("$", "$$"), RegexOptions.IgnoreCase);
-            
-            return replace;
+            return Regex.Replace(input, @"\[" + SmartWordTag + @"\]", SmartWordValue.Replace("$", "$$"), RegexOptions.IgnoreCase);
         }
     }
 }
