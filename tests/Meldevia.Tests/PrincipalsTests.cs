@@ -357,7 +357,7 @@ namespace Meldevia.Tests
             Ioc.Resolve<ISqlSettingsManager>().AddOrUpdateSettings(ADNameSynchronizer.SettingNameForADSyncUsersCompletedAtLeastOnce, "false");
             GraphCall("DELETE", $"groups/{SalesId}/members/{IngridId}/$ref");
 
-            Ioc.Resolve<ADGroupSynchronizer>().SyncronizeAllUsers();
+            Ioc.Resolve<ADGroupSynchronizer>().SyncronizeAllGroups();
 
             Assert.Equal(new[] { ingrid }, MemberIds(sales));
         }
@@ -374,7 +374,7 @@ namespace Meldevia.Tests
             GraphCall("DELETE", $"groups/{SalesId}/members/{OskarId}/$ref");
             GraphCall("POST", $"groups/{SalesId}/members/$ref", "{\"@odata.id\":\"" + Graph + "directoryObjects/" + NilsId + "\"}");
             GraphCall("PATCH", "groups/" + SalesId, "{\"displayName\":\"Sales and Marketing\"}");
-            Ioc.Resolve<ADGroupSynchronizer>().SyncronizeAllUsers();
+            Ioc.Resolve<ADGroupSynchronizer>().SyncronizeAllGroups();
 
             Assert.Equal(new[] { ingrid, nils }, MemberIds(sales));
             Assert.Equal("Sales and Marketing", Row(sales).DisplayName);
@@ -385,7 +385,7 @@ namespace Meldevia.Tests
             var member = "\"members@delta\":[{{\"@odata.type\":\"#microsoft.graph.user\",\"id\":\"{0}\"{1}}}]";
             var last = Page("\"@odata.deltaLink\":\"" + settings.GetSettings(ADGroupSynchronizer.SettingNameForDeltaUrl).Value + "\"", string.Format(member, OskarId, ""));
             settings.AddOrUpdateSettings(ADGroupSynchronizer.SettingNameForDeltaUrl, Page("\"@odata.nextLink\":\"" + last + "\"", string.Format(member, NilsId, ",\"@removed\":{\"reason\":\"deleted\"}")));
-            Ioc.Resolve<ADGroupSynchronizer>().SyncronizeAllUsers();
+            Ioc.Resolve<ADGroupSynchronizer>().SyncronizeAllGroups();
 
             Assert.Equal(new[] { ingrid, oskar }, MemberIds(sales));
         }
@@ -397,7 +397,7 @@ namespace Meldevia.Tests
             StartGroupDeltaHere();
 
             GraphCall("DELETE", "groups/" + SalesId);
-            Ioc.Resolve<ADGroupSynchronizer>().SyncronizeAllUsers();
+            Ioc.Resolve<ADGroupSynchronizer>().SyncronizeAllGroups();
 
             Assert.Empty(MemberIds(sales));
             Assert.Equal("Sales", Row(sales).DisplayName);

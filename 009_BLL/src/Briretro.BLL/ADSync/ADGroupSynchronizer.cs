@@ -33,7 +33,7 @@ namespace Briretro.BLL.ADSync
             _adClientFactory = adClientFactory;
         }
 
-        public void SyncronizeAllUsers()
+        public void SyncronizeAllGroups()
         {
             var userSyncCompleteSetting = _sqlSettingsManager.GetSettings(ADNameSynchronizer.SettingNameForADSyncUsersCompletedAtLeastOnce);
 
