@@ -107,9 +107,9 @@ namespace Noticeboard.BLL.Controllers
         [Route("{viewId}/items/{itemId:int}")]
         public async Task<IHttpActionResult> GetItemAsync(Guid viewId, int itemId)
         {
-            var item0 = await v3GetItems.GetItemByIdAsync(itemId, new GetItems.SingleItemOptions { commentsToGet = 0, likesToGet = 0 });
+            var v3Item = await v3GetItems.GetItemByIdAsync(itemId, new GetItems.SingleItemOptions { commentsToGet = 0, likesToGet = 0 });
 
-            if (item0 == null) {
+            if (v3Item == null) {
                 return Ok(new { notfound = true });
             }
 
@@ -156,13 +156,13 @@ namespace Noticeboard.BLL.Controllers
 
             var principalID = principalManager.GetCurrentPrincipal().PrincipalID;
             
-            var newsItemsTask0 = await getAllowedSelectedChannelIdsForView.Get(new SqlImplementations.GetAllowedSelectedChannels.Query { PrincipalID = principalID, ViewId = viewId });
-            var selectedChannelsIsOne = channelId > 0 ? newsItemsTask0?.ChannelIds?.ToList()?.Contains(channelId) : false;
+            var allowedSelectedChannels = await getAllowedSelectedChannelIdsForView.Get(new SqlImplementations.GetAllowedSelectedChannels.Query { PrincipalID = principalID, ViewId = viewId });
+            var channelIdIsSelected = channelId > 0 ? allowedSelectedChannels?.ChannelIds?.ToList()?.Contains(channelId) : false;
 
             var newsItemsTask = await getNews.Get(new SqlImplementations.GetNews.Query
             {
                 // channel filter                
-                ChannelIds = selectedChannelsIsOne == true ? new List<int> { channelId } : newsItemsTask0?.ChannelIds?.ToList() ?? new List<int>(),
+                ChannelIds = channelIdIsSelected == true ? new List<int> { channelId } : allowedSelectedChannels?.ChannelIds?.ToList() ?? new List<int>(),
 
                 // permissions
                 PrincipalID = principalID,

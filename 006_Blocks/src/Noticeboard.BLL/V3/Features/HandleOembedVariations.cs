@@ -32,16 +32,16 @@ namespace Noticeboard.BLL.V3.Features
 				var Embed = new Dictionary<String, OEmbedResponse>();
 				foreach (var width in appSettingsManager.AllowedOembedSizes.OrderBy(size => size))
 				{
-					var d = await oRequester.GetEmbed(url, true, width, null, endpoint);
-					if (d != null)
+					var variation = await oRequester.GetEmbed(url, true, width, null, endpoint);
+					if (variation != null)
 					{
-						if (d.Width == null)
+						if (variation.Width == null)
 						{
-							Embed.Add(width.ToString(), d);
+							Embed.Add(width.ToString(), variation);
 							break;
 						}
-						Embed[d.Width.Value.ToString()] = d;
-						if (d.Width < width)
+						Embed[variation.Width.Value.ToString()] = variation;
+						if (variation.Width < width)
 							break;
 
 					}
