@@ -159,7 +159,7 @@ namespace Noticeboard.BLL.Controllers
             var allowedSelectedChannels = await getAllowedSelectedChannelIdsForView.Get(new SqlImplementations.GetAllowedSelectedChannels.Query { PrincipalID = principalID, ViewId = viewId });
             var channelIdIsSelected = channelId > 0 ? allowedSelectedChannels?.ChannelIds?.ToList()?.Contains(channelId) : false;
 
-            var newsItemsTask = await getNews.Get(new SqlImplementations.GetNews.Query
+            return await getNews.Get(new SqlImplementations.GetNews.Query
             {
                 // channel filter                
                 ChannelIds = channelIdIsSelected == true ? new List<int> { channelId } : allowedSelectedChannels?.ChannelIds?.ToList() ?? new List<int>(),
@@ -179,8 +179,6 @@ namespace Noticeboard.BLL.Controllers
                 ShowOnlyMine = filters.ToLower().Contains("mine"),
                 MaxPageableIds = maxPageableIds,
             });
-
-            return newsItemsTask;
         }
 
 

@@ -34,7 +34,7 @@ namespace Noticeboard.BLL.V3.Features
 		private async Task<Dictionary<int, Comment>> ParseCommentsFromReader(System.Data.Common.DbDataReader reader, PartialCollection<Item> items, bool isNoticeboardAdmin)
 		{
 			Func<System.Data.Common.DbDataReader, Comment> RowToComment = (System.Data.Common.DbDataReader r) => {
-				Comment c = new Comment
+				return new Comment
 				{
 					Id = (int)r["CommentID"],
 					Content = (string)r["Content"],
@@ -55,7 +55,6 @@ namespace Noticeboard.BLL.V3.Features
 					CurrentUserCanEdit = (int)r["PrincipalID"] == this.CurrentPrincipalID.Value,
 					CurrentUserCanDelete = ((int)r["PrincipalID"] == this.CurrentPrincipalID.Value || isNoticeboardAdmin)
 				};
-				return c;
 			};
 
 			Dictionary<int, Comment> commentMap = new Dictionary<int, Comment>();

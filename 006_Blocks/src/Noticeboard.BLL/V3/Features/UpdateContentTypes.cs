@@ -23,7 +23,7 @@ namespace Noticeboard.BLL.V3.Features
 			bool isAdmin = await getIsUserNoticeboardAdmin.ExecuteAsync();
 			if (!isAdmin)
 				throw new UnauthorizedAccessException();
-			try {var j = JToken.Parse(metadata);} catch (Exception e) {throw new ArgumentException("Invalid metadata json");}
+			try {JToken.Parse(metadata);} catch (Exception e) {throw new ArgumentException("Invalid metadata json");}
 
 			using (var container = new MeldeviaContainer())
 			{

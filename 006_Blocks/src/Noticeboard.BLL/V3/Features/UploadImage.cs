@@ -75,11 +75,10 @@ namespace Noticeboard.BLL.V3.Features
                 }
                 tempImage.Links.Add(saved.Url);
             }
-            var links = new ImageLinks
+            return new ImageLinks
             {
                 Links = (picToDisplay == null ? tempImage.Links : new List<string> { picToDisplay.Url })
             };
-            return links;
         }
 
         private static string GetImageHash(byte[] contentBytes)
