@@ -65,10 +65,10 @@ namespace Noticeboard.BLL.V3.Features
 				int targetId = Int32.Parse((string)reader["TargetID"]);
 				switch ((int)reader["TargetType"])
 				{
-					case 1:
+					case (int)PostType.NBItem:
 						items.Single(i => i.Id == targetId).Comments.Add(comment);
 						break;
-					case 2:
+					case (int)PostType.Comment:
 						commentMap[targetId].Replies.Add(comment);
 						break;
 				}
