@@ -1,4 +1,4 @@
-// Namespaces that first-commit files of 006 import without using a type from them.
+// Namespaces that files of the noticeboard import without using a type from them.
 namespace Noticeboard.BLL.Extensions { }
 namespace Noticeboard.BLL.Models { }
 namespace Noticeboard.BLL.Managers { }
