@@ -79,25 +79,25 @@ namespace ChangePageContact.BLL.Managers
         public IEnumerable<PageModel> GetPages(string account, bool includeAllSiteCollections)
         {
             var returnedPages = new List<PageModel>();
-            var returnedPages2 = new List<Dictionary<string, object>>();
+            var searchResults = new List<Dictionary<string, object>>();
             Dictionary<string, ClientContext> cache = new Dictionary<string, ClientContext>();
             using (var clientContext = _sharepointContextFactory.GetClientContext())
             {
-                returnedPages2 = SearchPages(clientContext, account, includeAllSiteCollections);
-                foreach (var res in returnedPages2)
+                searchResults = SearchPages(clientContext, account, includeAllSiteCollections);
+                foreach (var res in searchResults)
                 {
-                    var r = getBaseUrl(res["Path"].ToString());
-                    if (!cache.ContainsKey(r))
+                    var baseUrl = getBaseUrl(res["Path"].ToString());
+                    if (!cache.ContainsKey(baseUrl))
                     {
-                        cache.Add(r, _sharepointContextFactory.GetClientContext( r));
+                        cache.Add(baseUrl, _sharepointContextFactory.GetClientContext( baseUrl));
                     }
                         
                 }
             }
-            foreach (var res in returnedPages2)
+            foreach (var res in searchResults)
             {
-                var xx=getBaseUrl(res["Path"].ToString());
-                var clientContext = cache[xx];
+                var baseUrl=getBaseUrl(res["Path"].ToString());
+                var clientContext = cache[baseUrl];
                 try
                 {
                     Web web = null;
@@ -190,9 +190,9 @@ namespace ChangePageContact.BLL.Managers
             return returnedPages;
         }
 
-        private static string getBaseUrl(string item)
+        private static string getBaseUrl(string url)
         {
-            var arr = item.Split('/');
+            var arr = url.Split('/');
             var path = arr[0]+"//"+arr[2] + "/";
             if (arr.Length >= 6)
             {
@@ -219,7 +219,7 @@ namespace ChangePageContact.BLL.Managers
             clientContext.Load(clientContext.Site.RootWeb, w => w.Url);
             clientContext.ExecuteQueryRetry();
 
-            var returnedProducts = new List<Dictionary<string, object>>();
+            var searchResults = new List<Dictionary<string, object>>();
             string[] selectProperties =
             {
                 "ListID",
@@ -256,7 +256,7 @@ namespace ChangePageContact.BLL.Managers
                     .Select(t => t.ToDictionary(f => f.Key, f => f.Value))
                     .ToList();
 
-                returnedProducts.AddRange(results);
+                searchResults.AddRange(results);
                 if(results.Count < 500)
                 {
                     break;
@@ -267,7 +267,7 @@ namespace ChangePageContact.BLL.Managers
                 }
             }
 
-            return returnedProducts;
+            return searchResults;
             
         }
     }
