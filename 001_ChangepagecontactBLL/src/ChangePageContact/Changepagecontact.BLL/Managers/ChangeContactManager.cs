@@ -257,13 +257,13 @@ namespace ChangePageContact.BLL.Managers
                     .ToList();
 
                 searchResults.AddRange(results);
-                if(results.Count < 500)
+                if(results.Count < maxRows)
                 {
                     break;
                 }
                 else
                 {
-                    startRow += 500;
+                    startRow += maxRows;
                 }
             }
 
