@@ -275,7 +275,7 @@ namespace Webform.BLL.Managers
             switch (type)
             {
                 case "MultiChoice":
-                    FieldMultiChoice checkboxField = (FieldMultiChoice)clientContext.CastTo<FieldMultiChoice>(field);
+                    FieldMultiChoice checkboxField = clientContext.CastTo<FieldMultiChoice>(field);
                     if(fieldJson.options != null) { 
                     List<string> choices = new List<string>();
                     for (int i = 0; i < fieldJson.options.Length; i++)
@@ -288,7 +288,7 @@ namespace Webform.BLL.Managers
                     clientContext.ExecuteQueryRetry(7, 5000);
                     break;
                 case "Choice":
-                    FieldChoice choiceField = (FieldChoice)clientContext.CastTo<FieldChoice>(field);
+                    FieldChoice choiceField = clientContext.CastTo<FieldChoice>(field);
                     if (fieldJson.options != null)
                     {
                         List<string> choices = new List<string>();
@@ -302,7 +302,7 @@ namespace Webform.BLL.Managers
                     clientContext.ExecuteQueryRetry(7, 5000);
                     break;
                 case "User":
-                    FieldUser userField = (FieldUser)clientContext.CastTo<FieldUser>(field);
+                    FieldUser userField = clientContext.CastTo<FieldUser>(field);
                     userField.AllowMultipleValues = (fieldJson.properties ?? "").Contains("\"allowmultiple\":true");
                     if ((fieldJson.properties ?? "").Contains("\"mode\":\"users\""))
                     {
@@ -322,7 +322,7 @@ namespace Webform.BLL.Managers
                     clientContext.ExecuteQueryRetry(7, 5000);
                     break;
                 case "DateTime":
-                    FieldDateTime dateField = (FieldDateTime)clientContext.CastTo<FieldDateTime>(field);
+                    FieldDateTime dateField = clientContext.CastTo<FieldDateTime>(field);
                     if (fieldJson.properties != null)
                     {
                         if ((fieldJson.properties ?? "").Contains("\"dateonly\":true"))
@@ -353,7 +353,7 @@ namespace Webform.BLL.Managers
                     {
                         if (fieldJson.min != null || fieldJson.max != null)
                         {
-                            FieldNumber numberFiled = (FieldNumber)clientContext.CastTo<FieldNumber>(field);
+                            FieldNumber numberFiled = clientContext.CastTo<FieldNumber>(field);
                             if (fieldJson.min != null)
                                 numberFiled.MinimumValue = (double)fieldJson.min;
                             if (fieldJson.max != null)
@@ -369,13 +369,13 @@ namespace Webform.BLL.Managers
 
             }
             if (fieldJson.type == "html" || fieldJson.type == "textarea" && (fieldJson.properties ?? "").Contains("\"html\":true")) {
-                FieldMultiLineText textField = (FieldMultiLineText)clientContext.CastTo<FieldMultiLineText>(field);
+                FieldMultiLineText textField = clientContext.CastTo<FieldMultiLineText>(field);
                 textField.RichText = true;
                 textField.Update();
                 clientContext.ExecuteQueryRetry(7, 5000);
             }
             if (fieldJson.type == "imagepicker") { 
-                FieldUrl urlField = (FieldUrl)clientContext.CastTo<FieldUrl>(field);
+                FieldUrl urlField = clientContext.CastTo<FieldUrl>(field);
                 urlField.DisplayFormat = UrlFieldFormatType.Image;
                 urlField.Description = "";
                 urlField.Update();
@@ -383,7 +383,7 @@ namespace Webform.BLL.Managers
             }
             if (fieldJson.type == "taxonomy")
             {
-                Microsoft.SharePoint.Client.Taxonomy.TaxonomyField textField = (Microsoft.SharePoint.Client.Taxonomy.TaxonomyField)clientContext.CastTo<Microsoft.SharePoint.Client.Taxonomy.TaxonomyField>(field);
+                Microsoft.SharePoint.Client.Taxonomy.TaxonomyField textField = clientContext.CastTo<Microsoft.SharePoint.Client.Taxonomy.TaxonomyField>(field);
                 textField.AllowMultipleValues = true;
                 if (fieldJson.properties != null)
                 {
