@@ -25,7 +25,6 @@ namespace Webform.BLL.Managers
 
         public void SaveForm(WebformDto webform, ClientContext clientContext)
         {
-            XmlSerializerNamespaces ns = new XmlSerializerNamespaces();
             XmlSerializer _serializer = new XmlSerializer(typeof(WebformDto));
             createUpdateList(webform, clientContext);
 
@@ -57,12 +56,10 @@ namespace Webform.BLL.Managers
             file = _fileStorageManager.GetFile(webformname);
             if (file != null)
             {
-                XmlSerializerNamespaces ns = new XmlSerializerNamespaces();
                 XmlSerializer _serializer = new XmlSerializer(typeof(WebformDto));
                 using (MemoryStream byteArray = new MemoryStream(file.Content))
                 {
-                    WebformDto webform = (WebformDto)_serializer.Deserialize(byteArray);
-                    return webform;
+                    return (WebformDto)_serializer.Deserialize(byteArray);
                 }
             } 
             else 
