@@ -380,22 +380,22 @@ namespace Webform.BLL.Managers
             }
             if (fieldJson.type == "taxonomy")
             {
-                Microsoft.SharePoint.Client.Taxonomy.TaxonomyField textField = clientContext.CastTo<Microsoft.SharePoint.Client.Taxonomy.TaxonomyField>(field);
-                textField.AllowMultipleValues = true;
+                Microsoft.SharePoint.Client.Taxonomy.TaxonomyField taxonomyField = clientContext.CastTo<Microsoft.SharePoint.Client.Taxonomy.TaxonomyField>(field);
+                taxonomyField.AllowMultipleValues = true;
                 if (fieldJson.properties != null)
                 {
                     dynamic prop = JsonConvert.DeserializeObject(fieldJson.properties);
                     prop = prop.termSet ?? prop;
                     if (prop.termStoreId != null)
                     {
-                        textField.SspId = new Guid(prop.termStoreId.ToString());
+                        taxonomyField.SspId = new Guid(prop.termStoreId.ToString());
                     }
                     if (prop.termSetId != null)
                     {
-                        textField.TermSetId = new Guid(prop.termSetId.ToString());
+                        taxonomyField.TermSetId = new Guid(prop.termSetId.ToString());
                     }
                 }
-                textField.Update();
+                taxonomyField.Update();
                 clientContext.ExecuteQueryRetry(7, 5000);
             }
         }
