@@ -25,14 +25,14 @@ namespace Birthday.BLL.Manager
         {
             _profilePictureManager = profilePictureManager;
             DateTime today = DateTime.Now.Date;
-            DateTime tomorrowNextYear;
+            DateTime sameDayNextYear;
 
             if (today.Month == 2 && today.Day == 29)
-                tomorrowNextYear = new DateTime(DateTime.Now.Year + 1, DateTime.Now.Month, 28);
+                sameDayNextYear = new DateTime(DateTime.Now.Year + 1, DateTime.Now.Month, 28);
             else
-                tomorrowNextYear = new DateTime(DateTime.Now.Year + 1, DateTime.Now.Month, DateTime.Now.Day);
+                sameDayNextYear = new DateTime(DateTime.Now.Year + 1, DateTime.Now.Month, DateTime.Now.Day);
 
-            int daysUntilNextYear = (tomorrowNextYear - today).Days;
+            int daysUntilNextYear = (sameDayNextYear - today).Days;
             if (plusDays >= daysUntilNextYear)
                 plusDays = (daysUntilNextYear - 1);
 
