@@ -25,7 +25,6 @@ namespace Webform.BLL.Managers
 
         public void SaveForm(WebformDto webform, ClientContext clientContext)
         {
-            XmlSerializerNamespaces ns = new XmlSerializerNamespaces();
             XmlSerializer _serializer = new XmlSerializer(typeof(WebformDto));
             createUpdateList(webform, clientContext);
 
@@ -57,12 +56,10 @@ namespace Webform.BLL.Managers
             file = _fileStorageManager.GetFile(webformname);
             if (file != null)
             {
-                XmlSerializerNamespaces ns = new XmlSerializerNamespaces();
                 XmlSerializer _serializer = new XmlSerializer(typeof(WebformDto));
                 using (MemoryStream byteArray = new MemoryStream(file.Content))
                 {
-                    WebformDto webform = (WebformDto)_serializer.Deserialize(byteArray);
-                    return webform;
+                    return (WebformDto)_serializer.Deserialize(byteArray);
                 }
             } 
             else 
@@ -275,7 +272,7 @@ namespace Webform.BLL.Managers
             switch (type)
             {
                 case "MultiChoice":
-                    FieldMultiChoice checkboxField = (FieldMultiChoice)clientContext.CastTo<FieldMultiChoice>(field);
+                    FieldMultiChoice checkboxField = clientContext.CastTo<FieldMultiChoice>(field);
                     if(fieldJson.options != null) { 
                     List<string> choices = new List<string>();
                     for (int i = 0; i < fieldJson.options.Length; i++)
@@ -288,7 +285,7 @@ namespace Webform.BLL.Managers
                     clientContext.ExecuteQueryRetry(7, 5000);
                     break;
                 case "Choice":
-                    FieldChoice choiceField = (FieldChoice)clientContext.CastTo<FieldChoice>(field);
+                    FieldChoice choiceField = clientContext.CastTo<FieldChoice>(field);
                     if (fieldJson.options != null)
                     {
                         List<string> choices = new List<string>();
@@ -302,7 +299,7 @@ namespace Webform.BLL.Managers
                     clientContext.ExecuteQueryRetry(7, 5000);
                     break;
                 case "User":
-                    FieldUser userField = (FieldUser)clientContext.CastTo<FieldUser>(field);
+                    FieldUser userField = clientContext.CastTo<FieldUser>(field);
                     userField.AllowMultipleValues = (fieldJson.properties ?? "").Contains("\"allowmultiple\":true");
                     if ((fieldJson.properties ?? "").Contains("\"mode\":\"users\""))
                     {
@@ -322,7 +319,7 @@ namespace Webform.BLL.Managers
                     clientContext.ExecuteQueryRetry(7, 5000);
                     break;
                 case "DateTime":
-                    FieldDateTime dateField = (FieldDateTime)clientContext.CastTo<FieldDateTime>(field);
+                    FieldDateTime dateField = clientContext.CastTo<FieldDateTime>(field);
                     if (fieldJson.properties != null)
                     {
                         if ((fieldJson.properties ?? "").Contains("\"dateonly\":true"))
@@ -353,7 +350,7 @@ namespace Webform.BLL.Managers
                     {
                         if (fieldJson.min != null || fieldJson.max != null)
                         {
-                            FieldNumber numberFiled = (FieldNumber)clientContext.CastTo<FieldNumber>(field);
+                            FieldNumber numberFiled = clientContext.CastTo<FieldNumber>(field);
                             if (fieldJson.min != null)
                                 numberFiled.MinimumValue = (double)fieldJson.min;
                             if (fieldJson.max != null)
@@ -369,13 +366,13 @@ namespace Webform.BLL.Managers
 
             }
             if (fieldJson.type == "html" || fieldJson.type == "textarea" && (fieldJson.properties ?? "").Contains("\"html\":true")) {
-                FieldMultiLineText textField = (FieldMultiLineText)clientContext.CastTo<FieldMultiLineText>(field);
+                FieldMultiLineText textField = clientContext.CastTo<FieldMultiLineText>(field);
                 textField.RichText = true;
                 textField.Update();
                 clientContext.ExecuteQueryRetry(7, 5000);
             }
             if (fieldJson.type == "imagepicker") { 
-                FieldUrl urlField = (FieldUrl)clientContext.CastTo<FieldUrl>(field);
+                FieldUrl urlField = clientContext.CastTo<FieldUrl>(field);
                 urlField.DisplayFormat = UrlFieldFormatType.Image;
                 urlField.Description = "";
                 urlField.Update();
@@ -383,22 +380,22 @@ namespace Webform.BLL.Managers
             }
             if (fieldJson.type == "taxonomy")
             {
-                Microsoft.SharePoint.Client.Taxonomy.TaxonomyField textField = (Microsoft.SharePoint.Client.Taxonomy.TaxonomyField)clientContext.CastTo<Microsoft.SharePoint.Client.Taxonomy.TaxonomyField>(field);
-                textField.AllowMultipleValues = true;
+                Microsoft.SharePoint.Client.Taxonomy.TaxonomyField taxonomyField = clientContext.CastTo<Microsoft.SharePoint.Client.Taxonomy.TaxonomyField>(field);
+                taxonomyField.AllowMultipleValues = true;
                 if (fieldJson.properties != null)
                 {
                     dynamic prop = JsonConvert.DeserializeObject(fieldJson.properties);
                     prop = prop.termSet ?? prop;
                     if (prop.termStoreId != null)
                     {
-                        textField.SspId = new Guid(prop.termStoreId.ToString());
+                        taxonomyField.SspId = new Guid(prop.termStoreId.ToString());
                     }
                     if (prop.termSetId != null)
                     {
-                        textField.TermSetId = new Guid(prop.termSetId.ToString());
+                        taxonomyField.TermSetId = new Guid(prop.termSetId.ToString());
                     }
                 }
-                textField.Update();
+                taxonomyField.Update();
                 clientContext.ExecuteQueryRetry(7, 5000);
             }
         }
