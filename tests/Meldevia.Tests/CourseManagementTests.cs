@@ -219,7 +219,7 @@ namespace Meldevia.Tests
         public void TheCourseListingFiltersTheInstancesCourses()
         {
             Courses(Bob).Signup(P(Bob), _instanceId, _web, Page, "");
-            var listing = Ioc.Resolve<GetSitesQuery2a>().GetSites(_instanceId, 0, 10, new[] { "Name=First aid" }, new[] { "W365CM_Startdate>" + DateTime.UtcNow.ToString("o") },
+            var listing = Ioc.Resolve<GetFilteredSitesQuery>().GetSites(_instanceId, 0, 10, new[] { "Name=First aid" }, new[] { "W365CM_Startdate>" + DateTime.UtcNow.ToString("o") },
                 new[] { "W365CM_Participants=" + Bob }, "W365CM_Startdate desc", null, "\"room\"").Result;
             var course = listing.Sites.Single();
             Assert.Equal(new object[] { "First aid", _web, 1 }, new object[] { course.Name, course.SharePointWebId, listing.TotalCount });
@@ -227,7 +227,7 @@ namespace Meldevia.Tests
             var principalId = course.Roles.Single(r => r.Id == participants.Id).RolePrincipals.Single().PrincipalId;
             Assert.Equal(Bob, listing.Principals.Single(p => p.PrincipalID == principalId).LoginName);
             Assert.Equal(new[] { "W365CM_Location" }, listing.MetadataDefinitions.Where(d => !d.IsSitetypeMetadata).Select(d => d.Name));
-            Assert.Empty(Ioc.Resolve<GetSitesQuery2a>().GetSites(_instanceId, 0, 10, null, null, new[] { "W365CM_Participants=" + Carl }, null, null, "").Result.Sites);
+            Assert.Empty(Ioc.Resolve<GetFilteredSitesQuery>().GetSites(_instanceId, 0, 10, null, null, new[] { "W365CM_Participants=" + Carl }, null, null, "").Result.Sites);
         }
 
         private static void As(string login)

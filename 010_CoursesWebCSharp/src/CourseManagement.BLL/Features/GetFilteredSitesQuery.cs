@@ -11,12 +11,12 @@ using Newtonsoft.Json;
 
 namespace CourseManagement.BLL.Features
 {
-    public class GetSitesQuery2a
+    public class GetFilteredSitesQuery
     {
 
         private BusinessApp.AppService.V2.Features.Instances.InstanceSitesGet _instanceSitesGet;
 
-        public GetSitesQuery2a(InstanceSitesGet instanceSitesGet)
+        public GetFilteredSitesQuery(InstanceSitesGet instanceSitesGet)
         {
             _instanceSitesGet = instanceSitesGet;
         }
