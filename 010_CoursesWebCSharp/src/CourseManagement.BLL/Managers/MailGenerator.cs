@@ -220,8 +220,8 @@ namespace CourseManagement.BLL.Managers
                         }
                         else
                         {
-                            var SEtZone = TimeZoneInfo.FindSystemTimeZoneById(values[2]);
-                            var time = TimeZoneInfo.ConvertTimeFromUtc(date.UtcDateTime, SEtZone).ToString(values[1]);
+                            var timeZone = TimeZoneInfo.FindSystemTimeZoneById(values[2]);
+                            var time = TimeZoneInfo.ConvertTimeFromUtc(date.UtcDateTime, timeZone).ToString(values[1]);
                             result = result.Replace(match.Value, time);
                         }
                     }
@@ -330,11 +330,11 @@ namespace CourseManagement.BLL.Managers
                             break;
                         case "Teacher":
                             tName = tMail = string.Empty;
-                            var teachers = data.Teachers.FirstOrDefault();
-                            if (teachers != null)
+                            var teacher = data.Teachers.FirstOrDefault();
+                            if (teacher != null)
                             {
-                                tName = teachers.DisplayName;
-                                tMail = teachers.Email;
+                                tName = teacher.DisplayName;
+                                tMail = teacher.Email;
                             }
                             switch (match.Groups[2].Value)
                             {
@@ -349,11 +349,11 @@ namespace CourseManagement.BLL.Managers
                             break;
                         case "Organizor":
                             tName = tMail = string.Empty;
-                            var organizors = data.Organizors.FirstOrDefault();
-                            if (organizors != null)
+                            var organizor = data.Organizors.FirstOrDefault();
+                            if (organizor != null)
                             {
-                                tName = organizors.DisplayName;
-                                tMail = organizors.Email;
+                                tName = organizor.DisplayName;
+                                tMail = organizor.Email;
                             }
                             switch (match.Groups[2].Value)
                             {
