@@ -285,43 +285,43 @@ namespace PersonalLink.BLL.Managers.Implementation
             var currentPrincipal = _principalManager.GetCurrentPrincipal();
             var linkOrderRepo = _unitOfWork.GetRepository<PL_LinkOrder>();
             var linkDenyRepo = _unitOfWork.GetRepository<PL_ViewLinkDenied>();
-            var editorLinkId = isAdmin ? _principalManager.DefaultPrincipalId : currentPrincipal.PrincipalID;
+            var editorPrincipalId = isAdmin ? _principalManager.DefaultPrincipalId : currentPrincipal.PrincipalID;
             var deniedLinksIds = new List<int>();
 
             if (!isAdmin)
             {
                 deniedLinksIds = linkDenyRepo.Query()
-                     .Where(dl => dl.PrincipalID == editorLinkId && dl.ViewID == viewId)
+                     .Where(dl => dl.PrincipalID == editorPrincipalId && dl.ViewID == viewId)
                      .Select(dl => dl.LinkID)
                      .ToList();
             }
 
             foreach (var category in categories)
             {
-                var dbcategory = linkOrderRepo.Query()
-                    .SingleOrDefault(lo => lo.PrincipalID == editorLinkId
+                var linkOrder = linkOrderRepo.Query()
+                    .SingleOrDefault(lo => lo.PrincipalID == editorPrincipalId
                         && lo.UserCategoryId == category.Id
                         && lo.ViewID == viewId);
-                if (dbcategory == null)
+                if (linkOrder == null)
                 {
-                    dbcategory = new PL_LinkOrder
+                    linkOrder = new PL_LinkOrder
                     {
                         UserCategoryId = category.Id,
-                        PrincipalID = editorLinkId,
+                        PrincipalID = editorPrincipalId,
                         ViewID = viewId
                     };
                 }
 
-                var existLinkIds = _linkCollectionUtility.GetLinkOrderList(dbcategory.Order);
+                var existLinkIds = _linkCollectionUtility.GetLinkOrderList(linkOrder.Order);
                 var sortingLinks = category.Links.Select(l => l.Id).ToList();
 
                 var merged = existLinkIds.Intersect(deniedLinksIds).Concat(sortingLinks).ToArray();
                 var newOrder = _linkCollectionUtility.GetLinkOrderString(merged);
 
-                if (dbcategory.Order != newOrder)
+                if (linkOrder.Order != newOrder)
                 {
-                    dbcategory.Order = newOrder;
-                    linkOrderRepo.AddOrUpdate(dbcategory);
+                    linkOrder.Order = newOrder;
+                    linkOrderRepo.AddOrUpdate(linkOrder);
                 }
             }
 

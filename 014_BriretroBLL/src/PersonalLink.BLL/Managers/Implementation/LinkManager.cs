@@ -266,10 +266,10 @@ namespace PersonalLink.BLL.Managers.Implementation
                     IsSystemLink = linkToUpdate.IsSystemLink
                 });
 
-            var editorLinkId = editMode ? _principalManager.DefaultPrincipalId : current.PrincipalID;
+            var editorPrincipalId = editMode ? _principalManager.DefaultPrincipalId : current.PrincipalID;
             if (updatedLink.Type != PersonalLinkType.Application)
             {
-                var relatedLinkOrders = linkOrderRepo.Query().Where(lo => lo.PrincipalID == editorLinkId && lo.ViewID == viewId)
+                var relatedLinkOrders = linkOrderRepo.Query().Where(lo => lo.PrincipalID == editorPrincipalId && lo.ViewID == viewId)
                     .ToList();
 
                 var currentOrderList = relatedLinkOrders.SingleOrDefault(lco => lco.UserCategoryId == linkToUpdate.UserCategoryID);
@@ -278,7 +278,7 @@ namespace PersonalLink.BLL.Managers.Implementation
                 if (currentOrderList != savedOrderlist)
                 {
                     if (currentOrderList == null)
-                        currentOrderList = new PL_LinkOrder { UserCategoryId = linkToUpdate.UserCategoryID, Order = string.Empty, PrincipalID = editorLinkId, ViewID = viewId.Value };
+                        currentOrderList = new PL_LinkOrder { UserCategoryId = linkToUpdate.UserCategoryID, Order = string.Empty, PrincipalID = editorPrincipalId, ViewID = viewId.Value };
                     if (currentOrderList != null && savedOrderlist != null)
                     {
                         currentOrderList.Order = _linkCollectionUtility.UpdateLinkOrderString(currentOrderList.Order, LinkOrderOperation.Add, linkToUpdate.Id);
@@ -445,11 +445,11 @@ namespace PersonalLink.BLL.Managers.Implementation
         protected void updateLinksOrder(IUnitOfWork uow, bool isAdmin,PrincipalDto  principal, Guid viewId, LinkDto linkToAdd)
         {
             var linkOrderRepo = uow.GetRepository<PL_LinkOrder>();
-            var editorLinkId = isAdmin ? _principalManager.DefaultPrincipalId : principal.PrincipalID;
+            var editorPrincipalId = isAdmin ? _principalManager.DefaultPrincipalId : principal.PrincipalID;
 
             var linkOrder = linkOrderRepo.Query()
                 .SingleOrDefault(lo => lo.ViewID == viewId && lo.UserCategoryId == linkToAdd.UserCategoryID
-                    && lo.PrincipalID == editorLinkId);
+                    && lo.PrincipalID == editorPrincipalId);
 
             if (linkOrder == null)
             {
@@ -457,7 +457,7 @@ namespace PersonalLink.BLL.Managers.Implementation
                 {
                     UserCategoryId = linkToAdd.UserCategoryID,
                     Order = string.Empty,
-                    PrincipalID = editorLinkId,
+                    PrincipalID = editorPrincipalId,
                     ViewID = viewId
                 };
             }
