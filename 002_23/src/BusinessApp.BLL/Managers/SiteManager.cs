@@ -66,8 +66,9 @@ namespace BusinessApp.BLL.Managers
         public void DeleteByUrl(string url)
         {
             var trimmed = (url ?? "").TrimEnd('/');
-            _uow.GetRepository<BA_Site>().Query().Where(s => s.Url == trimmed).Select(s => s.SiteType.InstanceId).ToList().ForEach(_roleManager.EnsureCurrentUserIsInstanceAdmin);
-            _uow.GetRepository<BA_Site>().Query().Where(s => s.Url == trimmed).Select(s => s.Id).ToList().ForEach(Delete);
+            var sites = _uow.GetRepository<BA_Site>().Query().Where(s => s.Url == trimmed).Select(s => new { s.Id, s.SiteType.InstanceId }).ToList();
+            sites.ForEach(s => _roleManager.EnsureCurrentUserIsInstanceAdmin(s.InstanceId));
+            sites.ForEach(s => Delete(s.Id));
         }
 
         // Deletes the site's record (its roles' principals and metadata values with it), not the SharePoint site.

@@ -60,19 +60,20 @@ namespace Noticeboard.BLL.Managers
         {
             var principalId = _channelSetManager.CurrentPrincipalId();
             filters = (filters ?? "").ToLower();
+            take = Math.Min(take, 100);
             var news = await _getNews.Get(new GetNews.Query
             {
                 ChannelIds = channelIds.ToList(),
                 PrincipalID = principalId,
                 Skip = skip,
-                Take = Math.Min(take, 100),
+                Take = take,
                 IncludeFutureItems = filters.Contains("future"),
                 IncludeCurrentItems = filters.Contains("current"),
                 IncludeArchivedItems = filters.Contains("archived"),
                 ExcludeRead = filters.Contains("unread"),
                 ShowOnlyMine = filters.Contains("mine")
             });
-            return new PageableResult<ItemDto> { Items = news.Items, TotalCount = news.TotalCount, Skip = skip, Take = Math.Min(take, 100) };
+            return new PageableResult<ItemDto> { Items = news.Items, TotalCount = news.TotalCount, Skip = skip, Take = take };
         }
 
         // The current items of the view that the user has not read.

@@ -56,8 +56,9 @@ namespace Noticeboard.BLL.V3.Features
 					|| item.ExtendedProperties.Value<string>("videoImage") == null)
 					&& Embed.Any(e => e.Value.Thumbnail_url != null))
 				{
-					item.ExtendedProperties["videoImage"] = JToken.FromObject(Embed.Last(e => e.Value.Thumbnail_url != null).Value.Thumbnail_url);
-					Embed.Add("original", Embed.Last(e => e.Value.Thumbnail_url != null).Value);
+					var widestWithThumbnail = Embed.Last(e => e.Value.Thumbnail_url != null).Value;
+					item.ExtendedProperties["videoImage"] = JToken.FromObject(widestWithThumbnail.Thumbnail_url);
+					Embed.Add("original", widestWithThumbnail);
 
 					var videoImageV3 = JObject.FromObject(Embed.ToDictionary(k => k.Key, v => v.Value.Thumbnail_url));
 					item.ExtendedProperties["videoImageV3"] = videoImageV3;
