@@ -242,6 +242,12 @@ namespace Manual.Timers
             return "";
         }
 
+        // Whether two logins name the same account, the claims prefix ("i:0#.f|membership|") of either left aside.
+        private static bool SameAccount(string loginName, string otherLoginName)
+        {
+            return string.Equals(loginName.Split('|').Last(), otherLoginName?.Split('|').Last(), StringComparison.OrdinalIgnoreCase);
+        }
+
         MeldeviaUser GetUserInfo(User principal)
         {
             return _cacheManager.ExecuteCached(() => {
@@ -346,7 +352,7 @@ namespace Manual.Timers
                                 switch (principal.PrincipalType)
                                 {
                                     case PrincipalType.User:
-                                        if (mustReadPageValues.FirstOrDefault(u => string.Equals(principal.LoginName.Split('|').Last(), u.AccountName?.Split('|').Last(), StringComparison.OrdinalIgnoreCase)) != null) continue;
+                                        if (mustReadPageValues.FirstOrDefault(u => SameAccount(principal.LoginName, u.AccountName)) != null) continue;
                                         meldeviaUserInfo = GetUserInfo(principal);
                                         if (meldeviaUserInfo != null) mustReadPageValues.Add(meldeviaUserInfo);
                                         break;
@@ -360,7 +366,7 @@ namespace Manual.Timers
                                         {
                                             foreach (MeldeviaUser siteUser in GetAllUsersExceptExternal(clientContext, siteCollectionUrl))
                                             {
-                                                if (siteUser != null && mustReadPageValues.FirstOrDefault(u => string.Equals(siteUser.AccountName.Split('|').Last(), u.AccountName?.Split('|').Last(), StringComparison.OrdinalIgnoreCase)) == null)
+                                                if (siteUser != null && mustReadPageValues.FirstOrDefault(u => SameAccount(siteUser.AccountName, u.AccountName)) == null)
                                                 {
                                                     mustReadPageValues.Add(siteUser);
                                                 }
@@ -379,7 +385,7 @@ namespace Manual.Timers
                                         break;
 
                                     default:
-                                        if (!String.IsNullOrEmpty(principal.Email) && mustReadPageValues.FirstOrDefault(u => string.Equals(principal.LoginName.Split('|').Last(), u.AccountName?.Split('|').Last(), StringComparison.OrdinalIgnoreCase)) == null)
+                                        if (!String.IsNullOrEmpty(principal.Email) && mustReadPageValues.FirstOrDefault(u => SameAccount(principal.LoginName, u.AccountName)) == null)
                                         {
                                             mustReadPageValues.Add(new MeldeviaUser
                                             {

@@ -279,7 +279,7 @@ namespace PersonalLink.BLL.Managers.Implementation
                 {
                     if (currentOrderList == null)
                         currentOrderList = new PL_LinkOrder { UserCategoryId = linkToUpdate.UserCategoryID, Order = string.Empty, PrincipalID = editorPrincipalId, ViewID = viewId.Value };
-                    if (currentOrderList != null && savedOrderlist != null)
+                    if (savedOrderlist != null)
                     {
                         currentOrderList.Order = _linkCollectionUtility.UpdateLinkOrderString(currentOrderList.Order, LinkOrderOperation.Add, linkToUpdate.Id);
                         savedOrderlist.Order = _linkCollectionUtility.UpdateLinkOrderString(savedOrderlist.Order, LinkOrderOperation.Delete, linkToUpdate.Id);
